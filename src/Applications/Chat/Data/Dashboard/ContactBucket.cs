@@ -1,0 +1,11 @@
+using Applications.Chat.Data.Abstract;
+
+namespace Applications.Chat.Data.Dashboard
+{
+    /// <summary>
+    /// Dashboard bucket for contacts.
+    /// </summary>
+    public class ContactBucket       : DashboardBucket
+    {
+    }
+}

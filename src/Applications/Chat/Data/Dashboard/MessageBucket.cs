@@ -1,0 +1,11 @@
+using Applications.Chat.Data.Abstract;
+
+namespace Applications.Chat.Data.Dashboard
+{
+    /// <summary>
+    /// Dashboard bucket for messages.
+    /// </summary>
+    public class MessageBucket       : DashboardBucket
+    {
+    }
+}

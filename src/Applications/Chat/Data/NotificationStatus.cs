@@ -1,0 +1,8 @@
+namespace Applications.Chat.Data;
+
+/// <summary>
+/// Has no members.
+/// </summary>
+public class NotificationStatus
+{
+}

@@ -1,0 +1,14 @@
+using QUASADEX.Commands.Database.Parameters;
+
+namespace Applications.Chat.Data
+{
+    /// <summary>
+    /// A result type that carries no data.
+    /// </summary>
+    public class UILogResult
+    {
+        public UILogResult()
+        {
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using QUASADEX.Commands;
+
+namespace Applications.Chat.Data.Wallet
+{
+    /// <summary>
+    /// Record source over voucher units.
+    /// </summary>
+    public class VoucherUnitCollection : RecordSource<VoucherUnitDescriptor>
+    {
+        public List<VoucherUnitDescriptor> Kinds;
+        public override IEnumerable<object> GetRecords()
+        {
+            return Kinds;
+        }
+    }
+}

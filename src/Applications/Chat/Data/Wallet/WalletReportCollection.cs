@@ -1,0 +1,19 @@
+using System.Collections;
+using System.Collections.Generic;
+using QUASADEX.Commands;
+using QUASADEX.Commands.Database.Parameters;
+
+namespace Applications.Chat.Data.Wallet
+{
+    /// <summary>
+    /// Record source over transfer reports.
+    /// </summary>
+    public class WalletReportCollection : RecordSource<WalletTransferReport>
+    {
+        public List<WalletTransferReport> Reports;
+        public override IEnumerable<object> GetRecords()
+        {
+            return Reports;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System.Collections;
+using System.Collections.Generic;
+using QUASADEX.Commands;
+using QUASADEX.Commands.Database.Parameters;
+
+namespace Applications.Chat.Data
+{
+    /// <summary>
+    /// Record source over dashboard buckets, despite the file name. It returns Items, which may be
+    /// null.
+    /// </summary>
+    public class WorkspaceBucketCollection : RecordSource<Abstract.DashboardBucket>
+    {
+        public List<Abstract.DashboardBucket> Items;
+
+        public override IEnumerable<object> GetRecords()
+        {
+            return Items;
+        }
+    }
+}

@@ -1,0 +1,1 @@
+using System;using System.Collections;using System.Collections.Generic;using System.Linq;using System.Text;namespace Security.Interfaces{public interface IDelegationCallback{ISecurityPrincipal GetOriginalIdentity(DelegationValidationParameters parameters);}}

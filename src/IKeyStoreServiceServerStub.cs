@@ -1,0 +1,1 @@
+using System;using System.Collections.Generic;using System.Text;using System.Reflection;using Security.Serialization;namespace Security.Interfaces{public interface IKeyStoreServiceServerStub{ServiceResponse Transact(ServiceRequest request);}}

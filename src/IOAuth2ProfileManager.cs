@@ -1,0 +1,1 @@
+using System;using System.Collections;using System.Collections.Generic;using System.Linq;using System.Text;namespace Communication.Interfaces{public interface IOAuth2ProfileManager:IServiceProvider{IOAuth2ServiceProfile OpenServiceProfile(string clientid,string clientsecret);}}

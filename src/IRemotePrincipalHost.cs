@@ -1,0 +1,1 @@
+using System;using System.Collections.Generic;using System.Text;namespace Security.Interfaces.Principals{public interface IRemotePrincipalHost{ string Open(string requestedname,out Byte[] certdata);}}

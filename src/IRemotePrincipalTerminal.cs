@@ -1,0 +1,1 @@
+using System;using System.Collections;using System.Collections.Generic;using System.Linq;using System.Text;using Serialization.BER;using Security.Interfaces.Principals;namespace Security.Interfaces{public  interface IRemotePrincipalTerminal{Object Transact(Object request);}}

@@ -1,0 +1,17 @@
+using MsgPack;
+using MIBEVIA.Data.Abstract;
+using MIBEVIA.Data.Serialization;
+using Common;
+
+namespace MIBEVIA.Data.Consensus
+{
+    /// <summary>
+    /// Consensus attachment tying an account identifier to its first block key.
+    /// </summary>
+    public class AccountRegistration : ConsensusAttachment
+    {
+        public byte[] AccountIdentifier;
+
+        public byte[] FirstBlockKey;
+    }
+}
