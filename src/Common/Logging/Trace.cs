@@ -1024,6 +1024,7 @@ namespace Common.Logging
 				{
 					builder.Append(log.Header);
 				}
+				Write(builder.ToString());
 			}
 			else
 			{
@@ -1035,7 +1036,13 @@ namespace Common.Logging
 					text += ": ";
 				}
 				text += log.Header;
+				Write(text);
 			}
+		}
+
+		protected virtual void Write(string text)
+		{
+			System.Diagnostics.Trace.WriteLine(text);
 		}
 	}
 

@@ -1,0 +1,9 @@
+namespace Common.Logging
+{
+	public interface ILogMessageContent
+	{
+		string ContentType { get; }
+
+		object Content { get; }
+	}
+}

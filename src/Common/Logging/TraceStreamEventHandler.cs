@@ -1,0 +1,4 @@
+namespace Common.Logging
+{
+	public delegate void TraceStreamEventHandler(object sender, TraceStreamEventArgs e);
+}

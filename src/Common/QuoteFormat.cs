@@ -1,0 +1,10 @@
+namespace Common
+{
+    public enum QuoteFormat
+    {
+        /// <summary>
+        /// 'text', a quote inside doubled: 'it''s'.
+        /// </summary>
+        SingleQuoteEscapeDuplicate
+    }
+}
