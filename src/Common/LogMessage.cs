@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Common.Logging;
-using Newtonsoft.Json;
 
 namespace Common
 {
@@ -86,12 +85,7 @@ namespace Common
         /// </summary>
         public LogMessage WithFormattedData(object data)
         {
-            string text = JsonConvert.SerializeObject(data, Formatting.Indented, new JsonSerializerSettings
-            {
-                ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
-                Error = (sender, e) => e.ErrorContext.Handled = true
-            });
-            return WithData(text);
+            return WithData(data.ToDebugString());
         }
 
         public LogMessage WithStackTrace()

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 
 using Common;
-using SQL2DB.Diagnostics;
 
 namespace SQL2DB.BlockDevices.Abstract
 {
