@@ -1,0 +1,10 @@
+namespace Communication.Exceptions
+{
+    public class WebSocketServerException : Exception
+    {
+        public WebSocketServerException(string message)
+            : base(message)
+        {
+        }
+    }
+}
