@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using MIF.Abstract;
 using MIF.Data;
-using MIF.Scripting;
 
 namespace MIF
 {

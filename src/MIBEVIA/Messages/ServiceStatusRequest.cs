@@ -1,4 +1,3 @@
-using BRIVOTEC.Network.Logical.Data;
 using MIBEVIA.Messages.Abstract;
 
 namespace MIBEVIA.Messages

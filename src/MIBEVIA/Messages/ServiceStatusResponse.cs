@@ -1,4 +1,3 @@
-using BRIVOTEC.Network.Logical.Data;
 using MIBEVIA.Data.Abstract;
 using MIBEVIA.Data.Network;
 using MIBEVIA.Messages.Abstract;

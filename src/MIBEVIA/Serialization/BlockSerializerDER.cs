@@ -2,6 +2,7 @@ namespace MIBEVIA.Serialization
 {
     using global::Serialization.BER;
     using MIBEVIA.Data;
+    using Common;
 
     /// <summary>
     /// Provides serialization for the Block type.

@@ -1,3 +1,4 @@
+using RationalNumber = Fractions.Fraction;
 using Common;
 using MIBEVIA.Data;
 

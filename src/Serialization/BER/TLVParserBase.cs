@@ -102,7 +102,7 @@ namespace Serialization.BER
 					}
 					else
 					{
-						_lengthBytes = b & 0x3F;
+						_lengthBytes = b & 0x7F;
 						_length = 0;
 						_state = State.LengthFieldN;
 					}

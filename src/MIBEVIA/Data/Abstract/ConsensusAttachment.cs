@@ -1,5 +1,3 @@
-using Common.Serialization.MessagePack;
-using Common.Serialization.MessagePack.Custom;
 using MIBEVIA.Data.Consensus;
 using MIBEVIA.Serialization;
 

@@ -1,10 +1,5 @@
-using Common.Serialization.MessagePack;
-using Common.Serialization.MessagePack.Custom;
-using MsgPack;
-using MIBEVIA.Data.ComponentModel;
 using MIBEVIA.Serialization;
 using Common;
-using Common.Extension;
 
 namespace MIBEVIA.Data.Abstract
 {

@@ -1,9 +1,4 @@
 using System.Windows.Markup;
-using Common.Serialization.MessagePack;
-using Common.Serialization.MessagePack.Custom;
-using Common.Serialization.Xml;
-using MsgPack;
-using MIBEVIA.Data.ComponentModel;
 using MIBEVIA.Data.Manifest;
 using MIBEVIA.Serialization;
 using Common;

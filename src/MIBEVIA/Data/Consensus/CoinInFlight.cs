@@ -1,6 +1,4 @@
-using MsgPack;
 using MIBEVIA.Data.Abstract;
-using MIBEVIA.Data.Serialization;
 using Common;
 
 namespace MIBEVIA.Data.Consensus

@@ -1,6 +1,4 @@
 using MIBEVIA.Data.Abstract;
-using MIBEVIA.Data.Serialization;
-using MsgPack;
 namespace MIBEVIA.Data.Consensus
 {
     /// <summary>

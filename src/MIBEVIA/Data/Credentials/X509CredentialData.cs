@@ -1,6 +1,4 @@
-using Common.Serialization.MessagePack;
 using MIBEVIA.Data.Abstract;
-using MIBEVIA.Data.Serialization;
 
 namespace MIBEVIA.Data.Credentials
 {

@@ -1,8 +1,5 @@
-using MsgPack;
 using MIBEVIA.Data.Abstract;
-using MIBEVIA.Data.Serialization;
 using Common;
-using Common.Extension;
 
 namespace MIBEVIA.Data.Manifest
 {

@@ -1,4 +1,3 @@
-using MIBEVIA.Data.ComponentModel;
 using MIBEVIA.Data.Abstract;
 namespace MIBEVIA.Data.Validation
 {

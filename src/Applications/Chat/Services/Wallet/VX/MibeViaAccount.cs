@@ -74,7 +74,7 @@ namespace Applications.Chat.Services.Wallet.VX
         #endregion
         #region Initialization
 
-        public MibeViaAccount(VxClientNode node, IAccountEntry entry, AccountOpenParameters parameters)
+        public MibeViaAccount(VxClientNode node, IAccountEntry entry, Applications.Chat.Data.Wallet.AccountOpenParameters parameters)
           : base(entry, parameters)
         {
             this.Node = node ?? throw new ArgumentNullException(nameof(node));
