@@ -86,7 +86,7 @@ namespace MIBEVIA.Converters
             var match = Regex.Match(argument, @"(?<unit>\w+)\s+(?<value>\d+(?:\.\d+)?)");
             if (!match.Success)
                 throw new ArgumentException("E5065-41: amount argument " + argument.Quote() + " was not accepted.");
-            var value = decimal.Parse(match.Groups["value"].Value);
+            var value = decimal.Parse(match.Groups["value"].Value, System.Globalization.CultureInfo.InvariantCulture);
             var amount = new Amount { Unit = match.Groups["unit"].Value, };
             (amount.Numerator, amount.Denominator) = DoubleToRational(value);
             return amount;

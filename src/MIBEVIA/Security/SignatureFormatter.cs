@@ -227,8 +227,8 @@ namespace MIBEVIA.Security
 		
 		private bool IsSigningTimeAcceptable(DateTime ts, ICredential signer)
 		{
-			// Both bounds are inclusive.
-			return signer.NotBefore <= ts && ts <= signer.NotAfter;
+			// Both bounds are inclusive; compared in UTC, since the certificate gives local times.
+			return signer.NotBefore.ToUniversalTime() <= ts.ToUniversalTime() && ts.ToUniversalTime() <= signer.NotAfter.ToUniversalTime();
 		}
 	}
 }
