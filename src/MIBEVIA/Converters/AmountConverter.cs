@@ -94,7 +94,7 @@ namespace MIBEVIA.Converters
         #endregion
 
         // 最大公約数を求める関数
-        public static long GCD(long a, long b)
+        public static long GCD(this long a, long b)
         {
             // GCD(0, b) returns |b|, so GCD(0, 0) is 0. Callers dividing by the result must never
             // pass two zeros.

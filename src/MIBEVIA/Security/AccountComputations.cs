@@ -46,7 +46,7 @@ namespace MIBEVIA.Security
 			return ComputeAccountIdentifier(schemeuri, credential.KeyIdentifier, label.ToSHA256());
 		}
 		
-		public static byte[] GetAccountConsensusKey(byte[] accountid, ConsensusKeyUsage usage)
+		public static byte[] GetAccountConsensusKey(this byte[] accountid, ConsensusKeyUsage usage)
 		{
 			// The usage value is one prefix byte before the account id, so one account yields a
 			// separate key for each usage.
