@@ -4,25 +4,18 @@ namespace MIBEVIA.Configuration
 {
 	/// <summary>
 	/// Names the serializer profile of a type set: a nested type set and its profile, or the
-	/// profile and encoding of the set itself.
+	/// profile and encoding of the set itself. Nothing reads it: the S4450 serializers encode
+	/// every type set alike.
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 	public class TypeSetSerializationAttribute : Attribute
 	{
-		public Type TypeSet { get; }
-		public VXSerializerProfiles Profile { get; }
-		public VXSerializerEncoding Encoding { get; }
-
 		public TypeSetSerializationAttribute(Type typeset, VXSerializerProfiles profile)
 		{
-			TypeSet = typeset;
-			Profile = profile;
 		}
 
 		public TypeSetSerializationAttribute(VXSerializerProfiles profile, VXSerializerEncoding encoding)
 		{
-			Profile = profile;
-			Encoding = encoding;
 		}
 	}
 
