@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using Applications.Chat.Data;
-using QUASADEX.Commands.Database;
-using QUASADEX.Commands.Workspace;
+using CFS.Commands.Database;
+using CFS.Commands.Workspace;
 using Common;
 
 namespace Applications.Chat.Converters

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using QUASADEX.Commands.Errors;
+using CFS.Commands.Errors;
 using DORLERIA;
 using Common;
 

@@ -1,6 +1,6 @@
 using System;
 using DORLERIA.Publications;
-using QUASADEX.Commands.Database.Parameters;
+using CFS.Commands.Database.Parameters;
 using Applications.Chat.Data.Abstract;
 
 namespace Applications.Chat.Data

@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using QUASADEX.Commands;
+using CFS.Commands;
 using Common;
 
 namespace Applications.Chat.Data

@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using DORLERIA.Security.Data;
-using QUASADEX.Commands;
+using CFS.Commands;
 using Common;
 
 namespace Applications.Chat.Data

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using DORLERIA.Publications.Data;
-using QUASADEX.Commands;
+using CFS.Commands;
 using Common;
 
 namespace Applications.Chat.Data

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using QUASADEX.Commands;
+using CFS.Commands;
 
 namespace Applications.Chat.Data
 {

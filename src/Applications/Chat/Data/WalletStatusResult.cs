@@ -1,4 +1,4 @@
-using QUASADEX.Commands.Database.Parameters;
+using CFS.Commands.Database.Parameters;
 
 namespace Applications.Chat.Data
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using QUASADEX.Commands.Database.Parameters;
+using CFS.Commands.Database.Parameters;
 
 namespace Applications.Chat.Data
 {

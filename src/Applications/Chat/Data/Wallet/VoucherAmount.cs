@@ -1,4 +1,3 @@
-using DORLERIA.BinaryXDR.Model;
 
 namespace Applications.Chat.Data.Wallet
 {

@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
-using QUASADEX.Commands;
-using QUASADEX.Commands.Database.Parameters;
+using CFS.Commands;
+using CFS.Commands.Database.Parameters;
 
 namespace Applications.Chat.Data.Wallet
 {

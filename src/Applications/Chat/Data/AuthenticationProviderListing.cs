@@ -1,0 +1,7 @@
+namespace Applications.Chat.Data
+{
+    public class AuthenticationProviderListing
+    {
+        public List<AuthenticationProvider> Providers;
+    }
+}

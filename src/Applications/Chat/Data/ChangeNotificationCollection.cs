@@ -1,0 +1,7 @@
+namespace Applications.Chat.Data
+{
+    public class ChangeNotificationCollection
+    {
+        public List<ChangeNotificationRecord> Records;
+    }
+}

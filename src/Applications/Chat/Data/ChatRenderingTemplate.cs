@@ -1,0 +1,10 @@
+namespace Applications.Chat.Data
+{
+    public enum ChatRenderingTemplate
+    {
+        Unspecified,
+        StaticHtml,
+        ImageCollection,
+        ContainerListing,
+    }
+}

@@ -1,0 +1,11 @@
+namespace Applications.Chat.Data.DIGID
+{
+    public enum CredentialSource
+    {
+        None,
+        SCM,
+        UserKeyStore,
+        LocalFile,
+        DeviceKeyStore,
+    }
+}

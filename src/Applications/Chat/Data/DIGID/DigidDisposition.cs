@@ -1,0 +1,10 @@
+namespace Applications.Chat.Data.DIGID
+{
+    public enum DigidDisposition
+    {
+        Unspecified,
+        Ready,
+        Password,
+        Unavailable,
+    }
+}

@@ -1,0 +1,8 @@
+namespace CFS.Commands
+{
+    public enum CommandStatusCode
+    {
+        completed,
+        failed,
+    }
+}

@@ -1,0 +1,9 @@
+namespace CFS.Commands.Database.Results
+{
+    public class RecordSetPaginationResult
+    {
+        public int Skip;
+        public int Top;
+        public int Total;
+    }
+}

@@ -1,0 +1,7 @@
+namespace CFS.Commands.Errors
+{
+    public class ErrorInfo
+    {
+        public string Message;
+    }
+}

@@ -1,0 +1,9 @@
+namespace CFS.Commands.Errors
+{
+    /// <summary>
+    /// The error of an exception.
+    /// </summary>
+    public class ExceptionErrorInfo : ErrorInfo
+    {
+    }
+}

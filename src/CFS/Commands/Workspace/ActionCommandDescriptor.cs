@@ -1,0 +1,8 @@
+namespace CFS.Commands.Workspace
+{
+    public class ActionCommandDescriptor
+    {
+        public string Identifier;
+        public string DebugTag;
+    }
+}

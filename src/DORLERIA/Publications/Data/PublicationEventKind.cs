@@ -1,0 +1,7 @@
+namespace DORLERIA.Publications.Data
+{
+    public enum PublicationEventKind
+    {
+        Honored,
+    }
+}

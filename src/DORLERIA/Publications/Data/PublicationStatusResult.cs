@@ -1,0 +1,8 @@
+namespace DORLERIA.Publications.Data
+{
+    public class PublicationStatusResult
+    {
+        public string PublicationIdentifier;
+        public List<PublicationHistoryRecord> History;
+    }
+}
