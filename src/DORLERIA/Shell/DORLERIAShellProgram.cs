@@ -1,6 +1,15 @@
+using System.Text;
 using Common;
 using Communication.Server.RSH4581;
+using DORLERIA.Collections;
+using DORLERIA.Configuration;
+using DORLERIA.FileSystems;
+using DORLERIA.Repositories;
+using DORLERIA.Security;
+using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Data;
+using DORLERIA.Shell.Model;
+using Security.Context;
 
 namespace DORLERIA.Shell
 {
@@ -10,7 +19,7 @@ namespace DORLERIA.Shell
     /// the session or the input ends. The remote shell runs its commands through ExecuteAsync as
     /// well, one command at a time.
     /// </summary>
-    public class DORLERIAShellProgram : IDisposable
+    public class DORLERIAShellProgram : IInstructionContext, IDisposable
     {
         /// <summary>
         /// Settings whose part of the program is not joined yet: they are reported and skipped.
@@ -23,15 +32,32 @@ namespace DORLERIA.Shell
             nameof(DORLERIAShellParameters.ServerCertificatePassword), nameof(DORLERIAShellParameters.CollectionManagerClass),
             nameof(DORLERIAShellParameters.LogDestination), nameof(DORLERIAShellParameters.ProjectDirectory),
             nameof(DORLERIAShellParameters.EnableLibraryBuild), nameof(DORLERIAShellParameters.LocalCacheDirectory),
-            nameof(DORLERIAShellParameters.ContainerLocation), nameof(DORLERIAShellParameters.SecurityDirectory),
-            nameof(DORLERIAShellParameters.SettingsDirectory), nameof(DORLERIAShellParameters.Application),
+            nameof(DORLERIAShellParameters.Application),
             nameof(DORLERIAShellParameters.HostName), nameof(DORLERIAShellParameters.DebugOption),
             nameof(DORLERIAShellParameters.ProgramName)
+        };
+
+        /// <summary>
+        /// The instructions that are shell commands: the command word is the class name less
+        /// <c>Instruction</c>, in any case.
+        /// </summary>
+        private static readonly Type[] InstructionTypes =
+        {
+            typeof(CollectionMountInstruction), typeof(CollectionUnMountInstruction), typeof(CopyInstruction), typeof(DeleteInstruction)
         };
 
         private readonly SemaphoreSlim _commandLock = new SemaphoreSlim(1, 1);
 
         private RemoteShellServer _remoteShell;
+
+        private DORLERIAWorkspace _workspace;
+
+        /// <summary>
+        /// What the running command printed, when its output is wanted.
+        /// </summary>
+        private StringBuilder _output;
+
+        private bool _wasTerminated;
 
         public DORLERIAShellParameters Parameters { get; } = new DORLERIAShellParameters();
 
@@ -50,6 +76,18 @@ namespace DORLERIA.Shell
                 {
                     Log.CreateWarning().WithHeader("W5305-07: setting " + name + " is not joined yet, ignored.").Submit();
                 }
+            }
+            if (Parameters.SettingsDirectory != null)
+            {
+                DORLERIAConfiguration.SettingsDirectory = Directory.CreateDirectory(Parameters.SettingsDirectory).FullName;
+            }
+            if (Parameters.SecurityDirectory != null)
+            {
+                DORLERIAConfiguration.SecurityDirectory = Directory.CreateDirectory(Parameters.SecurityDirectory).FullName;
+            }
+            if (Parameters.ContainerLocation != null)
+            {
+                _workspace = new DORLERIAWorkspace(Parameters.ContainerLocation);
             }
             if (string.Equals(Parameters.EnableRemoteShell, "true", StringComparison.OrdinalIgnoreCase))
             {
@@ -94,7 +132,16 @@ namespace DORLERIA.Shell
                     result.SessionTerminated = true;
                     return result;
                 }
-                throw new ArgumentException("E5305-02: command " + tokens[0].Quote() + " was not found.");
+                Type type = InstructionTypes.FirstOrDefault(t => string.Equals(t.Name.TrimSuffix("Instruction"), tokens[0], StringComparison.OrdinalIgnoreCase))
+                    ?? throw new ArgumentException("E5305-02: command " + tokens[0].Quote() + " was not found.");
+                InstructionBase instruction = (InstructionBase)Activator.CreateInstance(type);
+                _output = parameters.WantOutput ? new StringBuilder() : null;
+                _wasTerminated = false;
+                ShellCommandBinder.Bind(instruction, tokens.Skip(1), this);
+                await instruction.ExecuteAsync(this);
+                result.Content = _output?.Append(instruction.ToDebugString()).ToString();
+                result.SessionTerminated = _wasTerminated;
+                return result;
             }
             catch (Exception x)
             {
@@ -103,6 +150,7 @@ namespace DORLERIA.Shell
             }
             finally
             {
+                _output = null;
                 _commandLock.Release();
             }
         }
@@ -118,9 +166,116 @@ namespace DORLERIA.Shell
             }
         }
 
+        ICertificateManager IInstructionContext.Certificates => Workspace.Certificates;
+
+        ICollectionManager IInstructionContext.Collections => Workspace;
+
+        private DORLERIAWorkspace Workspace => _workspace ?? throw new InvalidOperationException("E5305-25: the shell has no workspace: start it with ContainerLocation=<folder>.");
+
+        bool IInstructionContext.IsInteractiveShell => true;
+
+        bool IInstructionContext.IsSilent => false;
+
+        bool IInstructionContext.IsWorkspaceCreated => _workspace != null;
+
+        bool IInstructionContext.WasTerminated
+        {
+            get => _wasTerminated;
+            set => _wasTerminated = value;
+        }
+
+        DORLERIAShellProgram IInstructionContext.Parent => this;
+
+        IAONProtectionService IInstructionContext.Protection => Workspace.Protection;
+
+        /// <summary>
+        /// The current folder when local, else the workspace; a collection URI or mount path is
+        /// not supported.
+        /// </summary>
+        IFileSystemProjector IInstructionContext.GetProjector(bool local, bool nothrow, string colluri, string mountpath)
+        {
+            if (colluri != null || mountpath != null)
+            {
+                throw new NotSupportedException("E5305-26: the shell projects no collection URI or mount path.");
+            }
+            return local ? new LocalFileSystemProjector(Directory.GetCurrentDirectory()) : new DORLERIAWorkspaceProjector(Workspace);
+        }
+
+        IFileSystemReplication IInstructionContext.GetReplication()
+        {
+            throw new NotSupportedException("E5305-27: the shell has no replication of its own.");
+        }
+
+        IRepositoryLocator IInstructionContext.GetRepository(string uri, bool required)
+        {
+            if (uri != null)
+            {
+                throw new NotSupportedException("E5399-01: RepositoryManager.GetRepositoryLocator not yet joined.");
+            }
+            return Workspace.DefaultRepository ?? (required ? throw new ArgumentException("E5305-28: a repository is required.") : (IRepositoryLocator)null);
+        }
+
+        void IInstructionContext.SetSecurity(ShellSecurityParameters sp)
+        {
+            throw new NotSupportedException("E5305-29: security parameters are not supported.");
+        }
+
+        void IInstructionContext.SetSecurity(ISecurityContext security)
+        {
+            Workspace.DefaultSecurity = security;
+        }
+
+        void IInstructionContext.SetTraceFlags(bool enable, params string[] flags)
+        {
+            SetTraceFlags(enable, flags);
+        }
+
+        ISecurityContext IInstructionContext.GetSecurity(string username, bool required)
+        {
+            ISecurityContext result = username == null ? Workspace.DefaultSecurity : Workspace.Certificates.LookupContext(username);
+            return result ?? (required ? throw new ArgumentException("E5305-30: a security context is required.") : (ISecurityContext)null);
+        }
+
+        /// <summary>
+        /// Into the command's output when it is wanted, else onto the log.
+        /// </summary>
+        void IInstructionContext.Print(string text, LogSeverity severity)
+        {
+            if (_output != null)
+            {
+                _output.AppendLine(text);
+            }
+            else if (!string.IsNullOrWhiteSpace(text))
+            {
+                Log.Create(severity == LogSeverity.unspecified ? LogSeverity.information : severity).WithHeader(text).Submit();
+            }
+        }
+
+        string IInstructionContext.GetURI(PathSpecModel pathspec)
+        {
+            throw new NotSupportedException("E5305-31: the shell gives no URI of a path.");
+        }
+
+        IRepositoryAccessContext IInstructionContext.GetRAC(ISecurityContext security)
+        {
+            throw new NotSupportedException("E5399-01: RepositoryAccessContext not yet joined.");
+        }
+
+        string IInstructionContext.ReadPasswordFromConsole(string prompt)
+        {
+            Console.Out.Write(prompt);
+            return Console.In.ReadLine();
+        }
+
+        void IInstructionContext.SetRepository(IRepositoryLocator repository)
+        {
+            Workspace.DefaultRepository = repository;
+        }
+
         public void Dispose()
         {
             _remoteShell?.Dispose();
+            _workspace?.Dispose();
         }
     }
 }

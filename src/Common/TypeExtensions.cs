@@ -1,0 +1,21 @@
+using System.Reflection;
+
+namespace Common
+{
+    public static class TypeExtensions
+    {
+        /// <summary>
+        /// The public instance fields of the type, inherited ones included: the data members of
+        /// the repo's field-based data classes.
+        /// </summary>
+        public static IEnumerable<FieldInfo> GetDataMembers(this Type type)
+        {
+            return type.GetFields(BindingFlags.Public | BindingFlags.Instance);
+        }
+
+        public static FieldInfo GetDataMember(this Type type, string name)
+        {
+            return type.GetField(name, BindingFlags.Public | BindingFlags.Instance);
+        }
+    }
+}

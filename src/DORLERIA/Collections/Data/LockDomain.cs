@@ -1,0 +1,7 @@
+namespace DORLERIA.Collections.Data
+{
+    public enum LockDomain
+    {
+        MasterRepository
+    }
+}

@@ -1,0 +1,10 @@
+namespace DORLERIA.Collections.Data
+{
+    public enum MountState
+    {
+        Unavailable,
+        Available,
+        NotMounted,
+        Mounted
+    }
+}

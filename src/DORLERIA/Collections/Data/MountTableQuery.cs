@@ -1,0 +1,7 @@
+namespace DORLERIA.Collections.Data
+{
+    public class MountTableQuery
+    {
+        public string CollectionURI;
+    }
+}

@@ -1,0 +1,12 @@
+namespace DORLERIA.Collections
+{
+    /// <summary>
+    /// The user's own collection, mounted at <c>@</c>.
+    /// </summary>
+    public interface IInventoryManager
+    {
+        bool IsAvailable { get; }
+
+        ICollectionManagerEntry Entry { get; }
+    }
+}

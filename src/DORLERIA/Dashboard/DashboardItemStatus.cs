@@ -1,0 +1,11 @@
+namespace DORLERIA.Dashboard
+{
+    public class DashboardItemStatus
+    {
+        public string WorkspaceURI;
+
+        public DateTime LastAccess;
+
+        public DateTime FirstSeen;
+    }
+}

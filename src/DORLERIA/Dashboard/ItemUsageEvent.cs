@@ -1,0 +1,7 @@
+namespace DORLERIA.Dashboard
+{
+    public enum ItemUsageEvent
+    {
+        Read
+    }
+}

@@ -1,0 +1,12 @@
+namespace DORLERIA.Dashboard
+{
+    public class ItemUsageReport
+    {
+        /// <summary>
+        /// The rooted workspace path of the item.
+        /// </summary>
+        public string URI;
+
+        public ItemUsageEvent Event;
+    }
+}

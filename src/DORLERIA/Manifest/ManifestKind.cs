@@ -1,0 +1,19 @@
+namespace DORLERIA.Manifest
+{
+    public enum ManifestKind
+    {
+        Unspecified,
+        Unknown,
+        UserManifest,
+        GroupManifest,
+        Message,
+        ChatConversation,
+        ApplicationManifest,
+        PublicationFrame,
+        Posting,
+        PersonalManifest,
+        PrivateFolder,
+        SharedFolder,
+        RootManifest
+    }
+}

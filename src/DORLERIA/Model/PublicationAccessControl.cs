@@ -1,0 +1,7 @@
+namespace DORLERIA.Model
+{
+    public class PublicationAccessControl
+    {
+        public List<PublicationACEntry> Entries = new List<PublicationACEntry>();
+    }
+}

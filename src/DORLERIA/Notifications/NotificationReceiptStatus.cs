@@ -1,0 +1,8 @@
+namespace DORLERIA.Notifications
+{
+    public enum NotificationReceiptStatus
+    {
+        Unseen,
+        Received
+    }
+}

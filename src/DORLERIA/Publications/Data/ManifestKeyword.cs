@@ -1,0 +1,11 @@
+namespace DORLERIA.Publications.Data
+{
+    public class ManifestKeyword
+    {
+        public string Text;
+
+        public bool IsImplicit;
+
+        public bool IsCaseSensitive;
+    }
+}

@@ -1,0 +1,11 @@
+namespace DORLERIA.Publications.Data
+{
+    public class PublicationBinding
+    {
+        public string RepositoryURI;
+
+        public byte[] AnchorKey;
+
+        public DateTime PublicationTime;
+    }
+}

@@ -1,0 +1,7 @@
+namespace DORLERIA.Publications.Data
+{
+    public class ServiceDescriptor
+    {
+        public string ServiceKind;
+    }
+}

@@ -1,0 +1,10 @@
+namespace DORLERIA.Publications
+{
+    public enum PublicationPermission
+    {
+        read,
+        write,
+        recipient,
+        owner
+    }
+}

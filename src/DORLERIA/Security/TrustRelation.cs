@@ -1,0 +1,7 @@
+namespace DORLERIA.Security
+{
+    public enum TrustRelation
+    {
+        User
+    }
+}

@@ -1,0 +1,6 @@
+namespace DORLERIA.Shell.Data
+{
+    public class ShellSecurityParameters
+    {
+    }
+}

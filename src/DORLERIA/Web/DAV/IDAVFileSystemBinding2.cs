@@ -1,0 +1,6 @@
+namespace DORLERIA.Web.DAV
+{
+    public interface IDAVFileSystemBinding2 : IDAVFileSystemBinding
+    {
+    }
+}

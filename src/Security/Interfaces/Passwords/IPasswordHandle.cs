@@ -1,0 +1,7 @@
+namespace Security.Interfaces.Passwords
+{
+    public interface IPasswordHandle
+    {
+        void GetPlainText(out string text);
+    }
+}
