@@ -7,7 +7,6 @@ using DORLERIA.Publications.Data;
 using DORLERIA.Security;
 using DORLERIA.Streams;
 using Applications.Chat.Data;
-using Applications.Chat.Manifest.Readers;
 using Common;
 using Security;
 using Security.Context;

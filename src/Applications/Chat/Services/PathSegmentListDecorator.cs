@@ -1,3 +1,4 @@
+using DORLERIA;
 using DORLERIA.Converters;
 using DORLERIA.Manifest;
 using Applications.Chat.Converters;
@@ -48,7 +49,7 @@ namespace Applications.Chat.Services
             if (24 < dname_length/*R5164-06 +16*/) {
                 dname = dname[0..10] + " .. " + dname[^10..];
             }//^if.
-            iconrid = iconrid ?? ContentTypeSelector.GetIconResource(last ? DORLERIA.Changes.Template.Node : DORLERIA.Changes.Template.Nodeset, segment.Name);
+            iconrid = iconrid ?? ContentTypeSelector.GetIconResource(last ? DORLERIA.Changes.Template.file : DORLERIA.Changes.Template.directory, segment.Name);
             segment.DisplayName = dname;
             segment.IconRID = iconrid;
             return segment;
