@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Applications.Chat.Data;
 using Applications.Chat.Manifest;
@@ -17,6 +19,7 @@ using DORLERIA.Notifications;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
 using DORLERIA.Web.DAV;
+using global::Security.Context;
 using Xunit;
 
 namespace Security.Tests
@@ -217,6 +220,46 @@ namespace Security.Tests
                 Thread.Sleep(2);
             }
             Assert.Equal(new[] { "/private/a/one.txt", "/private/a/two.txt" }, (await dashboard.Read()).Select(i => i.WorkspaceURI));
+        }
+
+        [Fact]
+        public async Task InventoryMountWritesTheUsersContact()
+        {
+            using RSA key = RSA.Create(2048);
+            X509Certificate2 certificate = new CertificateRequest("CN=alice", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
+            Assert.False(_ws.CanInventoryBeMounted);
+            _ws.DefaultSecurity = new UserContext(certificate);
+            Assert.True(_ws.CanInventoryBeMounted);
+
+            await _ws.Mount();
+
+            Assert.Equal((true, false), (_ws.IsInventoryAvailable, _ws.CanInventoryBeMounted));
+            Assert.Equal("/@", _ws.TryGetService<IInventoryManager>().Entry.FileName);
+            IManifestEntry contact = await _ws.ManifestCache.GetContactEntry("alice/KEY");
+            Assert.Equal((ManifestKind.UserManifest, "alice/KEY", "alice"), (contact.Manifest.Template, contact.Manifest.GetPropertyText("UPN"), contact.Manifest.DisplayName));
+            using (MemoryStream cer = new MemoryStream())
+            {
+                (await contact.ReadContent("certificate.cer")).CopyTo(cer);
+                Assert.Equal(certificate.RawData, cer.ToArray());
+            }
+        }
+
+        private class UserContext : ISecurityContext
+        {
+            private readonly X509Certificate2 _certificate;
+
+            public UserContext(X509Certificate2 certificate) => _certificate = certificate;
+            public string UserName => "alice/KEY";
+            public string CommonName => "alice";
+            public string KeyIdentifier => "KEY";
+            public bool HasPrivateKey => false;
+            public bool IsExportable => false;
+            public X509Certificate2 GetX509Certificate2(bool withkey = false) => _certificate;
+            public byte[] GetEncodedCertificate() => _certificate.RawData;
+            public X509Certificate2Collection GetX509CertificateCollection() => new X509Certificate2Collection(_certificate);
+            public string GetCertHashString() => _certificate.Thumbprint;
+            public IEnumerable<string> GetRepositoryURIs() => new string[0];
         }
 
         [Fact]
