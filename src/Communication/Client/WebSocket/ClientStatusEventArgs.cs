@@ -1,13 +1,13 @@
 namespace Communication.Client.WebSocket
 {
     /// <summary>
-    /// The session state a client reports, and what it means for the connection.
+    /// The session state a client reports.
     /// </summary>
     public class ClientStatusEventArgs : EventArgs
     {
-        public string SessionState { get; set; }
+        public string SessionState;
 
-        public ClientStatusCode StatusCode { get; set; }
+        public ClientStatusCode StatusCode;
     }
 
     public enum ClientStatusCode
