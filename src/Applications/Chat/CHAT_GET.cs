@@ -6,7 +6,6 @@ namespace Applications.Chat
    using Communication.Server.DAV;
    using Communication.Server.DAV.Actions;
    using Communication.Server.HTTP.WebSockets;
-   using Communication.Server.RSS;
    using System.Threading.Tasks;
 
 

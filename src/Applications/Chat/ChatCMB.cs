@@ -1,6 +1,5 @@
 namespace Applications.Chat
 {
-   using DORLERIA.AO;
    using DORLERIA.Changes;
    using DORLERIA.Collections;
    using DORLERIA.Extensions;

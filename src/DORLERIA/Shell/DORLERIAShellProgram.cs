@@ -1,5 +1,7 @@
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Common;
+using Communication.Server.HTTP;
 using Communication.Server.RSH4581;
 using DORLERIA.Collections;
 using DORLERIA.Configuration;
@@ -28,12 +30,11 @@ namespace DORLERIA.Shell
         {
             nameof(DORLERIAShellParameters.CollectionURI), nameof(DORLERIAShellParameters.RepositoryURI),
             nameof(DORLERIAShellParameters.SecurityFile), nameof(DORLERIAShellParameters.SecurityPassword),
-            nameof(DORLERIAShellParameters.ServerClass), nameof(DORLERIAShellParameters.ServerCertificate),
-            nameof(DORLERIAShellParameters.ServerCertificatePassword), nameof(DORLERIAShellParameters.CollectionManagerClass),
+            nameof(DORLERIAShellParameters.CollectionManagerClass),
             nameof(DORLERIAShellParameters.LogDestination), nameof(DORLERIAShellParameters.ProjectDirectory),
             nameof(DORLERIAShellParameters.EnableLibraryBuild), nameof(DORLERIAShellParameters.LocalCacheDirectory),
             nameof(DORLERIAShellParameters.Application),
-            nameof(DORLERIAShellParameters.HostName), nameof(DORLERIAShellParameters.DebugOption),
+            nameof(DORLERIAShellParameters.DebugOption),
             nameof(DORLERIAShellParameters.ProgramName)
         };
 
@@ -49,6 +50,8 @@ namespace DORLERIA.Shell
         private readonly SemaphoreSlim _commandLock = new SemaphoreSlim(1, 1);
 
         private RemoteShellServer _remoteShell;
+
+        private HTTPServer _server;
 
         private DORLERIAWorkspace _workspace;
 
@@ -89,6 +92,10 @@ namespace DORLERIA.Shell
             {
                 _workspace = new DORLERIAWorkspace(Parameters.ContainerLocation);
             }
+            if (Parameters.ServerClass != null)
+            {
+                StartServer();
+            }
             if (string.Equals(Parameters.EnableRemoteShell, "true", StringComparison.OrdinalIgnoreCase))
             {
                 string address = Parameters.ServerAddress ?? "127.0.0.1";
@@ -110,6 +117,23 @@ namespace DORLERIA.Shell
                 }
             }
             return 0;
+        }
+
+        /// <summary>
+        /// The server named by ServerClass, over the workspace; https when a certificate is given.
+        /// </summary>
+        private void StartServer()
+        {
+            Type type = Parameters.ServerClass.Resolve(null);
+            if (!typeof(HTTPServer).IsAssignableFrom(type))
+            {
+                throw new ArgumentException("E5304-02: server class " + type.FullName.Quote() + " is not an HTTP server.");
+            }
+            X509Certificate2 certificate = Parameters.ServerCertificate == null ? null
+                : X509CertificateLoader.LoadPkcs12FromFile(Parameters.ServerCertificate, Parameters.ServerCertificatePassword);
+            _server = (HTTPServer)Activator.CreateInstance(type, _workspace);
+            _server.Start(Parameters.ServerAddress ?? "127.0.0.1", int.Parse(Parameters.ServerPort), certificate, Parameters.HostName);
+            Log.Create(LogSeverity.information).WithHeader("M5304-03: listening on {0}.", _server.Location).Submit();
         }
 
         /// <summary>
@@ -275,6 +299,7 @@ namespace DORLERIA.Shell
         public void Dispose()
         {
             _remoteShell?.Dispose();
+            _server?.Dispose();
             _workspace?.Dispose();
         }
     }

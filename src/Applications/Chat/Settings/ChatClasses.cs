@@ -197,6 +197,7 @@ namespace Applications.Chat.Services
 
     private Queue<SendEvent> _sendqueue;
     private SendEvent _sending;
+    private bool _receiving;
     private readonly int _id;
     private static int _seed;
     private static int _instancecount;
@@ -314,16 +315,19 @@ namespace Applications.Chat.Services
     }
 
     /// <summary>
-    /// Starts a read only while Running and while no send is in flight, so reading and sending take
-    /// turns on the socket. Each finished send or passive message restarts reading through this
+    /// Starts a read only while Running, while no send is in flight and while no read is pending, so
+    /// the socket never has two reads at once. Each finished send or passive message restarts reading through this
     /// event.
     /// </summary>
     private void ProcessReceiveStart(ReceiveStartEvent e)
     {
       try
       {
-        if (State is Running && _sending == null)
-        { Protocol.WaitForFrame().ContinueWith(ReadFrameReceived); }
+        if (State is Running && _sending == null && !_receiving)
+        {
+          _receiving = true;
+          Protocol.WaitForFrame().ContinueWith(ReadFrameReceived);
+        }
       }
       catch (Exception error)
       {
@@ -719,6 +723,8 @@ namespace Applications.Chat.Services
       }
       else
       {
+        _receiving = false;
+
         switch (code)
         {
           case WebSocketCode.Terminal:

@@ -22,6 +22,8 @@ namespace Communication.Server.HTTP.WebSockets
 
         private bool _endofmessage = true;
 
+        private bool _waiting;
+
         private MemoryStream _outgoing = new MemoryStream();
 
         public WebSocketProtocol(IRawSocketContext context)
@@ -30,9 +32,25 @@ namespace Communication.Server.HTTP.WebSockets
             _socket = WebSocket.CreateFromStream(context.Stream, isServer: true, subProtocol: null, keepAliveInterval: WebSocket.DefaultKeepAliveInterval);
         }
 
+        /// <summary>
+        /// One wait at a time: the frame is read into the one buffer that Read then serves.
+        /// </summary>
         public async Task<WebSocketFrameInfo> WaitForFrame()
         {
-            WebSocketReceiveResult result = await _socket.ReceiveAsync(new ArraySegment<byte>(_buffer), CancellationToken.None);
+            if (_waiting)
+            {
+                throw new InvalidOperationException("E5303-02: a frame was already awaited.");
+            }
+            _waiting = true;
+            WebSocketReceiveResult result;
+            try
+            {
+                result = await _socket.ReceiveAsync(new ArraySegment<byte>(_buffer), CancellationToken.None);
+            }
+            finally
+            {
+                _waiting = false;
+            }
             _offset = 0;
             _count = result.Count;
             _endofmessage = result.EndOfMessage;
