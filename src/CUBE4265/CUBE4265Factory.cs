@@ -117,8 +117,8 @@ namespace CUBE4265
 			{
 				_wascutyregistered = true;
 				// resolve CUT Client Contingency Manager type
-				var type = PartialTypeResolver.Resolve(ContingentManagerTypeName, null);
-				var register = type.GetMethod("RegisterDriver", BindingFlags.Static | BindingFlags.Public);
+				PartialTypeResolver.TryResolve(ContingentManagerTypeName, typeof(CUBE4265Factory).Assembly.GetTypes(), out var type);
+				var register = type?.GetMethod("RegisterDriver", BindingFlags.Static | BindingFlags.Public);
 				if (null != register)
 				{
 					register.Invoke(null, new object[] { });

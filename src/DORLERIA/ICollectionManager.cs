@@ -2,7 +2,9 @@ using DORLERIA.Changes;
 using DORLERIA.Collections;
 using DORLERIA.Interfaces;
 using DORLERIA.Manifest;
+using DORLERIA.Messages;
 using DORLERIA.Namespaces;
+using DORLERIA.Repositories;
 using DORLERIA.Security;
 using Security.Context;
 
@@ -25,6 +27,10 @@ namespace DORLERIA
         IAONProtectionService Protection { get; }
 
         ITrustManager Trust { get; }
+
+        RepositoryMonitor Repositories { get; }
+
+        MessageManager Messages { get; }
 
         bool IsAutoLoginEnabled { get; }
 

@@ -1,3 +1,4 @@
+using CUBE4265;
 using DORLERIA.Repositories.Data;
 using Security.Context;
 
@@ -13,5 +14,10 @@ namespace DORLERIA
         Task<RepositorySessionStatus> GetStatus(ISecurityContext security = null);
 
         T GetRepositoryService<T>(ISecurityContext security) where T : class;
+
+        /// <summary>
+        /// A client that speaks to the repository for the user; null security is anonymous.
+        /// </summary>
+        ICUBE4365Client Connect(ISecurityContext security);
     }
 }

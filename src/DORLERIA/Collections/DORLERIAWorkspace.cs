@@ -7,8 +7,11 @@ using DORLERIA.Dashboard;
 using DORLERIA.FileSystems;
 using DORLERIA.Interfaces;
 using DORLERIA.Manifest;
+using DORLERIA.Messages;
 using DORLERIA.Namespaces;
 using DORLERIA.Notifications;
+using DORLERIA.Publications;
+using DORLERIA.Repositories;
 using DORLERIA.Security;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Abstract;
@@ -46,6 +49,11 @@ namespace DORLERIA.Collections
             _services[typeof(INotificationStore)] = new NotificationStore(Path.Combine(ContainerDirectory, "notifications.json"));
             _services[typeof(IDashboardManager)] = new DashboardManager(Path.Combine(ContainerDirectory, "dashboard.json"), this);
             _services[typeof(ILocalStreamRepository)] = new LocalStreamRepository(Path.Combine(ContainerDirectory, "streams"));
+            _services[typeof(IRepositoryPreferences)] = new RepositoryPreferences(this);
+            _services[typeof(IPublicationManager)] = new PublicationManager(this);
+            _services[typeof(IPostingManager)] = new PostingManager(this);
+            Repositories = new RepositoryMonitor(this);
+            Messages = new MessageManager(this);
             foreach (MountTableRecord record in _mounts.Records.Where(r => r.MountState == MountState.Mounted))
             {
                 string container = GetContainer(record.CollectionURI);
@@ -89,6 +97,10 @@ namespace DORLERIA.Collections
         public IAONProtectionService Protection => GetService<IAONProtectionService>();
 
         public ITrustManager Trust => GetService<ITrustManager>();
+
+        public RepositoryMonitor Repositories { get; }
+
+        public MessageManager Messages { get; }
 
         public bool IsAutoLoginEnabled => DORLERIAConfiguration.SettingsDirectory != null;
 

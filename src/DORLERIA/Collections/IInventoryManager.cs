@@ -1,3 +1,5 @@
+using DORLERIA.Repositories;
+
 namespace DORLERIA.Collections
 {
     /// <summary>
@@ -8,5 +10,7 @@ namespace DORLERIA.Collections
         bool IsAvailable { get; }
 
         ICollectionManagerEntry Entry { get; }
+
+        IRepositoryPreferences RepositoryPreferences { get; }
     }
 }

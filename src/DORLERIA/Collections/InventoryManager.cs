@@ -1,3 +1,5 @@
+using DORLERIA.Repositories;
+
 namespace DORLERIA.Collections
 {
     public class InventoryManager : IInventoryManager
@@ -12,5 +14,7 @@ namespace DORLERIA.Collections
         public bool IsAvailable => _workspace.IsInventoryAvailable;
 
         public ICollectionManagerEntry Entry => _workspace.OpenCollection(DORLERIAWorkspace.InventoryPath);
+
+        public IRepositoryPreferences RepositoryPreferences => _workspace.GetService<IRepositoryPreferences>();
     }
 }

@@ -32,7 +32,7 @@ namespace DORLERIA.Shell
             nameof(DORLERIAShellParameters.SecurityFile), nameof(DORLERIAShellParameters.SecurityPassword),
             nameof(DORLERIAShellParameters.CollectionManagerClass),
             nameof(DORLERIAShellParameters.LogDestination), nameof(DORLERIAShellParameters.ProjectDirectory),
-            nameof(DORLERIAShellParameters.EnableLibraryBuild), nameof(DORLERIAShellParameters.LocalCacheDirectory),
+            nameof(DORLERIAShellParameters.EnableLibraryBuild),
             nameof(DORLERIAShellParameters.Application),
             nameof(DORLERIAShellParameters.DebugOption),
             nameof(DORLERIAShellParameters.ProgramName)
@@ -44,7 +44,8 @@ namespace DORLERIA.Shell
         /// </summary>
         private static readonly Type[] InstructionTypes =
         {
-            typeof(CollectionMountInstruction), typeof(CollectionUnMountInstruction), typeof(CopyInstruction), typeof(DeleteInstruction)
+            typeof(CollectionMountInstruction), typeof(CollectionUnMountInstruction), typeof(CopyInstruction), typeof(DeleteInstruction),
+            typeof(PublishInstruction), typeof(RepositoryListingInstruction), typeof(RepositoryControlInstruction)
         };
 
         private readonly SemaphoreSlim _commandLock = new SemaphoreSlim(1, 1);
@@ -87,6 +88,10 @@ namespace DORLERIA.Shell
             if (Parameters.SecurityDirectory != null)
             {
                 DORLERIAConfiguration.SecurityDirectory = Directory.CreateDirectory(Parameters.SecurityDirectory).FullName;
+            }
+            if (Parameters.LocalCacheDirectory != null)
+            {
+                RepositoryManager.Instance.LocalCacheDirectory = Directory.CreateDirectory(Parameters.LocalCacheDirectory).FullName;
             }
             if (Parameters.ContainerLocation != null)
             {
@@ -232,11 +237,8 @@ namespace DORLERIA.Shell
 
         IRepositoryLocator IInstructionContext.GetRepository(string uri, bool required)
         {
-            if (uri != null)
-            {
-                throw new NotSupportedException("E5399-01: RepositoryManager.GetRepositoryLocator not yet joined.");
-            }
-            return Workspace.DefaultRepository ?? (required ? throw new ArgumentException("E5305-28: a repository is required.") : (IRepositoryLocator)null);
+            IRepositoryLocator result = uri != null ? RepositoryManager.Instance.GetRepositoryLocator(uri) : Workspace.DefaultRepository;
+            return result ?? (required ? throw new ArgumentException("E5305-28: a repository is required.") : (IRepositoryLocator)null);
         }
 
         void IInstructionContext.SetSecurity(ShellSecurityParameters sp)
@@ -282,7 +284,7 @@ namespace DORLERIA.Shell
 
         IRepositoryAccessContext IInstructionContext.GetRAC(ISecurityContext security)
         {
-            throw new NotSupportedException("E5399-01: RepositoryAccessContext not yet joined.");
+            return new RepositoryAccessContext(Workspace.DefaultRepository ?? throw new ArgumentException("E5305-28: a repository is required."), security);
         }
 
         string IInstructionContext.ReadPasswordFromConsole(string prompt)

@@ -1,0 +1,7 @@
+namespace CUBE4265.Data
+{
+    public enum AccessPrivilege
+    {
+        Read
+    }
+}

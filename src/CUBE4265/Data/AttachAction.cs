@@ -1,0 +1,8 @@
+namespace CUBE4265.Data
+{
+    public enum AttachAction
+    {
+        Attach,
+        Detach
+    }
+}

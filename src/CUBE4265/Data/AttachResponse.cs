@@ -1,0 +1,7 @@
+namespace CUBE4265.Data
+{
+    public class AttachResponse
+    {
+        public List<AttachResult> Results;
+    }
+}

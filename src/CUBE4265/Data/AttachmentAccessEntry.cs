@@ -1,0 +1,9 @@
+namespace CUBE4265.Data
+{
+    public class AttachmentAccessEntry
+    {
+        public string Principal;
+
+        public AccessPrivilege Privilege;
+    }
+}

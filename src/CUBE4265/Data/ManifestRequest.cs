@@ -1,0 +1,11 @@
+namespace CUBE4265.Data
+{
+    public class ManifestRequest
+    {
+        public string Action;
+
+        public string ContentType;
+
+        public byte[] Content;
+    }
+}

@@ -1,0 +1,9 @@
+namespace CUBE4265.Security
+{
+    public class SignerReference
+    {
+        public string UserName;
+
+        public string KeyIdentifier;
+    }
+}

@@ -1,0 +1,8 @@
+namespace DORLERIA.Publications.Data
+{
+    public enum MessageDisposition
+    {
+        Sent,
+        Received
+    }
+}

@@ -1,0 +1,7 @@
+namespace DORLERIA.Publications.Data
+{
+    public class PublicationResultCollection
+    {
+        public List<PublicationResult> Results = new List<PublicationResult>();
+    }
+}

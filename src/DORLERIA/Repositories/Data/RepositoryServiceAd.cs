@@ -1,0 +1,7 @@
+namespace DORLERIA.Repositories.Data
+{
+    public class RepositoryServiceAd
+    {
+        public string ServiceKind;
+    }
+}

@@ -1,0 +1,10 @@
+namespace DORLERIA.Repositories.Data
+{
+    public class RepositorySettings
+    {
+        /// <summary>
+        /// Lower is searched first.
+        /// </summary>
+        public int SearchPriority;
+    }
+}

@@ -1,0 +1,9 @@
+using DORLERIA.Repositories.Data;
+
+namespace DORLERIA.Repositories
+{
+    public interface IRepositoryStatusInquiry
+    {
+        Task<RepositorySessionStatus> GetStatus();
+    }
+}
