@@ -10,6 +10,14 @@ namespace Common
             return Cut(digest, 20);
         }
 
+        /// <summary>
+        /// The 20-character form of the text's SHA-256 (UTF-8).
+        /// </summary>
+        public static string To20String(this string text)
+        {
+            return text?.ToSHA256().To20String();
+        }
+
         public static string To7String(this byte[] digest)
         {
             return Cut(digest, 7);

@@ -40,5 +40,19 @@ namespace Common
             }
             return string.Join(Environment.NewLine, lines);
         }
+
+        /// <summary>
+        /// The exception's message over the lines of a ToSummaryString text from elsewhere (one
+        /// inner exception a line), as an ApplicationException.
+        /// </summary>
+        public static Exception ParseSummaryErrorMessage(this Exception x, string summary)
+        {
+            Exception inner = null;
+            foreach (string line in Enumerable.Reverse((summary ?? string.Empty).Split('\n')))
+            {
+                inner = new ApplicationException(line.TrimEnd('\r'), inner);
+            }
+            return new ApplicationException(x.Message, inner);
+        }
     }
 }

@@ -1,5 +1,3 @@
-using BRIVOTEC.Components;
-using BRIVOTEC.Components.Data;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Sockets;

@@ -13,7 +13,6 @@ using MIBEVIA.Security;
 using MIBEVIA.Data;
 using MIBEVIA.Data.Services;
 using System.Data.SqlClient;
-using MIBEVIA.Units;
 using MIBEVIA.Converters;
 using MIBEVIA.Data.Network;
 using System.Xml.Linq;

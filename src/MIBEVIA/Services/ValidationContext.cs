@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using MIBEVIA.Data;
 using MIBEVIA.Data.Abstract;
 using MIBEVIA.Converters;
-using MIBEVIA.Common;
+using Common;
 using MIBEVIA.Security;
 using MIBEVIA.Exceptions;
 

@@ -54,7 +54,6 @@ namespace MIBEVIA.Configuration.Components
 			typeof(VxDerSerializer),
 			typeof(MinterGroupSummary),
 			typeof(NetworkConverter),
-			typeof(TransferFormat),
 			typeof(TransferDecoder),
 			typeof(CoinInfo),
 			// exceptions

@@ -1,11 +1,9 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using BRIVOTEC.Components;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Logical.Messages;
-using BRIVOTEC.Network.Physical;
 using Common;
 using Serialization.S4450;
 using MIBEVIA.Converters;

@@ -1,5 +1,7 @@
 namespace MIBEVIA.Services.Abstract
 {
+    using Common;
+    using Common.Stateful;
     using MIBEVIA.Data.Network;
     using MIBEVIA.Data.Services;
     using MIBEVIA.Schemes;

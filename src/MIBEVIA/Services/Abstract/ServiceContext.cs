@@ -1,5 +1,8 @@
 namespace MIBEVIA.Services.Abstract
 {
+    using Common;
+    using Common.Stateful;
+    using Common.Collections;
     using System.Text;
     using MIBEVIA.Converters;
     using MIBEVIA.Data;

@@ -1,5 +1,7 @@
 namespace MIBEVIA.Services.Abstract
 {
+    using Common;
+    using Common.Stateful;
     using MIBEVIA.Data;
     using MIBEVIA.Data.Network;
     using MIBEVIA.Diagnostics;

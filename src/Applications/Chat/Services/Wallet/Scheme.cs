@@ -4,13 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using DORLERIA;
-using DORLERIA.Applications.Data;
-using DORLERIA.Composition;
 using DORLERIA.Interfaces;
-using DORLERIA.Support;
 using Common;
-using Common.Extensions;
-using Common.Support;
 using Security.Context;
 using Applications.Chat.Data.Wallet;
 

@@ -11,7 +11,6 @@ using DORLERIA.Notifications.Abstract;
 using Applications.Chat.Data.Wallet;
 using Common;
 using Common.Stateful;
-using Common.Support;
 
 namespace Applications.Chat.Services.Wallet
 {

@@ -3,7 +3,6 @@ using Applications.Chat.Data.Wallet.Abstract;
 using Applications.Chat.Services.Wallet.Test.History;
 
 using Common;
-using Common.Abstract;
 
 namespace Applications.Chat.Services.Wallet.Test
 {

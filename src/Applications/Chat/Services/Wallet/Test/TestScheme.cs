@@ -6,7 +6,6 @@ using Common;
 using Common.Logging;
 using Security;
 using Security.Context;
-using Security.Cryptography;
 using Serialization.BER;
 using System;
 using System.IO;

@@ -17,24 +17,18 @@ using MIBEVIA;
 using MIBEVIA.Messages;
 
 using Applications.Chat.Data.Wallet;
-using Applications.Chat.Data.Wallet.Extended;
-using Applications.Chat.Services.Dialog.Command;
 using Applications.Chat.Services.Wallet.Test.History;
 using Applications.Chat.Data.Wallet.Abstract;
 using MIBEVIA.Data.Coins;
 using MIBEVIA.Data.Network;
-using MIBEVIA.Security.SHA2;
 using MIBEVIA.Converters;
 using Applications.Chat.Diagnostics;
 using MIBEVIA.Services;
 using MIBEVIA.Data.Accounts;
 using MIBEVIA.Data.Abstract;
-using MIBEVIA.Messages.Hosting;
 using System.Numerics;
 using Applications.Chat.Data;
-using MIBEVIA.Context;
 using MIBEVIA.Serialization;
-using MIBEVIA.Security.Shake256;
 
 namespace Applications.Chat.Services.Wallet.VX
 {

@@ -1,4 +1,3 @@
-using Applications.Chat.Data.Security;
 using Applications.Chat.Data.Wallet;
 using Applications.Chat.Diagnostics;
 

@@ -1,0 +1,7 @@
+namespace BRIVOTEC.Network.Logical.Data
+{
+    public class ServiceEndpointDescriptor
+    {
+        public NetworkAddress ServiceAddress { get; set; }
+    }
+}

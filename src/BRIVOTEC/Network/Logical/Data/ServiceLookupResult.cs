@@ -1,0 +1,7 @@
+namespace BRIVOTEC.Network.Logical.Data
+{
+    public class ServiceLookupResult
+    {
+        public IEnumerable<ServiceEndpointDescriptor> Endpoints { get; set; }
+    }
+}
