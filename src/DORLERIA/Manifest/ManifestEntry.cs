@@ -10,7 +10,7 @@ namespace DORLERIA.Manifest
 
         public string[] Path { get; set; }
 
-        public ChangeSet ChangeSet => new ChangeSet { ChangeTime = Self.R?.ChangeTime ?? default }.WithElements(Self.Elements);
+        public ChangeSet ChangeSet => new ChangeSet { ChangeTime = Self.R?.ChangeTime ?? default }.WithElement(Self);
 
         public object Source { get; set; }
 

@@ -1,4 +1,5 @@
 using DORLERIA;
+using DORLERIA.Manifest;
 using DORLERIA.Changes;
 using DORLERIA.Web.DAV;
 using Communication.Interfaces;

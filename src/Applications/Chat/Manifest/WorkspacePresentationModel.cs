@@ -1,4 +1,5 @@
 using DORLERIA;
+using DORLERIA.Manifest;
 using DORLERIA.Web.DAV;
 using Common;
 using Communication.Interfaces;

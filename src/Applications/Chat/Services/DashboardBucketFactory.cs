@@ -8,7 +8,6 @@ using Applications.Chat.Converters;
 using Applications.Chat.Data.Abstract;
 using Applications.Chat.Data.Dashboard;
 using Common;
-using Common.Legacy;
 using System;
 using System.Threading.Tasks;
 using System.Linq;

@@ -241,7 +241,7 @@ namespace Applications.Chat.Manifest.Abstract
 
             if (cm != null)
             {
-                var ce = cm.OpenCollection(Entry.Path, true);
+                var ce = cm.OpenCollection(Entry.Path, false);
 
                 return ce?.IsWritable != true;
             }

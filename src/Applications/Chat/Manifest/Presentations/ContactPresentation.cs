@@ -29,7 +29,7 @@ namespace Applications.Chat.Manifest.Presentations
             // Only user manifests whose parent offers a collection manager get a certificate
             // lookup.
             if (Entry.Parent.TryGetService<ICollectionManager>() is ICollectionManager cm)
-                if (this.Manifest.Template == ManifestKind.UserManifest)
+                if (this.Manifest.Template == DORLERIA.Manifest.ManifestKind.UserManifest)
                     try
                     {
                         // Blocks on the async load; any failure is logged as a warning and gives a

@@ -139,7 +139,7 @@ namespace Applications.Chat.Manifest.Presentations
 
             // A null element list counts as empty; elements whose manifest cannot be read or has
             // no reader are skipped rather than failing the whole list.
-            foreach (var change in this.Entry.Self.Elements ?? new Change[0])
+            foreach (var change in this.Entry.Self.Elements ?? new List<Change>())
             {
                 var result = await TryReadManifest(change.Name);
 
