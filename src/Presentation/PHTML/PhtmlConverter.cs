@@ -18,6 +18,11 @@ namespace Presentation.PHTML
             document.OptionOutputAsXml = true;
             document.OptionFixNestedTags = true;
             document.Load(source, Encoding.UTF8);
+            // HTML's named entities are no XML: the text gets numeric ones.
+            foreach (var text in document.DocumentNode.DescendantsAndSelf().OfType<HtmlTextNode>())
+            {
+                text.Text = HtmlEntity.DeEntitize(text.Text);
+            }
             using (var writer = new StreamWriter(destination, new UTF8Encoding(false), 4096, leaveOpen: true))
             {
                 document.Save(writer);

@@ -133,17 +133,12 @@ namespace Applications.Chat.Converters
                     var presentation = PresentationFactory.GetPresentation(await _cache.GetEntry(childpath));
                     items.Add(ConvertItem(change, childpath, presentation, true));
                 }
-                IEnumerable<ChatItemData> rows = Sort(Filter(items));
+                var rows = Sort(Filter(items)).ToList();
                 var pagination = new RecordSetPaginationResult();
-                pagination.Total = items.Count;
+                pagination.Total = rows.Count;
                 pagination.Skip = _pagination?.Skip ?? 0;
                 pagination.Top = _pagination?.Top ?? 0;
-                rows = rows.Skip(pagination.Skip);
-                if (pagination.Top > 0)
-                {
-                    rows = rows.Take(pagination.Top);
-                }
-                result.Items = rows.ToList();
+                result.Items = rows.Skip(pagination.Skip).Take(pagination.Top > 0 ? pagination.Top : rows.Count).ToList();
                 result.Pagination = pagination;
             }
             return result;
