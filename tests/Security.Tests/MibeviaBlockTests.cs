@@ -16,6 +16,8 @@ using Xunit;
 
 namespace Security.Tests
 {
+    using ICredential = MIBEVIA.Security.ICredential;
+
     public class MibeviaBlockTests
     {
         private static readonly X509Certificate2 AliceCertificate = TestCertificates.Create("CN=alice");

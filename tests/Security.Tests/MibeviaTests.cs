@@ -24,6 +24,8 @@ using Record = MIBEVIA.Data.Abstract.Record;
 
 namespace Security.Tests
 {
+    using ICredential = MIBEVIA.Security.ICredential;
+
     public class MibeviaTests
     {
         private static readonly X509Certificate2 AliceCertificate = TestCertificates.Create("CN=alice");

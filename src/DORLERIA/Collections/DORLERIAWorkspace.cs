@@ -46,6 +46,9 @@ namespace DORLERIA.Collections
             _services[typeof(INotificationStore)] = new NotificationStore(Path.Combine(ContainerDirectory, "notifications.json"));
             _services[typeof(IDashboardManager)] = new DashboardManager(Path.Combine(ContainerDirectory, "dashboard.json"), this);
             _services[typeof(ILocalStreamRepository)] = new LocalStreamRepository(Path.Combine(ContainerDirectory, "streams"));
+            _services[typeof(ICertificateManager)] = new DORLERIACertificateManager();
+            _services[typeof(IAONProtectionService)] = new PfxProtectionService();
+            _services[typeof(ITrustManager)] = new DORLERIATrustManager(this);
             foreach (MountTableRecord record in _mounts.Records.Where(r => r.MountState == MountState.Mounted))
             {
                 string container = GetContainer(record.CollectionURI);

@@ -44,7 +44,9 @@ namespace DORLERIA.Shell
         /// </summary>
         private static readonly Type[] InstructionTypes =
         {
-            typeof(CollectionMountInstruction), typeof(CollectionUnMountInstruction), typeof(CopyInstruction), typeof(DeleteInstruction)
+            typeof(CollectionMountInstruction), typeof(CollectionUnMountInstruction), typeof(CopyInstruction), typeof(DeleteInstruction),
+            typeof(UserCreateInstruction), typeof(UserLoginInstruction), typeof(UserLogoutInstruction), typeof(UserExportInstruction),
+            typeof(UserImportInstruction)
         };
 
         private readonly SemaphoreSlim _commandLock = new SemaphoreSlim(1, 1);

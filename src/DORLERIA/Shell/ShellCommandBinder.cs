@@ -4,6 +4,8 @@ using System.Text;
 using Common;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Model;
+using Security.Interfaces.Passwords;
+using Security.P4363;
 
 namespace DORLERIA.Shell
 {
@@ -136,6 +138,10 @@ namespace DORLERIA.Shell
             if (type == typeof(PathSpecModel))
             {
                 return new PathSpecModel(value);
+            }
+            if (type == typeof(IPasswordHandle))
+            {
+                return PasswordFactory.Parse(value);
             }
             if (type == typeof(IRepositoryLocator) && context != null)
             {

@@ -3,7 +3,6 @@ using DORLERIA.Manifest;
 using DORLERIA.Security;
 using DORLERIA.Security.Data;
 using Common;
-using Common.Diagnostics;
 using Common.Stateful;
 using Communication.Server.DIGID.Messages;
 using Applications.Chat.Converters;
@@ -304,7 +303,7 @@ public class DigidClientManager : StatefulObject
             (
                 (t) =>
                 {
-                    var error = t.Exception;
+                    Exception error = t.Exception;
                     if (error != null)
                     {
                         error = error.PruneToSignificant();

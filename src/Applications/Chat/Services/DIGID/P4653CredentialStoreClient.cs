@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Applications.Chat.Diagnostics;
 using static Applications.Chat.Diagnostics.ChatScmClientTraceFlag;
 
 namespace Applications.Chat.Services.DIGID
@@ -162,6 +163,7 @@ namespace Applications.Chat.Services.DIGID
                     else
                     {
                         response = await client.PostAsync(uristr, new ByteArrayContent(data));
+                        response.EnsureSuccessStatusCode();
                     }
 
                     result = await response.Content.ReadAsByteArrayAsync();

@@ -1,0 +1,7 @@
+namespace Communication.Server.DIGID.Messages
+{
+    public enum HandshakeOpCode
+    {
+        challenge
+    }
+}

@@ -1,0 +1,9 @@
+using Security.Context;
+
+namespace DORLERIA.Security
+{
+    public class CertificateLookupResult
+    {
+        public ISecurityContext Security;
+    }
+}

@@ -1,0 +1,7 @@
+namespace DORLERIA.Security
+{
+    public interface ICertificateResolver
+    {
+        Task<CertificateLookupResult> Lookup(string owner);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Security.Interfaces
+{
+    public interface ISecurityPrincipal
+    {
+        T GetService<T>() where T : class;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Security.Interfaces
+{
+    public interface ISecurityProtocolServerFactory
+    {
+        ISecurityProtocolTerminal CreateServer();
+    }
+}
