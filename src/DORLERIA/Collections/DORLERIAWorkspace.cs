@@ -49,6 +49,9 @@ namespace DORLERIA.Collections
             _services[typeof(INotificationStore)] = new NotificationStore(Path.Combine(ContainerDirectory, "notifications.json"));
             _services[typeof(IDashboardManager)] = new DashboardManager(Path.Combine(ContainerDirectory, "dashboard.json"), this);
             _services[typeof(ILocalStreamRepository)] = new LocalStreamRepository(Path.Combine(ContainerDirectory, "streams"));
+            _services[typeof(ICertificateManager)] = new DORLERIACertificateManager();
+            _services[typeof(IAONProtectionService)] = new PfxProtectionService();
+            _services[typeof(ITrustManager)] = new DORLERIATrustManager(this);
             _services[typeof(IRepositoryPreferences)] = new RepositoryPreferences(this);
             _services[typeof(IPublicationManager)] = new PublicationManager(this);
             _services[typeof(IPostingManager)] = new PostingManager(this);

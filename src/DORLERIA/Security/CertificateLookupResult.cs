@@ -4,6 +4,6 @@ namespace DORLERIA.Security
 {
     public class CertificateLookupResult
     {
-        public ISecurityContext Security { get; set; }
+        public ISecurityContext Security;
     }
 }

@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using DORLERIA.Manifest;
 using Security.Context;
 
@@ -6,11 +7,17 @@ namespace DORLERIA.Security
     public static class DORLERIACertificateLoader
     {
         /// <summary>
-        /// The public security context of the certificate a user manifest's folder holds.
+        /// The public context of the certificate a user manifest's folder holds,
+        /// <c>certificate.cer</c>.
         /// </summary>
-        public static Task<ISecurityContext> LoadCertificate(ICollectionManager collections, IManifestEntry entry)
+        public static async Task<ISecurityContext> LoadCertificate(ICollectionManager collections, IManifestEntry entry)
         {
-            throw new NotSupportedException("E5399-01: DORLERIACertificateLoader.LoadCertificate not yet joined.");
+            using (Stream content = await entry.ReadContent("certificate.cer"))
+            using (MemoryStream memory = new MemoryStream())
+            {
+                await content.CopyToAsync(memory);
+                return collections.Protection.OpenCredential(new X509Certificate2Collection(X509CertificateLoader.LoadCertificate(memory.ToArray())));
+            }
         }
     }
 }

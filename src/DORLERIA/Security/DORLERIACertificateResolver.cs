@@ -1,7 +1,7 @@
 namespace DORLERIA.Security
 {
     /// <summary>
-    /// Resolves users through the workspace's certificate manager.
+    /// Finds an owner among the contexts the workspace knows.
     /// </summary>
     public class DORLERIACertificateResolver : ICertificateResolver
     {
@@ -9,7 +9,7 @@ namespace DORLERIA.Security
 
         public DORLERIACertificateResolver(ICollectionManager collections)
         {
-            _collections = collections ?? throw new ArgumentNullException(nameof(collections));
+            _collections = collections;
         }
 
         public Task<CertificateLookupResult> Lookup(string owner)

@@ -45,7 +45,9 @@ namespace DORLERIA.Shell
         private static readonly Type[] InstructionTypes =
         {
             typeof(CollectionMountInstruction), typeof(CollectionUnMountInstruction), typeof(CopyInstruction), typeof(DeleteInstruction),
-            typeof(PublishInstruction), typeof(RepositoryListingInstruction), typeof(RepositoryControlInstruction)
+            typeof(PublishInstruction), typeof(RepositoryListingInstruction), typeof(RepositoryControlInstruction),
+            typeof(UserCreateInstruction), typeof(UserLoginInstruction), typeof(UserLogoutInstruction), typeof(UserExportInstruction),
+            typeof(UserImportInstruction)
         };
 
         private readonly SemaphoreSlim _commandLock = new SemaphoreSlim(1, 1);
