@@ -9,6 +9,8 @@ namespace Common
     {
         private static readonly Regex Identifier = new Regex(@"^[A-Za-z_][A-Za-z0-9_.\-]*$");
 
+        private static readonly char[] InvalidFileNameCharacters = "/\\:*?\"<>|\0".ToCharArray();
+
         private static readonly Regex EmailName = new Regex(@"^[^@\s/]+@[^@\s/]+\.[^@\s/]+$");
 
         public static bool ValidateIdentifier(string name)
@@ -19,6 +21,21 @@ namespace Common
         public static bool ValidateEmailName(string name)
         {
             return name != null && EmailName.IsMatch(name);
+        }
+
+        public static bool ValidateHostName(string name)
+        {
+            return name != null && Uri.CheckHostName(name) == UriHostNameType.Dns;
+        }
+
+        /// <summary>
+        /// A name that may stand as a file name: not empty, not . or .., and none of the characters
+        /// a file system refuses.
+        /// </summary>
+        public static bool ValidateFileName(string name)
+        {
+            return !string.IsNullOrWhiteSpace(name) && name != "." && name != ".."
+                && name.IndexOfAny(InvalidFileNameCharacters) < 0;
         }
     }
 }

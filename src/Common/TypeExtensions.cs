@@ -13,6 +13,14 @@ namespace Common
             return type.GetFields(BindingFlags.Public | BindingFlags.Instance);
         }
 
+        /// <summary>
+        /// Whether the type is switched on as a trace flag (ClassTrace).
+        /// </summary>
+        public static bool IsTraceEnabled(this Type type)
+        {
+            return ClassTrace.IsTraceEnabled(type);
+        }
+
         public static FieldInfo GetDataMember(this Type type, string name)
         {
             return type.GetField(name, BindingFlags.Public | BindingFlags.Instance);

@@ -24,9 +24,46 @@ namespace Common
         }
 
         /// <summary>
+        /// As GetDisplayUrl(Uri); text that is no absolute URI is given back as it is.
+        /// </summary>
+        public static string GetDisplayUrl(string uri)
+        {
+            return Uri.TryCreate(uri, UriKind.Absolute, out Uri parsed) ? GetDisplayUrl(parsed) : uri;
+        }
+
+        /// <summary>
+        /// The relative part resolved against the base, as text.
+        /// </summary>
+        public static string Combine(string baseuri, string relative)
+        {
+            return new Uri(new Uri(baseuri), relative).ToString();
+        }
+
+        /// <summary>
+        /// The URI with the parameters added to its query.
+        /// </summary>
+        public static Uri AddQueryParameters(this Uri uri, NameValueCollection parameters)
+        {
+            UriBuilder builder = new UriBuilder(uri);
+            string query = parameters.EncodeQueryString();
+            builder.Query = string.IsNullOrEmpty(builder.Query) ? query : builder.Query.TrimStart('?') + "&" + query;
+            return builder.Uri;
+        }
+
+        /// <summary>
         /// <c>name=value</c> pairs joined by <c>&amp;</c>, each part escaped; a name with several
         /// values gives a pair for each.
         /// </summary>
+        public static string EncodeQueryString(Dictionary<string, string> query)
+        {
+            NameValueCollection pairs = new NameValueCollection();
+            foreach (KeyValuePair<string, string> pair in query)
+            {
+                pairs.Add(pair.Key, pair.Value);
+            }
+            return pairs.EncodeQueryString();
+        }
+
         public static string EncodeQueryString(this NameValueCollection query)
         {
             return string.Join("&", query.AllKeys.SelectMany(k => (query.GetValues(k) ?? new string[0])

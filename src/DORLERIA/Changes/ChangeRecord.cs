@@ -6,6 +6,6 @@ namespace DORLERIA.Changes
 
         public DateTime? Incarnation;
 
-        public DateTime ChangeTime;
+        public DateTime? ChangeTime;
     }
 }

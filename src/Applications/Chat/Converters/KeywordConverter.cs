@@ -54,7 +54,7 @@ namespace Applications.Chat.Converters {
     /// Returns only the keywords the user added. A null collection or a null Keywords list yields
     /// an empty sequence.
     /// </summary>
-    public static IEnumerable<string> ExtractUserKeywords(KeywordInfoCollection infos) {
+    public static IEnumerable<string> ExtractUserKeywords(this KeywordInfoCollection infos) {
       var list = infos?.Keywords;
       return (list ?? Enumerable.Empty<KeywordInfo>()).Where(e => !e.IsImplicit).Select(e => e.Text);
     }

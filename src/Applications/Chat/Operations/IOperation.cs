@@ -9,10 +9,8 @@ namespace Applications.Chat.Operations
     public interface IOperation
     {
         OperationContext Context { get; }
-        CommandResult Result { get; }
 
         Task Execute();
-        Task Execute(OperationContext context);
     }
 
     public static class IOperationExtensions

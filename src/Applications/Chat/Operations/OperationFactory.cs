@@ -1,6 +1,7 @@
 using Applications.Chat.Data;
 using Applications.Chat.Operations.Implementation;
 using CFS.Commands;
+using Common;
 using System;
 using System.Collections.Generic;
 

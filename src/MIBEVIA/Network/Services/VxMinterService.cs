@@ -119,9 +119,6 @@ namespace MIBEVIA.Network.Services
             // The signer lookup is wired in before membership is queried, so the consensus system
             // can resolve credential metadata signers through this service.
             var consensus = new CubeConsensusSystem(manifest, this.Credential, true) { SignerLookup = GetSignerCredential };
-            // Registered for disposal as soon as it is created, so it is released even if
-            // membership acquisition below throws.
-            Disposal.AddDisposal(consensus);
 
             // Consensus is only published after group membership is acquired; if acquisition
             // throws, the property stays unset.

@@ -16,7 +16,6 @@ using Applications.Chat.Converters;
 using Applications.Chat.Services;
 using Applications.Chat.Exceptions;
 using Applications.Chat.Manifest;
-using Applications.Chat.Requests;
 using Common;
 using Common.Collections;
 using Presentation.PHTML;

@@ -1,17 +1,13 @@
 using CFS.Database;
-using CFS.UPD;
 
 using DORLERIA;
 using DORLERIA.Extensions;
-using DORLERIA.Script;
 using DORLERIA.Validation;
 using DORLERIA.Security;
-using DORLERIA.Security.Context;
 using DORLERIA.Manifest;
 using DORLERIA.Changes;
 using DORLERIA.FileSystems;
 using DORLERIA.Streams;
-using DORLERIA.Security.PKI;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
 using DORLERIA.Shell;
@@ -24,7 +20,6 @@ using Applications.Chat.Converters;
 using Applications.Chat.Manifest;
 
 using Common;
-using Common.Security;
 
 using System.Collections.Specialized;
 namespace Applications.Chat.Operations.Implementation;

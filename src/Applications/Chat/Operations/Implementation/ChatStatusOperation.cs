@@ -263,7 +263,7 @@ namespace Applications.Chat.Operations.Implementation
                 var pfxname = Command.ContainerName;
                 if (pfxname != null)
                 {
-                    filter = e => pfxname == Path.GetFileNameWithoutExtension(e);
+                    filter = e => pfxname == System.IO.Path.GetFileNameWithoutExtension(e);
                 }
                 else
                 {
@@ -274,7 +274,7 @@ namespace Applications.Chat.Operations.Implementation
                     .Where(filter)
                     .Select(e => new SecurityContainerResult
                     {
-                        Name = Path.GetFileNameWithoutExtension(e),
+                        Name = System.IO.Path.GetFileNameWithoutExtension(e),
                         ContainerKind = "PFX",
                     })
                     .ToList();
@@ -312,7 +312,7 @@ namespace Applications.Chat.Operations.Implementation
             };
 
             var result = PfxOpenCommon(parameters);
-            return result.GetSecurityStatus();
+            return GetSecurityStatus(result);
         }
         private ISecurityContext PfxOpenCommon(CredentialParameters parameters)
         {
@@ -840,7 +840,7 @@ namespace Applications.Chat.Operations.Implementation
 
             var listing = new SecurityStatusCollection
             {
-                Results = Server.Certificates.Contexts.Select(c => c.GetSecurityStatus()).ToList(),
+                Results = Server.Certificates.Contexts.Select(c => GetSecurityStatus(c)).ToList(),
             };
 
             AddResult(listing);

@@ -14,25 +14,20 @@ using Common.Collections;
 using Applications.Chat.Data;
 using Applications.Chat.Diagnostics;
 using Applications.Chat.Exceptions;
-using Applications.Chat.Manifest.System;
 using Applications.Chat.Operations.Abstract;
-using Applications.Chat.Operations.Interactions;
 
 using DORLERIA;
 using DORLERIA.Collections;
 using DORLERIA.Collections.Data;
-using DORLERIA.Echelons;
 using DORLERIA.FileSystems;
 using DORLERIA.Interfaces;
 using DORLERIA.Manifest;
 using DORLERIA.Publications;
 using DORLERIA.Repositories;
 using DORLERIA.Repositories.Data;
-using DORLERIA.Structures;
 using DORLERIA.Validation;
 
 using Applications.Chat.Converters;
-using Common.Exceptions;
 
 namespace Applications.Chat.Operations.Implementation;
 
@@ -179,7 +174,7 @@ internal class MountOperation
     if (0 != this.Path.Length)
     {
       var collectionEntry =
-        this.Collections.OpenCollection(this.Path, required: true);
+        this.Collections.OpenCollection(this.Path, throwOnFail: false);
 
       if (null != collectionEntry)
       {

@@ -11,7 +11,6 @@ using Applications.Chat;
 using Applications.Chat.Data;
 using Applications.Chat.Diagnostics;
 using Applications.Chat.Operations.Abstract;
-using Applications.Chat.Operations.Interactions;
 
 namespace Applications.Chat.Operations.Implementation;
 

@@ -1,17 +1,13 @@
 using CFS.Commands.Database.Parameters;
-using CFS.Server.Data;
-using CFS.Server.Results;
 
 using Common;
 
 using CUBE4265.Operations.Tasks;
 
 using DORLERIA;
-using DORLERIA.Filtering;
 using DORLERIA.Publications;
 using DORLERIA.Repositories;
 
-using Security.Resolvers;
 
 using System;
 using System.Collections.Generic;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using Common;
+using DORLERIA;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
 using DORLERIA.Collections;
@@ -19,7 +20,6 @@ using Applications.Chat.Converters;
 using Applications.Chat.Services;
 using Applications.Chat.Services.Wallet;
 using DORLERIA.Manifest;
-using Applications.Ecosystem.Services;
 
 namespace Applications.Chat.Operations.Implementation
 {
@@ -470,12 +470,13 @@ namespace Applications.Chat.Operations.Implementation
 		private VoucherAmount ValidateAmount(AccountInfo ainfo, VoucherAmount? argument)
 		{
 			var amount = new VoucherAmount();
+			decimal dvalue;
 
 			// A null argument or blank amount text is rejected before parsing, so the parse below
 			// always sees text.
 			if (string.IsNullOrWhiteSpace(argument?.AmountText)) {
 				throw new ArgumentException($"E4605-04: amount specification required.");
-			} else if (!decimal.TryParse(argument.AmountText, out decimal dvalue)) {
+			} else if (!decimal.TryParse(argument.AmountText, out dvalue)) {
 				throw new ArgumentException($"E4594-08: amount malformed.");
 			}
 
