@@ -39,7 +39,7 @@ namespace Security.Tests
         /// <summary>
         /// Starts the program with the settings, runs the check while it serves, then ends it.
         /// </summary>
-        private static async Task RunProgram(Func<Task> check, params string[] args)
+        internal static async Task RunProgram(Func<Task> check, params string[] args)
         {
             using AnonymousPipeServerStream pipe = new AnonymousPipeServerStream(PipeDirection.Out);
             using AnonymousPipeClientStream console = new AnonymousPipeClientStream(PipeDirection.In, pipe.ClientSafePipeHandle);
@@ -60,7 +60,7 @@ namespace Security.Tests
             }
         }
 
-        private static async Task<HttpResponseMessage> Get(HttpClient client, string uri)
+        internal static async Task<HttpResponseMessage> Get(HttpClient client, string uri)
         {
             for (int i = 0; ; i++)
             {

@@ -746,7 +746,7 @@ namespace Applications.Chat.Operations.Abstract
 
         void IInstructionContext.SetSecurity(ISecurityContext security)
             {
-            this.Collections.DefaultSecurity = null;
+            this.Collections.DefaultSecurity = security;
             }
 
         void IInstructionContext.SetTraceFlags(bool enable, params string[] flags)

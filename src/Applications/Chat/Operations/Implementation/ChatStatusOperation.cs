@@ -158,7 +158,7 @@ namespace Applications.Chat.Operations.Implementation
 
                     case "pfx-create":
                     case "user-create":
-                        AddResult(PfxCreate());
+                        await PfxCreate();
                         break;
 
                     case "pfx-open":
