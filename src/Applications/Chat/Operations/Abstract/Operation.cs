@@ -5,23 +5,15 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using DORLERIA;
 using DORLERIA.Collections;
-using DORLERIA.Collections.Commands;
-using DORLERIA.Collections.Commands.Item;
 using DORLERIA.Collections.Data;
 using DORLERIA.Dashboard;
 using DORLERIA.FileSystems;
 using DORLERIA.Interfaces;
 using DORLERIA.Manifest;
 using DORLERIA.Notifications;
-using DORLERIA.Notifications.Data;
-using DORLERIA.Notifications.Items;
 using DORLERIA.Publications;
-using DORLERIA.Publications.Abstract;
 using DORLERIA.Publications.Data;
-using DORLERIA.Publications.Data.Document;
-using DORLERIA.Publications.Structures.ServiceOperations;
 using DORLERIA.Repositories;
-using DORLERIA.Repositories.Abstract;
 using DORLERIA.Security;
 using DORLERIA.Security.Data;
 using DORLERIA.Shell;
@@ -30,7 +22,6 @@ using DORLERIA.Shell.Data;
 using DORLERIA.Shell.Model;
 using DORLERIA.Validation;
 using DORLERIA.Web.DAV;
-using DORLERIA.Xml;
 using Applications.Chat.Data;
 using Applications.Chat.Data.Abstract;
 using Applications.Chat.Manifest;
@@ -755,7 +746,7 @@ namespace Applications.Chat.Operations.Abstract
 
         void IInstructionContext.SetSecurity(ISecurityContext security)
             {
-            this.Collections.DefaultSecurity = null;
+            this.Collections.DefaultSecurity = security;
             }
 
         void IInstructionContext.SetTraceFlags(bool enable, params string[] flags)
