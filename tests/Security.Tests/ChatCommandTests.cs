@@ -11,40 +11,27 @@ namespace Security.Tests
     /// </summary>
     public class ChatCommandTests
     {
-        private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
+        private readonly ChatProgram _program = new ChatProgram();
 
-        private readonly int _port = ShellTests.FreePort();
+        private string _dir => _program.Dir;
+
+        private string _port => _program.Port.ToString();
 
         private readonly HttpClient _client = new HttpClient();
 
         private Task Run(Func<Task> check)
         {
-            return ChatServerTests.RunProgram(async () =>
-            {
-                await ChatServerTests.Get(_client, "http://127.0.0.1:" + _port + "/");
-                await check();
-            }, "ServerClass=ChatServer", "ServerPort=" + _port, "ContainerLocation=" + Path.Combine(_dir, "ws"),
-               "SettingsDirectory=" + Path.Combine(_dir, "settings"), "SecurityDirectory=" + Path.Combine(_dir, "security"));
+            return _program.Run(check);
         }
 
-        /// <summary>
-        /// Posts the command (its type name without namespace) and gives the result; a failed one
-        /// must say so.
-        /// </summary>
-        private async Task<JObject> Post(string type, object command, bool failed = false)
+        private Task<JObject> Post(string type, object command, bool failed = false)
         {
-            JObject body = JObject.FromObject(command);
-            body.AddFirst(new JProperty("$type", type.Contains('.') ? type : "Applications.Chat.Data." + type));
-            HttpResponseMessage response = await _client.PostAsync("http://127.0.0.1:" + _port + "/", new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
-            Assert.Equal("application/json", response.Content.Headers.ContentType.MediaType);
-            JObject result = JObject.Parse(await response.Content.ReadAsStringAsync());
-            Assert.True((failed ? 1 : 0) == (int)result["Status"], result.ToString());
-            return result;
+            return _program.Post(type, command, failed);
         }
 
         private static JToken Item(JObject result, string type)
         {
-            return result["Items"].Single(i => ((string)i["$type"]).EndsWith("." + type));
+            return ChatProgram.Item(result, type);
         }
 
         [Fact]
