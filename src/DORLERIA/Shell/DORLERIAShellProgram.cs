@@ -28,7 +28,7 @@ namespace DORLERIA.Shell
         /// </summary>
         private static readonly string[] NotJoinedSettings =
         {
-            nameof(DORLERIAShellParameters.CollectionURI), nameof(DORLERIAShellParameters.RepositoryURI),
+            nameof(DORLERIAShellParameters.CollectionURI),
             nameof(DORLERIAShellParameters.SecurityFile), nameof(DORLERIAShellParameters.SecurityPassword),
             nameof(DORLERIAShellParameters.CollectionManagerClass),
             nameof(DORLERIAShellParameters.LogDestination), nameof(DORLERIAShellParameters.ProjectDirectory),
@@ -98,6 +98,10 @@ namespace DORLERIA.Shell
             if (Parameters.ContainerLocation != null)
             {
                 _workspace = new DORLERIAWorkspace(Parameters.ContainerLocation);
+            }
+            if (Parameters.RepositoryURI != null)
+            {
+                Workspace.DefaultRepository = RepositoryManager.Lookup(Parameters.RepositoryURI);
             }
             if (Parameters.ServerClass != null)
             {

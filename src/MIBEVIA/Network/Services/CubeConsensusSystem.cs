@@ -382,7 +382,7 @@ namespace MIBEVIA.Network.Services
             // The content key defaults to the SHA-256 of the content, so it is set before the
             // signed data is built.
             attachment.ContentKey = attachment.ContentKey ?? attachment.Content.ToSHA256();
-            var _signer = new X509AttachmentSigner(this.Security.GetX509Certificate2(withkey: false));
+            var _signer = new X509AttachmentSigner(this.Security.GetX509Certificate2(withkey: true));
             return new AttachmentSignatureFormatter(_signer)
                 .ComputeSignature(this.SignerReference, new AttachmentToBeSigned(consensuskey, attachment), timestamp);
         }
