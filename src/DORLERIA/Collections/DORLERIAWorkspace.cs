@@ -259,11 +259,9 @@ namespace DORLERIA.Collections
         public Stream OpenRead(IEnumerable<string> path)
         {
             string[] names = path.ToArray();
-            if (names.FirstOrDefault() == "~")
-            {
-                throw new NotSupportedException("E5399-01: PublicationCacheManifestSource.Open not yet joined.");
-            }
-            Change stats = GetStats(out ICollectionManagerEntry entry, names);
+            Change stats = names.FirstOrDefault() == "~"
+                ? new Change { Elements = PublicationCacheManifestSource.Instance.Open(names, this).GetAwaiter().GetResult().Elements }.ExtractChange(names.Skip(2))
+                : GetStats(out ICollectionManagerEntry entry, names);
             if (stats == null || !stats.IsFile())
             {
                 throw new FileNotFoundException("E5323-07: file " + names.ToRootedPath().Quote() + " was not found.");

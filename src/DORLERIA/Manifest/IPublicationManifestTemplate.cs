@@ -14,6 +14,10 @@ namespace DORLERIA.Manifest
 
         void SetPublications(IEnumerable<PublicationResult> results, object options);
 
+        void AddRepository(string uri, bool publisher);
+
+        void AddParticipant(SharingParticipant participant);
+
         void ValidateSchema();
 
         void Save(Stream stream);

@@ -1,5 +1,6 @@
 using Common;
 using DORLERIA.Changes;
+using DORLERIA.Publications;
 
 namespace DORLERIA.Manifest
 {
@@ -25,23 +26,39 @@ namespace DORLERIA.Manifest
             return GetType().Name;
         }
 
-        public Task<IManifestEntry> GetEntry(IEnumerable<string> path)
+        /// <summary>
+        /// A path <c>~/&lt;key&gt;/...</c> is read from the publication cache: a publication it
+        /// has not got throws FileNotFoundException, a path the publication does not hold gives
+        /// null (ChatCMB shortens the path until an entry is found).
+        /// </summary>
+        public async Task<IManifestEntry> GetEntry(IEnumerable<string> path)
         {
             string[] names = path.ToArray();
+            object source = _workspace;
+            Change self;
             if (names.FirstOrDefault() == "~")
             {
-                throw new NotSupportedException("E5399-01: PublicationCacheManifestSource.Open not yet joined.");
+                source = PublicationCacheManifestSource.Instance;
+                ChangeSet cset = await PublicationCacheManifestSource.Instance.Open(names, _workspace);
+                self = new Change { Name = names[1], Kind = Template.directory, Elements = cset.Elements }.ExtractChange(names.Skip(2));
+                if (self == null)
+                {
+                    return null;
+                }
             }
-            Change self = _workspace.GetStats(out _, names)
-                ?? throw new FileNotFoundException("E5324-08: " + names.ToRootedPath().Quote() + " was not found.");
-            return Task.FromResult<IManifestEntry>(new ManifestEntry
+            else
+            {
+                self = _workspace.GetStats(out _, names)
+                    ?? throw new FileNotFoundException("E5324-08: " + names.ToRootedPath().Quote() + " was not found.");
+            }
+            return new ManifestEntry
             {
                 Self = self,
                 Path = names,
-                Source = _workspace,
+                Source = source,
                 Parent = _workspace,
                 Manifest = GetManifest(names, self)
-            });
+            };
         }
 
         private IPublicationManifest GetManifest(string[] path, Change self)

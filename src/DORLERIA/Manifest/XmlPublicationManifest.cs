@@ -144,6 +144,18 @@ namespace DORLERIA.Manifest
             }
         }
 
+        public void AddRepository(string uri, bool publisher)
+        {
+            Add(publisher ? "publisher" : "repository").SetAttribute("uri", uri);
+        }
+
+        public void AddParticipant(SharingParticipant participant)
+        {
+            XmlElement entry = Add("participant");
+            entry.SetAttribute("user", participant.UserName);
+            entry.SetAttribute("role", participant.Role.ToString());
+        }
+
         private XmlElement Add(string name)
         {
             return (XmlElement)Root.AppendChild(_document.CreateElement(name, Namespace));

@@ -1,4 +1,5 @@
 using DORLERIA.Publications.Data;
+using DORLERIA.Repositories;
 using Security.Context;
 
 namespace DORLERIA.Publications
@@ -28,9 +29,22 @@ namespace DORLERIA.Publications
             return this;
         }
 
-        public Task<PublicationResultCollection> Start()
+        /// <summary>
+        /// Detaches each binding: what was attached under its anchor with the publication's
+        /// content key.
+        /// </summary>
+        public async Task<PublicationResultCollection> Start()
         {
-            throw new NotSupportedException("E5399-01: DetachTask.Start not yet joined.");
+            PublicationResultCollection result = new PublicationResultCollection();
+            foreach (PublicationResult publication in _publications)
+            {
+                foreach (PublicationBinding binding in publication.Bindings)
+                {
+                    await RepositoryManager.Lookup(binding.RepositoryURI).Detach(Security, binding.AnchorKey, publication.ContentKey);
+                }
+                result.Results.Add(publication);
+            }
+            return result;
         }
     }
 }

@@ -22,6 +22,14 @@ namespace DORLERIA.Publications
             return RandomNumberGenerator.GetBytes(10).ToBase32().ToLowerInvariant();
         }
 
+        /// <summary>
+        /// <c>urn:dorleria:</c> and the Base32 text of 20 random bytes.
+        /// </summary>
+        public static string CreatePublicationIdentifier()
+        {
+            return "urn:dorleria:" + RandomNumberGenerator.GetBytes(20).ToBase32();
+        }
+
         public static string CreateCollectionURI()
         {
             return CollectionURIPrefix + RandomNumberGenerator.GetBytes(20).ToBase32();

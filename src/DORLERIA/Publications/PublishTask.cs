@@ -1,5 +1,9 @@
+using Common;
+using CUBE4265;
+using CUBE4265.Data;
 using DORLERIA.Changes;
 using DORLERIA.Publications.Data;
+using DORLERIA.Repositories;
 using Security.Context;
 
 namespace DORLERIA.Publications
@@ -10,9 +14,13 @@ namespace DORLERIA.Publications
     /// </summary>
     public class PublishTask
     {
+        public const string ContentType = "dorleria/content";
+
         private readonly List<byte[]> _anchors = new List<byte[]>();
 
         private readonly List<string> _readers = new List<string>();
+
+        private PublicationManifestHeader _header;
 
         public PublishTask(ChangeSet cset, IRepositoryLocator repository, ISecurityContext security, string headertype)
         {
@@ -50,9 +58,37 @@ namespace DORLERIA.Publications
             return this;
         }
 
-        public Task<PublicationResult> Start()
+        /// <summary>
+        /// The header to attach; its content key and publication time are set when published.
+        /// </summary>
+        public PublishTask WithHeader(PublicationManifestHeader header)
         {
-            throw new NotSupportedException("E5399-01: PublishTask.Start not yet joined.");
+            _header = header;
+            return this;
+        }
+
+        /// <summary>
+        /// Packs the change set, keeps the package in the cache and attaches it under its content
+        /// key, then the header under each anchor: a binding each.
+        /// </summary>
+        public async Task<PublicationResult> Start()
+        {
+            byte[] package = ChangeSetPackage.Pack(ChangeSet);
+            byte[] contentkey = package.ToSHA256();
+            PublicationCacheManifestSource.Instance.Store(contentkey.ToBase32(), package);
+            await Repository.AttachSigned(Security, contentkey, ContentType, package, _readers, contentkey);
+            PublicationManifestHeader header = (_header ?? new PublicationManifestHeader()).Clone();
+            header.ContentKey = contentkey;
+            header.PublicationTime = DateTime.UtcNow;
+            byte[] content = CUBE4265Factory.GetSerializer().SerializeToArray(header);
+            PublicationResult result = new PublicationResult { PublicationIdentifier = header.PublicationIdentifier, PublicationKey = header.PublicationKey, ContentKey = contentkey };
+            foreach (byte[] anchor in _anchors)
+            {
+                AttachResult attached = await Repository.AttachSigned(Security, anchor, HeaderType, content, _readers, contentkey);
+                result.Bindings.Add(new PublicationBinding { RepositoryURI = Repository.Location, AnchorKey = anchor, PublicationTime = attached?.UpdateTime ?? header.PublicationTime });
+            }
+            PublicationCacheManifestSource.Instance.Register(header, Repository);
+            return result;
         }
     }
 }

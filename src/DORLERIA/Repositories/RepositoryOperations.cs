@@ -88,5 +88,13 @@ namespace DORLERIA.Repositories
             }
             return serializer.DeserializeFromBuffer<VoucherControl>(response.Content);
         }
+
+        /// <summary>
+        /// Takes away what the user attached under the anchor with the content key.
+        /// </summary>
+        public static async Task Detach(this IRepositoryLocator locator, ISecurityContext security, byte[] anchor, byte[] contentkey)
+        {
+            await locator.Connect(security).Attach(anchor, new[] { new AttachParameters { ActionCode = AttachAction.Detach, ContentKey = contentkey } });
+        }
     }
 }

@@ -1,6 +1,10 @@
+using Common;
 using Common.Collections;
+using CUBE4265.Data;
 using DORLERIA;
+using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
+using DORLERIA.Repositories;
 using Security.Context;
 
 namespace CUBE4265.Operations.Tasks
@@ -47,9 +51,37 @@ namespace CUBE4265.Operations.Tasks
             return this;
         }
 
-        public Task<SearchTask> Start()
+        /// <summary>
+        /// Each header under each anchor in each repository, with where it was found; the cache
+        /// learns each. A repository that fails is left out.
+        /// </summary>
+        public async Task<SearchTask> Start()
         {
-            throw new NotSupportedException("E5399-01: SearchTask.Start not yet joined.");
+            List<PublicationManifestHeader> result = new List<PublicationManifestHeader>();
+            IEnumerable<IRepositoryLocator> repositories = _repositories != null && _repositories.Any() ? _repositories : new[] { Repository };
+            foreach (IRepositoryLocator locator in _anchors.Count == 0 ? Enumerable.Empty<IRepositoryLocator>() : repositories.Where(r => r != null))
+            {
+                try
+                {
+                    foreach (byte[] anchor in _anchors)
+                    {
+                        foreach (AttachResult attachment in await locator.QueryAll(Security, anchor, PublicationManager.HeaderContentType))
+                        {
+                            PublicationManifestHeader header = CUBE4265Factory.GetSerializer().DeserializeFromBuffer<PublicationManifestHeader>(attachment.Content);
+                            header.Record = new PublicationRecord { RepositoryLocation = locator.Location, AnchorKey = anchor, UpdateTime = attachment.UpdateTime };
+                            header.Signatures = attachment.Signatures;
+                            PublicationCacheManifestSource.Instance.Register(header, locator);
+                            result.Add(header);
+                        }
+                    }
+                }
+                catch (Exception x)
+                {
+                    Log.CreateWarning().WithHeader("W5316-05: repository {0} was not searched: {1}", locator.Location, x.Message).Submit();
+                }
+            }
+            Manifests = result.ToArray();
+            return this;
         }
     }
 }

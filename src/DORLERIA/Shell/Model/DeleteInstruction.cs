@@ -1,4 +1,5 @@
 using DORLERIA.Collections;
+using DORLERIA.Publications;
 using DORLERIA.Shell.Abstract;
 
 namespace DORLERIA.Shell.Model
@@ -25,7 +26,7 @@ namespace DORLERIA.Shell.Model
                 IPublicationManifest manifest = (await workspace.ManifestCache.GetEntry(Path.Path)).Manifest;
                 if (manifest != null && manifest.Publications.Any())
                 {
-                    throw new NotSupportedException("E5399-01: DetachTask.Start not yet joined.");
+                    await new DetachTask(context.GetSecurity(null, true)).WithPublications(manifest.Publications).Start();
                 }
             }
             workspace.Delete(Path.Path);
