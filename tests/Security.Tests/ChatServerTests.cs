@@ -45,6 +45,9 @@ namespace Security.Tests
             using AnonymousPipeClientStream console = new AnonymousPipeClientStream(PipeDirection.In, pipe.ClientSafePipeHandle);
             TextReader oldIn = Console.In;
             Console.SetIn(new StreamReader(console));
+            // As the program's Main does before it builds the shell.
+            Common.ObjectFactorySetup.LoadAssemblies(null);
+            Common.ObjectFactorySetup.Install();
             using DORLERIAShellProgram shell = new DORLERIAShellProgram();
             Task<int> run = Task.Run(() => shell.Run(args));
             try
@@ -109,7 +112,7 @@ namespace Security.Tests
             Assert.Equal(7, ShellTests.RunMain("exit\n", "ServerClass=DORLERIAShellProgram", "ServerPort=1").rc);
         }
 
-        private static async Task<object> Receive(ClientWebSocket socket)
+        internal static async Task<object> Receive(ClientWebSocket socket)
         {
             MemoryStream message = new MemoryStream();
             byte[] buffer = new byte[4096];

@@ -27,9 +27,9 @@ namespace DORLERIA.Manifest
         }
 
         /// <summary>
-        /// A path <c>~/&lt;key&gt;/...</c> is read from the publication cache: a publication it
-        /// has not got throws FileNotFoundException, a path the publication does not hold gives
-        /// null (ChatCMB shortens the path until an entry is found).
+        /// A path <c>~/&lt;key&gt;/...</c> is read from the publication cache; where nothing is
+        /// there, no publication or no such item in it, the entry is null (ChatCMB shortens such
+        /// a path until it finds one). Other missing paths throw FileNotFoundException.
         /// </summary>
         public async Task<IManifestEntry> GetEntry(IEnumerable<string> path)
         {
@@ -39,7 +39,15 @@ namespace DORLERIA.Manifest
             if (names.FirstOrDefault() == "~")
             {
                 source = PublicationCacheManifestSource.Instance;
-                ChangeSet cset = await PublicationCacheManifestSource.Instance.Open(names, _workspace);
+                ChangeSet cset;
+                try
+                {
+                    cset = await PublicationCacheManifestSource.Instance.Open(names, _workspace);
+                }
+                catch (FileNotFoundException)
+                {
+                    return null;
+                }
                 self = new Change { Name = names[1], Kind = Template.directory, Elements = cset.Elements }.ExtractChange(names.Skip(2));
                 if (self == null)
                 {

@@ -45,6 +45,10 @@ namespace DORLERIA.Publications
         public async Task<ChangeSet> Open(IEnumerable<string> path, ICollectionManager workspace)
         {
             string[] names = path.ToArray();
+            if (names.Length < 2)
+            {
+                throw new FileNotFoundException("E5316-07: " + names.ToRootedPath().Quote() + " names no publication.");
+            }
             string file = GetPackageFile(names[1]);
             if (File.Exists(file))
             {

@@ -1,0 +1,137 @@
+using System.Net.Http;
+using System.Net.WebSockets;
+using System.Security.Cryptography.X509Certificates;
+using Applications.Chat.Data;
+using Applications.Chat.Serialization;
+using Common;
+using Common.Collections;
+using CUBE4265.Operations.Tasks;
+using CubeRepository;
+using DORLERIA;
+using DORLERIA.Changes;
+using DORLERIA.Collections;
+using DORLERIA.Messages;
+using DORLERIA.Messages.Data;
+using DORLERIA.Publications;
+using DORLERIA.Publications.Data;
+using DORLERIA.Repositories;
+using DORLERIA.Security;
+using Newtonsoft.Json.Linq;
+using Security.Context;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Publishing, search, messages and postings against the repository stand-in.
+    /// </summary>
+    public class PublicationTests : IDisposable
+    {
+        private readonly CubeRepositoryServer _repository = new CubeRepositoryServer("http://127.0.0.1:" + ShellTests.FreePort() + "/", "Local", null).Start();
+
+        private readonly string _cache = RepositoryManager.Instance.LocalCacheDirectory;
+
+        private string RepositoryURI => "RepositoryURI=" + _repository.Url;
+
+        public void Dispose()
+        {
+            RepositoryManager.Instance.LocalCacheDirectory = _cache;
+            _repository.Dispose();
+        }
+
+        private static JToken Item(JObject result, string type)
+        {
+            return ChatProgram.Item(result, type);
+        }
+
+        /// <summary>
+        /// Creates the user, logs in and mounts the inventory; gives the qualified user name.
+        /// </summary>
+        private static async Task<string> Login(ChatProgram program, string user)
+        {
+            JObject created = await program.Post("ChatStatusCommand", new { Action = "pfx-create", UserName = user, Password = "pw" });
+            await program.Post("ChatStatusCommand", new { Action = "inventory-mount" });
+            return (string)Item(created, "SecurityStatusResult")["UserName"];
+        }
+
+        private static JObject Properties(string json)
+        {
+            return JObject.Parse("{\"$type\":\"Applications.Chat.Data.PublicationProperties\"," + json + "}");
+        }
+
+        [Fact]
+        public async Task PublishedFolderAndProfileAreFoundCommentedAndHonored()
+        {
+            ChatProgram alice = new ChatProgram();
+            await alice.Run(async () =>
+            {
+                await Login(alice, "alice");
+                await alice.Post("ChatWriteCommand", new { Action = "directory-create", LogicalPath = "@", Argument = "news" });
+                JObject publish = JObject.FromObject(new { Action = "manifest-publish", LogicalPath = "@/news", Template = "PublicationFrame" });
+                publish["Argument"] = Properties("\"DisplayName\":\"News\",\"KeywordInfos\":{\"Keywords\":[{\"Text\":\"news\"}]}");
+                await alice.Post("ChatManifestCommand", publish);
+                string pid = (string)Item(await alice.Post("ChatReadCommand", new { Action = "publication-properties", LogicalPath = "@/news" }), "PublicationProperties")["PublicationIdentifier"];
+                Assert.StartsWith("urn:dorleria:", pid);
+                Func<Task<JToken>> uriinfo = async () => Item(await alice.Post("ChatStatusCommand", new { Action = "uri-info", URI = pid }), "UriInfoResult");
+                Assert.Equal(("News", "dorleria:psr:PublicationFrame"), ((string)(await uriinfo())["Title"], (string)(await uriinfo())["ManifestKind"]));
+
+                JObject profile = JObject.FromObject(new { Action = "profile-publish" });
+                profile["Properties"] = Properties("\"DisplayName\":\"Alice\"");
+                await alice.Post("ChatStatusCommand", profile);
+                Assert.True((bool)Item(await alice.Post("ChatStatusCommand", new { Action = "workspace-status" }), "WorkspaceStatus")["IsUserPublished"]);
+
+                JToken found = Item(await alice.Post("SearchCommand", new { SearchText = "news" }), "SearchResultCollection")["Results"];
+                Assert.Equal(("News", pid), ((string)found.Single()["Title"], (string)found.Single()["PublicationIdentifier"]));
+                Assert.Empty(Item(await alice.Post("SearchCommand", new { SearchText = "nothinghasthis" }), "SearchResultCollection")["Results"]);
+
+                await alice.Post("ChatWriteCommand", new { Action = "chat-item", LogicalPath = "@/news", Content = "nice" });
+                string posting = (string)Item(await alice.Post("ChatReadCommand", new { Action = "comment-listing", LogicalPath = "@/news" }), "PostingCollection")["Items"].Single()["WorkspaceURI"];
+                using HttpClient client = new HttpClient();
+                Assert.Contains("nice", await client.GetStringAsync(alice.Location + posting + "/body.html"));
+
+                await alice.Post("ChatWalletCommand", new { Action = "voucher-honoration-bind", PublicationIdentifier = pid, AccountURI = "a1", BlockKey = "K" });
+                JToken honored = (await uriinfo())["Elements"].Single()["History"].Single();
+                Assert.Equal((0, "HonoredBy", "wallet:a1/K"), ((int)honored["EventKind"], (string)honored["References"][0]["Relation"], (string)honored["References"][0]["PublicationIdentifier"]));
+            }, RepositoryURI);
+        }
+
+        [Fact]
+        public async Task MessageSentOnOneProgramIsReceivedOnTheOther()
+        {
+            ChatProgram bob = new ChatProgram();
+            ChatProgram alice = new ChatProgram();
+            await using (await bob.StartProcess(RepositoryURI))
+            {
+                string bobname = await Login(bob, "bob");
+                await alice.Run(async () =>
+                {
+                    await Login(alice, "alice");
+                    using ClientWebSocket socket = new ClientWebSocket();
+                    await socket.ConnectAsync(new Uri(alice.Location.Replace("http:", "ws:")), CancellationToken.None);
+                    string logs = new ChatApiSerializer().Serialize(new UILogMessageCollection { Messages = new List<UILogMessage>() });
+                    await socket.SendAsync(System.Text.Encoding.UTF8.GetBytes(logs), WebSocketMessageType.Text, true, CancellationToken.None);
+                    Assert.IsType<UILogResult>(await ChatServerTests.Receive(socket));
+                    JObject send = JObject.FromObject(new { Action = "message-send", LogicalPath = "chat:message-drafts", DisplayName = "Hi", Content = "<p>hi</p>" });
+                    send["AccessControl"] = JObject.Parse("{\"$type\":\"Applications.Chat.Data.AccessControlCollection\",\"Entries\":[{\"$type\":\"Applications.Chat.Data.AccessControlEntry\",\"UserName\":\"" + bobname + "\",\"Permission\":\"recipient\"}]}");
+                    JToken written = Item(await alice.Post("ChatWriteCommand", send), "ChatWriteResult");
+                    string pid = (string)written["PublicationIdentifier"];
+                    Assert.StartsWith("urn:dorleria:", pid);
+                    // The socket is told of the message's folder, its manifest now listing the publication.
+                    ChangeNotificationCollection told;
+                    while ((told = await ChatServerTests.Receive(socket) as ChangeNotificationCollection) == null || !told.Records.Any(r => r.URI == (string)written["Destination"]))
+                    {
+                    }
+
+                    JToken received = Item(await bob.Post("ChatReadCommand", new { Action = "message-listing", LogicalPath = "@" }), "MessageCollection")["Messages"].Single();
+                    Assert.Equal(("Hi", "Received", pid), ((string)received["DisplayName"], (string)received["MessageDisposition"], (string)received["PublicationIdentifier"]));
+                    JToken view = Item(await bob.Post("ChatReadCommand", new { Action = "message-view", LogicalPath = "@", PublicationIdentifier = pid }), "ChatReadResult");
+                    Assert.Equal(pid, (string)view["PublicationIdentifier"]);
+                    using HttpClient client = new HttpClient();
+                    Assert.Equal("<p>hi</p>", await client.GetStringAsync(bob.Location.TrimEnd('/') + (string)view["BaseURI"] + "/body.html"));
+                    JToken sent = Item(await alice.Post("ChatReadCommand", new { Action = "message-listing", LogicalPath = "@" }), "MessageCollection")["Messages"].Single();
+                    Assert.Equal(("Hi", "Sent"), ((string)sent["DisplayName"], (string)sent["MessageDisposition"]));
+                }, RepositoryURI);
+            }
+        }
+    }
+}
