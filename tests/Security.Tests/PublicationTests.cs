@@ -133,5 +133,98 @@ namespace Security.Tests
                 }, RepositoryURI);
             }
         }
-    }
+    
+        [Fact]
+        public void PublishTypedAtTheShellPublishesAFolderAndDeleteDetachesIt()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            string[] settings = { "ContainerLocation=" + dir + "/ws", "SecurityDirectory=" + dir + "/sec", "LocalCacheDirectory=" + dir + "/cache", RepositoryURI };
+            Func<int> found = () => new SearchTask(RepositoryManager.Lookup(_repository.Url), null).WithAnchors(new List<byte[]> { "shellnotes".ToSHA256() }).Start().Result.Manifests.Length;
+            (int rc, string output) = ShellTests.RunMain("UserCreate CommonName=carol Password=pw\nUserLogin UserName=carol Password=pw\n"
+                + "CollectionMount CollectionURI=cfs:collection:P1 MountPath=/private/p1 CreateIf=true\n"
+                + "Publish WorkingDirectory=/private/p1 Kind=PublicationFrame DisplayName=Notes Keywords=shellnotes\nexit\n", settings);
+            Assert.Equal(0, rc);
+            Assert.Matches("\"PublicationIdentifier\": \"urn:dorleria:[A-Z2-7]{32}\"", output);
+            Assert.Equal(1, found());
+
+            output = ShellTests.RunMain("UserLogin UserName=carol Password=pw\nDelete Path=/private/p1 RecallIf=true\nexit\n", settings).output;
+            Assert.DoesNotContain("E5", output);
+            Assert.Equal(0, found());
+        }
+
+        private static ISecurityContext User(string name)
+        {
+            return new PfxProtectionService().OpenCredential(new X509Certificate2Collection { TestCertificates.Create("CN=" + name) });
+        }
+
+        private static Task<PublicationResult> Publish(IRepositoryLocator repository, ISecurityContext author, byte[] anchor, PublicationManifestHeader header, params string[] readers)
+        {
+            PublishTask task = new PublishTask(ChangeSetFactory.CreateChangeSet().WithElement(WorkspaceTests.TextFile("body.html", header.DisplayName)), repository, author, "dorleria/publication")
+                .WithAnchors(new[] { anchor, header.PublicationIdentifier.ToSHA256() }).WithHeader(header);
+            foreach (string reader in readers)
+            {
+                task.WithAccess(reader, "recipient");
+            }
+            return task.Start();
+        }
+
+        [Fact]
+        public async Task WhatOthersMayReadOfAPublicationIsWhatItsReadersAllow()
+        {
+            RepositoryManager.Instance.LocalCacheDirectory = Directory.CreateTempSubdirectory().FullName;
+            IRepositoryLocator repository = RepositoryManager.Lookup(_repository.Url);
+            ISecurityContext alice = User("alice"), bob = User("bob"), carol = User("carol");
+            await Publish(repository, alice, "topic".ToSHA256(), new PublicationManifestHeader { PublicationIdentifier = "urn:dorleria:OPEN", DisplayName = "open" });
+            await Publish(repository, alice, "topic".ToSHA256(), new PublicationManifestHeader { PublicationIdentifier = "urn:dorleria:SHUT", DisplayName = "shut" }, bob.UserName);
+            Func<ISecurityContext, IRepositoryLocator[], Task<string[]>> search = async (user, repositories) =>
+                (await new SearchTask(repository, user).WithRepositories(new OrderedSet<IRepositoryLocator>(repositories)).WithAnchors(new List<byte[]> { "topic".ToSHA256() }).Start())
+                .Manifests.Select(m => m.DisplayName).OrderBy(n => n).ToArray();
+
+            // Without readers anyone, even anonymous, reads it; with them only they and the author.
+            Assert.Equal(new[] { "open", "shut" }, await search(bob, new IRepositoryLocator[0]));
+            Assert.Equal(new[] { "open", "shut" }, await search(alice, new IRepositoryLocator[0]));
+            Assert.Equal(new[] { "open" }, await search(carol, new IRepositoryLocator[0]));
+            Assert.Equal(new[] { "open" }, await search(null, new IRepositoryLocator[0]));
+            // A repository that cannot be reached is left out of the search; no anchor finds nothing.
+            Assert.Equal(new[] { "open" }, await search(carol, new[] { RepositoryManager.Lookup("http://127.0.0.1:" + ShellTests.FreePort() + "/"), repository }));
+            Assert.Empty((await new SearchTask(repository, bob).Start()).Manifests);
+
+            // Another user finds the message to him by its identifier; a third does not.
+            using DORLERIAWorkspace workspace = new DORLERIAWorkspace(Directory.CreateTempSubdirectory().FullName) { DefaultRepository = repository, DefaultSecurity = bob };
+            await Publish(repository, alice, MessageManager.GetInboxAnchor(bob.UserName), new PublicationManifestHeader { PublicationIdentifier = "urn:dorleria:MSG", Kind = "Message", DisplayName = "hi", Author = alice.UserName }, bob.UserName, alice.UserName);
+            MessageResult message = await workspace.Messages.GetMessage("urn:dorleria:MSG");
+            Assert.Equal(("hi", MessageDisposition.Received), (message.DisplayName, message.Disposition));
+            workspace.DefaultSecurity = carol;
+            Assert.Null(await workspace.Messages.GetMessage("urn:dorleria:MSG"));
+        }
+
+        [Fact]
+        public async Task MessageListingFiltersSortsAndPagesCountingBeforePaging()
+        {
+            RepositoryManager.Instance.LocalCacheDirectory = Directory.CreateTempSubdirectory().FullName;
+            IRepositoryLocator repository = RepositoryManager.Lookup(_repository.Url);
+            ISecurityContext alice = User("alice"), bob = User("bob");
+            foreach ((string name, string intent) in new[] { ("b", "x"), ("a", null), ("c", "x") })
+            {
+                await Publish(repository, alice, MessageManager.GetInboxAnchor(bob.UserName), new PublicationManifestHeader
+                {
+                    PublicationIdentifier = "urn:dorleria:" + name.ToUpperInvariant(), Kind = "Message", DisplayName = name, MessageIntent = intent, Author = alice.UserName
+                }, bob.UserName, alice.UserName);
+            }
+            using DORLERIAWorkspace workspace = new DORLERIAWorkspace(Directory.CreateTempSubdirectory().FullName) { DefaultRepository = repository, DefaultSecurity = bob };
+            Func<MessageReadingParameters, Task<(int, string)>> read = async parameters =>
+            {
+                MessageReadingResult result = await workspace.Messages.Read(parameters);
+                return (result.TotalCount, string.Concat(result.Messages.Select(m => m.DisplayName)));
+            };
+
+            // By publication time, oldest first, when no key is given; all without Fetch.
+            Assert.Equal((3, "bac"), await read(new MessageReadingParameters()));
+            Assert.Equal((3, "b"), await read(new MessageReadingParameters { SortingKey = "DisplayName", Descending = true, Offset = 1, Fetch = 1 }));
+            List<MessageReadingFilter> intents = new List<MessageReadingFilter> { new MessageReadingFilter { Property = "MessageIntent", Value = "x" } };
+            Assert.Equal((2, "c"), await read(new MessageReadingParameters { Filters = intents, Offset = 1, Fetch = 5 }));
+            Assert.Equal((3, "bac"), await read(new MessageReadingParameters { Filters = new List<MessageReadingFilter> { new MessageReadingFilter { Property = "Disposition", Value = "Received" } } }));
+            Assert.StartsWith("E5317-02:", (await Assert.ThrowsAsync<ArgumentException>(() => workspace.Messages.Read(new MessageReadingParameters { Filters = new List<MessageReadingFilter> { new MessageReadingFilter { Property = "Nope" } } }))).Message);
+        }
+}
 }
