@@ -45,6 +45,9 @@ namespace Security.Tests
             using AnonymousPipeClientStream console = new AnonymousPipeClientStream(PipeDirection.In, pipe.ClientSafePipeHandle);
             TextReader oldIn = Console.In;
             Console.SetIn(new StreamReader(console));
+            // As the program's Main does before it builds the shell.
+            Common.ObjectFactorySetup.LoadAssemblies(null);
+            Common.ObjectFactorySetup.Install();
             using DORLERIAShellProgram shell = new DORLERIAShellProgram();
             Task<int> run = Task.Run(() => shell.Run(args));
             try

@@ -1,14 +1,20 @@
-using System.Net;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using Common;
 using CUBE4265.Converters;
 using CUBE4265.Data;
 using CUBE4265.Security;
+using CubeRepository;
 using DORLERIA;
 using DORLERIA.Manifest;
 using DORLERIA.Publications;
 using DORLERIA.Repositories;
+using DORLERIA.Security;
+using MIBEVIA.Data.Consensus;
+using MIBEVIA.Exceptions;
+using MIBEVIA.Network.Services;
+using MIBEVIA.Schemes;
+using MIBEVIA.Security;
+using Security.Context;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -29,79 +35,164 @@ namespace Security.Tests
             }
         }
 
-        /// <summary>
-        /// Answers each POST with the reply the function gives for its path and JSON body.
-        /// </summary>
-        private static HttpListener Serve(int port, Func<string, JObject, (int status, object reply)> answer)
+        private static CubeRepositoryServer StartRepository(string name = "Local")
         {
-            HttpListener listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            Task.Run(async () =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try
-                    {
-                        context = await listener.GetContextAsync();
-                    }
-                    catch (Exception)
-                    {
-                        return;
-                    }
-                    JObject body = JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
-                    (int status, object reply) = answer(context.Request.Url.AbsolutePath, body);
-                    byte[] data = Encoding.UTF8.GetBytes(JObject.FromObject(reply).ToString());
-                    context.Response.StatusCode = status;
-                    context.Response.OutputStream.Write(data, 0, data.Length);
-                    context.Response.Close();
-                }
-            });
-            return listener;
+            return new CubeRepositoryServer("http://127.0.0.1:" + ShellTests.FreePort() + "/", name, "alice").Start();
         }
 
         [Fact]
         public void RepositoryControlAndListingTypedAtTheShellReachTheRepository()
         {
-            int port = ShellTests.FreePort();
+            using CubeRepositoryServer repository = StartRepository();
             int closed = ShellTests.FreePort();
-            List<JObject> asked = new List<JObject>();
-            using HttpListener repository = Serve(port, (path, body) =>
-            {
-                lock (asked)
-                {
-                    asked.Add(body);
-                }
-                if (path == "/status")
-                {
-                    return (200, new { DisplayName = "Local", GeneralAccess = "Read" });
-                }
-                VoucherControl control = Encoding.UTF8.GetString(Convert.FromBase64String((string)body["Content"])) is string json
-                    ? JObject.Parse(json).ToObject<VoucherControl>() : null;
-                return control.VoucherCode == "V1"
-                    ? (200, new { Content = Encoding.UTF8.GetBytes("{\"ErrorMessage\":\"voucher unpaid\"}") })
-                    : (400, new { Error = "voucher code required" });
-            });
 
             (int rc, string output) = ShellTests.RunMain(
-                "RepositoryControl Repository=http://127.0.0.1:" + port + " Action=voucher-inquiry VoucherCode=V1 CapacityRequested=1048576\n"
-                + "RepositoryControl Repository=http://127.0.0.1:" + port + " Action=voucher-push\n"
-                + "RepositoryControl Repository=http://127.0.0.1:" + port + " Action=voucher-push VoucherCode=V1 QuotaRequested=many\n"
-                + "RepositoryListing Repositories=http://127.0.0.1:" + port + "/ Repositories=http://127.0.0.1:" + closed + "/\nexit\n",
-                "ContainerLocation=" + _dir, "LocalCacheDirectory=" + _dir + "/cache");
+                "RepositoryListing Repositories=http://127.0.0.1:" + closed + "/\n"
+                + "RepositoryControl Action=voucher-inquiry VoucherCode=V1\n"
+                + "RepositoryControl Action=voucher-push\n"
+                + "RepositoryControl Action=voucher-push VoucherCode=V1 QuotaRequested=many\nexit\n",
+                "ContainerLocation=" + _dir, "LocalCacheDirectory=" + _dir + "/cache", "RepositoryURI=" + repository.Url);
 
             Assert.Equal(0, rc);
             Assert.Equal(Path.GetFullPath(_dir + "/cache"), RepositoryManager.Instance.LocalCacheDirectory);
             Assert.DoesNotContain("W5305-07", output);
-            Assert.Contains("\"ErrorMessage\": \"voucher unpaid\"", output);
-            Assert.Contains("E5311-02: repository 'http://127.0.0.1:" + port + "/' manifest failed (400): voucher code required", output);
-            Assert.Contains("E5313-02: QuotaRequested 'many' is not a whole number.", output);
-            Assert.Contains("http://127.0.0.1:" + port + "/ 'Local' Read", output);
+            Assert.Contains(repository.Url + " 'Local' Read", output);
             Assert.Contains("http://127.0.0.1:" + closed + "/ unreachable:", output);
-            JObject inquiry = asked.First();
-            Assert.Equal(("voucher-inquiry", "cube/voucher-control"), ((string)inquiry["Action"], (string)inquiry["ContentType"]));
-            Assert.Equal(1048576L, (long)JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String((string)inquiry["Content"])))["CapacityRequested"]);
+            Assert.Contains("\"ErrorMessage\": \"voucher unpaid\"", output);
+            Assert.Contains("E5311-02: repository '" + repository.Url + "' manifest failed (400): E5314-07: voucher code required.", output);
+            Assert.Contains("E5313-02: QuotaRequested 'many' is not a whole number.", output);
+        }
+
+        [Fact]
+        public async Task RepositoryStatusActionsConnectListAndKeepRepositories()
+        {
+            using CubeRepositoryServer repository = StartRepository();
+            using CubeRepositoryServer other = StartRepository("Other");
+            ChatProgram program = new ChatProgram();
+            await program.Run(async () =>
+            {
+                Task<JObject> Status(string action, string location = null, bool ads = false)
+                {
+                    return program.Post("ChatStatusCommand", new { Action = action, Repository = location, EnableAdvertisement = ads });
+                }
+
+                JToken anonymous = ChatProgram.Item(await Status("repository-connect", other.Url), "RepositoryConnectionStatus");
+                Assert.Equal(("Other", true, false), ((string)anonymous["DisplayName"], (bool)anonymous["IsConnected"], (bool)anonymous["IsWritable"]));
+                Assert.Equal("RepositoryNotWritable", (string)ChatProgram.Item(await Status("repository-home", other.Url), "RepositoryConnectionStatus")["Disposition"]);
+                Assert.Equal(repository.Url, (string)ChatProgram.Item(await Status("session-status"), "SessionStatusResult")["DefaultRepositoryURI"]);
+
+                await program.Post("ChatStatusCommand", new { Action = "pfx-create", UserName = "alice", Password = "pw1" });
+                Assert.True((bool)ChatProgram.Item(await Status("repository-connect", other.Url), "RepositoryConnectionStatus")["IsWritable"]);
+                Assert.Null(ChatProgram.Item(await Status("repository-home", other.Url), "RepositoryConnectionStatus")["Error"]);
+                Assert.Equal(other.Url, (string)ChatProgram.Item(await Status("session-status"), "SessionStatusResult")["DefaultRepositoryURI"]);
+
+                JToken status = ChatProgram.Item(await Status("repository-status", repository.Url), "RepositoryConnectionStatus");
+                Assert.Equal(("Owner", "0 B"), ((string)status["GeneralAccess"], (string)status["CapacityUsed"]));
+
+                JToken listing = ChatProgram.Item(await Status("repository-listing", ads: true), "RepositoryCollection");
+                Assert.Equal("Local", (string)listing["Status"].Single(r => (string)r["Location"] == repository.Url)["DisplayName"]);
+                JToken proposals = ChatProgram.Item(await Status("repository-catalog-proposals"), "RepositoryAdvertisementCollection");
+                Assert.Contains(repository.Url, proposals["Items"].Select(a => (string)a["Location"]));
+
+                Assert.Equal(0, (int)ChatProgram.Item(await Status("repository-catalog-add", repository.Url), "RepositoryConnectionStatus")["SearchPriority"]);
+                Assert.Equal(1, (int)ChatProgram.Item(await Status("repository-catalog-add", other.Url), "RepositoryConnectionStatus")["SearchPriority"]);
+                Assert.Equal(new[] { repository.Url, other.Url },
+                    JArray.Parse(File.ReadAllText(Path.Combine(program.Dir, "cache", "repositories.json"))).Select(r => (string)r["Location"]));
+            }, "RepositoryURI=" + repository.Url);
+        }
+
+        [Fact]
+        public async Task VoucherActionsAnswerUnpaidUntilPaidThenBuyCapacityAndQuota()
+        {
+            using CubeRepositoryServer repository = StartRepository();
+            ChatProgram program = new ChatProgram();
+            await program.Run(async () =>
+            {
+                async Task<JToken> Voucher(object command)
+                {
+                    return ChatProgram.Item(await program.Post("RepositoryVoucherCommand", command), "RepositoryVoucherResult");
+                }
+
+                Assert.Null((await Voucher(new { Action = "voucher-options" }))["Repository"]);
+                await program.Post("ChatStatusCommand", new { Action = "pfx-create", UserName = "alice", Password = "pw1" });
+                JToken unpaid = await Voucher(new { Action = "voucher-push", VoucherCode = "V1", CapacityRequested = "1048576" });
+                Assert.Equal(("voucher unpaid", false), ((string)unpaid["ErrorMessage"], (bool)unpaid["PurchaseSuccessful"]));
+
+                repository.AddPaidVoucher("V1", 1L << 30, 10);
+                JToken push = await Voucher(new { Action = "voucher-push", VoucherCode = "V1", CapacityRequested = "1048576", QuotaRequested = "4" });
+                Assert.Equal(("1.0 MB", "4", "1023.0 MB", "6", true, true),
+                    ((string)push["CapacityPurchased"], (string)push["QuotaPurchased"], (string)push["CapacityLimit"], (string)push["QuotaLimit"], (bool)push["PurchaseSuccessful"], (bool)push["FromVoucher"]));
+                JToken inquiry = await Voucher(new { Action = "voucher-inquiry", VoucherCode = "V1" });
+                Assert.Equal(("1023.0 MB", false), ((string)inquiry["CapacityLimit"], (bool)inquiry["PurchaseSuccessful"]));
+                JToken setup = await Voucher(new { Action = "voucher-setup", VoucherCode = "V1", ActorUserName = "bob", QuotaRequested = "9" });
+                Assert.Equal(("bob", "6", "0", true), ((string)setup["UserName"], (string)setup["QuotaPurchased"], (string)setup["QuotaLimit"], (bool)setup["CanPurchase"]));
+
+                JToken status = ChatProgram.Item(await program.Post("ChatStatusCommand", new { Action = "repository-status", Repository = repository.Url }), "RepositoryConnectionStatus");
+                Assert.Equal(("1.0 MB", "4"), ((string)status["CapacityPurchased"], (string)status["QuotaAsserted"]));
+            }, "RepositoryURI=" + repository.Url);
+        }
+
+        [Fact]
+        public async Task TheClientPagesThroughSignedAttachmentsAndReportsRefusals()
+        {
+            using CubeRepositoryServer repository = StartRepository();
+            IRepositoryLocator locator = RepositoryManager.Lookup(repository.Url);
+            PfxProtectionService protection = new PfxProtectionService();
+            ISecurityContext alice = protection.OpenCredential(TestCertificates.Create("CN=alice"));
+            ISecurityContext bob = protection.OpenCredential(TestCertificates.Create("CN=bob"));
+            byte[] anchor = "topic".ToSHA256();
+            for (int i = 0; i < 45; i++)
+            {
+                await locator.AttachSigned(alice, anchor, "test/item", new[] { (byte)i });
+            }
+            await locator.AttachSigned(alice, anchor, "test/other", new byte[] { 99 });
+
+            // Three pages, each attachment once, the newest first; after a time, only the later.
+            List<AttachResult> all = await locator.QueryAll(bob, anchor, "test/item");
+            Assert.Equal(Enumerable.Range(0, 45).Reverse().Select(i => (byte)i), all.Select(a => a.Content.Single()));
+            Assert.Equal(5, (await locator.QueryAll(bob, anchor, "test/item", false, all[5].UpdateTime)).Count);
+
+            // Readers given: only they and the author read it.
+            await locator.AttachSigned(alice, "private".ToSHA256(), "test/item", new byte[] { 1 }, new[] { "carol" });
+            Assert.Empty(await locator.QueryAll(bob, "private".ToSHA256(), "test/item"));
+            Assert.Single(await locator.QueryAll(alice, "private".ToSHA256(), "test/item"));
+
+            // The signature comes back with the attachment and verifies with the public key alone.
+            AttachmentSignature signature = all[0].Signatures.Single();
+            AttachmentSignatureFormatter verifier = new AttachmentSignatureFormatter(new X509AttachmentSigner(X509CertificateLoader.LoadCertificate(alice.GetEncodedCertificate())));
+            Assert.Equal(alice.UserName, signature.UserName);
+            Assert.True(verifier.VerifySignature(new AttachmentToBeSigned(anchor, all[0]), signature));
+            all[0].ContentKey = all[1].ContentKey;
+            Assert.False(verifier.VerifySignature(new AttachmentToBeSigned(anchor, all[0]), signature));
+
+            ApplicationException refused = await Assert.ThrowsAsync<ApplicationException>(() => locator.Connect(null).Attach(anchor, new[] { new AttachParameters { ContentType = "test/item", Content = new byte[1] } }));
+            Assert.StartsWith("E5311-02: repository '" + repository.Url + "' attach failed (403): E5314-04:", refused.Message);
+        }
+
+        [Fact]
+        public async Task ConsensusStoreGivesTheNewestSignedStateToRegisteredMinters()
+        {
+            using CubeRepositoryServer repository = StartRepository();
+            SchemeManifestDocument manifest = new SchemeManifestDocument();
+            manifest.LoadXml("<Scheme xmlns='urn:mibevia.net:scheme'><SchemeURI>urn:test:scheme</SchemeURI><CoinRepositoryURI>" + repository.Url
+                + "</CoinRepositoryURI><MinterGroupName>minters</MinterGroupName></Scheme>");
+            MIBEVIA.Security.ICredential alice = X509Credential.OpenCertificate(TestCertificates.Create("CN=alice"));
+            X509Certificate2 bobcertificate = TestCertificates.Create("CN=bob");
+            byte[] account = "account".ToSHA256();
+
+            CubeConsensusSystem validator = new CubeConsensusSystem(manifest, alice, false);
+            await validator.Attach(account, new AccountState { LastBlockSequence = 1 }, DateTime.UtcNow);
+            await validator.Attach(account, new AccountState { LastBlockSequence = 2 }, DateTime.UtcNow);
+            Assert.Equal(2L, (await validator.QueryAccountState(account)).LastBlockSequence);
+            Assert.Null(await validator.QueryAccountState("none".ToSHA256()));
+
+            // A minter reads the group's states once its membership is found and registered.
+            CubeConsensusSystem minter = new CubeConsensusSystem(manifest, X509Credential.OpenCertificate(bobcertificate), true) { SignerLookup = name => Task.FromResult(alice) };
+            await Assert.ThrowsAsync<MembershipException>(() => minter.QueryAccountState(account));
+            string bob = new PfxProtectionService().OpenCredential(bobcertificate).UserName;
+            await minter.Attach(SchemeComputations.GetServiceMembershipConsensusKey(manifest, bob, "minter"), new ServiceMembership { CertificateData = bobcertificate.RawData }, DateTime.UtcNow);
+            minter.InvalidateMembership();
+            Assert.Equal(2L, (await minter.QueryAccountState(account)).LastBlockSequence);
         }
 
         [Fact]
@@ -135,9 +226,10 @@ namespace Security.Tests
             RepositoryManager manager = RepositoryManager.Instance;
             Assert.Null(manager.GetRepositoryLocator(" "));
             Assert.Contains("E5312-01:", Assert.Throws<ArgumentException>(() => manager.GetRepositoryLocator("repo/relative")).Message);
-            IRepositoryLocator locator = RepositoryManager.Lookup("HTTP://Example.ORG:8090");
-            Assert.Same(locator, manager.GetRepositoryLocator("http://example.org:8090/"));
-            Assert.Equal("http://example.org:8090/", locator.Location);
+            int port = ShellTests.FreePort();
+            IRepositoryLocator locator = RepositoryManager.Lookup("HTTP://LocalHost:" + port);
+            Assert.Same(locator, manager.GetRepositoryLocator("http://localhost:" + port + "/"));
+            Assert.Equal("http://localhost:" + port + "/", locator.Location);
             Assert.Contains(locator, manager.Locators);
             Assert.IsType<RepositoryAccessContext>(locator.GetRepositoryService<IRepositoryStatusInquiry>(null));
             Assert.Contains("E5312-02:", Assert.Throws<NotSupportedException>(() => (object)locator.GetRepositoryService<IDisposable>(null)).Message);
