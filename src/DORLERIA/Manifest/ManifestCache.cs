@@ -80,9 +80,20 @@ namespace DORLERIA.Manifest
             return manifest;
         }
 
-        public Task<IManifestEntry> GetContactEntry(string userName)
+        /// <summary>
+        /// The contact of the user name at <c>@/contacts/&lt;common name&gt;/&lt;key identifier&gt;</c>;
+        /// the common name alone finds the contact below it. A missing one throws
+        /// FileNotFoundException.
+        /// </summary>
+        public async Task<IManifestEntry> GetContactEntry(string userName)
         {
-            return GetEntry(new[] { "@", "contacts" }.Concat(PathBuilder.Parse(userName)));
+            string[] path = new[] { "@", "contacts" }.Concat(PathBuilder.Parse(userName)).ToArray();
+            IManifestEntry entry = await GetEntry(path);
+            if (entry.Manifest == null && entry.Self.Elements.FirstOrDefault(e => e.Kind == Template.directory) is Change key)
+            {
+                entry = await GetEntry(path.Append(key.Name));
+            }
+            return entry.Manifest != null ? entry : throw new FileNotFoundException("E5328-01: contact " + userName.Quote() + " was not found.");
         }
 
         /// <summary>

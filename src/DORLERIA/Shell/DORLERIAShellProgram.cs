@@ -28,9 +28,16 @@ namespace DORLERIA.Shell
         /// </summary>
         private static readonly string[] NotJoinedSettings =
         {
-            nameof(DORLERIAShellParameters.CollectionURI), nameof(DORLERIAShellParameters.RepositoryURI),
-            nameof(DORLERIAShellParameters.SecurityFile), nameof(DORLERIAShellParameters.SecurityPassword),
-            nameof(DORLERIAShellParameters.CollectionManagerClass),
+            nameof(DORLERIAShellParameters.RepositoryURI),
+            nameof(DORLERIAShellParameters.SecurityFile), nameof(DORLERIAShellParameters.SecurityPassword)
+        };
+
+        /// <summary>
+        /// Settings that no code of the program reads: they are reported and skipped.
+        /// </summary>
+        private static readonly string[] UnreadSettings =
+        {
+            nameof(DORLERIAShellParameters.CollectionURI), nameof(DORLERIAShellParameters.CollectionManagerClass),
             nameof(DORLERIAShellParameters.LogDestination), nameof(DORLERIAShellParameters.ProjectDirectory),
             nameof(DORLERIAShellParameters.EnableLibraryBuild),
             nameof(DORLERIAShellParameters.Application),
@@ -81,6 +88,13 @@ namespace DORLERIA.Shell
                 if (typeof(DORLERIAShellParameters).GetField(name).GetValue(Parameters) != null)
                 {
                     Log.CreateWarning().WithHeader("W5305-07: setting " + name + " is not joined yet, ignored.").Submit();
+                }
+            }
+            foreach (string name in UnreadSettings)
+            {
+                if (typeof(DORLERIAShellParameters).GetField(name).GetValue(Parameters) != null)
+                {
+                    Log.CreateWarning().WithHeader("W5328-02: setting " + name + " is read by no code of the program, ignored.").Submit();
                 }
             }
             if (Parameters.SettingsDirectory != null)

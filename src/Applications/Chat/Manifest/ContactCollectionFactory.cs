@@ -153,9 +153,9 @@ namespace Applications.Chat.Manifest
             IEnumerable<string> path)
             {
             var options = new ReadOptions(path);
-            // A depth of 2 lists the container's direct children and the entries inside them,
-            // where each manifest.xml is found.
-            options.MaximumDepth = 2;
+            // A depth of 3 lists the container's direct children (the common names), the key
+            // identifier folders inside them and their entries, where each manifest.xml is found.
+            options.MaximumDepth = 3;
             return ((INamespaceIO)workspace).Read(options);
             }
 
