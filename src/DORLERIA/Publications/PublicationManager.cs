@@ -20,6 +20,8 @@ namespace DORLERIA.Publications
 
         private readonly ICollectionManager _workspace;
 
+        private readonly object _lock = new object();
+
         private List<PublicationStatusRecord> _records;
 
         public PublicationManager(ICollectionManager workspace)
@@ -61,7 +63,7 @@ namespace DORLERIA.Publications
         /// </summary>
         public void Register(PublicationStatusRecord record)
         {
-            lock (this)
+            lock (_lock)
             {
                 PublicationStatusRecord found = Records.FirstOrDefault(r => r.PublicationIdentifier == record.PublicationIdentifier);
                 if (found != null)
@@ -80,7 +82,7 @@ namespace DORLERIA.Publications
         /// </summary>
         internal List<PublicationStatusRecord> GetRecords(ManifestKind kind, string author)
         {
-            lock (this)
+            lock (_lock)
             {
                 return Records.Where(r => r.ManifestKind == kind && r.Author == author).ToList();
             }
@@ -129,7 +131,7 @@ namespace DORLERIA.Publications
             {
                 return new PublicationStatusResult { PublicationIdentifier = pid, History = new List<PublicationHistoryRecord> { report } };
             }
-            lock (this)
+            lock (_lock)
             {
                 record.History.Add(report);
                 if (Records.Contains(record))
@@ -146,7 +148,7 @@ namespace DORLERIA.Publications
         /// </summary>
         public async Task<PublicationStatusRecord> Search(string uri)
         {
-            lock (this)
+            lock (_lock)
             {
                 PublicationStatusRecord own = Records.FirstOrDefault(r => r.PublicationIdentifier == uri);
                 if (own != null)
