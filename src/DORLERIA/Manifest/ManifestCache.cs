@@ -27,9 +27,10 @@ namespace DORLERIA.Manifest
         }
 
         /// <summary>
-        /// A path <c>~/&lt;key&gt;/...</c> is read from the publication cache; where nothing is
-        /// there, no publication or no such item in it, the entry is null (ChatCMB shortens such
-        /// a path until it finds one). Other missing paths throw FileNotFoundException.
+        /// A path <c>~/&lt;key&gt;/...</c> is read from the publication cache (<c>~</c> alone is
+        /// an empty folder); where nothing is there, no publication or no such item in it, the
+        /// entry is null (ChatCMB shortens such a path until it finds one). Other missing paths
+        /// throw FileNotFoundException.
         /// </summary>
         public async Task<IManifestEntry> GetEntry(IEnumerable<string> path)
         {
@@ -42,13 +43,13 @@ namespace DORLERIA.Manifest
                 ChangeSet cset;
                 try
                 {
-                    cset = await PublicationCacheManifestSource.Instance.Open(names, _workspace);
+                    cset = names.Length == 1 ? new ChangeSet() : await PublicationCacheManifestSource.Instance.Open(names, _workspace);
                 }
                 catch (FileNotFoundException)
                 {
                     return null;
                 }
-                self = new Change { Name = names[1], Kind = Template.directory, Elements = cset.Elements }.ExtractChange(names.Skip(2));
+                self = new Change { Name = names.Last(), Kind = Template.directory, Elements = cset.Elements }.ExtractChange(names.Skip(2));
                 if (self == null)
                 {
                     return null;
