@@ -135,6 +135,7 @@ namespace DORLERIA.Shell.Model
             List<SharingParticipant> recipients = Participants.Participants.Where(p => p.UserName != security.UserName).ToList();
             ICollectionManagerEntry collection = context.Collections.OpenCollection(directory);
             bool isroot = collection != null && collection.PresentationPath.SequenceEqual(directory);
+            List<string> keywords = (Keywords ?? new List<string>()).Where(k => !string.IsNullOrWhiteSpace(k)).ToList();
 
             IPublicationManifestTemplate manifest = XmlManifestFactory.Create(Kind.ToString());
             manifest.SetPropertyText(nameof(DisplayName), DisplayName, false);
@@ -146,7 +147,7 @@ namespace DORLERIA.Shell.Model
             manifest.SetPropertyText(nameof(MessageIntent), MessageIntent, false);
             manifest.SetPropertyText("Author", security.UserName, false);
             manifest.SetPropertyText(nameof(PublicationIdentifier), pid, false);
-            manifest.SetPropertyText(nameof(Keywords), Keywords?.Count > 0 ? string.Join(" ", Keywords) : null, false);
+            manifest.SetPropertyText(nameof(Keywords), keywords.Count > 0 ? string.Join(" ", keywords) : null, false);
             if (Kind == ManifestKind.UserManifest)
             {
                 manifest.SetPropertyText("UPN", security.UserName, false);
@@ -200,7 +201,7 @@ namespace DORLERIA.Shell.Model
                 ContentRepositories = targets.Concat(publishers).Select(t => t.Location).ToList()
             };
             List<byte[]> anchors = new List<byte[]> { header.PublicationKey };
-            anchors.AddRange((Keywords ?? new List<string>()).Select(k => k.ToSHA256()));
+            anchors.AddRange(keywords.Select(k => k.ToSHA256()));
             List<PublicationResult> results = new List<PublicationResult>();
             foreach (IRepositoryLocator target in targets.Concat(publishers))
             {
