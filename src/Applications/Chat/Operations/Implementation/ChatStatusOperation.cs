@@ -1193,7 +1193,7 @@ namespace Applications.Chat.Operations.Implementation
                 Trace(true, $"M4811-04: session settings cleared.");
             }
 
-            var digidclient = DigidClientManager.GetEntry(Security.UserName!, Server.Protection, false);
+            var digidclient = DigidClientManager.GetEntry(Security.CommonName!, Server.Protection, false);
             if (digidclient != null)
             {
                 await digidclient.Reset();

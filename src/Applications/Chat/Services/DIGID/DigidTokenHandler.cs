@@ -58,7 +58,7 @@ namespace Applications.Chat.Services.DIGID
             await handshake.Authenticate(hsurl, code);
 
             // Obtain client-entry.
-            var username = handshake.RemoteIdentity.UserName;
+            var username = handshake.RemoteIdentity.CommonName;
 
             var clm = GetClientEntry(username);
 
