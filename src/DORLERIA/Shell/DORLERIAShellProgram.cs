@@ -28,7 +28,6 @@ namespace DORLERIA.Shell
         /// </summary>
         private static readonly string[] NotJoinedSettings =
         {
-            nameof(DORLERIAShellParameters.RepositoryURI),
             nameof(DORLERIAShellParameters.SecurityFile), nameof(DORLERIAShellParameters.SecurityPassword)
         };
 
@@ -112,6 +111,10 @@ namespace DORLERIA.Shell
             if (Parameters.ContainerLocation != null)
             {
                 _workspace = new DORLERIAWorkspace(Parameters.ContainerLocation);
+            }
+            if (Parameters.RepositoryURI != null)
+            {
+                Workspace.DefaultRepository = RepositoryManager.Lookup(Parameters.RepositoryURI);
             }
             if (Parameters.ServerClass != null)
             {
