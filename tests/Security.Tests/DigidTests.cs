@@ -48,12 +48,11 @@ namespace Security.Tests
             return auth.Headers.Location;
         }
 
-        private async Task<JToken> Status(string action, object command = null, string type = "DigidStatusResult", bool failed = false)
+        private async Task<JToken> Status(string action, object command = null, string type = "DigidStatusResult")
         {
             JObject body = command == null ? new JObject() : JObject.FromObject(command);
             body["Action"] = action;
-            JObject result = await _program.Post("ChatStatusCommand", body, failed);
-            return type == null ? result : ChatProgram.Item(result, type);
+            return ChatProgram.Item(await _program.Post("ChatStatusCommand", body), type);
         }
 
         [Fact]
