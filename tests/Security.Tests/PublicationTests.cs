@@ -45,13 +45,12 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Creates the user, logs in and mounts the inventory; gives the qualified user name.
+        /// Creates the user, logs in and mounts the inventory.
         /// </summary>
-        private static async Task<string> Login(ChatProgram program, string user)
+        private static async Task Login(ChatProgram program, string user)
         {
-            JObject created = await program.Post("ChatStatusCommand", new { Action = "pfx-create", UserName = user, Password = "pw" });
+            await program.Post("ChatStatusCommand", new { Action = "pfx-create", UserName = user, Password = "pw" });
             await program.Post("ChatStatusCommand", new { Action = "inventory-mount" });
-            return (string)Item(created, "SecurityStatusResult")["UserName"];
         }
 
         private static JObject Properties(string json)
@@ -102,7 +101,7 @@ namespace Security.Tests
             ChatProgram alice = new ChatProgram();
             await using (await bob.StartProcess(RepositoryURI))
             {
-                string bobname = await Login(bob, "bob");
+                await Login(bob, "bob");
                 await alice.Run(async () =>
                 {
                     await Login(alice, "alice");
@@ -112,7 +111,7 @@ namespace Security.Tests
                     await socket.SendAsync(System.Text.Encoding.UTF8.GetBytes(logs), WebSocketMessageType.Text, true, CancellationToken.None);
                     Assert.IsType<UILogResult>(await ChatServerTests.Receive(socket));
                     JObject send = JObject.FromObject(new { Action = "message-send", LogicalPath = "chat:message-drafts", DisplayName = "Hi", Content = "<p>hi</p>" });
-                    send["AccessControl"] = JObject.Parse("{\"$type\":\"Applications.Chat.Data.AccessControlCollection\",\"Entries\":[{\"$type\":\"Applications.Chat.Data.AccessControlEntry\",\"UserName\":\"" + bobname + "\",\"Permission\":\"recipient\"}]}");
+                    send["AccessControl"] = JObject.Parse("{\"$type\":\"Applications.Chat.Data.AccessControlCollection\",\"Entries\":[{\"$type\":\"Applications.Chat.Data.AccessControlEntry\",\"UserName\":\"bob\",\"Permission\":\"recipient\"}]}");
                     JToken written = Item(await alice.Post("ChatWriteCommand", send), "ChatWriteResult");
                     string pid = (string)written["PublicationIdentifier"];
                     Assert.StartsWith("urn:dorleria:", pid);

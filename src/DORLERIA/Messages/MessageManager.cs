@@ -36,9 +36,9 @@ namespace DORLERIA.Messages
         }
 
         /// <summary>
-        /// The messages received (one for each publication) and sent that match every filter,
-        /// sorted, and the page asked for; TotalCount counts them before paging. No Fetch reads
-        /// to the end.
+        /// The messages received (in the inboxes of the user's qualified and common name, one for
+        /// each publication) and sent that match every filter, sorted, and the page asked for;
+        /// TotalCount counts them before paging. No Fetch reads to the end.
         /// </summary>
         public async Task<MessageReadingResult> Read(MessageReadingParameters parameters)
         {
@@ -46,7 +46,10 @@ namespace DORLERIA.Messages
             List<MessageResult> messages = new List<MessageResult>();
             foreach (IRepositoryLocator locator in await PublicationManager.GetSearchRepositories(_workspace))
             {
-                messages.AddRange((await Query(locator, GetInboxAnchor(user))).Select(h => Convert(h, user)));
+                foreach (string name in new[] { user, _workspace.DefaultSecurity.CommonName }.Distinct())
+                {
+                    messages.AddRange((await Query(locator, GetInboxAnchor(name))).Select(h => Convert(h, user)));
+                }
             }
             messages = messages.GroupBy(m => m.PublicationIdentifier).Select(g => g.First()).ToList();
             PublicationManager manager = (PublicationManager)_workspace.GetService<IPublicationManager>();
