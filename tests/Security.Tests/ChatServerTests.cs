@@ -112,7 +112,7 @@ namespace Security.Tests
             Assert.Equal(7, ShellTests.RunMain("exit\n", "ServerClass=DORLERIAShellProgram", "ServerPort=1").rc);
         }
 
-        private static async Task<object> Receive(ClientWebSocket socket)
+        internal static async Task<object> Receive(ClientWebSocket socket)
         {
             MemoryStream message = new MemoryStream();
             byte[] buffer = new byte[4096];
