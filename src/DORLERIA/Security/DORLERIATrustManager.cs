@@ -1,4 +1,7 @@
+using Common;
 using DORLERIA.Manifest;
+using DORLERIA.Publications;
+using DORLERIA.Publications.Data;
 
 namespace DORLERIA.Security
 {
@@ -21,16 +24,30 @@ namespace DORLERIA.Security
             return GetType().Name;
         }
 
-        public Task<IManifestEntry> Lookup(string name, TrustRelation relation)
+        /// <summary>
+        /// The user's manifest as the user published it, <c>cfs:user:&lt;name&gt;</c>, opened from
+        /// the publication cache; null when nobody published one under the name.
+        /// </summary>
+        public async Task<IManifestEntry> Lookup(string name, TrustRelation relation)
         {
             lock (_entries)
             {
-                if (_entries.TryGetValue(name, out IManifestEntry entry))
+                if (_entries.TryGetValue(name, out IManifestEntry found))
                 {
-                    return Task.FromResult(entry);
+                    return found;
                 }
             }
-            throw new NotSupportedException("E5399-01: DORLERIATrustManager.Lookup not yet joined.");
+            PublicationStatusRecord record = await Collections.GetService<IPublicationManager>().Search("cfs:user:" + name);
+            if (record?.ContentKey == null)
+            {
+                return null;
+            }
+            IManifestEntry entry = await Collections.ManifestCache.GetEntry(new[] { "~", record.ContentKey.ToBase32() });
+            lock (_entries)
+            {
+                _entries[name] = entry;
+            }
+            return entry;
         }
 
         public void Invalidate(string name)

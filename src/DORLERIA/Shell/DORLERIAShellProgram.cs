@@ -12,6 +12,7 @@ using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Data;
 using DORLERIA.Shell.Model;
 using Security.Context;
+using Security.P4363;
 
 namespace DORLERIA.Shell
 {
@@ -29,7 +30,6 @@ namespace DORLERIA.Shell
         private static readonly string[] NotJoinedSettings =
         {
             nameof(DORLERIAShellParameters.CollectionURI), nameof(DORLERIAShellParameters.RepositoryURI),
-            nameof(DORLERIAShellParameters.SecurityFile), nameof(DORLERIAShellParameters.SecurityPassword),
             nameof(DORLERIAShellParameters.CollectionManagerClass),
             nameof(DORLERIAShellParameters.LogDestination), nameof(DORLERIAShellParameters.ProjectDirectory),
             nameof(DORLERIAShellParameters.EnableLibraryBuild),
@@ -98,6 +98,10 @@ namespace DORLERIA.Shell
             if (Parameters.ContainerLocation != null)
             {
                 _workspace = new DORLERIAWorkspace(Parameters.ContainerLocation);
+            }
+            if (Parameters.SecurityFile != null)
+            {
+                new UserLoginInstruction { UserName = Parameters.SecurityFile, Password = PasswordFactory.FromPlainText(Parameters.SecurityPassword) }.ExecuteAsync(this).GetAwaiter().GetResult();
             }
             if (Parameters.ServerClass != null)
             {
