@@ -1,6 +1,8 @@
 using Common;
+using DORLERIA.Changes;
 using DORLERIA.Collections.Data;
 using DORLERIA.FileSystems;
+using DORLERIA.Repositories;
 using DORLERIA.Security;
 using Security.Context;
 
@@ -14,13 +16,15 @@ namespace DORLERIA.Collections
     {
         private readonly DORLERIAWorkspace _workspace;
 
+        private IFileSystemReplication _replication;
+
         internal CollectionEntry(DORLERIAWorkspace workspace, MountTableRecord record, string container, IFileSystemReplication replication)
         {
             _workspace = workspace;
             Record = record;
             CollectionURI = record.CollectionURI;
             PresentationPath = PathBuilder.Parse(record.MountPath).ToArray();
-            Replication = replication;
+            _replication = replication;
             FS = new LocalFileSystemProjector(container, workspace, PresentationPath);
         }
 
@@ -40,7 +44,7 @@ namespace DORLERIA.Collections
 
         public IPublicationManifest Manifest => _workspace.ManifestCache.GetEntry(PresentationPath).Result.Manifest;
 
-        public IFileSystemReplication Replication { get; }
+        public IFileSystemReplication Replication => _replication;
 
         public IRepositoryLocator MasterRepository => Replication?.RepositoryBindings.FirstOrDefault();
 
@@ -62,6 +66,45 @@ namespace DORLERIA.Collections
         }
 
         public IFileSystemProjector FS { get; }
+
+        /// <summary>
+        /// Writes into the collection what its repositories have new. A collection mounted
+        /// before this start gets its replication from the record's repositories the first time
+        /// it is opened with a user. A repository out of reach leaves the collection as it is.
+        /// </summary>
+        internal void Pull()
+        {
+            if (_replication == null && Record.Repositories.Count > 0 && Security != null)
+            {
+                _replication = new CollectionReplication(CollectionURI, Record.Repositories.Select(RepositoryManager.Lookup), Security);
+            }
+            if (_replication is CollectionReplication replication)
+            {
+                try
+                {
+                    foreach (ChangeSet cset in replication.Pull().GetAwaiter().GetResult())
+                    {
+                        FS.IO.Write(cset, replication);
+                    }
+                }
+                catch (Exception x) when (x is HttpRequestException || x is ApplicationException)
+                {
+                    Log.CreateWarning().WithHeader("W5318-03: collection {0} was not pulled from {1}: {2}", CollectionURI, replication.MasterRepository.Location, x.Message).Submit();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sends a change written to the collection to its repositories, unless it came from
+        /// them.
+        /// </summary>
+        internal void Push(ChangeSet cset, object origin)
+        {
+            if (_replication is CollectionReplication replication && origin != replication)
+            {
+                replication.Push(cset).GetAwaiter().GetResult();
+            }
+        }
 
         public override string ToString()
         {

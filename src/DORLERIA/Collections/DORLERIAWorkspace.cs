@@ -109,6 +109,14 @@ namespace DORLERIA.Collections
 
         public event EventHandler<NamespaceEventArgs> CollectionChanged;
 
+        /// <summary>
+        /// A change written to the collection presented at the path goes on to its repositories.
+        /// </summary>
+        internal void OnCollectionWritten(string[] path, ChangeSet cset, object origin)
+        {
+            Entries.FirstOrDefault(e => e.PresentationPath.SequenceEqual(path))?.Push(cset, origin);
+        }
+
         internal void OnCollectionChanged(NamespaceEventArgs args)
         {
             Trace(Verbose, "M5323-03: workspace " + args.Code + " " + (args.Path?.ToRootedPath() ?? string.Empty), args.ChangeSet?.ToXml());
@@ -152,6 +160,7 @@ namespace DORLERIA.Collections
             {
                 throw new FileNotFoundException("E5323-04: no collection holds " + names.ToRootedPath().Quote() + ".");
             }
+            result?.Pull();
             return result;
         }
 

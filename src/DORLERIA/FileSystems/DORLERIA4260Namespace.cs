@@ -8,7 +8,8 @@ namespace DORLERIA.FileSystems
 {
     /// <summary>
     /// A folder on the local disk as a namespace. With an owner, each write and delete is told
-    /// to the workspace, its paths prefixed by where the folder is presented there.
+    /// to the workspace, its paths prefixed by where the folder is presented there, and a write
+    /// goes on to the collection's repositories unless it came from them.
     /// </summary>
     public class DORLERIA4260Namespace : INamespaceIO
     {
@@ -98,6 +99,7 @@ namespace DORLERIA.FileSystems
             WriteElements(ContainerFile, cset.Elements);
             cset.ChangeTime = DateTime.UtcNow;
             _owner?.OnCollectionChanged(new NamespaceEventArgs { ChangeSet = cset.PrependPath(_presentationPath), Code = "write" });
+            _owner?.OnCollectionWritten(_presentationPath, cset, origin);
             return cset;
         }
 

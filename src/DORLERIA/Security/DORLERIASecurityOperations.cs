@@ -1,3 +1,6 @@
+using Common;
+using DORLERIA.Repositories;
+using DORLERIA.Repositories.Data;
 using Security.Context;
 
 namespace DORLERIA.Security
@@ -9,9 +12,13 @@ namespace DORLERIA.Security
         /// the user's home repository. A collection the repository does not know throws
         /// FileNotFoundException.
         /// </summary>
-        public static Task<ICollectionSecurity> AcquireCollectionSecurity(this ISecurityContext security, string colluri, IRepositoryLocator repository, bool share = false)
+        public static async Task<ICollectionSecurity> AcquireCollectionSecurity(this ISecurityContext security, string colluri, IRepositoryLocator repository, bool share = false)
         {
-            throw new NotSupportedException("E5399-01: DORLERIASecurityOperations.AcquireCollectionSecurity not yet joined.");
+            repository = repository ?? security?.GetRepositoryURIs().Select(RepositoryManager.Lookup).FirstOrDefault(r => r != null)
+                ?? throw new ArgumentException("E5366-02: collection " + colluri + " needs a repository.");
+            CollectionRecord record = await new CollectionReplication(colluri, new[] { repository }, security).ReadRecord()
+                ?? throw new FileNotFoundException("E5366-03: collection " + colluri + " is not in repository " + repository.Location.Quote() + ".");
+            return new CollectionSecurity { CollectionURI = record.CollectionURI, Owner = record.Owner, RepositoryURI = repository.Location };
         }
     }
 }

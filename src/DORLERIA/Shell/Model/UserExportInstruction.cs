@@ -1,4 +1,9 @@
+using DORLERIA.Repositories;
+using DORLERIA.Security;
+using DORLERIA.Security.Data;
 using DORLERIA.Shell.Abstract;
+using Security.Context;
+using Security.P4363;
 
 namespace DORLERIA.Shell.Model
 {
@@ -18,9 +23,14 @@ namespace DORLERIA.Shell.Model
 
         public string Location;
 
-        public override Task ExecuteAsync(IInstructionContext context)
+        public override async Task ExecuteAsync(IInstructionContext context)
         {
-            throw new NotSupportedException("E5399-01: UserExportInstruction.ExecuteAsync not yet joined.");
+            ISecurityContext security = context.GetSecurity(UserName, true);
+            UserName = security.UserName;
+            byte[] content = await ((ISecurityTransfer)context.Protection).Export(security, new SecurityExportParameters { UserName = UserName, Password = PasswordFactory.FromPlainText(Password) });
+            IRepositoryLocator repository = Repository ?? context.GetRepository(null, true);
+            TransferCode = await RepositoryTransfer.Upload(repository, security, content);
+            Location = repository.Location;
         }
     }
 }

@@ -1,5 +1,9 @@
+using DORLERIA.Repositories;
+using DORLERIA.Security.Data;
 using DORLERIA.Shell.Abstract;
 using Security.Context;
+using Security.Interfaces.Passwords;
+using Security.P4363;
 
 namespace DORLERIA.Shell.Model
 {
@@ -19,9 +23,19 @@ namespace DORLERIA.Shell.Model
 
         public ISecurityContext Credential;
 
-        public override Task ExecuteAsync(IInstructionContext context)
+        /// <summary>
+        /// The credential is kept in the credential directory under its common name and the
+        /// same password, as UserCreate keeps one.
+        /// </summary>
+        public override async Task ExecuteAsync(IInstructionContext context)
         {
-            throw new NotSupportedException("E5399-01: UserImportInstruction.ExecuteAsync not yet joined.");
+            IRepositoryLocator repository = Repository ?? context.GetRepository(null, true);
+            byte[] content = await RepositoryTransfer.Download(repository, TransferCode);
+            IPasswordHandle password = PasswordFactory.FromPlainText(Password);
+            ISecurityContext credential = context.Protection.OpenCredential(new CredentialParameters { Pkcs12Content = content, Password = password });
+            context.Protection.Save(credential, new CredentialParameters { Name = credential.CommonName, Password = password });
+            Credential = context.Certificates.RegisterContext(credential);
+            UserName = credential.UserName;
         }
     }
 }
