@@ -143,6 +143,8 @@ namespace DORLERIA.Publications
         /// <summary>
         /// The user's own record of the publication, else what the repositories searched hold
         /// under its key: the header and the reports, oldest first. Null when none has it.
+        /// <c>cfs:user:&lt;name&gt;</c> finds the newest user manifest the user of the name
+        /// (qualified or common) published.
         /// </summary>
         public async Task<PublicationStatusRecord> Search(string uri)
         {
@@ -161,7 +163,8 @@ namespace DORLERIA.Publications
                     byte[] key = uri.ToSHA256();
                     PublicationManifestHeader header = (await locator.QueryAll(_workspace.DefaultSecurity, key, HeaderContentType))
                         .Select(a => CUBE4265Factory.GetSerializer().DeserializeFromBuffer<PublicationManifestHeader>(a.Content))
-                        .FirstOrDefault(h => h.PublicationIdentifier == uri);
+                        .FirstOrDefault(h => h.PublicationIdentifier == uri || h.Kind == nameof(ManifestKind.UserManifest)
+                            && (uri == "cfs:user:" + h.Author || uri == "cfs:user:" + h.Author?.Split('/')[0]));
                     if (header == null)
                     {
                         continue;

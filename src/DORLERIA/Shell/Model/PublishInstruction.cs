@@ -119,8 +119,9 @@ namespace DORLERIA.Shell.Model
         /// <summary>
         /// Publishes the manifest (the identifier the folder's manifest has, else a new one), the
         /// main content and the files included, under the publication key and the keywords; a
-        /// message also under its recipients' inboxes, for them and the author alone. The
-        /// folder's manifest then lists the publications.
+        /// message also under its recipients' inboxes, for them and the author alone; a user
+        /// manifest also under <c>cfs:user:&lt;name&gt;</c>, qualified and common. The folder's
+        /// manifest then lists the publications.
         /// </summary>
         public override async Task ExecuteAsync(IInstructionContext context)
         {
@@ -201,6 +202,11 @@ namespace DORLERIA.Shell.Model
             };
             List<byte[]> anchors = new List<byte[]> { header.PublicationKey };
             anchors.AddRange((Keywords ?? new List<string>()).Select(k => k.ToSHA256()));
+            if (Kind == ManifestKind.UserManifest)
+            {
+                anchors.Add(("cfs:user:" + security.UserName).ToSHA256());
+                anchors.Add(("cfs:user:" + security.CommonName).ToSHA256());
+            }
             List<PublicationResult> results = new List<PublicationResult>();
             foreach (IRepositoryLocator target in targets.Concat(publishers))
             {
