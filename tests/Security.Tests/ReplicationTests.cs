@@ -5,6 +5,7 @@ using Common;
 using CubeRepository;
 using DORLERIA;
 using DORLERIA.Changes;
+using DORLERIA.Collections;
 using DORLERIA.Configuration;
 using DORLERIA.Manifest;
 using DORLERIA.Repositories;
@@ -48,7 +49,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public async Task SharedCollectionReachesTheSecondProgramAndSoDoLaterChanges()
+        public async Task SharedCollectionLaterChangesAndThePublishedUserReachTheSecondProgram()
         {
             ChatProgram alice = new ChatProgram(), bob = new ChatProgram();
             await alice.Run(async () =>
@@ -69,12 +70,23 @@ namespace Security.Tests
                     {
                         Assert.False((bool)ChatProgram.Item(await bob.Post("MountCommand", new { Action = action, CollectionURI = "cfs:collection:NOBODY" }), "MountResult")["IsAvailable"]);
                     }
+                    Assert.Equal(1, (int)ChatProgram.Item(await bob.Post("ChatManifestCommand", new { Action = "collection-status", CollectionURI = uri }), "CollectionStatus")["State"]);
                     Assert.True((bool)ChatProgram.Item(await bob.Post("MountCommand", new { Action = "mount", CollectionURI = uri, MountPath = "/shared/team" }), "MountResult")["IsMounted"]);
                     Assert.Equal(5, await FileSize(bob, "/shared/team/a.txt"));
                     Assert.Equal("hello", await new HttpClient().GetStringAsync(bob.Location + "shared/team/a.txt"));
 
                     await alice.Post("ChatWriteCommand", new { LogicalPath = "/shared/team/a.txt", Content = "changed" });
                     Assert.Equal(7, await FileSize(bob, "/shared/team/a.txt"));
+
+                    // The user alice published is what bob's lookups of her name find.
+                    await alice.Post("ChatStatusCommand", new { Action = "inventory-mount" });
+                    await alice.Post("ChatStatusCommand", new { Action = "profile-publish", Properties = JObject.Parse("{'$type':'Applications.Chat.Data.PublicationProperties','DisplayName':'Alice A.'}") });
+                    foreach (string action in new[] { "contact-lookup", "contact-record" })
+                    {
+                        JToken contact = ChatProgram.Item(await bob.Post("ChatManifestCommand", new { Action = action, LogicalPath = "alice" }), "ContactRecord");
+                        Assert.Equal(("Alice A.", "UserManifest", true), ((string)contact["DisplayName"], (string)contact["Kind"], (bool)contact["IsManifestAvailable"]));
+                    }
+                    Assert.Equal("Alice A.", (string)ChatProgram.Item(await bob.Post("ChatStatusCommand", new { Action = "uri-info", URI = "alice" }), "UriInfoResult")["Title"]);
                 }
             }, RepositorySetting);
         }
@@ -151,6 +163,10 @@ namespace Security.Tests
             Assert.Empty(await reader.Pull());
             await writer.Push(TextSet("b.txt", "3"));
             Assert.Equal(new[] { "3" }, Texts(await reader.Pull()));
+
+            // Nobody published a user of this name.
+            using DORLERIAWorkspace workspace = new DORLERIAWorkspace(_dir + "/ws") { DefaultRepository = locator };
+            Assert.Null(await workspace.Trust.Lookup("nobody", TrustRelation.User));
         }
     }
 }
