@@ -12,6 +12,7 @@ using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Data;
 using DORLERIA.Shell.Model;
 using Security.Context;
+using Security.P4363;
 
 namespace DORLERIA.Shell
 {
@@ -28,7 +29,6 @@ namespace DORLERIA.Shell
         /// </summary>
         private static readonly string[] NotJoinedSettings =
         {
-            nameof(DORLERIAShellParameters.SecurityFile), nameof(DORLERIAShellParameters.SecurityPassword)
         };
 
         /// <summary>
@@ -115,6 +115,10 @@ namespace DORLERIA.Shell
             if (Parameters.RepositoryURI != null)
             {
                 Workspace.DefaultRepository = RepositoryManager.Lookup(Parameters.RepositoryURI);
+            }
+            if (Parameters.SecurityFile != null)
+            {
+                new UserLoginInstruction { UserName = Parameters.SecurityFile, Password = PasswordFactory.FromPlainText(Parameters.SecurityPassword) }.ExecuteAsync(this).GetAwaiter().GetResult();
             }
             if (Parameters.ServerClass != null)
             {
