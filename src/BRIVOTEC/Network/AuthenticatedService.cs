@@ -25,7 +25,14 @@ namespace BRIVOTEC.Network
         /// </summary>
         public void Send(Message message)
         {
-            throw new NotSupportedException("E5399-01: AuthenticatedService.Send not yet joined.");
+            if (message is RelayMessage relay && !relay.IsRequest && relay.Body is RelayMessage.ResponseBody body)
+            {
+                body.Arm(() => Adapter.Send(relay));
+            }
+            else
+            {
+                Adapter.Send(message);
+            }
         }
 
         /// <summary>
@@ -37,9 +44,19 @@ namespace BRIVOTEC.Network
             return false;
         }
 
+        /// <summary>
+        /// Requests arrive here on a pool thread.
+        /// </summary>
         private void OnMessageReceived(Message message)
         {
-            throw new NotSupportedException("E5399-01: AuthenticatedService.OnMessageReceived not yet joined.");
+            if (message is RelayMessage relay && relay.IsRequest)
+            {
+                OnRelayRequestReceived(relay);
+            }
+            else
+            {
+                Warning(true, "W5374-24: message [" + message + "] from " + message.Sender + " was not taken by [" + this + "].");
+            }
         }
 
         protected override void Dispose(bool disposing)

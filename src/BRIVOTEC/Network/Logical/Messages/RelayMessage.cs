@@ -12,7 +12,8 @@ public class RelayMessage
 
 	/// <summary>
 	/// The response to a request: addressed back to its sender, with the request's timestamp and
-	/// an empty body for the service to write.
+	/// an empty body for the service to write; the body's first Flush sends the response once
+	/// the service has armed it.
 	/// </summary>
 	public static RelayMessage CreateResponse(RelayMessage request)
 		{
@@ -22,7 +23,26 @@ public class RelayMessage
 			Recipient = request.Sender,
 			Timestamp = request.Timestamp,
 			IsRequest = false,
-			Body = new MemoryStream(),
+			Body = new ResponseBody(),
 			};
+		}
+
+	/// <summary>
+	/// A response body: its first Flush after Arm runs the send.
+	/// </summary>
+	public class ResponseBody
+		: MemoryStream
+		{
+		private Action _send;
+
+		public void Arm(Action send)
+			{
+			_send = send;
+			}
+
+		public override void Flush()
+			{
+			Interlocked.Exchange(ref _send, null)?.Invoke();
+			}
 		}
 	}
