@@ -1,4 +1,7 @@
+using System.Security.Cryptography.Pkcs;
+using System.Text;
 using DORLERIA.Publications.Data;
+using Newtonsoft.Json;
 using Security.Context;
 
 namespace DORLERIA.Security.Groups
@@ -35,6 +38,19 @@ namespace DORLERIA.Security.Groups
             return this;
         }
 
-        public byte[] EncodedCertificate => throw new NotSupportedException("E5399-01: GroupCertificateFactory.EncodedCertificate not yet joined.");
+        /// <summary>
+        /// The group and its members with their roles (JSON), signed by the signer as CMS signed
+        /// data that carries the signer's certificate.
+        /// </summary>
+        public byte[] EncodedCertificate
+        {
+            get
+            {
+                byte[] content = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { Group, Members = _members.ToDictionary(m => m.Key, m => m.Value.ToString()) }));
+                SignedCms cms = new SignedCms(new ContentInfo(content));
+                cms.ComputeSignature(new CmsSigner(_signer.GetX509Certificate2(true)));
+                return cms.Encode();
+            }
+        }
     }
 }
