@@ -31,7 +31,10 @@ namespace MIBEVIA.Network.Client
         public ICredential Credential => _credential.Value;
         public Exception Error => (State as Failed)?.Error;
         public int ID { get; }
-        public bool IsConnecting => State is Connecting;
+        /// <summary>
+        /// A proxy is made with its connect already queued, so Initial counts as connecting.
+        /// </summary>
+        public bool IsConnecting => State is Connecting || State is Initial;
         /// <summary>
         /// Kind is a flag set, so a service may be both minter and validator.
         /// </summary>
@@ -185,14 +188,16 @@ namespace MIBEVIA.Network.Client
             {
             if (State is Connecting)
                 {
-                // Status is stored before entering Connected so the credential read on entering
-                // that state sees it.
+                // Status is stored, and the credential taken anew from it, before entering
+                // Connected so the credential read on entering that state sees it.
                 LastStatus = e.Response;
+                InvalidateCredential();
                 SetState(new Connected());
                 }
             else if (State is Refreshing)
                 {
                 LastStatus = e.Response;
+                InvalidateCredential();
                 SetState(new Connected());
                 }
             else
