@@ -4,12 +4,86 @@ using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Logical.Messages;
 using BRIVOTEC.Network.Sockets;
+using CubeRepository;
+using MIBEVIA.Configuration;
+using MIBEVIA.Converters;
+using MIBEVIA.Data;
+using MIBEVIA.Messages;
+using MIBEVIA.Network;
+using MIBEVIA.Schemes;
+using MIBEVIA.Security;
+using MibeviaHost;
 using Xunit;
 
 namespace Security.Tests
 {
-    public class MibeviaNetworkTests
+    /// <summary>
+    /// The repository stand-in and the MIBEVIA host, started once for the tests that use them.
+    /// </summary>
+    public sealed class MibeviaHostFixture : IAsyncLifetime
     {
+        private readonly Dictionary<string, MIBEVIA.Security.ICredential> _credentials = new Dictionary<string, MIBEVIA.Security.ICredential>();
+
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "mibevia-" + Guid.NewGuid().ToString("N"));
+
+        public CubeRepositoryServer Repository { get; private set; }
+
+        public SchemeHost Host { get; private set; }
+
+        public string SchemeURI => Host.Settings.SchemeURI;
+
+        public async Task InitializeAsync()
+        {
+            Repository = new CubeRepositoryServer("http://127.0.0.1:" + ShellTests.FreePort() + "/", "Local", null).Start();
+            var port = ShellTests.FreePort().ToString();
+            Host = new SchemeHost(new VxConfigurationParameters
+            {
+                SchemeURI = "http://127.0.0.1:" + ShellTests.FreePort() + "/",
+                CoinRepository = Repository.Url,
+                NetworkIPBinding = "127.0.0.1",
+                NetworkPort = port,
+                NetworkPortals = "cubenet:127.0.0.1:" + port,
+                NetworkServiceName = "MIBEVIA",
+                NetworkName = "MIBEVIA",
+                HostDirectory = Path.Combine(Folder, "host"),
+                AccountLabel = "issuer",
+            });
+            await Host.Start();
+        }
+
+        /// <summary>
+        /// A wallet's account on a client node of its own, its blocks in the fixture's folder.
+        /// </summary>
+        public async Task<HostAccount> OpenAccount(string name, VxClientNode client)
+        {
+            var account = new HostAccount(client.GetSchemeService(), Path.Combine(Folder, name + ".vxb"))
+            {
+                Credential = _credentials.TryGetValue(name, out var credential) ? credential
+                    : _credentials[name] = X509Credential.OpenCertificate(TestCertificates.Create("CN=" + name)),
+                Label = "main",
+            };
+            await account.Open();
+            return account;
+        }
+
+        public Task DisposeAsync()
+        {
+            Host.Dispose();
+            Repository.Dispose();
+            Directory.Delete(Folder, true);
+            return Task.CompletedTask;
+        }
+    }
+
+    public class MibeviaNetworkTests : IClassFixture<MibeviaHostFixture>
+    {
+        private readonly MibeviaHostFixture _fixture;
+
+        public MibeviaNetworkTests(MibeviaHostFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
         /// <summary>
         /// Answers a request with its body upper-cased, as a service node does: the response is
         /// sent first and goes when its body is flushed.
@@ -72,6 +146,66 @@ namespace Security.Tests
             service.Dispose();
             var error = await Assert.ThrowsAsync<ApplicationException>(() => caller.Call(found, "again"));
             Assert.StartsWith("E5374-06:", error.Message);
+        }
+
+        [Fact]
+        public async Task HostRegistersItsNodesThatAnswerAClient()
+        {
+            // Both nodes and the authority are in the scheme's directory; the minter found its
+            // group membership certificate in the repository.
+            var directory = await new HttpClient().GetStringAsync(_fixture.SchemeURI + "services.xml");
+            Assert.Equal(3, directory.Split("<Certificate ").Length - 1);
+            Assert.NotNull(_fixture.Host.Minter.Service.Consensus);
+
+            using var client = await VxClientFactory.CreateClient(new SchemeManager(_fixture.SchemeURI));
+            var status = await client.GetBindingStatus();
+            Assert.Equal((true, 1, 1), (status.IsAvailable, status.NumberOfMinters, status.NumberOfValidators));
+        }
+
+        [Fact]
+        public async Task IssuedCoinIsReceivedByAWallet()
+        {
+            var before = _fixture.Host.Issuer.Balance.Where(a => a.Unit == "CHF").Sum(a => (decimal)a.Numerator / a.Denominator);
+            var uri = await _fixture.Host.Transfer("25", "CHF", "gift");
+            Assert.StartsWith(_fixture.SchemeURI + "?coin=", uri);
+            Assert.Contains("CHF " + (before - 25).ToString("0.0000"), _fixture.Host.Balance);
+
+            using var client = await VxClientFactory.CreateClient(new SchemeManager(_fixture.SchemeURI));
+            using (var wallet = await _fixture.OpenAccount("carol", client))
+            {
+                var received = await wallet.Receive(TransferDecoder.TryDecodeTransferMessage(Encoding.ASCII.GetBytes(uri)));
+                Assert.Equal("gift", received.References.Single().TextContent);
+                Assert.Equal("CHF 25.0000", wallet.Balance.ToAmountString());
+            }
+            // The account reads its blocks back.
+            using (var wallet = await _fixture.OpenAccount("carol", client))
+            {
+                Assert.Equal(("CHF 25.0000", 1L), (wallet.Balance.ToAmountString(), wallet.Sequence));
+            }
+        }
+
+        [Fact]
+        public async Task NodesRefuseBadSignaturesDoubleSpendsAndOverdrafts()
+        {
+            using var client = await VxClientFactory.CreateClient(new SchemeManager(_fixture.SchemeURI));
+            using var wallet = await _fixture.OpenAccount("dave", client);
+            var uri = Encoding.ASCII.GetBytes(await _fixture.Host.Transfer("10", "EUR"));
+            await wallet.Receive(TransferDecoder.TryDecodeTransferMessage(uri));
+
+            // The validator: more than the balance, and a block whose account signature does not verify.
+            var overdraft = await Assert.ThrowsAnyAsync<Exception>(() => wallet.Transfer(AmountConverter.ParseWithUnit("EUR", "11")));
+            Assert.Contains("E2054-17", overdraft.ToString());
+            var blocks = wallet.GetBlocks().Select(b => b.Block).ToList();
+            var signature = blocks.Last().Signatures.First(s => s.Kind == SignatureKind.Account);
+            signature.VerifyData = signature.VerifyData.Select(b => (byte)~b).ToArray();
+            var validator = (await client.GetSchemeService().SelectValidators()).Single();
+            var forged = await Assert.ThrowsAsync<ApplicationException>(() => validator.Validate(new ValidationRequest { Blocks = blocks }));
+            Assert.Contains("E5064", forged.ToString());
+
+            // The minter: the coin once received is spent.
+            var twice = await Assert.ThrowsAnyAsync<Exception>(() => wallet.Receive(TransferDecoder.TryDecodeTransferMessage(uri)));
+            Assert.Contains("E5077-10", twice.ToString());
+            Assert.Equal("EUR 10.0000", wallet.Balance.ToAmountString());
         }
     }
 }
