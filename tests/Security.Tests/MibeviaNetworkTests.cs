@@ -136,7 +136,14 @@ namespace Security.Tests
             var service = new UpperService(one);
             new ServicePublisher(service, "upper").Start();
             using var caller = new Caller(two);
-            var found = (await caller.Find("upper")).Endpoints.Single().ServiceAddress;
+            // The publication reaches the portal on its own connection, a moment after the call.
+            var endpoints = (await caller.Find("upper")).Endpoints;
+            for (int i = 0; i < 100 && !endpoints.Any(); i++)
+            {
+                await Task.Delay(50);
+                endpoints = (await caller.Find("upper")).Endpoints;
+            }
+            var found = endpoints.Single().ServiceAddress;
             Assert.Equal(service.ServiceAddress, found);
             Assert.Empty((await caller.Find("nobody")).Endpoints);
 
