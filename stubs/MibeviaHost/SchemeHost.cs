@@ -76,6 +76,11 @@ namespace MibeviaHost
             _disposals.Add(Minter);
             await Minter.Start();
             await Minter.BindToNetwork();
+            // The nodes' publications reach the portal on their own connections.
+            for (int i = 0; i < 200 && (await portal.Lookup(Settings.NetworkServiceName)).Length < 2; i++)
+            {
+                await Task.Delay(50);
+            }
 
             var client = await VxClientFactory.CreateClient(new SchemeManager(schemeuri));
             _disposals.Add(client);
