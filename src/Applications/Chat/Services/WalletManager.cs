@@ -257,10 +257,7 @@ namespace Applications.Chat.Services
         public async Task ExportAccount(string accounturi, Stream destination)
         {
             var account = await this.LookupAccountEntry(accounturi).Account;
-            using (XmlWriter w = XmlWriter.Create(destination, new XmlWriterSettings { OmitXmlDeclaration = true, Indent = true }))
-            {
-                account.Document.CopyTo(w);
-            }
+            await account.Export(destination);
         }
 
         public async Task<AccountHistoryCollection> ReadAccountHistory(string accounturi, WalletHistoryParameters parameters)
@@ -868,18 +865,18 @@ namespace Applications.Chat.Services
 
         async Task<ReceiveDecodeResult> TryDecode(SchemeEntry entry, object transfer)
         {
-            // A scheme whose acquisition fails throws here, outside the catch, and so fails the
-            // whole selection rather than one decode.
-            var scheme = await entry.Scheme;
+            // A scheme whose acquisition fails counts as one that cannot decode, so an unreachable
+            // scheme does not fail the whole selection.
             ReceiveDecodeResult result;
             try
             {
+                var scheme = await entry.Scheme;
                 result = await scheme.TryDecodeReceive(transfer);
             }
             catch (Exception error)
             {
                 error = error.PruneToSignificant();
-                this.Warning(true, "M5089-15: VX scheme " + scheme.SchemeURI.Quote() + " failed to decode transfer: " + error.Message, error);
+                this.Warning(true, "M5089-15: VX scheme " + entry.SchemeURI.Quote() + " failed to decode transfer: " + error.Message, error);
                 result = new ReceiveDecodeResult();
                 result.Error = error;
             }

@@ -302,7 +302,7 @@ namespace Applications.Chat.Services.Wallet {
             try {
                 handle = await this.OpenDocument();
                 this.Document.WriteParameters(new WalletAccountParameters { Scheme = this.Scheme.SchemeURI,
-                    Label = this.Parameters.AccountLabel, Owner = this.Owner.UserName });
+                    Label = this.Parameters.AccountLabel, Owner = this.Owner.UserName, Unit = this.VoucherUnit });
                 await this.RegistrationWrite();
             } finally { await this.CloseDocument(handle); }
         }
@@ -457,7 +457,7 @@ namespace Applications.Chat.Services.Wallet {
         private void DispatchQuery<E>(E e, Func<E, Task> handler) where E : WaitableEvent {
             bool queued = false; Exception error = null;
             try {
-                if (this.State is Loading) this._statuswaiters.Enqueue(e);
+                if (this.State is Loading) queued = this._statuswaiters.Enqueue(e);
                 else if (this.State is Ready || this.State is Working) {
                     handler(e).ContinueWith(t => e.Complete(t.Exception));
                     queued = true;
@@ -491,7 +491,7 @@ namespace Applications.Chat.Services.Wallet {
         private void ProcessInquireCoin(InquireCoinEvent e) {
             bool queued = false; Exception error = null;
             try {
-                if (this.State is Loading) this._statuswaiters.Enqueue(e);
+                if (this.State is Loading) queued = this._statuswaiters.Enqueue(e);
                 else if (this.State is Ready || this.State is Working) {
                     Task.Factory.StartNew(() => this.ReadCoinWork(e));
                     queued = true;
@@ -506,7 +506,12 @@ namespace Applications.Chat.Services.Wallet {
         }
 
         private void ProcessExport(ExportEvent e) {
-            throw new NotSupportedException();
+            this.DispatchTransaction(e, (ExportEvent u) => {
+                using (XmlWriter w = XmlWriter.Create(u.Destination, new XmlWriterSettings { OmitXmlDeclaration = true, Indent = true })) {
+                    this.Document.CopyTo(w);
+                }
+                return Task.FromResult(0);
+            });
         }
 
         /// <summary>
@@ -523,8 +528,13 @@ namespace Applications.Chat.Services.Wallet {
             }
         }
 
+        /// <summary>
+        /// Without an error the parked events are queued again, so each runs in the new state;
+        /// with one they fail with it.
+        /// </summary>
         private void CompleteStatusWaiters(Exception error = null) {
-            this._statuswaiters.Complete(error, e => { }
+            if (error == null) this._statuswaiters.Requeue(e => this.QueueEvent(e));
+            else this._statuswaiters.Complete(error, e => { }
             );
         }
 
@@ -548,7 +558,7 @@ namespace Applications.Chat.Services.Wallet {
                 if (document.NamespaceURI == this.Scheme.SchemeURI) { // CHAT-XHE, not adf-wallet.
                     await this.LoadHistoryElement(document);
                 } else {
-                    if (document.NamespaceURI == "urn:bralera.com:adf4591") {
+                    if (document.NamespaceURI == AccountXmlDocument.AdfNamespaceURI) {
                         try {
                             WalletElement element = WalletXmlSerializer.Deserialize(document);
                             await this.LoadWalletElement(element, document);

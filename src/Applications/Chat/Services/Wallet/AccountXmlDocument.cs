@@ -419,6 +419,7 @@ namespace Applications.Chat.Services.Wallet
 				writer.WriteAttributeString("Label", p.Label);
 				writer.WriteAttributeString("Owner", p.Owner);
 				writer.WriteAttributeString("Scheme", p.Scheme);
+				if (p.Unit != null) writer.WriteAttributeString("Unit", p.Unit);
 				writer.WriteEndElement();
 			}
 			Content.Flush();

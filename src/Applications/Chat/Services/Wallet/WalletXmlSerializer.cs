@@ -33,7 +33,7 @@ internal static class WalletXmlSerializer
     private static System.Xml.XmlElement CreateWalletElement(string name)
     {
         var document = new System.Xml.XmlDocument();
-        return document.CreateElement(name, "urn:walletsvc.example:adf4591");
+        return document.CreateElement(name, AccountXmlDocument.AdfNamespaceURI);
     }
 
     /// <summary>

@@ -21,7 +21,7 @@ namespace Applications.Chat.Services.Wallet.Test
 	public class TestScheme: Scheme, ITS4590Minter
 	{
 		public const string DefaultSchemeURI = "testscheme.local";
-		public const string StoragePath = "c:\\temp\\testscheme";
+		public static readonly string StoragePath = Path.Combine(Path.GetTempPath(), "testscheme");
 
 		private readonly Lazy<IFileSystemProjector>   _projector;
         private readonly Lazy<TestSchemeRepository>    _repository;
