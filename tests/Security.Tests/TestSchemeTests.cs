@@ -127,7 +127,7 @@ namespace Security.Tests
             TestSchemeRepository repository = new TestSchemeRepository(folder);
             TS4590MintResult minted = await repository.Mint(new TS4590MintParameters
             {
-                AccountURI = "ts4590:alice",
+                AccountURI = "ts4590:Ann Lee",
                 Amount = new VoucherAmount { AmountText = "12.50", Unit = "EUR" }
             });
             Assert.Matches("^[0-9]{6}$", minted.Coin);

@@ -309,8 +309,7 @@ namespace Applications.Chat.Services.Wallet.Test
 
             using (var writer = new StreamWriter(HistoryFilePath, true))
             {
-                // Six space-separated fields; a value containing a space breaks ParseRecord's
-                // six-token check.
+                // Six space-separated fields; only the account URI may contain a space.
                 writer.WriteLine(new[] { record.ID.ToString(), record.Coin, record.Kind.ToString(), record.AccountURI, record.Unit, record.AmountText }.ToSeparatorList(" "));
             }
         }
@@ -349,8 +348,9 @@ namespace Applications.Chat.Services.Wallet.Test
 		{
 			var tokens = line.Split(' ');
 
-			// Every line must hold exactly six space-separated tokens, otherwise the load fails.
-			Check(tokens.Length == 6);
+			// Every line holds at least six space-separated tokens; the account URI, which may hold
+			// blanks (a common name), takes all but the first three and the last two.
+			Check(tokens.Length >= 6);
 
 			var record = new HistoryRecord();
 
@@ -358,9 +358,9 @@ namespace Applications.Chat.Services.Wallet.Test
 			record.Coin = tokens[1];
 			// An unknown kind leaves Unspecified, which HistoryApply ignores.
 			Enum.TryParse(tokens[2], out record.Kind);
-			record.AccountURI = tokens[3];
-			record.Unit = tokens[4];
-			record.AmountText = tokens[5];
+			record.AccountURI = String.Join(" ", tokens[3..^2]);
+			record.Unit = tokens[^2];
+			record.AmountText = tokens[^1];
 
 			return record;
 		}
