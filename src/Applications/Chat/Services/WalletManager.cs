@@ -216,7 +216,7 @@ namespace Applications.Chat.Services
         {
             var collection = new VoucherSchemeInfoCollection();
             var mibevia = new VoucherSchemeInfo();
-            mibevia.SchemeURI = "https://vouchers.example/";
+            mibevia.SchemeURI = WalletFactory.MibeViaScheme;
             mibevia.SchemeRID = Wallet.VX.MibeViaScheme.DefaultSchemeRID;
             collection.Schemes = new[] { mibevia }.ToList();
             return Task.FromResult(collection);

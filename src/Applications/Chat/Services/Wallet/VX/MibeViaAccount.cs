@@ -416,7 +416,9 @@ namespace Applications.Chat.Services.Wallet.VX
             // A missing amount is rejected before anything else is parsed.
             var vaamount = parameters.Amount ?? throw new ArgumentException("E5069-18: voucher amount parameter required.");
 
-            vxamount = AmountConverter.ParseWithUnit(vaamount.Unit, vaamount.AmountText);
+            // The amount goes as plain invariant digits: the "N" text's thousands separator would
+            // end the number at the comma.
+            vxamount = AmountConverter.ParseWithUnit(vaamount.Unit, VoucherAmountOperations.ToDecimal(vaamount).ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             // Blank arguments are skipped, so erefs stays null when all three are empty.
             AddReferenceElement(ref erefs, "urn:mibevia.net:reftext", parameters.ReferenceText);
