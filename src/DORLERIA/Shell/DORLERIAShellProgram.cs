@@ -28,9 +28,15 @@ namespace DORLERIA.Shell
         /// </summary>
         private static readonly string[] NotJoinedSettings =
         {
-            nameof(DORLERIAShellParameters.CollectionURI), nameof(DORLERIAShellParameters.RepositoryURI),
-            nameof(DORLERIAShellParameters.SecurityFile), nameof(DORLERIAShellParameters.SecurityPassword),
-            nameof(DORLERIAShellParameters.CollectionManagerClass),
+            nameof(DORLERIAShellParameters.SecurityFile), nameof(DORLERIAShellParameters.SecurityPassword)
+        };
+
+        /// <summary>
+        /// Settings that no code of the program reads: they are reported and skipped.
+        /// </summary>
+        private static readonly string[] UnreadSettings =
+        {
+            nameof(DORLERIAShellParameters.CollectionURI), nameof(DORLERIAShellParameters.CollectionManagerClass),
             nameof(DORLERIAShellParameters.LogDestination), nameof(DORLERIAShellParameters.ProjectDirectory),
             nameof(DORLERIAShellParameters.EnableLibraryBuild),
             nameof(DORLERIAShellParameters.Application),
@@ -83,6 +89,13 @@ namespace DORLERIA.Shell
                     Log.CreateWarning().WithHeader("W5305-07: setting " + name + " is not joined yet, ignored.").Submit();
                 }
             }
+            foreach (string name in UnreadSettings)
+            {
+                if (typeof(DORLERIAShellParameters).GetField(name).GetValue(Parameters) != null)
+                {
+                    Log.CreateWarning().WithHeader("W5328-02: setting " + name + " is read by no code of the program, ignored.").Submit();
+                }
+            }
             if (Parameters.SettingsDirectory != null)
             {
                 DORLERIAConfiguration.SettingsDirectory = Directory.CreateDirectory(Parameters.SettingsDirectory).FullName;
@@ -98,6 +111,10 @@ namespace DORLERIA.Shell
             if (Parameters.ContainerLocation != null)
             {
                 _workspace = new DORLERIAWorkspace(Parameters.ContainerLocation);
+            }
+            if (Parameters.RepositoryURI != null)
+            {
+                Workspace.DefaultRepository = RepositoryManager.Lookup(Parameters.RepositoryURI);
             }
             if (Parameters.ServerClass != null)
             {
