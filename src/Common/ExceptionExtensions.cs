@@ -42,17 +42,18 @@ namespace Common
         }
 
         /// <summary>
-        /// The exception's message over the lines of a ToSummaryString text from elsewhere (one
-        /// inner exception a line), as an ApplicationException.
+        /// The exception's message, followed by the summary, over the lines of a ToSummaryString
+        /// text from elsewhere (one inner exception a line), as an ApplicationException.
         /// </summary>
         public static Exception ParseSummaryErrorMessage(this Exception x, string summary)
         {
             Exception inner = null;
-            foreach (string line in Enumerable.Reverse((summary ?? string.Empty).Split('\n')))
+            string[] lines = (summary ?? string.Empty).Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
+            foreach (string line in Enumerable.Reverse(lines))
             {
-                inner = new ApplicationException(line.TrimEnd('\r'), inner);
+                inner = new ApplicationException(line, inner);
             }
-            return new ApplicationException(x.Message, inner);
+            return new ApplicationException(x.Message + " " + string.Join(" ", lines), inner);
         }
     }
 }

@@ -346,7 +346,16 @@ namespace Applications.Chat.Services.Wallet.VX
                 blocks = blocks.Reverse();
             }
 
-            var result = new AccountHistoryCollection { Records = blocks.Select(VxBlock2History).ToList() };
+            var result = new AccountHistoryCollection { TotalCount = blocks.Count() };
+
+            blocks = blocks.Skip(parameters.Offset);
+
+            if (0 < parameters.Fetch)
+            {
+                blocks = blocks.Take(parameters.Fetch);
+            }
+
+            result.Records = blocks.Select(VxBlock2History).ToList();
 
             return Task.FromResult(result);
         }
@@ -376,11 +385,19 @@ namespace Applications.Chat.Services.Wallet.VX
             var binary = HexEncoding.GetBytes(parameters.Coin);
             var result = new TransferInquiryResult();
 
-            // Only the consumed answer is persisted. An in-flight answer is returned without
-            // writing anything.
+            // Only the consumed answer is persisted, with the document open (an inquiry runs
+            // outside a transaction). An in-flight answer is returned without writing anything.
             if ((await VA.InquireCoin(binary)).WasConsumed)
             {
-                result.Disposition = await this.SetCoinConsumed(parameters.Coin);
+                var handle = await this.OpenDocument();
+                try
+                {
+                    result.Disposition = await this.SetCoinConsumed(parameters.Coin);
+                }
+                finally
+                {
+                    await this.CloseDocument(handle);
+                }
             }
             else
             {
@@ -460,8 +477,8 @@ namespace Applications.Chat.Services.Wallet.VX
             var vxamount = VA.Balance.FirstOrDefault() ?? new MIBEVIA.Data.Amount();
             var vaamount = ChatVxConverter.Vx2VaAmount(vxamount);
 
-            // The first argument, 1, is passed as it stands.
-            this.UpdateBalance(1, vaamount, false);
+            // The VA's balance is the account's whole balance, so it replaces the total.
+            this.UpdateBalance(1, vaamount, true);
         }
 
         private void AddReferenceElement(ref List<ReferenceElement> erefs, string typeid, string argument)
