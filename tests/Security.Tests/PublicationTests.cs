@@ -31,6 +31,12 @@ namespace Security.Tests
 
         private readonly string _cache = RepositoryManager.Instance.LocalCacheDirectory;
 
+        public PublicationTests()
+        {
+            ObjectFactorySetup.LoadAssemblies(null);
+            ObjectFactorySetup.Install();
+        }
+
         private string RepositoryURI => "RepositoryURI=" + _repository.Url;
 
         public void Dispose()

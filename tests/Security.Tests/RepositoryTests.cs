@@ -26,6 +26,12 @@ namespace Security.Tests
 
         private readonly string _cache = RepositoryManager.Instance.LocalCacheDirectory;
 
+        public RepositoryTests()
+        {
+            ObjectFactorySetup.LoadAssemblies(null);
+            ObjectFactorySetup.Install();
+        }
+
         public void Dispose()
         {
             RepositoryManager.Instance.LocalCacheDirectory = _cache;
