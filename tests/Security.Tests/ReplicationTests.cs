@@ -61,9 +61,12 @@ namespace Security.Tests
                     JObject created = await alice.Post("ChatCreateCommand", new
                     {
                         Action = "mount", CollectionTemplate = "SharedFolder", LogicalName = "team", CreateIf = true,
-                        Properties = JObject.Parse("{'$type':'Applications.Chat.Data.PublicationProperties','DisplayName':'Team','AccessControl':{'Entries':[{'UserName':'bob','Permission':'write'}]}}")
+                        Properties = JObject.Parse("{'$type':'Applications.Chat.Data.PublicationProperties','DisplayName':'Team','Keywords':'team','AccessControl':{'Entries':[{'UserName':'bob','Permission':'write'}]}}")
                     });
                     string uri = (string)ChatProgram.Item(created, "ChatCreateResult")["CollectionURI"];
+                    Assert.Equal(1, (int)ChatProgram.Item(created, "ChatCreateResult")["Disposition"]);
+                    // Mounted and published: bob's SEARCH for its keyword finds it.
+                    Assert.Equal("Team", (string)ChatProgram.Item(await bob.Post("SearchCommand", new { SearchText = "team" }), "SearchResultCollection")["Results"].Single()["Title"]);
                     await alice.Post("ChatWriteCommand", new { LogicalPath = "/shared/team/a.txt", Content = "hello" });
 
                     foreach (string action in new[] { "mount-status", "mount-validate" })
