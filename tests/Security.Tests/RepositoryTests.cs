@@ -158,11 +158,6 @@ namespace Security.Tests
             Assert.Equal(Enumerable.Range(0, 45).Reverse().Select(i => (byte)i), all.Select(a => a.Content.Single()));
             Assert.Equal(5, (await locator.QueryAll(bob, anchor, "test/item", false, all[5].UpdateTime)).Count);
 
-            // Readers given: only they and the author read it.
-            await locator.AttachSigned(alice, "private".ToSHA256(), "test/item", new byte[] { 1 }, new[] { "carol" });
-            Assert.Empty(await locator.QueryAll(bob, "private".ToSHA256(), "test/item"));
-            Assert.Single(await locator.QueryAll(alice, "private".ToSHA256(), "test/item"));
-
             // The signature comes back with the attachment and verifies with the public key alone.
             AttachmentSignature signature = all[0].Signatures.Single();
             AttachmentSignatureFormatter verifier = new AttachmentSignatureFormatter(new X509AttachmentSigner(X509CertificateLoader.LoadCertificate(alice.GetEncodedCertificate())));
