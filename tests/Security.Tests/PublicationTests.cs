@@ -138,7 +138,7 @@ namespace Security.Tests
                 }, RepositoryURI);
             }
         }
-    
+
         [Fact]
         public void PublishTypedAtTheShellPublishesAFolderAndDeleteDetachesIt()
         {
@@ -231,5 +231,5 @@ namespace Security.Tests
             Assert.Equal((3, "bac"), await read(new MessageReadingParameters { Filters = new List<MessageReadingFilter> { new MessageReadingFilter { Property = "Disposition", Value = "Received" } } }));
             Assert.StartsWith("E5317-02:", (await Assert.ThrowsAsync<ArgumentException>(() => workspace.Messages.Read(new MessageReadingParameters { Filters = new List<MessageReadingFilter> { new MessageReadingFilter { Property = "Nope" } } }))).Message);
         }
-}
+    }
 }
