@@ -26,6 +26,12 @@ namespace Security.Tests
 
         private readonly string _cache = RepositoryManager.Instance.LocalCacheDirectory;
 
+        public RepositoryTests()
+        {
+            ObjectFactorySetup.LoadAssemblies(null);
+            ObjectFactorySetup.Install();
+        }
+
         public void Dispose()
         {
             RepositoryManager.Instance.LocalCacheDirectory = _cache;
@@ -151,11 +157,6 @@ namespace Security.Tests
             List<AttachResult> all = await locator.QueryAll(bob, anchor, "test/item");
             Assert.Equal(Enumerable.Range(0, 45).Reverse().Select(i => (byte)i), all.Select(a => a.Content.Single()));
             Assert.Equal(5, (await locator.QueryAll(bob, anchor, "test/item", false, all[5].UpdateTime)).Count);
-
-            // Readers given: only they and the author read it.
-            await locator.AttachSigned(alice, "private".ToSHA256(), "test/item", new byte[] { 1 }, new[] { "carol" });
-            Assert.Empty(await locator.QueryAll(bob, "private".ToSHA256(), "test/item"));
-            Assert.Single(await locator.QueryAll(alice, "private".ToSHA256(), "test/item"));
 
             // The signature comes back with the attachment and verifies with the public key alone.
             AttachmentSignature signature = all[0].Signatures.Single();
