@@ -55,7 +55,6 @@ namespace Security.Tests
 
             Assert.Equal(0, rc);
             Assert.Equal(Path.GetFullPath(_dir + "/cache"), RepositoryManager.Instance.LocalCacheDirectory);
-            Assert.DoesNotContain("W5305-07", output);
             Assert.Contains(repository.Url + " 'Local' Read", output);
             Assert.Contains("http://127.0.0.1:" + closed + "/ unreachable:", output);
             Assert.Contains("\"ErrorMessage\": \"voucher unpaid\"", output);

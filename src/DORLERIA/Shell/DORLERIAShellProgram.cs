@@ -25,13 +25,6 @@ namespace DORLERIA.Shell
     public class DORLERIAShellProgram : IInstructionContext, IDisposable
     {
         /// <summary>
-        /// Settings whose part of the program is not joined yet: they are reported and skipped.
-        /// </summary>
-        private static readonly string[] NotJoinedSettings =
-        {
-        };
-
-        /// <summary>
         /// Settings that no code of the program reads: they are reported and skipped.
         /// </summary>
         private static readonly string[] UnreadSettings =
@@ -82,13 +75,6 @@ namespace DORLERIA.Shell
         {
             ShellCommandBinder.Bind(Parameters, args);
             SetTraceFlags(true, (Parameters.TraceFlags ?? string.Empty).Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries));
-            foreach (string name in NotJoinedSettings)
-            {
-                if (typeof(DORLERIAShellParameters).GetField(name).GetValue(Parameters) != null)
-                {
-                    Log.CreateWarning().WithHeader("W5305-07: setting " + name + " is not joined yet, ignored.").Submit();
-                }
-            }
             foreach (string name in UnreadSettings)
             {
                 if (typeof(DORLERIAShellParameters).GetField(name).GetValue(Parameters) != null)
