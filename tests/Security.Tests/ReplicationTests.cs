@@ -79,6 +79,7 @@ namespace Security.Tests
                     Assert.Equal(7, await FileSize(bob, "/shared/team/a.txt"));
 
                     // The user alice published is what bob's lookups of her name find.
+                    Assert.True((bool)ChatProgram.Item(await alice.Post("ChatStatusCommand", new { Action = "inventory-validate" }), "SessionStatusResult")["CanInventoryBeMounted"]);
                     await alice.Post("ChatStatusCommand", new { Action = "inventory-mount" });
                     await alice.Post("ChatStatusCommand", new { Action = "profile-publish", Properties = JObject.Parse("{'$type':'Applications.Chat.Data.PublicationProperties','DisplayName':'Alice A.'}") });
                     foreach (string action in new[] { "contact-lookup", "contact-record" })
