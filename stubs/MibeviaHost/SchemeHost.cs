@@ -34,10 +34,6 @@ namespace MibeviaHost
 
         public VxConfigurationParameters Settings { get; }
 
-        public SchemeSite Site { get; private set; }
-
-        public ValidatorNetworkNode Validator { get; private set; }
-
         public MinterNetworkNode Minter { get; private set; }
 
         public HostAccount Issuer { get; private set; }
@@ -52,9 +48,9 @@ namespace MibeviaHost
             var issuer = OpenCredential("issuer", ServiceKind.unspecified);
             var issuerid = AccountComputations.ComputeAccountIdentifier(schemeuri, issuer, Settings.AccountLabel);
 
-            Site = new SchemeSite(Settings, authority, issuerid);
-            _disposals.Add(Site);
-            Site.Start();
+            var site = new SchemeSite(Settings, authority, issuerid);
+            _disposals.Add(site);
+            site.Start();
 
             var portal = new InternetNetworkAdapter();
             _disposals.Add(portal);
@@ -64,10 +60,10 @@ namespace MibeviaHost
             var adapter = new InternetNetworkAdapter();
             _disposals.Add(adapter);
             adapter.Start();
-            Validator = new ValidatorNetworkNode(adapter, schemeuri, validator);
-            _disposals.Add(Validator);
-            await Validator.Start();
-            await Validator.BindToNetwork();
+            var node = new ValidatorNetworkNode(adapter, schemeuri, validator);
+            _disposals.Add(node);
+            await node.Start();
+            await node.BindToNetwork();
 
             adapter = new InternetNetworkAdapter();
             _disposals.Add(adapter);
