@@ -78,7 +78,8 @@ namespace Security.Tests
                 string pid = (string)Item(await alice.Post("ChatReadCommand", new { Action = "publication-properties", LogicalPath = "@/news" }), "PublicationProperties")["PublicationIdentifier"];
                 Assert.StartsWith("urn:dorleria:", pid);
                 Func<Task<JToken>> uriinfo = async () => Item(await alice.Post("ChatStatusCommand", new { Action = "uri-info", URI = pid }), "UriInfoResult");
-                Assert.Equal(("News", "dorleria:psr:PublicationFrame"), ((string)(await uriinfo())["Title"], (string)(await uriinfo())["ManifestKind"]));
+                JToken info = await uriinfo();
+                Assert.Equal(("News", "dorleria:psr:PublicationFrame", "{CHAT.R.PublicationFrame.Icon}"), ((string)info["Title"], (string)info["ManifestKind"], (string)info["IconRID"]));
 
                 JObject profile = JObject.FromObject(new { Action = "profile-publish" });
                 profile["Properties"] = Properties("\"DisplayName\":\"Alice\"");
@@ -129,12 +130,13 @@ namespace Security.Tests
 
                     JToken received = Item(await bob.Post("ChatReadCommand", new { Action = "message-listing", LogicalPath = "@" }), "MessageCollection")["Messages"].Single();
                     Assert.Equal(("Hi", "Received", pid), ((string)received["DisplayName"], (string)received["MessageDisposition"], (string)received["PublicationIdentifier"]));
+                    Assert.Equal("{CHAT.R.Message.Indicator.Received}", (string)received["Indicators"][0]);
                     JToken view = Item(await bob.Post("ChatReadCommand", new { Action = "message-view", LogicalPath = "@", PublicationIdentifier = pid }), "ChatReadResult");
                     Assert.Equal(pid, (string)view["PublicationIdentifier"]);
                     using HttpClient client = new HttpClient();
                     Assert.Equal("<p>hi</p>", await client.GetStringAsync(bob.Location.TrimEnd('/') + (string)view["BaseURI"] + "/body.html"));
                     JToken sent = Item(await alice.Post("ChatReadCommand", new { Action = "message-listing", LogicalPath = "@" }), "MessageCollection")["Messages"].Single();
-                    Assert.Equal(("Hi", "Sent"), ((string)sent["DisplayName"], (string)sent["MessageDisposition"]));
+                    Assert.Equal(("Hi", "Sent", "{CHAT.R.Message.Indicator.Sent}"), ((string)sent["DisplayName"], (string)sent["MessageDisposition"], (string)sent["Indicators"][0]));
                 }, RepositoryURI);
             }
         }

@@ -53,15 +53,15 @@ namespace Applications.Chat.Converters {
     private static IEnumerable<string> GetIndicators(MessageHeader result, MessageDisposition disposition) {
       switch (disposition) {
       case MessageDisposition.Sent: 
-        yield return "{CHAR.R.Message.Indicator.Sent}"; break;
+        yield return "{CHAT.R.Message.Indicator.Sent}"; break;
       case MessageDisposition.Received: 
-        yield return "{CHAR.R.Message.Indicator.Received}"; break;
+        yield return "{CHAT.R.Message.Indicator.Received}"; break;
       }
       switch (result.MessageIntent) {
       case "SharingInvitation":
-        yield return "{CHAR.R.Message.Indicator.SharingInvitation}"; break;
+        yield return "{CHAT.R.Message.Indicator.SharingInvitation}"; break;
       case "CoinTransfer":
-        yield return "{CHAR.R.Message.Indicator.CoinTransfer}"; break;
+        yield return "{CHAT.R.Message.Indicator.CoinTransfer}"; break;
       }
 
     }

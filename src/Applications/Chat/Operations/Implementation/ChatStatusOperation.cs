@@ -1461,7 +1461,7 @@ namespace Applications.Chat.Operations.Implementation
                     var manifestref = info.type;
                     if (manifestref?.StartsWith("dorleria:psr:") == true)
                     {
-                        result.IconRID = "{CHAT.R." + manifestref[8..] + ".Icon}";
+                        result.IconRID = "{CHAT.R." + manifestref[13..] + ".Icon}";
                     }
 
                     result.Elements = info.Elements;                    
