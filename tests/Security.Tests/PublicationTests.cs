@@ -142,6 +142,41 @@ namespace Security.Tests
         }
 
         [Fact]
+        public async Task FoundPublicationTakesCommentsOnAnotherProgramButNoWrites()
+        {
+            ChatProgram omar = new ChatProgram();
+            ChatProgram nadia = new ChatProgram();
+            await using (await omar.StartProcess(RepositoryURI))
+            {
+                await Login(omar, "omar");
+                await nadia.Run(async () =>
+                {
+                    await Login(nadia, "nadia");
+                    await nadia.Post("ChatWriteCommand", new { Action = "directory-create", LogicalPath = "@", Argument = "birds" });
+                    JObject publish = JObject.FromObject(new { Action = "manifest-publish", LogicalPath = "@/birds", Template = "PublicationFrame" });
+                    publish["Argument"] = Properties("\"DisplayName\":\"Birds\",\"KeywordInfos\":{\"Keywords\":[{\"Text\":\"heron\"}]}");
+                    await nadia.Post("ChatManifestCommand", publish);
+                    await nadia.Post("ChatWriteCommand", new { Action = "chat-item", LogicalPath = "@/birds", Content = "nadia saw one" });
+                    string found = (string)Item(await omar.Post("SearchCommand", new { SearchText = "heron" }), "SearchResultCollection")["Results"].Single()["SearchResultURI"];
+                    Assert.StartsWith("/~/", found);
+
+                    await omar.Post("ChatWriteCommand", new { Action = "chat-item", LogicalPath = found, Content = "omar saw two" });
+                    using HttpClient client = new HttpClient();
+                    Func<ChatProgram, string, Task<string>> comments = async (program, path) =>
+                    {
+                        JToken items = Item(await program.Post("ChatReadCommand", new { Action = "comment-listing", LogicalPath = path }), "PostingCollection")["Items"];
+                        return string.Join("|", await Task.WhenAll(items.Select(i => client.GetStringAsync(program.Location + (string)i["WorkspaceURI"] + "/body.html"))));
+                    };
+                    Assert.Matches("(?s)nadia saw one.*\\|.*omar saw two", await comments(omar, found));
+                    Assert.Matches("(?s)nadia saw one.*\\|.*omar saw two", await comments(nadia, "@/birds"));
+
+                    await omar.Post("ChatWriteCommand", new { Action = "write-default", LogicalPath = found + "/x.txt", Content = "no" }, true);
+                    Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync(omar.Location.TrimEnd('/') + found + "/x.txt")).StatusCode);
+                }, RepositoryURI);
+            }
+        }
+
+        [Fact]
         public void PublishTypedAtTheShellPublishesAFolderAndDeleteDetachesIt()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;

@@ -24,8 +24,8 @@ namespace DORLERIA.Collections
     /// <summary>
     /// The workspace in a folder: <c>mounts.json</c> lists the collections, each kept in
     /// <c>collections/&lt;id&gt;</c> and presented at its mount path; the folders above mount
-    /// paths are read-only. The folder also holds the notification, dashboard and stream
-    /// stores.
+    /// paths are read-only. A publication found in repositories stands read-only at
+    /// <c>~/&lt;key&gt;</c>. The folder also holds the notification, dashboard and stream stores.
     /// </summary>
     public class DORLERIAWorkspace : ICollectionManager, IWorkspaceServices, ICollectionManagerClients, IDisposable
     {
@@ -156,6 +156,10 @@ namespace DORLERIA.Collections
         {
             string[] names = path.ToArray();
             CollectionEntry result = Entries.Where(e => StartsWith(names, e.PresentationPath)).OrderByDescending(e => e.PresentationPath.Length).FirstOrDefault();
+            if (result == null && names.Length >= 2 && names[0] == "~" && ManifestCache.GetEntry(names.Take(2)).Result != null)
+            {
+                return new PublicationCollectionEntry(this, names[1]);
+            }
             if (result == null && throwOnFail)
             {
                 throw new FileNotFoundException("E5323-04: no collection holds " + names.ToRootedPath().Quote() + ".");
@@ -366,7 +370,7 @@ namespace DORLERIA.Collections
         public void Delete(IEnumerable<string> path)
         {
             string[] names = path.ToArray();
-            CollectionEntry entry = (CollectionEntry)OpenCollection(names);
+            CollectionEntry entry = OpenCollection(names) as CollectionEntry;
             if (entry == null)
             {
                 throw new UnauthorizedAccessException("E5323-06: " + names.ToRootedPath().Quote() + " is not in a writable collection.");
