@@ -484,7 +484,7 @@ public abstract class CubeNetSecurityProvider
 		{
 		CertificateValidationResult result;
 
-		certificate = ConvertCertificateRawItems(certificate!);
+		certificate = certificate!.Subject?.PublicKey != null ? ConvertCertificateRawItems(certificate) : certificate;
 		if (!(certificate.Subject is Subject subject)) {
 			result = CertificateValidationResult.SubjectMissing;
 			}
