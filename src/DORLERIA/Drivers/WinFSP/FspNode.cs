@@ -238,15 +238,18 @@ internal class FspNode
                 _kind = _change.Kind;
 
             }
+            return _change;
         }
-        return _change;
     }
 
     private Collections.ICollectionManagerEntry GetEntry()
     {
         // _entry is only filled in by ValidateChange, so the change must be validated first.
-        ValidateChange();
-        return _entry;
+        lock (_syncroot)
+        {
+            ValidateChange();
+            return _entry;
+        }
     }
 
     public Change GetChange()
