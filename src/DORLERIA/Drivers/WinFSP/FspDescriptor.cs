@@ -357,7 +357,7 @@ internal sealed class FspDescriptor : IDisposable
     }
 
     /// <summary>
-    /// Cleans up the descriptor.
+    /// Cleans up the descriptor and disposes its stream if it was opened.
     /// </summary>
     /// <remarks>
     /// The problem concerning cleanup/close is that cleanup can be called several times for a descriptor leaving the node and all descriptors dirty after
@@ -365,7 +365,7 @@ internal sealed class FspDescriptor : IDisposable
     /// </remarks>
     public void Dispose()
     {
-        Cleanup();
+        Close();
     }
 
     /// <summary>

@@ -210,7 +210,8 @@ internal class FspFileSystem : FileSystemBase
 
         try
         {
-            // Every lookup registers a new descriptor on the file system and on its node.
+            // Every lookup registers a new descriptor on the file system and on its node; it is
+            // released again in finally.
             fd = OpenFileDescriptor(FileName);
 
             if (!fd.IsExisting)
@@ -242,6 +243,8 @@ internal class FspFileSystem : FileSystemBase
         finally
         {
             TraceAPI(nameof(GetSecurityByName), fd, FileName, error, status, "Attributes: " + FileAttributes.ToString("X4"));
+            if (fd is not null)
+                CloseFileDescriptor(fd);
         }
     }
 
@@ -287,8 +290,8 @@ internal class FspFileSystem : FileSystemBase
             // Get the available file descriptor
             fd = OpenFileDescriptor(FileName);
 
-            // For a missing name the out values stay null or default and only the status reports
-            // the failure.
+            // For a missing name the out values stay null or default, the descriptor is released
+            // and only the status reports the failure.
             if (fd.IsExisting)
             {
                 FileDesc = fd;
@@ -298,6 +301,7 @@ internal class FspFileSystem : FileSystemBase
             else
             {
                 status = STATUS_OBJECT_NAME_NOT_FOUND;
+                CloseFileDescriptor(fd);
             }
 
             return status;
@@ -349,18 +353,18 @@ internal class FspFileSystem : FileSystemBase
             {
                 // Already exists. fail.
                 status = STATUS_OBJECT_NAME_COLLISION;
+                CloseFileDescriptor(fd);
             }
             else
             {
                 // file does not exist. Do what you want with it (e.g creta an element or container).
 
                 FileDesc = fd;
-                // The info is taken before Create runs, so it describes the not-yet-created
-                // element.
-                FileInfo = fd.Info;
                 NormalizedName = fd.NormalizedName;
 
                 fd.Create(options.Directory, SecurityDescriptor);
+                // The info is taken after Create runs, so it describes the created element.
+                FileInfo = fd.Info;
             }
 
             return status;
@@ -513,6 +517,8 @@ internal class FspFileSystem : FileSystemBase
         finally
         {
             TraceAPI(nameof(Rename), fd, null, error, 0, NewFileName);
+            if (winnerFd is not null)
+                CloseFileDescriptor(winnerFd);
         }
     }
 
@@ -919,12 +925,13 @@ internal class FspFileSystem : FileSystemBase
 
         try
         {
-            // WriteToEndOfFile and ConstrainedIo are not used; the data always goes to Offset.
+            // ConstrainedIo is not used; the data goes to the file end with WriteToEndOfFile, else
+            // to Offset.
             var bytes = new byte[length];
             Marshal.Copy(Buffer, bytes, 0, length);
 
             var stream = fd.Stream;
-            stream.Position = position;
+            stream.Position = WriteToEndOfFile ? stream.Length : position;
             stream.Write(bytes, 0, length);
 
             FileInfo = fd.Info;
