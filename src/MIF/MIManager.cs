@@ -262,7 +262,9 @@ namespace MIF
 
         MIRecordSet GetSourcesRS()
         {
-			return MIRecordSetFactory.Create("Sources", GetEntries().Select(ConvertEntry));
+			// The tags are copied under the lock that ApplyParameters changes them under.
+			lock (_syncroot)
+				return MIRecordSetFactory.Create("Sources", GetEntries().Select(ConvertEntry).ToList());
         }
 		#endregion
 
@@ -324,6 +326,7 @@ namespace MIF
 					if (_givenkey != parameters?.Key)
 					{
 						_givenkey = parameters.Key;
+						flag = true;
 					}
 
 					HashSet<string> tags = parameters?.Tags;
@@ -338,7 +341,7 @@ namespace MIF
 					}
 					else
 					{
-						flag = Tags != null;
+						flag |= Tags != null;
 						Tags = null;
 					}
 				}
