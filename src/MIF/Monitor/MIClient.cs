@@ -105,8 +105,12 @@ namespace MIF.Monitor
             if (_populating.Add(destination))
             {
                 // The continuation runs whether Populate succeeds or fails, so a failed load still
-                // takes the destination out of the populating set.
-                destination.Populate().ContinueWith(t => QueueEvent(new DestinationPopulatedEvent(destination)));
+                // takes the destination out of the populating set; the failure is logged.
+                destination.Populate().ContinueWith(t =>
+                {
+                    Warning(t.IsFaulted, $"W5308-03: MI client destination {destination.Key.Quote()} populate failed: {t.Exception?.ToSummaryString()}", t.Exception);
+                    QueueEvent(new DestinationPopulatedEvent(destination));
+                });
 
                 // Any state other than Initial or Ready is left as it is; Populating is already
                 // correct, and Final must not be left.
@@ -116,14 +120,14 @@ namespace MIF.Monitor
         }
 
         /// <summary>
-        /// Moves to Ready as soon as one population finishes. Another destination may still be
-        /// loading, and its completion then finds the state already Ready.
+        /// Moves to Ready once the last population finishes; while another destination is still
+        /// loading, the state stays Populating.
         /// </summary>
         private void ProcessPopulateComplete(DestinationPopulatedEvent e)
         {
             var destination = e.Destination;
             if (_populating.Remove(destination))
-                if (State is Populating)
+                if (State is Populating && _populating.Count == 0)
                     SetState(new Ready());
         }
 
@@ -167,6 +171,8 @@ namespace MIF.Monitor
             if (State is not Final)
             {
                 SetState(new StatefulObject.Final());
+                // Queries held while Populating are failed, since Ready never comes now.
+                _pendingqueries.Complete(new InvalidOperationException("E5308-01: MI client was disposed while the query was held."));
             }
         }
 
@@ -350,9 +356,12 @@ namespace MIF.Monitor
 
         private LogSource GetLogSourceByKey(string name)
         {
-            // Read without taking the lock used in IncludeLogSources.
-            _logsources.TryGetValue(name, out var source);
-            return source;
+            // Read under the lock used in IncludeLogSources.
+            lock (_logsources)
+            {
+                _logsources.TryGetValue(name, out var source);
+                return source;
+            }
         }
 
         /// <summary>
@@ -414,7 +423,10 @@ namespace MIF.Monitor
 
         private MIRecordSet GetLogSourcesRS()
         {
-            var rs = MIRecordSetFactory.Create("LogSources", _logsources.Values.Select(ConvertToMI));
+            List<MILogSource> sources;
+            lock (_logsources)
+                sources = _logsources.Values.Select(ConvertToMI).ToList();
+            var rs = MIRecordSetFactory.Create("LogSources", sources);
             rs.Flags |= MIRecordSetFlags.NonDefault;
             return rs;
         }

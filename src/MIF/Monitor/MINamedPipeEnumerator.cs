@@ -22,6 +22,8 @@ namespace MIF.Monitor
     /// <summary>enumerate <see cref="MINamedPipeProxy"/> instances.</summary>
     private class PopulateEvent: StatefulObject.WaitableEventTaskBase<int>
       {
+      /// <summary>set on the poll timer's own populate, which nobody waits for.</summary>
+      public bool IsPoll;
       }
 
     /// <summary>signals a proxy state change.</summary>
@@ -151,8 +153,8 @@ namespace MIF.Monitor
         {
         PopulateWork();
 
-        //  if there are proxies being enabled, wait for them.
-        if(AreProxiesPending())
+        //  if there are proxies being enabled, wait for them (the poll's own populate is not held).
+        if(!e.IsPoll&&AreProxiesPending())
           {
           _populationwaiters.Enqueue(e);
           complete=true;
@@ -246,7 +248,7 @@ namespace MIF.Monitor
     /// <summary>process the state polling timer.</summary>
     private void ProcessTick(TickEvent e)
       {
-      QueueEvent(new PopulateEvent());
+      QueueEvent(new PopulateEvent() { IsPoll=true });
       // Proxies returns a snapshot list, so proxies removed by the queued populate do not disturb
       // this loop.
       foreach(MINamedPipeProxy p in Proxies)
@@ -261,6 +263,8 @@ namespace MIF.Monitor
       if(State is not StatefulObject.Final)
         {
         SetState(new StatefulObject.Final());
+        //  held populate waiters are failed, since their proxies are disposed.
+        _populationwaiters.Complete(new InvalidOperationException("E5308-02: MI enumerator was disposed while populating."));
         }
       }
 
@@ -268,6 +272,14 @@ namespace MIF.Monitor
       {
       base.Dispose(disposing);
       _polltimer.Dispose();
+      lock(_proxies)
+        {
+        foreach(MINamedPipeProxy proxy in _proxies.Values)
+          {
+          proxy.Dispose();
+          }
+        _proxies.Clear();
+        }
       }
 
     /// <summary>determine if any proxies are not ready.</summary>
