@@ -92,6 +92,8 @@ namespace Security.Tests
             Assert.Throws<FormatException>(() => BERNode.Parse(der.Take(der.Length - 1).ToArray()));
             Assert.Throws<FormatException>(() => BERNode.Parse(der.Concat(new byte[] { 0x05, 0x00 }).ToArray()));
             Assert.Throws<FormatException>(() => BERNode.Parse(new byte[0]));
+            // The indefinite length form is refused, not read as a length running to the end.
+            Assert.StartsWith("E5309-01:", Assert.Throws<NotSupportedException>(() => BERNode.Parse(new byte[] { 0x30, 0x80, 0x04, 0x00, 0x00, 0x00 })).Message);
 
             // A text getter on anything but a text element is refused, so a constructed [0] does
             // not read as a string.
@@ -121,6 +123,8 @@ namespace Security.Tests
                 + "}\n",
                 text);
             Assert.Equal(text, Utility.BerPrettyPrint(tree));
+            // The default width never breaks the line.
+            Assert.Equal("010203", Utility.BinaryToHex(new byte[] { 1, 2, 3 }));
         }
     }
 }

@@ -103,6 +103,8 @@ namespace Serialization.BER
 					else
 					{
 						_lengthBytes = b & 0x7F;
+						if (0 == _lengthBytes)
+							throw new NotSupportedException("E5309-01: BER indefinite length form is not supported.");
 						_length = 0;
 						_state = State.LengthFieldN;
 					}

@@ -20,7 +20,7 @@ namespace Serialization.BER
 			if (bytes != null)
 				for (int i = 0; i < bytes.Length; i++)
 				{
-					if (0 < i && 0 == i % (2 * maxwidth))
+					if (0 < i && 0 == i % (2L * maxwidth))
 					{
 						ebuild.AppendLine();
 						ebuild.Append(new string(' ', indent));
