@@ -113,6 +113,10 @@ namespace Security.Tests
                 LogMessageXmlSerializer.Serialize(writer, new[] { message, message });
             }
             Assert.Equal(2, LogMessageXmlSerializer.DeserializeFromString(chunk.ToString()).Count());
+            // An empty chunk inside a chunk is passed over and the messages after it are read.
+            Task<int> nested = Task.Run(() => LogMessageXmlSerializer.DeserializeFromString("<trace-chunk xmlns=\"cfs:schema:log:Common.LogMessage:1610\"><trace-chunk/>" + xml + "</trace-chunk>").Count());
+            Assert.True(nested.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(1, nested.Result);
             Assert.Throws<ArgumentException>(() => LogMessageXmlSerializer.DeserializeFromString("<trace-chunk xmlns=\"other\"/>").ToList());
         }
 

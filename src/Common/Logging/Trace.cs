@@ -747,6 +747,12 @@ namespace Common.Logging
 					}
 					reader.ReadEndElement();
 				}
+				else
+				{
+					// An empty trace-chunk element is consumed here so the enclosing loop moves
+					// past it.
+					reader.Skip();
+				}
 				yield break;
 			}
 			if (reader.LocalName == "trace-message")
