@@ -75,8 +75,14 @@ namespace CUBE4265
 						throw new NotImplementedException("E5239-08: TODO: resolve cube scheme!");
 
 					default:
-						// Read outside the lock that guards RegisterFactory.
-						if (_factories.TryGetValue(endpoint.Scheme, out var factory))
+						ClientFactory factory;
+						bool found;
+						// Read under the lock that guards RegisterFactory.
+						lock(_factories)
+						{
+							found = _factories.TryGetValue(endpoint.Scheme, out factory);
+						}
+						if (found)
 						{
 							client = CreateFromSchemeFactory(endpoint, credential, factory);
 							break;
