@@ -296,9 +296,10 @@ namespace Applications.Chat.Services.Wallet.Test
             }
             catch (Exception e)
 			{
-				// A write failure moves the repository to Failed instead of surfacing to the
-				// caller.
+				// A write failure moves the repository to Failed and also fails the caller's
+				// request.
 				QueueEvent(new ErrorEvent(e));
+				throw;
             }
         }
 
@@ -382,9 +383,10 @@ namespace Applications.Chat.Services.Wallet.Test
 			record.ID = (_records.Count + 1);
 			record.Kind = HistoryKind.Mint;
 			record.AccountURI = e.AccountURI;
-			// Coins are six-digit numbers from 100000 to 999999; nothing here checks for
-			// collisions.
-			record.Coin = RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
+			// Coins are six-digit numbers from 100000 to 999999; a number already known is drawn
+			// again.
+			do record.Coin = RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
+			while (_activecoins.ContainsKey(record.Coin));
 			record.Unit = e.Amount.Unit;
 			record.AmountText = e.Amount.AmountText;
 
