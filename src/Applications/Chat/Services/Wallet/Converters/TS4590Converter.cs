@@ -118,6 +118,9 @@ namespace Applications.Chat.Services.Wallet.Converters
             var result = new ReceiveDecodeResult();
 			var data = DecodeTransferMessage(transfer);
 
+            // Only a transfer encoded for this scheme can be received under it.
+            if (data.Scheme != scheme.SchemeURI) throw new NotSupportedException("E5378-01: transfer scheme " + data.Scheme.Quote() + " is not scheme " + scheme.SchemeURI.Quote() + ".");
+
             result.CanReceive = true;
 			result.SchemeURI = scheme.SchemeURI;
             result.TransactionAmount = new VoucherAmount();
