@@ -22,6 +22,7 @@ internal static class WalletXmlSerializer
         // E4603-02. Coin is checked before Disposition, so a record missing both reports E4603-03.
         if (!Enum.TryParse<Data.Wallet.TransferDisposition>(root.GetAttribute("Disposition"), out argument.Disposition))
             throw new ArgumentException("E4603-02: disposition argument was not accepted.");
+        argument.Timestamp = root.ReadAttributeDateTime("Timestamp");
         return argument;
     }
 
