@@ -32,7 +32,7 @@ namespace Applications.Chat.Services.Wallet
 		public string DefaultUnit => this._defaultunit.Value;
 		/// <summary>
 		/// DefaultUnit is the first unit in VoucherKinds, so the order of the kinds decides the
-		/// default; with the factory's list that is "CHF".
+		/// default; with the base list that is "CHF".
 		/// </summary>
 		readonly Lazy<string> _defaultunit;
 		/// <summary>
@@ -59,11 +59,9 @@ namespace Applications.Chat.Services.Wallet
 		{
 			// invalidate defaults:
 			this._defaultunit = new Lazy<string>(ValidateDefaultUnit);
-			// VoucherKinds comes from VoucherUnitFactory, not from the overridable
-			// ValidateVoucherKinds below, so IsUnitSupported and DefaultUnit use the factory's
-			// units.
-			this._voucherkinds = new Lazy<VoucherUnitCollection>(()
-				=> VoucherUnitFactory.GetDefaultVoucherUnits());
+			// VoucherKinds comes from the overridable ValidateVoucherKinds below, so IsUnitSupported
+			// and DefaultUnit use the scheme's own units.
+			this._voucherkinds = new Lazy<VoucherUnitCollection>(ValidateVoucherKinds);
 		}
 
 		/// <summary>
@@ -117,11 +115,11 @@ namespace Applications.Chat.Services.Wallet
 			};
 			kinds.Kinds.Add(new VoucherUnitDescriptor()
 				{
-					Unit = "vCHF", HeaderRID = "{CHAT.R.VoucherKind.CHF}"
+					Unit = "CHF", HeaderRID = "{CHAT.R.VoucherKind.CHF}"
 				});
 			kinds.Kinds.Add(new VoucherUnitDescriptor()
 				{
-					Unit = "vEUR",  HeaderRID = "{CHAT.R.VoucherKind.EUR}"
+					Unit = "EUR",  HeaderRID = "{CHAT.R.VoucherKind.EUR}"
 				});
 			return kinds;
 		}

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 namespace Applications.Chat.Services.Wallet
 {
 	/// <summary>
-	/// These units are the source of every scheme's VoucherKinds and DefaultUnit; list order
+	/// These units match a scheme's base VoucherKinds (a scheme may override them); list order
 	/// matters because the first entry becomes the default unit.
 	/// </summary>
 	public static class VoucherUnitFactory
