@@ -256,7 +256,7 @@ namespace Applications.Chat.Services
 
         public async Task ExportAccount(string accounturi, Stream destination)
         {
-            var account = await this.LookupAccountEntry(accounturi).Account;
+            var account = await this.GetAccount(accounturi);
             await account.Export(destination);
         }
 
@@ -279,12 +279,12 @@ namespace Applications.Chat.Services
 
         public async Task<AccountHistoryRecord> ReadBlock(string accounturi, string blockkey)
         {
-            return await (await this.LookupAccountEntry(accounturi).Account).ReadBlock(blockkey);
+            return await (await this.GetAccount(accounturi)).ReadBlock(blockkey);
         }
 
         public async Task<TransferInquiryResult> InquireCoin(string accounturi, string coin)
         {
-            return await (await this.LookupAccountEntry(accounturi).Account).InquireTransfer(new TransferInquiryRequest { Coin = coin });
+            return await (await this.GetAccount(accounturi)).InquireTransfer(new TransferInquiryRequest { Coin = coin });
         }
 
         public async Task<ReceiveStatus> TryDecodeReceive(object argument)
@@ -300,7 +300,7 @@ namespace Applications.Chat.Services
             try
             {
                 this.CheckArgument(VoucherAmountOperations.Validate(tparam.Amount), "E4602-11: amount specification required.");
-                var account = await this.LookupAccountEntry(accounturi).Account;
+                var account = await this.GetAccount(accounturi);
                 this.CheckArgument(tparam.Amount.Unit == account.VoucherUnit, "E4602-14: amount unit mismatch.");
                 this.Trace(this.Verbose, "M4593-07: account " + account.URI.Quote() + " transfer ...", ObjectDebugFormatter.ToDebugString(tparam));
                 return await account.Transfer(tparam);
@@ -321,7 +321,7 @@ namespace Applications.Chat.Services
             // The transfer string is taken as ASCII bytes; characters outside ASCII do not survive
             // this step.
             rparam.TransferMessage = Encoding.ASCII.GetBytes(transferstring);
-            return await (await this.LookupAccountEntry(accounturi).Account).Receive(rparam);
+            return await (await this.GetAccount(accounturi)).Receive(rparam);
         }
 
         async Task<Scheme> AcquireScheme(string schemeuri)
