@@ -111,6 +111,9 @@ namespace Security.Tests
 
                 JObject foreign = await Wallet(new { Action = "voucher-receive-validate", TransferText = "-- BEGIN TRANSFER --\nAAEC\n-- END TRANSFER" }, failed: true);
                 Assert.Contains("E4595-03", (string)ChatProgram.Item(foreign, "ChatErrorInfo")["Message"]);
+                string other = TS4590Converter.EncodeTransferMessage(new TS4590TransferData { Scheme = "other.local", Unit = "CHF", AmountText = "5.00", Coin = "100000" });
+                JObject otherscheme = await Wallet(new { Action = "voucher-receive-validate", TransferText = other }, failed: true);
+                Assert.Contains("E5378-01", (string)ChatProgram.Item(otherscheme, "ChatErrorInfo")["Message"]);
 
                 JObject page = await Wallet(new { Action = "account-history-listing", AccountURI = t1, Pagination = new { Top = 10, Skip = 10 } });
                 Assert.Equal(1, (int)ChatProgram.Item(page, "RecordSetPaginationResult")["Total"]);
@@ -144,6 +147,15 @@ namespace Security.Tests
             TestSchemeRepository reloaded = new TestSchemeRepository(folder);
             Assert.Equal(TransferDisposition.Melted, (await reloaded.InquireCoin(new TS4590CoinParameters("ts4590:bob", minted.Coin))).Disposition);
             Assert.Equal(TransferDisposition.NotFound, (await reloaded.InquireCoin(new TS4590CoinParameters("ts4590:bob", "2"))).Disposition);
+
+            // A history that cannot be written fails the mint instead of handing out an unrecorded coin.
+            string blocked = Directory.CreateTempSubdirectory().FullName;
+            Directory.CreateDirectory(Path.Combine(blocked, "scheme-history.txt"));
+            await Assert.ThrowsAnyAsync<Exception>(() => new TestSchemeRepository(blocked).Mint(new TS4590MintParameters
+            {
+                AccountURI = "ts4590:bob",
+                Amount = new VoucherAmount { AmountText = "1.00", Unit = "EUR" }
+            }));
         }
     }
 }

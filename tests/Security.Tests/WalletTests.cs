@@ -66,7 +66,7 @@ namespace Security.Tests
             await WalletFactory.Install(_ws);
             using (var ms = new MemoryStream())
             {
-                new AccountXmlDocument(ms).WriteParameters(new WalletAccountParameters { Label = "main", Owner = "nobody/KEY", Scheme = "testscheme.local" });
+                new AccountXmlDocument(ms).WriteParameters(new WalletAccountParameters { Label = "main", Owner = "nobody/KEY", Scheme = "testscheme.local", Unit = "CHF" });
                 WriteFile("/@/accounts", "a.adf", ms.ToArray());
             }
             WriteFile("/@/accounts", "b.adf", Encoding.UTF8.GetBytes("<Other xmlns='urn:other'/>"));
@@ -76,13 +76,21 @@ namespace Security.Tests
 
             Assert.Equal(new[] { "/@/accounts/a.adf", "/@/accounts/b.adf" }, files.Select(f => f.FilePath));
             var p = files[0].Parameters;
-            Assert.Equal(("main", "nobody/KEY", "testscheme.local"), (p.Label, p.Owner, p.Scheme));
+            Assert.Equal(("main", "nobody/KEY", "testscheme.local", "CHF"), (p.Label, p.Owner, p.Scheme, p.Unit));
             Assert.Null(files[1].Parameters);
 
             var manager = WalletFactory.GetWalletManager(_ws);
             await manager.Initialize();
             Assert.Empty((await manager.GetAccountInfos()).Infos);
             manager.Dispose();
+        }
+
+        [Fact]
+        public void ACoinStatusReadsBackItsTimestamp()
+        {
+            var written = new WalletCoinStatus { Coin = "100000", Disposition = TransferDisposition.Consumed, Timestamp = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc) };
+            var read = (WalletCoinStatus)WalletXmlSerializer.Deserialize(WalletXmlSerializer.Serialize(written));
+            Assert.Equal((written.Coin, written.Disposition, written.Timestamp), (read.Coin, read.Disposition, read.Timestamp));
         }
 
         private class UserContext : ISecurityContext
