@@ -227,7 +227,9 @@ namespace MIBEVIA.Network.Services
                 saccount.LastMintedCoin = coinfo.CIF;
                 
                 await this.Consensus.Attach(account_key, saccount);
-                await this.Consensus.Attach(coinfo.CoinConsensusKey, coinfo.CIF);
+                // A replay leaves a coin that was received meanwhile as it is: the coin in flight
+                // attached over its receipt would be received twice.
+                if (!isreplay || !(await this.Consensus.QueryCoin(coinfo.CoinConsensusKey) is CoinReceipt)) { await this.Consensus.Attach(coinfo.CoinConsensusKey, coinfo.CIF); }
 
                 response.Signatures = new List<Signature> { context.ComputeMinterSignature(bsnext, SignatureKind.MinterCoin) };
                 response.MinterToken = coinfo.CIF.MinterToken;
@@ -288,6 +290,7 @@ namespace MIBEVIA.Network.Services
                     if (!context.VerifyAccountSignature(brnext)) { throw new ApplicationException("E5077-15: account signature missing."); }
 
                     var mcoint = await Consensus.QueryAccountState(context.AccountAnchor);
+                    if (mcoint == null) { throw new ApplicationException("E2053-01: VXCM account not registered."); }
 
                     // On replay the receipt and account state are left untouched, but the
                     // signature is still recomputed so the receiver can complete its transition.
