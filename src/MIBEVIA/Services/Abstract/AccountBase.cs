@@ -499,7 +499,8 @@ public abstract class AccountBase
         DeferredCompletionWorker.Instance.QueueWork (()
         => {
             _openwaiters.Complete (error);
-            _readywaiters.Complete (error);
+            // A waiting manifest request is asked again, so it is answered in the new state.
+            _readywaiters.Requeue (w => { if (error == null && w is GetManifestItemsEvent) QueueEvent (w); else w.Complete (error); });
         });
     }
 
@@ -629,7 +630,7 @@ public abstract class AccountBase
             else if(State is TransientState)
             {
                 // While opening, transacting or writing, the request waits in the ready waiters
-                // until Ready or Failed.
+                // until Ready, where it is asked again, or Failed.
                 queued = _readywaiters.Enqueue (e);
             }
             else if(State is Ready)
@@ -1133,8 +1134,8 @@ public abstract class AccountBase
         // NOTE: Minter-SEND...
         {
             var tbs = SecurityConverter.GetBlockTBSHash (block);
-            // A fresh 4-byte random coin secret is created for each transfer.
-            var coinsecret = SecurityConverter.CreateRandomBytes (4);
+            // A fresh 32-byte random coin secret is created for each transfer.
+            var coinsecret = SecurityConverter.CreateRandomBytes (32);
             var digestofvouchers = AmountConverter.ComputeDigestOfAmounts (transfer.Vouchers);
             // The sender token binds the coin secret to this block's TBS hash and to the voucher
             // digest. ReceiveWork rebuilds it from the same three inputs, so the receiver must
