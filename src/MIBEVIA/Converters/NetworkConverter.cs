@@ -33,8 +33,8 @@ namespace MIBEVIA.Converters
                             if (0 == addrs.Length)
                                 throw new ApplicationException("E5087-20: DNS name " + host.Quote() + " was not resolved.");
                             // Only the first resolved address is used, and it may be either IPv4
-                            // or IPv6.
-                            host = addrs[0].ToString();
+                            // or IPv6; an IPv6 address is bracketed so the port stays apart.
+                            host = addrs[0].AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? "[" + addrs[0] + "]" : addrs[0].ToString();
                         }
                         return host + ":" + port;
                     }

@@ -264,10 +264,10 @@ namespace MIBEVIA.Converters
 			{
 				Previous = block.Previous,
 				Sequence = block.Sequence,
-				Records = block.Records,
+				Records = block.Records?.ToList(),
 			};
-			// Records is the same list object as block.Records, so the extra records are appended
-			// to the caller's block too; calling twice appends them twice.
+			// Records is a copy of block.Records, so the extra records enter only the signed
+			// content and the caller's block stays as it was.
 			tbs.Records.AddRange(extrarecords);
 
 			return BlockSerializerDER.SerializeToArray(tbs);
