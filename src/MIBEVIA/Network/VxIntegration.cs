@@ -31,6 +31,7 @@ namespace MIBEVIA.Network
             int connectcount = 0;
             string servicename = (await scheme.GetManifest()).CubeNetServiceName;
             if (String.IsNullOrEmpty(servicename)) throw new ArgumentException("E5066-15: CUBE.NET service-name required.");
+            var ownadapter = adapter == null;
             if (adapter == null)
             {
                 adapter = new InternetNetworkAdapter();
@@ -58,7 +59,11 @@ namespace MIBEVIA.Network
                 }
                 catch (Exception x)
                 {
-                    if (!nofailonwait) throw x.PreserveStackTrace();
+                    if (!nofailonwait)
+                    {
+                        if (ownadapter) adapter.Dispose();
+                        throw x.PreserveStackTrace();
+                    }
                 }
             }
             Trace(Verbose, "M5079-13: create client node ...");
@@ -71,7 +76,7 @@ namespace MIBEVIA.Network
             // The connect gets 7 seconds. Faulted counts as completed, so a failed connect passes
             // this check without an exception.
             await Task.WhenAny(Task.Delay(7000), connect);
-            if (!connect.IsCompleted) throw new ApplicationException("E5070-14: MIBEVIA client connection timeout.");
+            if (!connect.IsCompleted) { result.Dispose(); throw new ApplicationException("E5070-14: MIBEVIA client connection timeout."); }
             Trace(Verbose, "M5066-11: client [" + (result?.ToString()) + "] ready.");
             return result;
         }
@@ -324,7 +329,15 @@ namespace MIBEVIA.Network
             }
             else if (State is Refreshing)
             {
-                SetState(new Ready());
+                _status = e.BS;
+                if (e.BS.IsAvailable)
+                {
+                    SetState(new Ready());
+                }
+                else
+                {
+                    SetState(new Failed(new ApplicationException("E5061-25: scheme services unavailable.", e.BS.Errors.CombineToOne())));
+                }
             }
             else if (State is Ready) { }
             else ReportUnhandledEvent(e);
@@ -333,11 +346,11 @@ namespace MIBEVIA.Network
         {
             // A routing change shortens the next refresh or poll to 1 second. Other states ignore
             // it, since their own work is still in progress.
-            if (State is Failed)
+            if (State is Failed && !(State is Polling))
             {
                 ScheduleRefresh(1);
             }
-            else if (State is Ready) 
+            else if (State is Ready && !(State is Refreshing))
             {
                 ScheduleRefresh(1);
             }
