@@ -46,7 +46,7 @@ namespace MIBEVIA.Services
         public bool CanTransfer => IsManifestAvailable;
         private BlockContext? Context { get; set; }
         public bool IsManifestAvailable => _manifest != null;
-        public bool HasUnsavedBlocks => _blocks.Any(b => !b.IsPersisted);
+        public bool HasUnsavedBlocks { get { lock (_syncroot) return _blocks.Any(b => !b.IsPersisted); } }
         public long LastSequence => _lastentry?.Block?.Sequence ?? default(long);
         public byte[]? LastBlockID => _lastentry?.ID;
         protected Block? LastBlock => _lastentry?.Block;

@@ -151,9 +151,9 @@ namespace MIBEVIA.Services
 
     private ICollection<string> ValidateUnitsSupported()
     {
-      // Unit names are matched exactly under invariant-culture comparison. An empty list is a
+      // Unit names are matched exactly, by ordinal comparison. An empty list is a
       // configuration error.
-      var units = new HashSet<string>(this.Manifest.GetSupportedUnits(), StringComparer.InvariantCulture);
+      var units = new HashSet<string>(this.Manifest.GetSupportedUnits(), StringComparer.Ordinal);
       if(units.Count == 0) {
         throw new ApplicationException("E5091-01: scheme " 
           + this.Scheme.SchemeURI.Quote() + " no supported units were found.");
