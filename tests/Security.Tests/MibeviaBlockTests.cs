@@ -114,6 +114,11 @@ namespace Security.Tests
                 .WithAttribute(new TransferCoin { Coin = new byte[1] });
             Assert.Equal(key, block.GetBlockTBSHash());
             Assert.Equal(key, SecurityConverter.GetBlockTBSHash(block));
+            // Extra records enter the digest, not the block.
+            var extra = new ReceiveRecord { Vouchers = new List<Amount> { Chf(1) } };
+            Assert.NotEqual(key, block.GetBlockTBSHash(extra));
+            Assert.Equal(block.GetBlockTBSHash(extra), block.GetBlockTBSHash(extra));
+            Assert.Equal(key, block.GetBlockTBSHash());
             block.Sequence = 5;
             Assert.NotEqual(key, block.GetBlockTBSHash());
             Block other = TransferBlock();

@@ -214,5 +214,50 @@ namespace Security.Tests
             Assert.Contains("E5077-10", twice.ToString());
             Assert.Equal("EUR 10.0000", wallet.Balance.ToAmountString());
         }
+
+        [Fact]
+        public async Task MinterLeavesACoinToItsOneReceiver()
+        {
+            using var client = await VxClientFactory.CreateClient(new SchemeManager(_fixture.SchemeURI));
+            using var wallet = await _fixture.OpenAccount("erin", client);
+            await wallet.Receive(TransferDecoder.TryDecodeTransferMessage(Encoding.ASCII.GetBytes(await _fixture.Host.Transfer("10", "EUR"))));
+            // The manifest is read while a transfer goes on; the coin's secret has 32 bytes.
+            var sending = wallet.Transfer(AmountConverter.ParseWithUnit("EUR", "4"));
+            Assert.NotNull(wallet.ManifestItems);
+            var sent = await sending;
+            var coin = CoinComputations.DecodeTransferCoin(sent.Coin);
+            Assert.Equal(32, coin.SenderSecret.Length);
+            var minter = await client.GetSchemeService().SelectMinter();
+
+            // A consume by an account the minter never registered is refused; the coin stays.
+            var next = SecurityConverter.CreateRandomBytes(32);
+            var stranger = new SignatureFormatter().WithBlockKey(next).WithAccountSelector(SecurityConverter.CreateRandomBytes(32)).WithSignerCertificate(true)
+                .WithTimestamp(DateTime.UtcNow).ComputeSignature(X509Credential.OpenCertificate(TestCertificates.Create("CN=stranger")), SignatureKind.Account);
+            var refused = await Assert.ThrowsAnyAsync<Exception>(() => minter.Melt(new MeltRequest
+            {
+                Next = next,
+                MinterToken = coin.MinterToken,
+                SenderToken = CoinComputations.GetSenderCoinToken(coin.SenderSecret, sent.BlockIdentifier, sent.Vouchers.ComputeDigestOfAmounts()),
+                Signatures = new List<Signature> { stranger },
+            }));
+            Assert.Contains("E2053-01", refused.ToString());
+            using (var frank = await _fixture.OpenAccount("frank", client))
+            {
+                await frank.Receive(sent);
+            }
+
+            // The transfer's MINT replayed after the coin was received leaves it spent.
+            var block = wallet.GetBlocks().Last().Block;
+            await minter.Mint(new MintRequest
+            {
+                Signatures = block.Signatures.Where(s => s.Kind != SignatureKind.MinterCoin).ToList(),
+                Last = block.Previous,
+                Next = block.GetBlockTBSHash(),
+                DigestOfBalance = wallet.Balance.ComputeDigestOfAmounts(),
+            });
+            using var gina = await _fixture.OpenAccount("gina", client);
+            var twice = await Assert.ThrowsAnyAsync<Exception>(() => gina.Receive(sent));
+            Assert.Contains("E5077-10", twice.ToString());
+        }
     }
 }
