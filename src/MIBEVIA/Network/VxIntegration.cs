@@ -336,7 +336,7 @@ namespace MIBEVIA.Network
                 }
                 else
                 {
-                    SetState(new Failed(new ApplicationException("E5061-25: scheme services unavailable.", e.BS.Errors.CombineToOne())));
+                    SetState(new Failed(new ApplicationException("E5376-01: scheme services unavailable after refresh.", e.BS.Errors.CombineToOne())));
                 }
             }
             else if (State is Ready) { }
