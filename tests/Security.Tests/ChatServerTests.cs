@@ -157,6 +157,30 @@ namespace Security.Tests
         }
 
         [Fact]
+        public async Task ImageCacheRelaysOnlyImagesAndLookupsRetryAfterAFailure()
+        {
+            string dir = NewWorkspace();
+            using DORLERIAWorkspace ws = new DORLERIAWorkspace(dir);
+            using ChatServer server = new ChatServer(ws);
+            server.Start("127.0.0.1", 0, null, null);
+            using HttpClient client = new HttpClient();
+            string cache = server.Location + "__imagecache?uri=" + Uri.EscapeDataString(server.Location + "shared/w/");
+            HttpResponseMessage page = await client.GetAsync(cache + "body.html");
+            Assert.Equal(500, (int)page.StatusCode);
+            Assert.Contains("E5307-01", await page.Content.ReadAsStringAsync());
+
+            // A failed fetch or lookup is not kept: once the file is there, it is found.
+            string info = "{\"$type\":\"Applications.Chat.Data.ChatStatusCommand\",\"Action\":\"uri-info\",\"URI\":\"" + server.Location + "shared/w/c.html\"}";
+            Func<Task<string>> status = async () => await (await client.PostAsync(server.Location, new StringContent(info))).Content.ReadAsStringAsync();
+            Assert.Equal(500, (int)(await client.GetAsync(cache + "a.png")).StatusCode);
+            Assert.Contains("\"Status\": 1", await status());
+            Write(ws, new[] { "shared", "w" }, "a.png", "png");
+            Write(ws, new[] { "shared", "w" }, "c.html", "<title>C</title>");
+            Assert.Equal("png", await client.GetStringAsync(cache + "a.png"));
+            Assert.Contains("\"Title\": \"C\"", await status());
+        }
+
+        [Fact]
         public void SettingsAreSavedLoadedAndCleared()
         {
             DORLERIAConfiguration.SettingsDirectory = Directory.CreateTempSubdirectory().FullName;

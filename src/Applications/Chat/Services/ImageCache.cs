@@ -29,6 +29,8 @@ namespace Applications.Chat.Services
                 _installresult = new(/*a!fcn1 M4872-21: a retrieval task for image.*/ () => parent.GetFileToCache(uri));
             }//^Entry1.
             public async Task<byte[]> GetContentKey() => (await _installresult.Value).StreamKey;
+            //  True when the retrieval failed: the entry is then made anew, so the address is fetched again.
+            public bool Failed => _installresult.IsValueCreated && (_installresult.Value.IsFaulted || _installresult.Value.IsCanceled);
         }//^Entry.
 
         readonly Dictionary<string, Entry>/*a!mae1 M4872-07: module-to-asset map.*/ _entries;
@@ -58,10 +60,10 @@ namespace Applications.Chat.Services
             Entry entry;
             string key = uri.ToString();
             lock (_entries) {
-                if (!_entries.TryGetValue(key, out entry)) {
-                    //  Create a new entry.
+                if (!_entries.TryGetValue(key, out entry) || entry.Failed) {
+                    //  Create a new entry, also in place of one whose retrieval failed.
                     entry = new Entry(this, /*a!uri1 M4817-18: address of asset.*/ uri/*^uri1*/);
-                    _entries.Add(key, entry);
+                    _entries[key] = entry;
                 }//^if.
             }//^using.
             return entry;
@@ -72,8 +74,17 @@ namespace Applications.Chat.Services
             Trace(true, "M4872-12: IC-PUT " + Common.UriConverter.GetDisplayUrl(uri).Quote() + " ...");
             using (HttpClientHandler handler/*a!hcHandler1 M4917-00: input custom-validation.*/ = new HttpClientHandler { ServerCertificateCustomValidationCallback = ValidateServerCertificate })
             using (HttpClient client = new HttpClient(/*a!handler1 M4917-03: input client custom-validation.*/ handler/*^handler1*/))
-            using (Stream serverstream = await client.GetStreamAsync(/*a!uri1 M4872-18: address of asset.*/ uri/*^uri1*/))
-                return await /*a!result1 M4872-23: cache-install operation result.*/ LSR.InstallStreamAsync(serverstream)/*^result1*/;
+            using (HttpResponseMessage message = await client.GetAsync(/*a!uri1 M4872-18: address of asset.*/ uri/*^uri1*/, HttpCompletionOption.ResponseHeadersRead))
+            {
+                message.EnsureSuccessStatusCode();
+                //  Only an image is kept and relayed.
+                if (message.Content.Headers.ContentType?.MediaType?.StartsWith("image/", StringComparison.OrdinalIgnoreCase) != true)
+                {
+                    throw new InvalidDataException("E5307-01: image-cache address " + Common.UriConverter.GetDisplayUrl(uri).Quote() + " did not give an image.");
+                }//?
+                using (Stream serverstream = await message.Content.ReadAsStreamAsync())
+                    return await /*a!result1 M4872-23: cache-install operation result.*/ LSR.InstallStreamAsync(serverstream)/*^result1*/;
+            }
         }//^GetFileToCache1.
 
         private static/*a!bool1 M4917-17: client-server security-contract custom-validation.*/ bool ValidateServerCertificate(

@@ -63,6 +63,7 @@ namespace Applications.Chat.Services
                     /*R5105-33 sync status.*/
                     result = new SiteInfo
                     {
+                        url = URI.ToString(),
                         type = "dorleria:psr:" + record.ManifestKind.ToString(),
                         title = record.DisplayName,
                         description = record.Description,
@@ -122,7 +123,8 @@ namespace Applications.Chat.Services
             Entry entry;
             lock (_entries)
             {
-                if (!_entries.TryGetValue(key, out entry!))
+                //  An entry whose lookup failed is made anew, so the address is looked up again.
+                if (!_entries.TryGetValue(key, out entry!) || entry.Info.IsFaulted || entry.Info.IsCanceled)
                 {
                     switch (uri.Scheme)
                     {
@@ -148,7 +150,7 @@ namespace Applications.Chat.Services
                     }//^switch.
 
 
-                    _entries.Add(key, entry);
+                    _entries[key] = entry;
                 }//^if!TryGetValue.
             }//^lock.
             return entry;
