@@ -374,12 +374,19 @@ namespace Applications.Chat.Services
 
     /// <summary>
     /// When the queue is empty, reading restarts. Otherwise the next queued send goes first, and
-    /// its completion comes back here.
+    /// its completion comes back here. Only the completion of the send in flight ends it; the one
+    /// that a passive message queues leaves it running. A failed send stops the service.
     /// </summary>
     private void ProcessSendComplete(SendCompleteEvent e)
     {
-      if (_sending != null)
+      if (_sending != null && e.Previous == _sending)
       { _sending = null; }
+
+      if (e.Exception != null)
+      {
+        QueueEvent(new ErrorEvent(e.Exception));
+        return;
+      }
 
       if (_sendqueue.Count == 0)
       { QueueEvent(new ReceiveStartEvent()); }
@@ -636,14 +643,20 @@ namespace Applications.Chat.Services
 
     private class SendCompleteEvent : StatefulObject.EventBase
     {
+      public SendEvent Previous { get; }
+
+      public AggregateException Exception { get { return exception; } }
+
       public SendCompleteEvent(SendEvent previous)
       {
+        Previous = previous;
       }
 
       private AggregateException exception;
 
-      public SendCompleteEvent(AggregateException exception)
+      public SendCompleteEvent(SendEvent previous, AggregateException exception)
       {
+        Previous = previous;
         this.exception = exception;
       }
     }
@@ -821,8 +834,8 @@ namespace Applications.Chat.Services
     {
       if (_sending == null && 0 < _sendqueue.Count)
       {
-        _sending = _sendqueue.Dequeue();
-        SendWork(_sending).ContinueWith((t) => QueueEvent(new SendCompleteEvent(t.Exception)));
+        SendEvent sending = _sending = _sendqueue.Dequeue();
+        SendWork(sending).ContinueWith((t) => QueueEvent(new SendCompleteEvent(sending, t.Exception)));
       }
     }
 
