@@ -119,6 +119,12 @@ namespace Security.Tests
                 _digid.CodeLifetime = TimeSpan.FromMinutes(5);
                 Assert.Equal(HttpStatusCode.SeeOther, (await _client.GetAsync(await SignIn("dave"))).StatusCode);
 
+                // Another domain's manifest is its own, not the user's domain manifest fetched before.
+                File.WriteAllText(Path.Combine(_program.Dir, "digid", "domains", "other.xml"), "<manifest xmlns=\"urn:dorleria:manifest:1\" kind=\"RootManifest\"><repository uri=\"http://127.0.0.1:8091/\"/></manifest>");
+                DigidClientManager manager = DigidClientManager.GetEntry("dave", null, false);
+                Assert.Equal("http://127.0.0.1:8090/", (await manager.GetDomainManifest()).Repositories.Single());
+                Assert.Equal("http://127.0.0.1:8091/", (await manager.GetDomainManifest("other")).Repositories.Single());
+
                 string ca = _digid.BaseUri + "hs/ca4671";
                 AccessToken token = await AccessTokenManager.AcquireTokenAsync(new TokenRequest { UserName = "dave", URI = ca });
                 DigidCertificateRequest foreign = new DigidCertificateRequest { PrivateKey = RSA.Create(2048), UserName = "erin", AccessToken = token.access_token, AuthorityLocation = ca };

@@ -439,7 +439,14 @@ public class DigidClientManager : StatefulObject
         Exception error = default;
         try
         {
-            if (_domainmanifest == null)
+            // Another domain than the user's own is fetched for this request alone; only the
+            // user's own domain manifest is cached and shared.
+            if (e.Parameters != null && e.Parameters != this.UserName)
+            {
+                GetManifestWork(e);
+                ret = true;
+            }
+            else if (_domainmanifest == null)
             {
                 // Only the first request starts a fetch. Later callers queue behind it, so
                 // concurrent requests share one download.
@@ -467,6 +474,12 @@ public class DigidClientManager : StatefulObject
     private void ProcessReceiveManifest(ReceiveManifestEvent e)
     {
         var error = default(Exception);
+        // Another domain's manifest goes to its own request only, with its fetch error.
+        if (e.Trigger.Parameters != null && e.Trigger.Parameters != this.UserName)
+        {
+            e.Trigger.Complete(e.Error);
+            return;
+        }
         if (_manifestwaiting)
             _manifestwaiting = false;
         IPublicationManifest manifest = e.Manifest;
@@ -656,6 +669,15 @@ public class DigidClientManager : StatefulObject
             Warning(true, "W4679-10: certificate request failed:", e.Error);
             _certificatewaiters.Complete(e.Error, null);
             SetState(new Unavailable());
+            return;
+        }
+
+        // An error of work that a reset left behind fails only that work's setup waiters; the
+        // reset manager keeps its state.
+        if (this.State is not InstallCredential)
+        {
+            _certificatewaiters.Complete(e.Error, null);
+            ReportUnhandledEvent(e);
             return;
         }
 
