@@ -102,6 +102,32 @@ namespace Security.Tests
         }
 
         [Fact]
+        public async Task CreateFollowsTheSiteInfoAndTheHostedTemplate()
+        {
+            using CubeRepositoryServer other = new CubeRepositoryServer("http://127.0.0.1:" + ShellTests.FreePort() + "/", "Other", null).Start();
+            ChatProgram alice = new ChatProgram();
+            await alice.Run(async () =>
+            {
+                // Validated before anyone logs in.
+                JObject validate = JObject.FromObject(new { Action = "validate", CollectionTemplate = "SharedFolder", LogicalName = "team", CreateIf = true });
+                validate["Properties"] = Properties("\"AccessControl\":{\"Entries\":[{\"UserName\":\"bob\",\"Permission\":\"write\"}]}");
+                Assert.Equal("/shared/team", (string)Item(await alice.Post("ChatCreateCommand", validate), "ChatCreateResult")["PresentationPath"]);
+
+                await Login(alice, "alice");
+                JObject mount = JObject.FromObject(new { Action = "mount", CollectionTemplate = "SharedFolder", LogicalName = "team", CreateIf = true });
+                mount["Properties"] = Properties("\"DisplayName\":\"Team\"");
+                string uri = (string)Item(await alice.Post("ChatCreateCommand", mount), "ChatCreateResult")["CollectionURI"];
+                // A web page that names the collection and its repository stands for them.
+                await alice.Post("ChatWriteCommand", new { LogicalPath = "/shared/team/site.html", Content = "<html><head><meta name='cfs:collection-uri' content='" + uri + "'><meta name='cfs:repository' content='" + other.Url + "'></head></html>" });
+                JToken site = Item(await alice.Post("ChatCreateCommand", new { CollectionURI = alice.Location + "shared/team/site.html" }), "ChatCreateResult");
+                Assert.Equal(("/shared/team", other.Url), ((string)site["PresentationPath"], (string)site["RepositoryLocation"]));
+                // Mounted again with another template, it is published as what its manifest is.
+                await alice.Post("ChatCreateCommand", new { Action = "mount", CollectionURI = uri, CollectionTemplate = "ChatConversation" });
+                Assert.Equal("SharedFolder", (string)Item(await alice.Post("ChatReadCommand", new { Action = "properties", LogicalPath = "/shared/team" }), "PublicationProperties")["Kind"]);
+            }, RepositoryURI);
+        }
+
+        [Fact]
         public async Task MessageSentOnOneProgramIsReceivedOnTheOther()
         {
             ChatProgram bob = new ChatProgram();

@@ -174,7 +174,7 @@ namespace Applications.Chat.Operations.Implementation
 		ICollectionManagerEntry ValidateExistingMount()
 		{
 			ICollectionManagerEntry entry = null;
-			var uri = CollectionUriValidator.ValidateCollectionURI(Command.CollectionURI, throwOnFail: true);
+			var uri = GivenCollectionURI;
 			if (uri == null)
 			{
 				if (IsLogicalPathSpecified)
@@ -310,7 +310,7 @@ namespace Applications.Chat.Operations.Implementation
 		IRepositoryLocator ValidateRepository()
 		{
 			IRepositoryLocator repo;
-			var location = Command.RepositoryLocation;
+			var location = Command.RepositoryLocation ?? _colluriarg?.Repositories?.FirstOrDefault();
 			if (location != null)
 				repo = RM.GetRepositoryLocator(location);
 			else
@@ -339,7 +339,7 @@ namespace Applications.Chat.Operations.Implementation
 			var proposed = AccessControlOperations.CombineRequested(sinfo.ACL, requested);
 			if (adjustowner)
 			{
-				var owner = proposed.Entries.Where(e => e.UserName == Security.UserName).FirstOrDefault();
+				var owner = proposed.Entries.Where(e => e.UserName == Author).FirstOrDefault();
 				if (owner != null)
 					owner.Permission = "owner";
 			}
@@ -605,7 +605,7 @@ namespace Applications.Chat.Operations.Implementation
 			var request = new PublishInstruction();
 			request.WithRepository(entry.MasterRepository);
 			request.WorkingDirectory = new PathSpecModel(entry.FileName);
-			request.Kind = CollectionTemplate;
+			request.Kind = template;
 			request.DisplayName = DisplayName;
 			request.Description = Properties.Description;
 			request.LogoURI = Properties.LogoURI;
