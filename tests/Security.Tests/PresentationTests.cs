@@ -129,6 +129,9 @@ namespace Security.Tests
             // As READ mount-table-listing gives its menus.
             Assert.Equal("ItemView - CollectionUnMount CollectionRemove - ItemProperties", Menu(ChatMenuFactory.GetActions(new ChatItemMenuFlags { ismountrecord = true, ismounted = true, canview = true })));
             Assert.Equal("CollectionMount Refresh", Menu(ChatMenuFactory.GetActions(new[] { ChatCommandID.CollectionMount, ChatCommandID.Refresh })));
+            // A credential offers its export; a contact offers the contact's export only.
+            Assert.Equal("ContactPublish - CredentialExport", Menu(ChatMenuFactory.GetActions(new ChatItemMenuFlags { iscredential = true })));
+            Assert.DoesNotContain("CredentialExport", Menu(ChatMenuFactory.GetActions(new ChatItemMenuFlags { iscontact = true })));
         }
 
         [Fact]

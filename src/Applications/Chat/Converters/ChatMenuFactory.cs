@@ -137,7 +137,7 @@ namespace Applications.Chat.Converters
                         break;
 
                     case ChatCommandID.CredentialExport:
-                        AddCommand(result, cmdid, f => f.iscontact, MiscellaneousGroup);
+                        AddCommand(result, cmdid, f => f.iscredential, MiscellaneousGroup);
                         break;
 
                     case ChatCommandID.CredentialImport:
