@@ -83,7 +83,9 @@ namespace Security.Tests
                 string back = (string)ChatProgram.Item(await Wallet(new { Action = "voucher-transfer-effectuate", AccountURI = t1, TransactionAmount = new { AmountText = "2" } }), "TransferStatus")["Transfer"]["TransferText"];
                 await Wallet(new { Action = "voucher-transfer-revert", AccountURI = t1, TransferText = back });
                 Assert.Equal("-5.00", Balance(await Wallet(new { Action = "account-status", AccountURI = t1 })));
-                await Wallet(new { Action = "account-export", AccountURI = t1 });
+                JToken export = ChatProgram.Item(await Wallet(new { Action = "account-export", AccountURI = t1 }), "MessageAttachment");
+                Assert.EndsWith(".adf", (string)export["FileName"]);
+                Assert.Contains("<AccountBook", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String((string)export["Content"])));
             });
             await _program.Run(async () =>
             {

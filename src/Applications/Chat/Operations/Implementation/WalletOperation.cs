@@ -227,6 +227,8 @@ namespace Applications.Chat.Operations.Implementation
 			using (var ms = new MemoryStream()) 
 			{
 				await this.Manager.ExportAccount(Command.AccountURI, ms);
+				var info = await this.Manager.GetAccountStatus(Command.AccountURI);
+				this.AddResult(new MessageAttachment { FileName = System.IO.Path.GetFileName(info.FileName), Content = Convert.ToBase64String(ms.ToArray()) });
 			}
 		}
 
