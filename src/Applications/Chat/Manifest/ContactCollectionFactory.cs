@@ -95,9 +95,10 @@ namespace Applications.Chat.Manifest
                     {
                     if (m.Property == "ServiceKind")
                         {
-                        // Each filter wraps the original callback, not the filter so far, so with
-                        // several ServiceKind filters only the last one applies.
-                        result = c => fun(c) && SupportsService(c, m.Condition);
+                        // Each filter wraps the filter so far, so several ServiceKind filters all
+                        // apply.
+                        var previous = result;
+                        result = c => previous(c) && SupportsService(c, m.Condition);
                         }
                     else
                         {

@@ -205,10 +205,9 @@ namespace Applications.Chat.Operations.Implementation
             // METHOD CREATE
             if (!Info.IsExisting)
             {
-                Info.Projector.CreateDirectory(Info.RelativePath.ToPath());
+                Info.Projector?.CreateDirectory(Info.RelativePath.ToPath());
             }
-            // A null projector is only rejected after the create step above has already used it
-            // for a new path.
+            // A null projector is rejected here, after the create step above has skipped it.
             if (Info.Projector == null)
             {
                 throw new InvalidOperationException($"E4974-01: message path {Info.Path.ToRootedPath().Quote()} projector unavailable.");

@@ -73,9 +73,9 @@ internal class SearchOperation
         this.ShowSearch, $"M4439-08: search {this.Command.SearchText.Quote()}:",
         anchors.ToDebugString());
 
-      // Stays null without a preferences service. The grouping and result code below read it
-      // without a null check.
-      repositories = null;
+      // Stays empty without a preferences service, so the search task falls back to the default
+      // repository.
+      repositories = new OrderedSet<IRepositoryLocator>();
 
       var preferences =
         this.Collections.TryGetService<IRepositoryPreferences>();
@@ -144,9 +144,9 @@ internal class SearchOperation
     }
     catch (Exception failure)
     {
-      // Failures are traced but not rethrown, so a failed search adds no result and does not fail
-      // the operation.
+      // Failures are traced and rethrown, so a failed search fails the operation.
       error = failure;
+      throw;
     }
     finally
     {
