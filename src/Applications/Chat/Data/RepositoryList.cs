@@ -16,9 +16,9 @@ namespace Applications.Chat.Data
         public RepositoryList WithLocations(IEnumerable<string> uris)
         {
             Locations = Locations ?? new List<string>();
-            foreach (string line in uris)
+            foreach (string location in uris)
             {
-                Locations.Add(line);
+                Locations.Add(location);
             }
             return this;
         }
