@@ -66,7 +66,7 @@ namespace Applications.Chat
             }
             else if (hc.Request.HttpMethod == "GET")
             {
-                await new CHAT_GET(new DAVContext(hc, (IDAVFileSystemBinding)FileSystem, Collections)).BeginExecute();
+                await new CHAT_GET(new DAVContext(hc, FileSystem, Collections)).BeginExecute();
             }
             else if (hc.Request.HttpMethod == "POST")
             {
