@@ -17,7 +17,7 @@ namespace Applications.Chat.Services
     //    190             -   module database support.
     public static class WalletFactory
     {
-        public static IEnumerable<string> /*WellKnowSchemes1 M5106-13: list of schemes.*/WellKnownsSchemes/*^WellKnowSchemes1*/ => /*nownSchemes1*/ new[] { MibeViaScheme };
+        public static IEnumerable<string> /*WellKnowSchemes1 M5106-13: list of schemes.*/WellKnownSchemes/*^WellKnowSchemes1*/ => /*nownSchemes1*/ new[] { MibeViaScheme };
         public static readonly string[] AccountsPath = PathBuilder.Parse/*R5169-20 by DORLERIA.LIB 2024-11-18*/("@/accounts"/*PM.Path R5140-14 Var1/Accounts*/).ToArray();
         public const string MibeViaScheme = /*ws1 M8094-32: URL scheme for wallet site.*/ "https://coin-wallet.example/"/*^ws1*/;
         public static bool Verbose = ClassTrace.IsTraceEnabled(typeof(WalletManagerVerboseTraceFlag));

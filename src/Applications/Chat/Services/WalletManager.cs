@@ -688,7 +688,7 @@ namespace Applications.Chat.Services
 
         void InitializeSchemes()
         {
-            foreach (var uri in WalletFactory.WellKnownsSchemes)
+            foreach (var uri in WalletFactory.WellKnownSchemes)
             {
                 GetSchemeEntry(uri);
             }
