@@ -89,7 +89,7 @@ namespace Applications.Chat.Services
                 //  Exchange handshake with server, first request challenge and second sends response.
                 //  1. Send challenge message with request-challenge message.
                 string
-                /*a!jsonchal1 M8348-08: json-formatted server challenge.*/ jsonchal1/*^jsonchal1*/
+                /*a!jsonchal1 M8348-08: json-formatted server challenge.*/ json/*^jsonchal1*/
                 = Newtonsoft.Json.JsonConvert.SerializeObject(new Server.DIGID.Messages.HandshakeRequest
                 {
                     op = Server.DIGID.Messages.HandshakeOpCode.challenge.ToString(),
@@ -103,11 +103,11 @@ namespace Applications.Chat.Services
                     wantsepl = true
                 }, JsonSettings);
                 HttpContent/*a!content1 M8348-09: json content.*/ content/*^content1*/ =
-                    new StringContent(jsonchal1!, Encoding.UTF8, "application/json");
+                    new StringContent(json!, Encoding.UTF8, "application/json");
                 Trace("M4649-13: <==== AUTH");
-                jsonchal1 = await (await /*a!post1 M8348-13: post challenge.*/
+                json = await (await /*a!post1 M8348-13: post challenge.*/
                     client.PostAsync("", content/*^post1*/)).Content.ReadAsStringAsync();
-                Response = /*a!dchal1 M8348-10: handshake response.*/ JsonConvert.DeserializeObject<Server.DIGID.Messages.HandshakeResponse>(jsonchal1!)!;
+                Response = /*a!dchal1 M8348-10: handshake response.*/ JsonConvert.DeserializeObject<Server.DIGID.Messages.HandshakeResponse>(json!)!;
                 Trace("M4649-13: ====> AUTH", Response.success);
                 if (!Response.success)
                 {
