@@ -150,8 +150,8 @@ public class DigidClientManager : StatefulObject
         string result = null;
         lock (_servicebindings)
         {
-            if (_servicebindings.TryGetValue(sep, out var ssb))
-                result = ssb.endpoint;
+            if (_servicebindings.TryGetValue(sep, out var binding))
+                result = binding.endpoint;
         }
         // With nothrow set, an unregistered service gives null instead of an exception;
         // BuildStatusResult relies on this to report status before the "ca" endpoint is known.
@@ -178,9 +178,8 @@ public class DigidClientManager : StatefulObject
         // The status request runs first so that a manager still in Initial tries the local store
         // and then the SCM. Only after that can the credential request find the Ready state; in
         // any other state it faults with E4661-18.
-        var status = await GetStatus(default);
-        var resulttask = QueueEvent(new GetCredentialEvent()).Task;
-        return await resulttask;
+        await GetStatus(default);
+        return await QueueEvent(new GetCredentialEvent()).Task;
     }
 
     public Task<DigidStatusResult> GetStatus(bool reset = false)
@@ -190,9 +189,7 @@ public class DigidClientManager : StatefulObject
 
     public Task<IPublicationManifest> GetDomainManifest(string domainname=null)
     {
-        var data = new GetManifestEvent(domainname);
-        var resulttask = QueueEvent(data).Task;
-        return resulttask;
+        return QueueEvent(new GetManifestEvent(domainname)).Task;
     }
 
     // Retrieves a promotion voucher code to register an account.
@@ -229,11 +226,11 @@ public class DigidClientManager : StatefulObject
                 // is thrown by EnsureSuccessStatusCode below.
                 if(response.StatusCode == System.Net.HttpStatusCode.Forbidden)
                 {
-                    var stmp = await response.Content.ReadAsStringAsync();
+                    var message = await response.Content.ReadAsStringAsync();
                     Warning(true, "E4997-04: promotion voucher (" + locator.Location + ", " + this.UserName + ") unavailable.", qs.ToDebugString());
-                    stmp = string.IsNullOrWhiteSpace(stmp) ? "E4997-04: promotion voucher request status " + response.StatusCode.ToString() + "."
-                                                    : "E4997-04: promotion voucher request failed:\n- " + stmp;
-                    throw new ApplicationException(stmp);
+                    message = string.IsNullOrWhiteSpace(message) ? "E4997-04: promotion voucher request status " + response.StatusCode.ToString() + "."
+                                                    : "E4997-04: promotion voucher request failed:\n- " + message;
+                    throw new ApplicationException(message);
                 }
                 response.EnsureSuccessStatusCode();
             }
@@ -263,21 +260,18 @@ public class DigidClientManager : StatefulObject
         // The result of the setup request is a placeholder int. The follow-up status request
         // reports what was actually obtained, and it completes only once the state machine has
         // settled again.
-        var waiter = QueueEvent(new SetupCredentialEvent());
-        var result = await waiter.Task;
+        await QueueEvent(new SetupCredentialEvent()).Task;
         return await GetStatus(false);
     }
 
     public Task<DigidStatusResult> SetPassword(IPasswordHandle password)
     {
-        var waiter = QueueEvent(new SetPasswordEvent(password));
-        return waiter.Task;
+        return QueueEvent(new SetPasswordEvent(password)).Task;
     }
 
     public Task Reset()
     {
-        var waiter = QueueEvent(new ResetEvent());
-        return waiter.Task;
+        return QueueEvent(new ResetEvent()).Task;
     }
 
     /// <summary>
@@ -393,7 +387,7 @@ public class DigidClientManager : StatefulObject
 
     private void ProcessGetStatus(GetStatusEvent e)
     {
-        var ret = false;
+        var queued = false;
         Exception error = default;
         try
         { 
@@ -414,7 +408,7 @@ public class DigidClientManager : StatefulObject
             {
                 // Status requests made during an SCM read are parked. They complete when the read
                 // settles into a StatusAvailable state, or fail together on Failed.
-                ret = _statuswaiters.Enqueue(e);
+                queued = _statuswaiters.Enqueue(e);
             }
             else if (this.State is StatusAvailable)
             {
@@ -429,13 +423,13 @@ public class DigidClientManager : StatefulObject
         }
         // Only an event that was parked is left open; everything else is completed here, with or
         // without an error.
-        if (!ret)
+        if (!queued)
             e.Complete(error);
     }
 
     private void ProcessGetManifest(GetManifestEvent e)
     {
-        var ret = false;
+        var queued = false;
         Exception error = default;
         try
         {
@@ -444,7 +438,7 @@ public class DigidClientManager : StatefulObject
             if (e.Parameters != null && e.Parameters != this.UserName)
             {
                 GetManifestWork(e);
-                ret = true;
+                queued = true;
             }
             else if (_domainmanifest == null)
             {
@@ -458,7 +452,7 @@ public class DigidClientManager : StatefulObject
                     // ReceiveManifestEvent on the event queue.
                     GetManifestWork(e);
                 }
-                ret = _manifestwaiters.Enqueue(e);
+                queued = _manifestwaiters.Enqueue(e);
             }
             else
                 e.Result = _domainmanifest;
@@ -467,7 +461,7 @@ public class DigidClientManager : StatefulObject
         {
             error = x;
         }
-        if (!ret)
+        if (!queued)
             e.Complete(error);
     }
 
@@ -549,7 +543,7 @@ public class DigidClientManager : StatefulObject
 
     private void ProcessSetPassword(SetPasswordEvent e)
     {
-        var ret = false;
+        var queued = false;
         Exception error = default;
 
         try
@@ -565,7 +559,7 @@ public class DigidClientManager : StatefulObject
                     this.SetState(data); // Retrigger open / install attempt.
                     // Parked until the retried open ends in Ready or another PasswordRequired, so
                     // the caller sees the result of this password.
-                    ret = _passwordwaiters.Enqueue(e);
+                    queued = _passwordwaiters.Enqueue(e);
                 }
                 else
                     throw new InvalidOperationException("E4661-17: can not use password in state [" + this.State + "].");
@@ -584,7 +578,7 @@ public class DigidClientManager : StatefulObject
             error = x;
         }
 
-        if (!ret)
+        if (!queued)
             e.Complete(error);
     }
 
@@ -609,7 +603,7 @@ public class DigidClientManager : StatefulObject
 
     private void ProcessSetupCredential(SetupCredentialEvent e)
     {
-        var ret = false;
+        var queued = false;
         Exception error = default;
         try
         {
@@ -617,7 +611,7 @@ public class DigidClientManager : StatefulObject
             {
                 // The waiter is parked before the state change. The CA work started on entering
                 // CaCertReq cannot complete it before it has been queued.
-                ret = _certificatewaiters.Enqueue(e);
+                queued = _certificatewaiters.Enqueue(e);
                 SetState(new CaCertReq());
             }
             else
@@ -627,7 +621,7 @@ public class DigidClientManager : StatefulObject
         {
             error = x;
         }
-        if (!ret)
+        if (!queued)
             e.Complete(error);
     }
 
@@ -751,21 +745,19 @@ public class DigidClientManager : StatefulObject
 
     private X509Certificate2Collection ValidateCertificateIssued(X509Certificate2Collection certcol, X500DistinguishedName subject)
     {
-        IChainValidator cv = X509ValidatorFactory.CreateChainValidator(certcol);
-        cv.Build();
-        X509Certificate2[] bulkcol = cv.CertificateChain;
-        X509Certificate2 leaf = bulkcol.First();
+        IChainValidator validator = X509ValidatorFactory.CreateChainValidator(certcol);
+        validator.Build();
+        X509Certificate2[] chain = validator.CertificateChain;
+        X509Certificate2 leaf = chain.First();
         // Compares the leaf subject with the single-line form of the expected name, e.g.
         // "CN=alice" for user alice. Any other text, including an extra attribute, is rejected.
         if (leaf.Subject != subject.Format(false))
         {
             throw new ApplicationException("E4812-08: certificate subject mismatch.");
         }
-        Trace(true, "M4707-13: credential certificate list: " + bulkcol.Select(c => c.Subject).ToSeparatorList(" <- "));
+        Trace(true, "M4707-13: credential certificate list: " + chain.Select(c => c.Subject).ToSeparatorList(" <- "));
 
-        var ret = new X509Certificate2Collection(bulkcol);
-
-        return ret;
+        return new X509Certificate2Collection(chain);
     }
 
     private async Task<ICredentialStoreClient> ScmOpen()
