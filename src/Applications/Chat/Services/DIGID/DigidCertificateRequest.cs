@@ -118,15 +118,15 @@ namespace Applications.Chat.Services.DIGID
         {
             IChainValidator chain = new PfxChainValidator(certcol);
             chain.Build();
-            var cert = chain.CertificateChain;
+            var certificates = chain.CertificateChain;
             // The leaf certificate at the start of the built chain has to carry the requested
             // subject.
-            if (cert.First().Subject != subject.Format(false))
+            if (certificates.First().Subject != subject.Format(false))
             {
                 throw new ApplicationException("E4812-08: certificate subject mismatch.");
             }
-            Trace(true, $"M4707-13: credential certificate list: {cert.Select(c => c.Subject).ToSeparatorList(" <- ")}");
-            return new X509Certificate2Collection(cert);        
+            Trace(true, $"M4707-13: credential certificate list: {certificates.Select(c => c.Subject).ToSeparatorList(" <- ")}");
+            return new X509Certificate2Collection(certificates);        
         }
     }
 }

@@ -84,8 +84,7 @@ namespace Applications.Chat.Services.DIGID
 
         private string GetServiceURI(string hsurl, string serviceuri)
         {
-            var v = new Uri(new Uri(hsurl), serviceuri);
-            return v.ToString();
+            return new Uri(new Uri(hsurl), serviceuri).ToString();
         }
 
         /// <summary>
