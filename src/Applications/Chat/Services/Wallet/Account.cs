@@ -371,16 +371,14 @@ namespace Applications.Chat.Services.Wallet {
         protected void UpdateBalance(int factor, VoucherAmount amount, bool isabsolute = false) {
             this.Check(this.State is Loading || this.State is Working,
                 "E4599-06: cannot update balance in state [" + this.State?.ToString() + "].");
-            decimal nextadamount = factor * VoucherAmountOperations.ToDecimal(amount);
-            if (isabsolute) this._totaldamount = nextadamount;
-            else this._totaldamount += nextadamount;
+            decimal nextamount = factor * VoucherAmountOperations.ToDecimal(amount);
+            if (isabsolute) this._totaldamount = nextamount;
+            else this._totaldamount += nextamount;
         }
 
         private void ProcessReadHistory(ReadHistoryEvent e) {
             this.DispatchTransaction(e, async (ReadHistoryEvent u) => {
-                AccountHistoryCollection result =
-                    await this.ReadHistoryWork(e.Parameters);
-                u.Result = result;
+                u.Result = await this.ReadHistoryWork(e.Parameters);
             });
         }
 
@@ -400,8 +398,7 @@ namespace Applications.Chat.Services.Wallet {
 
         private void ProcessReceive(ReceiveEvent e) {
             this.DispatchTransaction(e, async (ReceiveEvent u) => {
-                ReceiveResult result = await this.ReceiveWork(u.Parameters);
-                u.Result = result;
+                u.Result = await this.ReceiveWork(u.Parameters);
             });
         }
 
@@ -444,8 +441,7 @@ namespace Applications.Chat.Services.Wallet {
 
         private void ProcessTransfer(TransferEvent e) {
             this.DispatchTransaction(e, async (TransferEvent u) => {
-                TransferResult result = await this.TransferWork(u.Parameters);
-                u.Result = result;
+                u.Result = await this.TransferWork(u.Parameters);
             });
         }
 
@@ -562,8 +558,8 @@ namespace Applications.Chat.Services.Wallet {
                         try {
                             WalletElement element = WalletXmlSerializer.Deserialize(document);
                             await this.LoadWalletElement(element, document);
-                        } catch (Exception parsewhile) {
-                            this.Warning(true, "W4604-08: wallet element parsing error: " + parsewhile.Message, parsewhile);
+                        } catch (Exception parseerror) {
+                            this.Warning(true, "W4604-08: wallet element parsing error: " + parseerror.Message, parseerror);
                         }
                     } else this.Warning(true, "E4593-03: history element namespace-uri "
                         + document.NamespaceURI.Quote(QuoteFormat.SingleQuoteEscapeDuplicate) + " was not supported.");
