@@ -16,8 +16,6 @@ using MIBEVIA.Messages;
 using MIBEVIA.Network;
 using MIBEVIA.Security;
 
-using CCM = Applications.Chat.Data.Wallet.ChatVxConverter;
-
 namespace Applications.Chat.Services.Wallet.VX
 {
     internal class MibeViaScheme : Scheme
@@ -57,9 +55,7 @@ namespace Applications.Chat.Services.Wallet.VX
         {
             Trace(ShowVerbose, "M5066-13: connecting client ...");
 
-            var result = await VxClientFactory.CreateClient(Scheme, null, false, false);
-
-            return result;
+            return await VxClientFactory.CreateClient(Scheme, null, false, false);
         }
 
         protected override VoucherUnitCollection ValidateVoucherKinds()
@@ -79,9 +75,7 @@ namespace Applications.Chat.Services.Wallet.VX
         {
             // Joins the scheme URI, key identifier, common name and label with ":". Example: "S",
             // "K", "N", "L" gives "S:K:N:L".
-            var result = (new string[] { SchemeURI, owner.KeyIdentifier, owner.CommonName, label }).ToSeparatorList(":");
-
-            return result;
+            return (new string[] { SchemeURI, owner.KeyIdentifier, owner.CommonName, label }).ToSeparatorList(":");
         }
 
         protected override async Task<Account> TryOpenAccount(IAccountEntry entry, AccountOpenParameters p)
@@ -119,7 +113,7 @@ namespace Applications.Chat.Services.Wallet.VX
 
             this.Check(tmessage.Vouchers != null, "E5095-14: transfer voucher amount required.");
             // TheOneAndOnly implies the transfer must carry exactly one voucher.
-            result.TransactionAmount = tmessage.Vouchers.Select(CCM.Vx2VaAmount).TheOneAndOnly();
+            result.TransactionAmount = tmessage.Vouchers.Select(ChatVxConverter.Vx2VaAmount).TheOneAndOnly();
 
             // A message without references is allowed. The last element of each type wins.
             foreach (var elem in tmessage.References ?? Enumerable.Empty<MIBEVIA.Data.ReferenceElement>())
