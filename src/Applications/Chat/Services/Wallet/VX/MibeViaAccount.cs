@@ -111,9 +111,7 @@ namespace Applications.Chat.Services.Wallet.VX
         /// </summary>
         private string BuildCoinBrowserURL(byte[] cointoken)
         {
-            var result = Scheme.SchemeURI + "?coin=" + UriConverter.Base64Encode(cointoken);
-
-            return result;
+            return Scheme.SchemeURI + "?coin=" + UriConverter.Base64Encode(cointoken);
         }
 
         private string BuildTransferBase64Text(TransferMessage transfermessage)
@@ -360,12 +358,12 @@ namespace Applications.Chat.Services.Wallet.VX
             return Task.FromResult(result);
         }
 
-        protected override AccountHistoryRecord ReadBlockWork(string sblockkey)
+        protected override AccountHistoryRecord ReadBlockWork(string blockkey)
         {
             AccountHistoryRecord result;
             // The hex key is compared byte-wise against each block ID. No match throws rather than
             // returning null.
-            var key = HexEncoding.GetBytes(sblockkey);
+            var key = HexEncoding.GetBytes(blockkey);
             var block = VA.GetBlocks(j => 0 == ByteArrayComparer.CompareS(key, j.ID)).FirstOrDefault();
 
             if (block != null)
@@ -374,7 +372,7 @@ namespace Applications.Chat.Services.Wallet.VX
             }
             else
             {
-                throw new ApplicationException("E5070-18: block " + sblockkey.Quote() + " was not found.");
+                throw new ApplicationException("E5070-18: block " + blockkey.Quote() + " was not found.");
             }
 
             return result;
@@ -429,7 +427,7 @@ namespace Applications.Chat.Services.Wallet.VX
         {
             List<ReferenceElement> erefs = null;
             MIBEVIA.Data.Amount vxamount;
-            TransferMessage tr;
+            TransferMessage transfer;
             // A missing amount is rejected before anything else is parsed.
             var vaamount = parameters.Amount ?? throw new ArgumentException("E5069-18: voucher amount parameter required.");
 
@@ -442,9 +440,9 @@ namespace Applications.Chat.Services.Wallet.VX
             AddReferenceElement(ref erefs, "urn:mibevia.net:refuri", parameters.ReferenceURI);
             AddReferenceElement(ref erefs, "urn:mibevia.net:sender", parameters.SenderQN);
 
-            tr = await VA.Transfer(erefs, new List<MIBEVIA.Data.Amount> { vxamount });
+            transfer = await VA.Transfer(erefs, new List<MIBEVIA.Data.Amount> { vxamount });
 
-            return Vx2VaTransferResult(parameters, tr);
+            return Vx2VaTransferResult(parameters, transfer);
         }
 
         #endregion
@@ -454,12 +452,12 @@ namespace Applications.Chat.Services.Wallet.VX
         {
             foreach (var block in blocks)
             {
-                var xr = new XmlDocument();
-                var xb = xr.CreateElement(/*prefix*/ string.Empty, "Block", Scheme.SchemeURI);
-                xb.InnerText = Convert.ToBase64String(block, Base64FormattingOptions.InsertLineBreaks);
+                var document = new XmlDocument();
+                var element = document.CreateElement(/*prefix*/ string.Empty, "Block", Scheme.SchemeURI);
+                element.InnerText = Convert.ToBase64String(block, Base64FormattingOptions.InsertLineBreaks);
                 // Each block is written synchronously and in order. The balance is refreshed only
                 // after all blocks are written.
-                this.Document.WriteAsync(xb).Wait();
+                this.Document.WriteAsync(element).Wait();
             }
 
             this.UpdateBalanceFromVa();
