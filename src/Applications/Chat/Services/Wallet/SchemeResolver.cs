@@ -77,11 +77,11 @@ namespace Applications.Chat.Services.Wallet
 			{
 				var manifesturl = new Uri(uri, "manifest.xml");
 				Trace(Verbose, "M5066-08: requesting scheme manifest from " + manifesturl + " ...");
-				var req = await client.GetAsync(manifesturl);
+				var response = await client.GetAsync(manifesturl);
 				// A non-success HTTP status throws HttpRequestException before any parsing is
 				// attempted.
-				req.EnsureSuccessStatusCode();
-				using (var manifest = await req.Content.ReadAsStreamAsync())
+				response.EnsureSuccessStatusCode();
+				using (var manifest = await response.Content.ReadAsStreamAsync())
 				{
 					using (var reader = XmlReader.Create(manifest))
 					{

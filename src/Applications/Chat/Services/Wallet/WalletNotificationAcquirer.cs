@@ -41,7 +41,7 @@ namespace Applications.Chat.Services.Wallet
 		/// </summary>
 		public async Task<INotificationInfo[]> GetInfo(NotificationEventArgs args)
 		{
-			var rc = new List<INotificationInfo>();
+			var result = new List<INotificationInfo>();
 			// Only a string instance is treated as a transfer URI; any other value yields an empty
 			// result with a warning.
 			var instance = args.Instance;
@@ -57,13 +57,13 @@ namespace Applications.Chat.Services.Wallet
 				Trace(true, "M5094-14: wallet notification info for " + uri.Quote() + ":", status.ToDebugString());
 				// Header and body are resource identifiers, not display text; ShouldCapture is
 				// always true for these entries.
-				rc.Add(new WalletNotificationInfo(status, args));
+				result.Add(new WalletNotificationInfo(status, args));
 			}
 			else
 			{
 				Warning(true, "W5095-05: notification " + args.Kind.Quote() + " did not include an instance-uri.");
 			}
-			return rc.ToArray();
+			return result.ToArray();
 		}
 
 		class WalletNotificationInfo : NotificationInfoBase
