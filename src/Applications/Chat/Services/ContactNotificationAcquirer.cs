@@ -49,7 +49,7 @@ namespace Applications.Chat.Services
                 default:
                     Log.Warning("R5113-03: contact notification " + kind.Quote() + " was not handled."); break;
             }//^W.
-            return Task.FromResult(infolist.Cast<INotificationInfo>().ToArray());
+            return Task.FromResult(infolist.ToArray());
         }//^GetInfo1.
 
         /*a!info2 M4578-01: contact notification info.*/

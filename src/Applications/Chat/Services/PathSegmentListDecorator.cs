@@ -45,8 +45,7 @@ namespace Applications.Chat.Services
                 }//^if.
             }//^if.
             dname = dname ?? segment.Name;
-            int dname_length = /*R5164-06 .Length*/ dname.Length;
-            if (24 < dname_length/*R5164-06 +16*/) {
+            if (24 < dname.Length/*R5164-06 +16*/) {
                 dname = dname[0..10] + " .. " + dname[^10..];
             }//^if.
             iconrid = iconrid ?? ContentTypeSelector.GetIconResource(last ? DORLERIA.Changes.Template.file : DORLERIA.Changes.Template.directory, segment.Name);
