@@ -34,10 +34,8 @@ namespace Applications.Chat.Services.Wallet.Converters
 
             var node = BERNode.CreateSequence(list.ToArray());
 
-			var voucher = String.Concat(
+			return String.Concat(
 				"-- BEGIN COIN", "\n", Convert.ToBase64String(node.GetOuterBytes(), Base64FormattingOptions.InsertLineBreaks), "\n", "-- END COIN");
-
-			return voucher;
 		}
 
 		private static byte[] DecodeBase64(byte[] content)
@@ -59,9 +57,7 @@ namespace Applications.Chat.Services.Wallet.Converters
 				}
 			}
 
-			var data = Convert.FromBase64String(buffer.ToString());
-
-			return data;
+			return Convert.FromBase64String(buffer.ToString());
 		}
 
         public static TS4590TransferData DecodeTransferMessage(byte[] transfer)

@@ -67,9 +67,7 @@ namespace Applications.Chat.Services.Wallet.Test
 		{
 			// Example: scheme "testscheme.local", key "K1", name "Ann", label "main" give
 			// "testscheme.local:K1:Ann:main".
-			var uri = String.Join(":", SchemeURI, owner.KeyIdentifier, owner.CommonName, label);
-
-			return uri;
+			return String.Join(":", SchemeURI, owner.KeyIdentifier, owner.CommonName, label);
 		}
 
 		protected override Task<Account> TryOpenAccount(IAccountEntry entry, AccountOpenParameters p)

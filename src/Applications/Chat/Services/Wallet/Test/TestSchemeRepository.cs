@@ -419,27 +419,27 @@ namespace Applications.Chat.Services.Wallet.Test
             var result = new TS4590CoinConsumeResult();
 
 			// An unknown coin fails the request with FileNotFoundException.
-			if (!_activecoins.TryGetValue(e.Coin, out var p)) throw new FileNotFoundException("E4596-15: TEST scheme COIN " + e.Coin + " not found.");
+			if (!_activecoins.TryGetValue(e.Coin, out var coinrecord)) throw new FileNotFoundException("E4596-15: TEST scheme COIN " + e.Coin + " not found.");
 
 			// A coin may be consumed only once; a second consume fails here.
-			Check(p.Kind == HistoryKind.Mint, "E4596-17: TEST scheme COIN " + e.Coin + " was already consumed.");
+			Check(coinrecord.Kind == HistoryKind.Mint, "E4596-17: TEST scheme COIN " + e.Coin + " was already consumed.");
 
 			var record = new HistoryRecord();
 
 			record.ID = (_records.Count + 1);
 			record.Kind = HistoryKind.Melt;
 			record.AccountURI = e.AccountURI;
-			record.AmountText = p.AmountText;
-			record.Unit = p.Unit;
+			record.AmountText = coinrecord.AmountText;
+			record.Unit = coinrecord.Unit;
 			// Previous links back to the mint record, so the melt takes the unit and amount
 			// minted, not any the caller sent.
-			record.Previous = p;
+			record.Previous = coinrecord;
 			record.Coin = e.Coin;
 
 			HistoryInsert(record);
 
-			result.Unit = p.Unit;
-			result.AmountText = p.AmountText;
+			result.Unit = coinrecord.Unit;
+			result.AmountText = coinrecord.AmountText;
 
 			e.Result = result;
 
@@ -452,15 +452,15 @@ namespace Applications.Chat.Services.Wallet.Test
 		{
 			e.Result = new TS4590CoinInquiryResult();
 
-            if (_activecoins.TryGetValue(e.Parameters.Coin, out var p))
+            if (_activecoins.TryGetValue(e.Parameters.Coin, out var coinrecord))
             {
                 // Any coin in the map that is not a mint has been melted.
-                e.Result.Disposition = p.Kind == HistoryKind.Mint ? TransferDisposition.Minted : TransferDisposition.Melted;
+                e.Result.Disposition = coinrecord.Kind == HistoryKind.Mint ? TransferDisposition.Minted : TransferDisposition.Melted;
             }
             else
 				e.Result.Disposition = TransferDisposition.NotFound; 
 
-            Log.Create(LogSeverity.information).WithHeader("M4597-25: TEST scheme INQUIRY " + e.Parameters.Coin + " = " + e.Result.Disposition + ":").WithFormattedData(p).Submit();
+            Log.Create(LogSeverity.information).WithHeader("M4597-25: TEST scheme INQUIRY " + e.Parameters.Coin + " = " + e.Result.Disposition + ":").WithFormattedData(coinrecord).Submit();
 
             await Task.FromResult(0);
         }
