@@ -27,16 +27,16 @@ namespace Applications.Chat.Services
             if (condition) Log.CreateDebug().WithHeader("[{0,-30}] {1}", "WalletFactory", message)
                 .WithData(data).Submit();
         }//^Trace.
-        private static WalletManager CreateWalletManager(ICollectionManager Collections)
+        private static WalletManager CreateWalletManager(ICollectionManager collections)
         { //R5165-36: removed async.
           //  Ensure inventory available.
-            if (Collections.OpenCollection/*00 by DORLERIA.LIB 2025-05-02*/(AccountsPath, true)
+            if (collections.OpenCollection/*00 by DORLERIA.LIB 2025-05-02*/(AccountsPath, true)
                 == null)
             {   // M8477-05: write-time error when inventory is unavailable.
                 throw new InvalidOperationException(
                       "E5088-06: inventory unavailable, wallet not created.");
             }//^if!inventory.
-            WalletManager result = /*wm1 M5108-20: wallet manager.*/ new WalletManager(Collections, AccountsPath/*^wa1*/)/*^wm1*/;
+            WalletManager result = /*wm1 M5108-20: wallet manager.*/ new WalletManager(collections, AccountsPath/*^wa1*/)/*^wm1*/;
             Trace(Verbose, "M4589-08: wallet [" + result /*wm1 M5108-21.1322.1422.23 [on.write]*/ + "] created in " + AccountsPath.ToPath()/*fpath1*/.Quote() + "."/*^wa1, method.*/);
             return result;
         }//^CreateWalletManager.

@@ -740,7 +740,7 @@ namespace Applications.Chat.Services
             {
                 p.FilePath = this.DeriveAccountFilePath(accounturi);
             }
-            var fa = this.CreateAccountBookFileAccessor(p.FilePath);
+            var accessor = this.CreateAccountBookFileAccessor(p.FilePath);
             AccountEntry entry = null;
             lock (this._accounts)
             {
@@ -748,7 +748,7 @@ namespace Applications.Chat.Services
                 // unchanged. Keys compare case-insensitively.
                 if (!this._accounts.TryGetValue(accounturi, out entry))
                 {
-                    entry = new AccountEntry(this, scheme, accounturi, p, fa);
+                    entry = new AccountEntry(this, scheme, accounturi, p, accessor);
                     this._accounts.Add(accounturi, entry);
                     this.Trace(this.Verbose, "M4590-19: account entry " + accounturi.To20String() + " created.");
                 }

@@ -11,19 +11,19 @@ internal static class WalletXmlSerializer
 {
     public static Data.Wallet.WalletCoinStatus ReadCoinStatus(System.Xml.XmlElement root)
     {
-        var argument = new Data.Wallet.WalletCoinStatus();
+        var status = new Data.Wallet.WalletCoinStatus();
         // GetAttribute returns an empty string when the attribute is absent, so a missing or blank
         // Coin both fail with E4603-03.
-        argument.Coin = root.GetAttribute("Coin");
-        if (string.IsNullOrWhiteSpace(argument.Coin))
+        status.Coin = root.GetAttribute("Coin");
+        if (string.IsNullOrWhiteSpace(status.Coin))
             throw new ArgumentException("E4603-03: coin argument was missing.");
         // Enum.TryParse is case-sensitive here and also accepts numeric text, including numbers
         // that match no named member. An absent attribute gives an empty string, which fails with
         // E4603-02. Coin is checked before Disposition, so a record missing both reports E4603-03.
-        if (!Enum.TryParse<Data.Wallet.TransferDisposition>(root.GetAttribute("Disposition"), out argument.Disposition))
+        if (!Enum.TryParse<Data.Wallet.TransferDisposition>(root.GetAttribute("Disposition"), out status.Disposition))
             throw new ArgumentException("E4603-02: disposition argument was not accepted.");
-        argument.Timestamp = root.ReadAttributeDateTime("Timestamp");
-        return argument;
+        status.Timestamp = root.ReadAttributeDateTime("Timestamp");
+        return status;
     }
 
     /// <summary>
