@@ -17,7 +17,7 @@ namespace Applications.Chat.Services
     //    190             -   module database support.
     public static class WalletFactory
     {
-        public static IEnumerable<string> /*WellKnowSchemes1 M5106-13: list of schemes.*/WellKnownsSchemes/*^WellKnowSchemes1*/ => /*nownSchemes1*/ new[] { MibeViaScheme };
+        public static IEnumerable<string> /*WellKnowSchemes1 M5106-13: list of schemes.*/WellKnownSchemes/*^WellKnowSchemes1*/ => /*nownSchemes1*/ new[] { MibeViaScheme };
         public static readonly string[] AccountsPath = PathBuilder.Parse/*R5169-20 by DORLERIA.LIB 2024-11-18*/("@/accounts"/*PM.Path R5140-14 Var1/Accounts*/).ToArray();
         public const string MibeViaScheme = /*ws1 M8094-32: URL scheme for wallet site.*/ "https://coin-wallet.example/"/*^ws1*/;
         public static bool Verbose = ClassTrace.IsTraceEnabled(typeof(WalletManagerVerboseTraceFlag));
@@ -27,16 +27,16 @@ namespace Applications.Chat.Services
             if (condition) Log.CreateDebug().WithHeader("[{0,-30}] {1}", "WalletFactory", message)
                 .WithData(data).Submit();
         }//^Trace.
-        private static WalletManager CreateWalletManager(ICollectionManager Collections)
+        private static WalletManager CreateWalletManager(ICollectionManager collections)
         { //R5165-36: removed async.
           //  Ensure inventory available.
-            if (Collections.OpenCollection/*00 by DORLERIA.LIB 2025-05-02*/(AccountsPath, true)
+            if (collections.OpenCollection/*00 by DORLERIA.LIB 2025-05-02*/(AccountsPath, true)
                 == null)
             {   // M8477-05: write-time error when inventory is unavailable.
                 throw new InvalidOperationException(
                       "E5088-06: inventory unavailable, wallet not created.");
             }//^if!inventory.
-            WalletManager result = /*wm1 M5108-20: wallet manager.*/ new WalletManager(Collections, AccountsPath/*^wa1*/)/*^wm1*/;
+            WalletManager result = /*wm1 M5108-20: wallet manager.*/ new WalletManager(collections, AccountsPath/*^wa1*/)/*^wm1*/;
             Trace(Verbose, "M4589-08: wallet [" + result /*wm1 M5108-21.1322.1422.23 [on.write]*/ + "] created in " + AccountsPath.ToPath()/*fpath1*/.Quote() + "."/*^wa1, method.*/);
             return result;
         }//^CreateWalletManager.
