@@ -321,8 +321,8 @@ namespace Applications.Chat.Operations.Abstract
             // Null is ok; simply means there's no target resource .
             //
             IAONDAVObject result =
-                (IAONDAVObject)((IDAVFileSystemBinding)Server
-                .FileSystem)
+                (IAONDAVObject)Server
+                .FileSystem
                 .GetSingle(
                     this.Path, 
                     false);
@@ -408,8 +408,7 @@ namespace Applications.Chat.Operations.Abstract
 
         protected string ValidateTemplate(string argument)
             {
-            argument = argument?.Trim();
-            return argument;
+            return argument?.Trim();
             }
 
         private ManifestTemplateXmlDocument ValidateTemplateDOM()
@@ -419,8 +418,7 @@ namespace Applications.Chat.Operations.Abstract
 
         private async Task<IManifestEntry> ValidateManifestEntry()
             {
-            var me = await ManifestCache.GetEntry(Path);
-            return me;
+            return await ManifestCache.GetEntry(Path);
             }
 
         protected virtual ISecurityContext ValidateSecurity()

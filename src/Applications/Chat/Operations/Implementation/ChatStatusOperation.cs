@@ -811,9 +811,7 @@ namespace Applications.Chat.Operations.Implementation
         private RecordSetDescriptor StatusDescriptor(string styperef)
         {
             var stype = styperef.Resolve(new CHAT_InterfaceTypeSet().GetTypes());
-            var desc = RecordSetDescriptorFactory.GetDescriptor(stype);
-
-            return desc;
+            return RecordSetDescriptorFactory.GetDescriptor(stype);
         }
         private CollectionTemplateCollection StatusCollectionTemplates()
         {
@@ -1071,8 +1069,7 @@ namespace Applications.Chat.Operations.Implementation
                 SessionPersist();
             }
 
-            var result = GetSessionStatus();
-            return result;
+            return GetSessionStatus();
         }
 
         private void SessionPersist()
@@ -1174,8 +1171,7 @@ namespace Applications.Chat.Operations.Implementation
                 }
             }
 
-            var result = GetSessionStatus();
-            return result;
+            return GetSessionStatus();
         }
 
         private void SessionClearAutoLogin()
@@ -1404,8 +1400,7 @@ namespace Applications.Chat.Operations.Implementation
                 }
             }
 
-            connectas = connectas ?? Server.DefaultSecurity;
-            return connectas;
+            return connectas ?? Server.DefaultSecurity;
         }
 
         private IRepositoryLocator ValidateRepository()

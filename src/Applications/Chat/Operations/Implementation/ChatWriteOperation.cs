@@ -355,8 +355,7 @@ namespace Applications.Chat.Operations.Implementation
         async Task<(ChangeSet data, ISecurityContext cert)> ContactLoad(Applications.Chat.Manifest.PresentationModel model)
         {
             Trace(Verbose, $"M4496-22: CHAT contact LOAD original:", [model.Self.ToDebugString()]);
-            ISecurityContext cert = null;
-            cert = await DORLERIACertificateLoader.LoadCertificate(Collections, model.CacheEntry);
+            ISecurityContext cert = await DORLERIACertificateLoader.LoadCertificate(Collections, model.CacheEntry);
             // Elements of the presented contact are placed in a folder named by the certificate
             // user name.
             ChangeSet cset = ChangeSetFactory.CreateChangeSet().WithElements(model.Self.Elements).PrependPath(PathBuilder.Parse(cert.UserName));
@@ -368,8 +367,7 @@ namespace Applications.Chat.Operations.Implementation
         {
             // Text is stored as UTF-8 bytes in memory.
             IStreamContent streamcontent = new AdHocStreamContent(new System.IO.MemoryStream(textcontent.ToUTF8()), true);
-            Change result = ChangeSetFactory.File(name, streamcontent);
-            return result;
+            return ChangeSetFactory.File(name, streamcontent);
         }
 
         static ChangeSet CreateAdHocChangeSet(string[] rpath, string filename, string content)

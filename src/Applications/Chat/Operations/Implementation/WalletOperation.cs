@@ -471,7 +471,6 @@ namespace Applications.Chat.Operations.Implementation
 
 		private VoucherAmount ValidateAmount(AccountInfo ainfo, VoucherAmount? argument)
 		{
-			var amount = new VoucherAmount();
 			decimal dvalue;
 
 			// A null argument or blank amount text is rejected before parsing, so the parse below
