@@ -45,13 +45,13 @@ namespace Applications.Chat.Operations
 
             cres.Status = CommandStatusCode.completed;
 
-            var op = new OperationContext(server, cres, command);
+            var context = new OperationContext(server, cres, command);
             
             Type impl;
 
             if (CommandMap.TryGetValue(ctype, out impl))
             {
-                object[] cargs = new object[] { op };
+                object[] cargs = new object[] { context };
 
                 result = (IOperation)Activator.CreateInstance(impl, cargs);
             }

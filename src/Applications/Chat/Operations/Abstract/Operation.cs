@@ -594,12 +594,12 @@ namespace Applications.Chat.Operations.Abstract
             path = path ?? this.Path;
             // This assumes OpenCollection returns an entry; its presentation path is read without
             // a null check.
-            var actx = this.Collections.OpenCollection(path);
-            r.Entry = actx;
+            var collection = this.Collections.OpenCollection(path);
+            r.Entry = collection;
             // The relative path is whatever lies below the collection's presentation path; for
             // path a/b/c within collection a/b it is just c.
-            r.RelativePath = path.Skip(actx.PresentationPath.Length).ToArray();
-            var entry = await ManifestCache.GetEntry(actx.PresentationPath);
+            r.RelativePath = path.Skip(collection.PresentationPath.Length).ToArray();
+            var entry = await ManifestCache.GetEntry(collection.PresentationPath);
             r.Manifest = entry.Manifest;
             return r;
             }

@@ -465,8 +465,8 @@ namespace Applications.Chat.Operations.Implementation
 			var siteinfo = await sicache.GetSiteInfo(uri);
 			Trace(true, LogSeverity.pimp, $"M5106-19: site infos", siteinfo.ToDebugString());
 			result.CollectionURI = siteinfo.Properties["cfs:collection-uri"];
-			var repositorielist = siteinfo.Properties["cfs:repository"];
-			if (repositorielist != null && repositorielist.Split(';') is string[] repositories)
+			var repositorylist = siteinfo.Properties["cfs:repository"];
+			if (repositorylist != null && repositorylist.Split(';') is string[] repositories)
 			{
 				result.Repositories = repositories.ToList();
 			}
@@ -554,10 +554,10 @@ namespace Applications.Chat.Operations.Implementation
 		bool ShouldPublish(ICollectionManagerEntry entry)
 		{
 			bool result = false;
-			var templateow = CollectionTemplate.IsPublicationRequired();
+			var publicationrequired = CollectionTemplate.IsPublicationRequired();
 			if (entry.Manifest is IPublicationManifest manifest)
 			{
-				result = manifest.IsUserPermissionGranted(Author, PublicationPermission.owner) && templateow;
+				result = manifest.IsUserPermissionGranted(Author, PublicationPermission.owner) && publicationrequired;
 			}
 			else
 				result = true;

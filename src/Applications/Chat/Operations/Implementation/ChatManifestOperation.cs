@@ -485,13 +485,13 @@ internal class ChatManifestOperation : Applications.Chat.Operations.Abstract.Ope
   private void WriteManifestToSource(PublicationProperties? properties,
     PublicationResult? pr)
   {
-    var dorleria4260 = this.Info;
+    var info = this.Info;
     var cs = ChangeSetFactory.CreateChangeSet();
     this.WriteManifestToChangeSet(cs, properties, pr);
     // The change-set is rebased onto the entry's relative path before writing, so element paths
     // land under the workspace entry rather than at its root.
-    cs = cs.PrependPath(dorleria4260.RelativePath);
-    cs = dorleria4260.Projector.IO.Write(cs);
+    cs = cs.PrependPath(info.RelativePath);
+    cs = info.Projector.IO.Write(cs);
     this.Trace(true, $"M4383-15: manifest change-set (workspace update) " + $"{this.Path.ToRootedPath()}:", cs.ToDebugString());
   }
 

@@ -69,10 +69,10 @@ namespace Applications.Chat.Operations.Implementation
 
                 var pmodel = PresentationFactory.GetModel(await GetManifestEntry());
                 var davo = pmodel.GetDAVObject(FS2);
-                var stats = pmodel.ChangeSet;
+                var changeset = pmodel.ChangeSet;
                 // Only the first change element is used by the single-item readers; an item with
                 // no elements is treated as nonexistent, even for actions that do not read it.
-                var change = stats.Elements.FirstOrDefault();
+                var change = changeset.Elements.FirstOrDefault();
 
                 if (change == null)
                 {
@@ -306,20 +306,20 @@ namespace Applications.Chat.Operations.Implementation
                 await PresentationFactory.GetPresentation(
                     Server.Collections.ManifestCache, this.Path);
             AddResult(pres.Properties);
-            var mans = new ManifestCollection();
-            mans.Items = pres.ManifestResults.ToList();
-            AddResult(mans);
+            var manifests = new ManifestCollection();
+            manifests.Items = pres.ManifestResults.ToList();
+            AddResult(manifests);
         }
 
-        private FileProperties ReadFileProperties(Change stats, IAONDAVObject davo)
+        private FileProperties ReadFileProperties(Change change, IAONDAVObject davo)
         {
             var props = new FileProperties();
             props.URI = davo.Path.ToRootedPath();
-            props.Author = stats.R.Author as string;
-            props.CreationTime = stats.R.Incarnation.GetValueOrDefault();
-            props.ChangeTime = stats.R.ChangeTime.GetValueOrDefault();
+            props.Author = change.R.Author as string;
+            props.CreationTime = change.R.Incarnation.GetValueOrDefault();
+            props.ChangeTime = change.R.ChangeTime.GetValueOrDefault();
             props.ContentType = davo.ContentType;
-            if (stats.Content is IStreamContent content
+            if (change.Content is IStreamContent content
                 && content.FileSize is long size)
             {
                 props.FileSize = size;
@@ -329,7 +329,7 @@ namespace Applications.Chat.Operations.Implementation
         }
 
         private async Task<ChatReadResult> ReadChatResult(
-            Change stats,
+            Change change,
             IAONDAVObject davo,
             PresentationModel pmodel,
             bool itemonly,
@@ -341,12 +341,12 @@ namespace Applications.Chat.Operations.Implementation
             var changes =
                 itemonly
                 ? null
-                : ChangeSetFactory.CreateChangeSet().WithElements(stats.Elements);
+                : ChangeSetFactory.CreateChangeSet().WithElements(change.Elements);
             var path = pmodel.Path;
             // For a file the base URI is its parent path, so for a path of a/b/c.txt the base is
             // /a/b; an empty path or a collection uses the path itself.
             var basepath =
-                stats.IsFile() && path.Length > 0
+                change.IsFile() && path.Length > 0
                 ? path.Take(path.Length - 1).ToRootedPath()
                 : path.ToRootedPath();
 
@@ -375,9 +375,9 @@ namespace Applications.Chat.Operations.Implementation
             return listing;
         }
         private async Task<ChatReadResult> ReadMessage(
-            Change stats, IAONDAVObject davo, PresentationModel pmodel)
+            Change change, IAONDAVObject davo, PresentationModel pmodel)
         {
-            return await ReadChatResult(stats, davo, pmodel, true, true, true);
+            return await ReadChatResult(change, davo, pmodel, true, true, true);
         }
 
         private async Task ReadMessageByPID(string pid)
@@ -401,11 +401,11 @@ namespace Applications.Chat.Operations.Implementation
         {
             // A message view reads the item itself, not the first change element, and always in
             // item-only mode.
-            var stats = pmodel.Self;
+            var change = pmodel.Self;
             var davo = pmodel.GetDAVObject(this.FS2);
 
             AddResult(
-                await ReadChatResult(stats, davo, pmodel, true, true, true));
+                await ReadChatResult(change, davo, pmodel, true, true, true));
         }
 
         private CollectionProperties ReadCollectionProperties(IAONDAVObject davo)
@@ -585,8 +585,8 @@ namespace Applications.Chat.Operations.Implementation
             }
             // prepare parameters for notification query
             parms.Add("Status", "Unseen");
-            var identities = await notificationStore.ReadNotifications(parms);
-            result.Indications = identities
+            var notifications = await notificationStore.ReadNotifications(parms);
+            result.Indications = notifications
                 .Select(Operation.ConvertNotification)
                 .ToList();
             AddResult(result);

@@ -255,10 +255,10 @@ namespace Applications.Chat.Operations.Implementation
         {
             Func<string, bool> filter;
 
-            var pfxiterator = DORLERIAConfiguration.CredentialDirectory;
+            var pfxdirectory = DORLERIAConfiguration.CredentialDirectory;
             var collection = new SecurityContainerCollection();
 
-            if (Directory.Exists(pfxiterator))
+            if (Directory.Exists(pfxdirectory))
             {
                 var pfxname = Command.ContainerName;
                 if (pfxname != null)
@@ -270,7 +270,7 @@ namespace Applications.Chat.Operations.Implementation
                     filter = _ => true;
                 }
 
-                collection.Containers = Directory.GetFiles(pfxiterator, "*.pfx")
+                collection.Containers = Directory.GetFiles(pfxdirectory, "*.pfx")
                     .Where(filter)
                     .Select(e => new SecurityContainerResult
                     {
@@ -455,7 +455,7 @@ namespace Applications.Chat.Operations.Implementation
 
         private SysksFilterMethod SysksBuildFilter(SysksFilterMethod? before = null)
         {
-            var digcertuname = Compose(before, IsDigidCertificate);
+            var includefilter = Compose(before, IsDigidCertificate);
 
             var filters = Command.Filtering;
             if (filters != null && filters.Filters != null)
@@ -468,7 +468,7 @@ namespace Applications.Chat.Operations.Implementation
                     {
                         case "CertificateHash":
 
-                            digcertuname = Compose(digcertuname, c => c.GetCertHashString() == value);
+                            includefilter = Compose(includefilter, c => c.GetCertHashString() == value);
                             break;
 
                         default:
@@ -478,7 +478,7 @@ namespace Applications.Chat.Operations.Implementation
                 }
             }
 
-            return digcertuname;
+            return includefilter;
         }
 
         private async Task SysksListing()
@@ -930,7 +930,7 @@ namespace Applications.Chat.Operations.Implementation
         }
         private async Task<WorkspaceStatus> WorkspaceStatusRead()
         {
-            IRepositoryLocator? homerespository = default;
+            IRepositoryLocator? homerepository = default;
 
             var username = Collections.DefaultSecurity?.UserName;
 
@@ -946,15 +946,15 @@ namespace Applications.Chat.Operations.Implementation
                 var entry = inventory.Entry;
                 if (entry != null)
                 {
-                    homerespository = entry.MasterRepository;
+                    homerepository = entry.MasterRepository;
                     result.CollectionURI = entry.CollectionURI;
-                    result.MasterLocation = homerespository?.Location;
+                    result.MasterLocation = homerepository?.Location;
                 }
 
                 var catalogrepositories = await inventory.RepositoryPreferences.GetSearchRepositories();
                 if (catalogrepositories != null)
                 {                                        
-                    catalogrepositories = catalogrepositories.Where(r => r != homerespository).ToArray();
+                    catalogrepositories = catalogrepositories.Where(r => r != homerepository).ToArray();
 
                     result.IsCatalogConfigured = catalogrepositories.Any();
                     result.CatalogLocation = catalogrepositories.Select(r => r.Location).FirstOrDefault();
@@ -1473,8 +1473,8 @@ namespace Applications.Chat.Operations.Implementation
                     }
                 }
 
-                var notific = await NotificationDispatcher.Translate(Command.URI!);
-                result.Infos = notific.Select(ConvertNotification).ToList();
+                var notifications = await NotificationDispatcher.Translate(Command.URI!);
+                result.Infos = notifications.Select(ConvertNotification).ToList();
 
                 switch (uri.Scheme)
                 {

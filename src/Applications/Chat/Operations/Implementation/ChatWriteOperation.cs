@@ -313,13 +313,13 @@ namespace Applications.Chat.Operations.Implementation
             // Posting directly into a chat conversation root writes the item locally; anywhere
             // else, including inside a conversation, the item is sent as a posting against the
             // manifest.
-            bool permit = skind != ManifestKind.ChatConversation || relpath.Length > 0;
+            bool sendposting = skind != ManifestKind.ChatConversation || relpath.Length > 0;
             // Only local writes include a generated item name, which is then reported through
             // NameGenerated.
-            generator.IncludeItemName = !permit;
+            generator.IncludeItemName = !sendposting;
             ChangeSet cset = generator.ChangeSet;
             ActionResult result;
-            if (permit)
+            if (sendposting)
             {
                 await PostingPublish(manifest, smanifest, cset);
                 result = new();

@@ -363,10 +363,10 @@ internal class MountOperation
     var result
       = new RepositoryStatus() { Location = monitorStatus.Location, };
 
-    var lo =
+    var access =
       monitorStatus.Session?.GeneralAccess;
 
-    if ("Write" == lo || "Owner" == lo)
+    if ("Write" == access || "Owner" == access)
       result.IsWritable = true;
 
     this.Trace(

@@ -176,20 +176,20 @@ internal class SearchOperation
         (p) => p.PublicationKey.To20String()
       );
     
-    var replaces =
+    var locations =
       repositories.Select((e) => e.Location).ToList();
 
     foreach (var group in groups)
     {
       // A location not in the preference list has index -1, so it sorts ahead of every preferred
       // one.
-      var temp
-        = group.OrderBy((u) => replaces.IndexOf(u.Record.RepositoryLocation)).First().Clone();
+      var header
+        = group.OrderBy((u) => locations.IndexOf(u.Record.RepositoryLocation)).First().Clone();
 
-      temp.SourceRepositories
-        = group.Select((u) => u.Record.RepositoryLocation).OrderBy((u) => replaces.IndexOf(u)).ToList();
+      header.SourceRepositories
+        = group.Select((u) => u.Record.RepositoryLocation).OrderBy((u) => locations.IndexOf(u)).ToList();
 
-      result.Add(temp);
+      result.Add(header);
     }
 
     return result.ToArray();

@@ -440,7 +440,7 @@ namespace Applications.Chat.Operations.Implementation
 
 		private async Task VoucherHonorationBind()
 		{
-			var scheme = this.Command.PublicationIdentifier;
+			var publicationidentifier = this.Command.PublicationIdentifier;
 
 			// The honoring reference names the wallet block as account URI and block key joined by
 			// a slash.
@@ -459,7 +459,7 @@ namespace Applications.Chat.Operations.Implementation
 
 			this.Collections.GetService(out IPublicationManager manager);
 			this.Trace(true, $"W5105-11: @VoucherHonorationBind:", rparams.ToDebugString());
-			await manager.Report(scheme, PublicationEventKind.Honored, rparams);
+			await manager.Report(publicationidentifier, PublicationEventKind.Honored, rparams);
 		}
 
 		private Task VxUriAnalyze()
@@ -482,8 +482,8 @@ namespace Applications.Chat.Operations.Implementation
 			}
 
 			// With no unit given, the amount is taken in the account's own voucher kind.
-			var ukey = argument.Unit ?? ainfo.VoucherKind;
-			return VoucherAmountOperations.FromDecimal(dvalue, ukey);
+			var unit = argument.Unit ?? ainfo.VoucherKind;
+			return VoucherAmountOperations.FromDecimal(dvalue, unit);
 		}
 
 		private TransferStatus PopulateTransferStatus(AccountInfo info)
