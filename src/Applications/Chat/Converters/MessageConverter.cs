@@ -17,9 +17,9 @@ namespace Applications.Chat.Converters {
       result.CollectionURI = argument.CollectionURI;
       result.CollectionTemplate = argument.CollectionTemplate;
       // The workspace path is "~/" followed by the Base32 form of the content key.
-      result.WorkspaceURI = "~/" + ByteArrayExtensions.ToBase32(argument.ContentKey);
+      result.WorkspaceURI = "~/" + argument.ContentKey.ToBase32();
       result.MessageDisposition = $"{argument.Disposition}";
-      result.ContentKey20 = DigestFormatter.To20String(argument.ContentKey);
+      result.ContentKey20 = argument.ContentKey.To20String();
       result.PublicationContentKey = argument.ContentKey.ToBase32();
       result.PublicationIdentifier = argument.PublicationIdentifier;
       result.ConversationRoot = argument.ConversationRoot;

@@ -74,7 +74,7 @@ namespace Applications.Chat.Manifest.Presentations
             properties.CollectionURI = this.Manifest.CollectionURI;
             // Keyword texts are joined with a single space, e.g. ["news", "local"] becomes "news
             // local".
-            properties.Keywords = Common.StringExtensions.ToSeparatorList(this.Manifest.KeywordTexts, " ");
+            properties.Keywords = this.Manifest.KeywordTexts.ToSeparatorList(" ");
             properties.KeywordInfos = KeywordConverter.ConvertKeywordInfos(this.Manifest.Keywords);
 
             // Publication time and content keys exist only when the entry comes from the
@@ -88,7 +88,7 @@ namespace Applications.Chat.Manifest.Presentations
                 {
                     properties.PublicationTime = pubentry.Header.PublicationTime.ToString("O");
                     properties.PublicationContentKey = pubentry.ContentKey.ToBase32();
-                    properties.ContentKey20 = DigestFormatter.To20String(pubentry.ContentKey);
+                    properties.ContentKey20 = pubentry.ContentKey.To20String();
                 }
             }
 

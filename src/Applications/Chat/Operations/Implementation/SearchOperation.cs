@@ -239,7 +239,7 @@ internal class SearchOperation
   private async Task<IPresentation> SearchToManifestCache(PublicationManifestHeader p)
   {
     // The manifest is looked up by its content key under the "~" root in base32 form.
-    string[] path = new string[] { "~", Common.ByteArrayExtensions.ToBase32(p.ContentKey), };
+    string[] path = new string[] { "~", p.ContentKey.ToBase32(), };
 
     return PresentationFactory.GetPresentation(await Server.Collections.ManifestCache.GetEntry(path));
   }

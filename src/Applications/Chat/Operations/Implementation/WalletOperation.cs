@@ -138,12 +138,12 @@ namespace Applications.Chat.Operations.Implementation
 					// Pruning happens only for the log entry; the exception rethrown to the caller
 					// is the original, not this pruned copy.
 					error = error?.PruneToSignificant();
-					LogMessageExtensions.WithExceptionData(Log.Create(error == null ? LogSeverity.Status : LogSeverity.Error)
+					Log.Create(error == null ? LogSeverity.Status : LogSeverity.Error)
 							.WithHeader($"M4590-13: CHAT operation WALLET ({this.ActionCode})" + (error != null ? $" failed [{error.GetType().Name}]" : " completed") + (error == null ? ":" : $":\n{error.ToSummaryString()}"))
 							.WithFormattedData(this.Command)
-							.WithFormattedData(this.Context.Result),
-						error
-					).Submit();
+							.WithFormattedData(this.Context.Result)
+							.WithExceptionData(error)
+							.Submit();
 				}
 			 }
 		}
