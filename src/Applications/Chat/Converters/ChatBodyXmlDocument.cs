@@ -58,13 +58,13 @@ namespace Applications.Chat.Converters
         public void TranslateURIs(Func<string, string> callback)
         {
             // The XPath selects a and img elements anywhere in the body, including nested ones.
-            foreach (var element in DocumentElement.SelectNodes("//a|//img"))
+            foreach (var node in DocumentElement.SelectNodes("//a|//img"))
             {
-                var element1 = element as XmlElement;
-                if (element1 != null)
+                var element = node as XmlElement;
+                if (element != null)
                 {
                     string attribute;
-                    switch (element1.LocalName)
+                    switch (element.LocalName)
                     {
                         case "a":
                             attribute = "href";
@@ -78,10 +78,10 @@ namespace Applications.Chat.Converters
                     }
                     if (attribute != null)
                     {
-                        string from = element1.GetAttribute(attribute);
+                        string from = element.GetAttribute(attribute);
                         string to = callback.Invoke(from);
                         Trace(true, "M4389-07: CHAT translate URI " + from + " -> " + to);
-                        element1.SetAttribute(attribute, to);
+                        element.SetAttribute(attribute, to);
                     }
                 }
             }
