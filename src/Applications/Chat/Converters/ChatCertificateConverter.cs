@@ -67,16 +67,15 @@ namespace Applications.Chat.Converters {
         CertificateHash = c.GetCertHashString(),
         SignatureAlgorithm = c.SignatureAlgorithm.FriendlyName,
         KeyIdentifier = c.GetKeyIdentifier().ToBase32(),
-        KeySize = (int)c.PublicKey.Key.KeySize,
+        KeySize = c.PublicKey.Key.KeySize,
         UserName = c.GetQualifiedUserName(),
         SubjectName = c.Subject,
         IssuerName = c.Issuer
       };
       
-      // Self-issued certificates (subject equals issuer) get disposition 0. All others get 1,
-      // which must be the TrustedName bit for role flags to be added in
-      // GetCertificateStatusForChain.
-      status.Disposition = (CertificateDisposition)(c.Subject == c.Issuer ? 0 : 1);
+      // Self-issued certificates (subject equals issuer) get None. All others get TrustedName,
+      // which GetCertificateStatusForChain needs before it adds the role flags.
+      status.Disposition = c.Subject == c.Issuer ? CertificateDisposition.None : CertificateDisposition.TrustedName;
       status.RepositoryURIs = c.GetRepositoryURICollection();
 
       // Checked after RepositoryURIs is filled, so a mismatch discards the record.

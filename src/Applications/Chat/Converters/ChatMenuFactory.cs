@@ -291,10 +291,7 @@ namespace Applications.Chat.Converters
                                                      Change? change = null,
                                                      Func<ChatItemMenuFlags, ChatItemMenuFlags>? flagsfilter = null)
         {
-            // The new instance is overwritten straight away by the flags worked out from the
-            // presentation.
-            var flags = new ChatItemMenuFlags();
-            flags = GetItemMenuFlags(presentation, ischild, change);
+            var flags = GetItemMenuFlags(presentation, ischild, change);
             // Lets a caller change the computed flags, for example to force or suppress a flag,
             // before any command condition is checked.
             if (flagsfilter != null)

@@ -81,7 +81,7 @@ class ContentTypeSelector
         extension = System.IO.Path.GetExtension(extension).ToLower();
         return extension switch
         {
-            ".png" or ".jpeg" or @".jpg" or ".gif" => "image-embedding",
+            ".png" or ".jpeg" or ".jpg" or ".gif" => "image-embedding",
             ".uri" => "uri-embedding",
             _ => null
         };
