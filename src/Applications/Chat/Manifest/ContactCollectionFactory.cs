@@ -30,10 +30,10 @@ namespace Applications.Chat.Manifest
             Func<ContactRecord,bool> filtercallback = null)
             {
             var mlist = new List<IManifestEntry>();
-            var f1 = filtercallback ?? 
+            var basefilter = filtercallback ?? 
                 (r => true);
             var filter = 
-                ApplyFilterParameters(filteringparameters, f1);
+                ApplyFilterParameters(filteringparameters, basefilter);
             var result = new ContactCollection();
             result.Records = new List<ContactRecord>();
             var me = await workspace.ManifestCache.GetEntry(containerpath);
@@ -86,9 +86,9 @@ namespace Applications.Chat.Manifest
 
         private static Func<ContactRecord,bool> ApplyFilterParameters(
             RecordSetFilteringParameters filtering,
-            Func<ContactRecord,bool> fun)
+            Func<ContactRecord,bool> basefilter)
             {
-            var result = fun;
+            var result = basefilter;
             if (filtering != null)
                 {
                 foreach (var m in filtering.Filters)
@@ -124,9 +124,9 @@ namespace Applications.Chat.Manifest
 
         public static ContactRecord GetContactRecord(IManifestEntry mentry)
             {
-            var mp = PresentationFactory.GetPresentation(mentry);
+            var presentation = PresentationFactory.GetPresentation(mentry);
             return 
-                (ContactRecord)mp.GetProperties(typeof(ContactRecord));
+                (ContactRecord)presentation.GetProperties(typeof(ContactRecord));
             }
 
         private static bool IsUserOrGroupManifest(string argument)
@@ -157,7 +157,7 @@ namespace Applications.Chat.Manifest
             // A depth of 3 lists the container's direct children (the common names), the key
             // identifier folders inside them and their entries, where each manifest.xml is found.
             options.MaximumDepth = 3;
-            return ((INamespaceIO)workspace).Read(options);
+            return workspace.Read(options);
             }
 
         //////////////////////////////////////////////////////////////////// 

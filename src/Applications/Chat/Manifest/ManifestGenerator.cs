@@ -62,9 +62,9 @@ namespace Applications.Chat.Manifest
             ManifestTemplate = template;
             return this;
         }
-        public ManifestGenerator WithProperties(object something)
+        public ManifestGenerator WithProperties(object properties)
         {
-            Properties = something;
+            Properties = properties;
             return this;
         }
         /// <summary>
@@ -90,12 +90,12 @@ namespace Applications.Chat.Manifest
 
             // A missing author or an author without a certificate gives null here and skips the
             // certificate file.
-            var credential = Author?.GetX509Certificate2();
-            if (credential != null && ManifestTemplate == "UserManifest" && PR == null)
+            var certificate = Author?.GetX509Certificate2();
+            if (certificate != null && ManifestTemplate == "UserManifest" && PR == null)
                 using (var content = new DORLERIAStream())
                 {
                     // Only the raw public certificate bytes are written, never the private key.
-                    content.Write(credential.RawData);
+                    content.Write(certificate.RawData);
                     WriteFile(cset, "certificate.cer", content);
                 }
         }
@@ -155,8 +155,8 @@ namespace Applications.Chat.Manifest
                         {
                             // Permission names are matched without regard to case; one unknown
                             // name aborts the whole manifest with an ArgumentException.
-                            if (Enum.TryParse<PublicationPermission>(entry.Permission, true, out var ap))
-                                edited.SetPermission(entry.UserName, ap);
+                            if (Enum.TryParse<PublicationPermission>(entry.Permission, true, out var permission))
+                                edited.SetPermission(entry.UserName, permission);
                             else
                                 throw new ArgumentException("E4436-16: access permission " + entry.Permission.Quote() + " was not accepted.");
                         }

@@ -32,13 +32,13 @@ namespace Applications.Chat.Manifest
             if (null == template)
                 throw new ArgumentException("E4382-15: manifest template required.");
             string resource = DeriveTemplateResourceName(template);
-            var xmload = new ManifestTemplateXmlDocument();
+            var document = new ManifestTemplateXmlDocument();
             // Whitespace is not preserved, so formatting in the template resource does not reach
             // saved manifests.
-            xmload.PreserveWhitespace = false;
-            using (var schema = typeof(ManifestTemplateXmlDocument).Assembly.GetResourceStream(resource))
-                xmload.Load(schema);
-            return xmload;
+            document.PreserveWhitespace = false;
+            using (var stream = typeof(ManifestTemplateXmlDocument).Assembly.GetResourceStream(resource))
+                document.Load(stream);
+            return document;
         }
         private static string DeriveTemplateResourceName(string template)
         {

@@ -30,11 +30,11 @@ namespace Applications.Chat.Manifest
         }
         public static IPresentation GetPresentation(IManifestEntry mentry)
         {
-            IPresentation ipp;
+            IPresentation presentation;
             // A manifest on the entry takes precedence over the entry kind, so a directory
             // carrying a manifest is shown as that publication.
             if (mentry.Manifest != null)
-                ipp = GetPresentationForManifest(mentry);
+                presentation = GetPresentationForManifest(mentry);
             else switch (mentry.Self.Kind)
                 {
                     case Template.root:
@@ -43,20 +43,20 @@ namespace Applications.Chat.Manifest
                         // other directories get only the plain listing.
                         switch (mentry.Path.ToRootedPath())
                         {
-                            case "/@/contacts": ipp = new ContainerPresentation(mentry, "contact-listing"); break;
-                            case "/@/accounts": ipp = new ContainerPresentation(mentry, "account-listing"); break;
-                            default: ipp = new ContainerPresentation(mentry); break;
+                            case "/@/contacts": presentation = new ContainerPresentation(mentry, "contact-listing"); break;
+                            case "/@/accounts": presentation = new ContainerPresentation(mentry, "account-listing"); break;
+                            default: presentation = new ContainerPresentation(mentry); break;
                         }
                         break;
                     case Template.file:
-                        ipp = GetPresentationForFile(mentry);
+                        presentation = GetPresentationForFile(mentry);
                         break;
                     default:
                         // Any kind other than root, directory or file throws instead of falling
                         // back to a generic view.
                         throw new NotSupportedException("E4432-02: CHAT presentation for " + mentry.Self.Kind.ToString() + " unavailable.");
                 }
-            return ipp;
+            return presentation;
         }
         private static IPresentation GetPresentationForFile(IManifestEntry entry)
         {

@@ -36,9 +36,9 @@ namespace Applications.Chat.Manifest.Presentations
                         // null context.
                         security = DORLERIACertificateLoader.LoadCertificate(cm, this.Entry).Result;
                     }
-                    catch (Exception rm)
+                    catch (Exception error)
                     {
-                        Warning(Verbose, "W5045-08: certificate not available " + Entry.Path.ToRootedPath().Quote() + ":", rm);
+                        Warning(Verbose, "W5045-08: certificate not available " + Entry.Path.ToRootedPath().Quote() + ":", error);
                     }
             return security;
         }

@@ -6,10 +6,10 @@ namespace Applications.Chat.Manifest.Presentations
     class ContainerPresentation : PresentationBase
     {
         private readonly string[] _renderingtemplates;
-        public ContainerPresentation(IManifestEntry entry, params string[] art)
+        public ContainerPresentation(IManifestEntry entry, params string[] renderingtemplates)
             : base(entry)
         {
-            _renderingtemplates = art;
+            _renderingtemplates = renderingtemplates;
         }
         protected override IEnumerable<string> GetRenderingTemplates()
         {
