@@ -468,11 +468,11 @@ internal class MountOperation
           break;
 
         case "unmount":
-          var dismounted =
+          var tounmount =
             this.MountValidate(current);
 
           result =
-            await this.UnMountEffectuate(dismounted);
+            await this.UnMountEffectuate(tounmount);
           break;
 
         default:
