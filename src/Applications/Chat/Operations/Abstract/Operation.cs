@@ -321,8 +321,8 @@ namespace Applications.Chat.Operations.Abstract
             // Null is ok; simply means there's no target resource .
             //
             IAONDAVObject result =
-                (IAONDAVObject)((IDAVFileSystemBinding)Server
-                .FileSystem)
+                (IAONDAVObject)Server
+                .FileSystem
                 .GetSingle(
                     this.Path, 
                     false);
@@ -408,8 +408,7 @@ namespace Applications.Chat.Operations.Abstract
 
         protected string ValidateTemplate(string argument)
             {
-            argument = argument?.Trim();
-            return argument;
+            return argument?.Trim();
             }
 
         private ManifestTemplateXmlDocument ValidateTemplateDOM()
@@ -419,8 +418,7 @@ namespace Applications.Chat.Operations.Abstract
 
         private async Task<IManifestEntry> ValidateManifestEntry()
             {
-            var me = await ManifestCache.GetEntry(Path);
-            return me;
+            return await ManifestCache.GetEntry(Path);
             }
 
         protected virtual ISecurityContext ValidateSecurity()
@@ -596,12 +594,12 @@ namespace Applications.Chat.Operations.Abstract
             path = path ?? this.Path;
             // This assumes OpenCollection returns an entry; its presentation path is read without
             // a null check.
-            var actx = this.Collections.OpenCollection(path);
-            r.Entry = actx;
+            var collection = this.Collections.OpenCollection(path);
+            r.Entry = collection;
             // The relative path is whatever lies below the collection's presentation path; for
             // path a/b/c within collection a/b it is just c.
-            r.RelativePath = path.Skip(actx.PresentationPath.Length).ToArray();
-            var entry = await ManifestCache.GetEntry(actx.PresentationPath);
+            r.RelativePath = path.Skip(collection.PresentationPath.Length).ToArray();
+            var entry = await ManifestCache.GetEntry(collection.PresentationPath);
             r.Manifest = entry.Manifest;
             return r;
             }

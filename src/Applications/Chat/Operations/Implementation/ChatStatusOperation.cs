@@ -255,10 +255,10 @@ namespace Applications.Chat.Operations.Implementation
         {
             Func<string, bool> filter;
 
-            var pfxiterator = DORLERIAConfiguration.CredentialDirectory;
+            var pfxdirectory = DORLERIAConfiguration.CredentialDirectory;
             var collection = new SecurityContainerCollection();
 
-            if (Directory.Exists(pfxiterator))
+            if (Directory.Exists(pfxdirectory))
             {
                 var pfxname = Command.ContainerName;
                 if (pfxname != null)
@@ -270,7 +270,7 @@ namespace Applications.Chat.Operations.Implementation
                     filter = _ => true;
                 }
 
-                collection.Containers = Directory.GetFiles(pfxiterator, "*.pfx")
+                collection.Containers = Directory.GetFiles(pfxdirectory, "*.pfx")
                     .Where(filter)
                     .Select(e => new SecurityContainerResult
                     {
@@ -455,7 +455,7 @@ namespace Applications.Chat.Operations.Implementation
 
         private SysksFilterMethod SysksBuildFilter(SysksFilterMethod? before = null)
         {
-            var digcertuname = Compose(before, IsDigidCertificate);
+            var includefilter = Compose(before, IsDigidCertificate);
 
             var filters = Command.Filtering;
             if (filters != null && filters.Filters != null)
@@ -468,7 +468,7 @@ namespace Applications.Chat.Operations.Implementation
                     {
                         case "CertificateHash":
 
-                            digcertuname = Compose(digcertuname, c => c.GetCertHashString() == value);
+                            includefilter = Compose(includefilter, c => c.GetCertHashString() == value);
                             break;
 
                         default:
@@ -478,7 +478,7 @@ namespace Applications.Chat.Operations.Implementation
                 }
             }
 
-            return digcertuname;
+            return includefilter;
         }
 
         private async Task SysksListing()
@@ -811,9 +811,7 @@ namespace Applications.Chat.Operations.Implementation
         private RecordSetDescriptor StatusDescriptor(string styperef)
         {
             var stype = styperef.Resolve(new CHAT_InterfaceTypeSet().GetTypes());
-            var desc = RecordSetDescriptorFactory.GetDescriptor(stype);
-
-            return desc;
+            return RecordSetDescriptorFactory.GetDescriptor(stype);
         }
         private CollectionTemplateCollection StatusCollectionTemplates()
         {
@@ -932,7 +930,7 @@ namespace Applications.Chat.Operations.Implementation
         }
         private async Task<WorkspaceStatus> WorkspaceStatusRead()
         {
-            IRepositoryLocator? homerespository = default;
+            IRepositoryLocator? homerepository = default;
 
             var username = Collections.DefaultSecurity?.UserName;
 
@@ -948,15 +946,15 @@ namespace Applications.Chat.Operations.Implementation
                 var entry = inventory.Entry;
                 if (entry != null)
                 {
-                    homerespository = entry.MasterRepository;
+                    homerepository = entry.MasterRepository;
                     result.CollectionURI = entry.CollectionURI;
-                    result.MasterLocation = homerespository?.Location;
+                    result.MasterLocation = homerepository?.Location;
                 }
 
                 var catalogrepositories = await inventory.RepositoryPreferences.GetSearchRepositories();
                 if (catalogrepositories != null)
                 {                                        
-                    catalogrepositories = catalogrepositories.Where(r => r != homerespository).ToArray();
+                    catalogrepositories = catalogrepositories.Where(r => r != homerepository).ToArray();
 
                     result.IsCatalogConfigured = catalogrepositories.Any();
                     result.CatalogLocation = catalogrepositories.Select(r => r.Location).FirstOrDefault();
@@ -1071,8 +1069,7 @@ namespace Applications.Chat.Operations.Implementation
                 SessionPersist();
             }
 
-            var result = GetSessionStatus();
-            return result;
+            return GetSessionStatus();
         }
 
         private void SessionPersist()
@@ -1174,8 +1171,7 @@ namespace Applications.Chat.Operations.Implementation
                 }
             }
 
-            var result = GetSessionStatus();
-            return result;
+            return GetSessionStatus();
         }
 
         private void SessionClearAutoLogin()
@@ -1404,8 +1400,7 @@ namespace Applications.Chat.Operations.Implementation
                 }
             }
 
-            connectas = connectas ?? Server.DefaultSecurity;
-            return connectas;
+            return connectas ?? Server.DefaultSecurity;
         }
 
         private IRepositoryLocator ValidateRepository()
@@ -1478,8 +1473,8 @@ namespace Applications.Chat.Operations.Implementation
                     }
                 }
 
-                var notific = await NotificationDispatcher.Translate(Command.URI!);
-                result.Infos = notific.Select(ConvertNotification).ToList();
+                var notifications = await NotificationDispatcher.Translate(Command.URI!);
+                result.Infos = notifications.Select(ConvertNotification).ToList();
 
                 switch (uri.Scheme)
                 {

@@ -313,13 +313,13 @@ namespace Applications.Chat.Operations.Implementation
             // Posting directly into a chat conversation root writes the item locally; anywhere
             // else, including inside a conversation, the item is sent as a posting against the
             // manifest.
-            bool permit = skind != ManifestKind.ChatConversation || relpath.Length > 0;
+            bool sendposting = skind != ManifestKind.ChatConversation || relpath.Length > 0;
             // Only local writes include a generated item name, which is then reported through
             // NameGenerated.
-            generator.IncludeItemName = !permit;
+            generator.IncludeItemName = !sendposting;
             ChangeSet cset = generator.ChangeSet;
             ActionResult result;
-            if (permit)
+            if (sendposting)
             {
                 await PostingPublish(manifest, smanifest, cset);
                 result = new();
@@ -355,8 +355,7 @@ namespace Applications.Chat.Operations.Implementation
         async Task<(ChangeSet data, ISecurityContext cert)> ContactLoad(Applications.Chat.Manifest.PresentationModel model)
         {
             Trace(Verbose, $"M4496-22: CHAT contact LOAD original:", [model.Self.ToDebugString()]);
-            ISecurityContext cert = null;
-            cert = await DORLERIACertificateLoader.LoadCertificate(Collections, model.CacheEntry);
+            ISecurityContext cert = await DORLERIACertificateLoader.LoadCertificate(Collections, model.CacheEntry);
             // Elements of the presented contact are placed in a folder named by the certificate
             // user name.
             ChangeSet cset = ChangeSetFactory.CreateChangeSet().WithElements(model.Self.Elements).PrependPath(PathBuilder.Parse(cert.UserName));
@@ -368,8 +367,7 @@ namespace Applications.Chat.Operations.Implementation
         {
             // Text is stored as UTF-8 bytes in memory.
             IStreamContent streamcontent = new AdHocStreamContent(new System.IO.MemoryStream(textcontent.ToUTF8()), true);
-            Change result = ChangeSetFactory.File(name, streamcontent);
-            return result;
+            return ChangeSetFactory.File(name, streamcontent);
         }
 
         static ChangeSet CreateAdHocChangeSet(string[] rpath, string filename, string content)

@@ -363,10 +363,10 @@ internal class MountOperation
     var result
       = new RepositoryStatus() { Location = monitorStatus.Location, };
 
-    var lo =
+    var access =
       monitorStatus.Session?.GeneralAccess;
 
-    if ("Write" == lo || "Owner" == lo)
+    if ("Write" == access || "Owner" == access)
       result.IsWritable = true;
 
     this.Trace(
@@ -468,11 +468,11 @@ internal class MountOperation
           break;
 
         case "unmount":
-          var dismounted =
+          var tounmount =
             this.MountValidate(current);
 
           result =
-            await this.UnMountEffectuate(dismounted);
+            await this.UnMountEffectuate(tounmount);
           break;
 
         default:

@@ -138,12 +138,12 @@ namespace Applications.Chat.Operations.Implementation
 					// Pruning happens only for the log entry; the exception rethrown to the caller
 					// is the original, not this pruned copy.
 					error = error?.PruneToSignificant();
-					LogMessageExtensions.WithExceptionData(Log.Create(error == null ? LogSeverity.Status : LogSeverity.Error)
+					Log.Create(error == null ? LogSeverity.Status : LogSeverity.Error)
 							.WithHeader($"M4590-13: CHAT operation WALLET ({this.ActionCode})" + (error != null ? $" failed [{error.GetType().Name}]" : " completed") + (error == null ? ":" : $":\n{error.ToSummaryString()}"))
 							.WithFormattedData(this.Command)
-							.WithFormattedData(this.Context.Result),
-						error
-					).Submit();
+							.WithFormattedData(this.Context.Result)
+							.WithExceptionData(error)
+							.Submit();
 				}
 			 }
 		}
@@ -440,7 +440,7 @@ namespace Applications.Chat.Operations.Implementation
 
 		private async Task VoucherHonorationBind()
 		{
-			var scheme = this.Command.PublicationIdentifier;
+			var publicationidentifier = this.Command.PublicationIdentifier;
 
 			// The honoring reference names the wallet block as account URI and block key joined by
 			// a slash.
@@ -459,7 +459,7 @@ namespace Applications.Chat.Operations.Implementation
 
 			this.Collections.GetService(out IPublicationManager manager);
 			this.Trace(true, $"W5105-11: @VoucherHonorationBind:", rparams.ToDebugString());
-			await manager.Report(scheme, PublicationEventKind.Honored, rparams);
+			await manager.Report(publicationidentifier, PublicationEventKind.Honored, rparams);
 		}
 
 		private Task VxUriAnalyze()
@@ -471,7 +471,6 @@ namespace Applications.Chat.Operations.Implementation
 
 		private VoucherAmount ValidateAmount(AccountInfo ainfo, VoucherAmount? argument)
 		{
-			var amount = new VoucherAmount();
 			decimal dvalue;
 
 			// A null argument or blank amount text is rejected before parsing, so the parse below
@@ -483,8 +482,8 @@ namespace Applications.Chat.Operations.Implementation
 			}
 
 			// With no unit given, the amount is taken in the account's own voucher kind.
-			var ukey = argument.Unit ?? ainfo.VoucherKind;
-			return VoucherAmountOperations.FromDecimal(dvalue, ukey);
+			var unit = argument.Unit ?? ainfo.VoucherKind;
+			return VoucherAmountOperations.FromDecimal(dvalue, unit);
 		}
 
 		private TransferStatus PopulateTransferStatus(AccountInfo info)
