@@ -10,7 +10,7 @@ namespace MIBEVIA.Security
 			public ICredential Signer;
 			internal Exception Error;
 		}
-		private async Task<SignatureStatus> VerfiySignature(MIBEVIA.Data.Signature s) {
+		private async Task<SignatureStatus> VerifySignature(MIBEVIA.Data.Signature s) {
 			var result = new SignatureStatus();
 			try {
 				// The signer is resolved first, so a failed lookup is caught below and reported as

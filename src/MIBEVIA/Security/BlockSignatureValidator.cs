@@ -99,7 +99,7 @@ namespace MIBEVIA.Security
 			// statuses[index] matches signatures[index].
 			var statuses =  await Task.WhenAll(
 				signatures.Select(
-					s => VerfiySignature(s)
+					s => VerifySignature(s)
 					));
 			for(int index=0; index < signatures.Count; index++) {
 				var signature = signatures[index];
@@ -170,7 +170,7 @@ namespace MIBEVIA.Security
 						.OfType<MIBEVIA.Data.TransferRecord>()
 						.Any()
 						) {
-					var isnonminter
+					var hasvalidatorsignatures
 						= NumberOfValidatorSignaturesRequired <= bss.GetSignerCount(
 							MIBEVIA.Data.SignatureKind.Validator
 							);
@@ -180,13 +180,13 @@ namespace MIBEVIA.Security
 					if (IsValidating) {
 						isvalid = true;
 					} else {
-						if ( ! isnonminter) {
+						if ( ! hasvalidatorsignatures) {
 							errors.Add(new Exception("E5064-31: validator signature(s) were missing."));
 						}
 						if( ! isminter) {
 							errors.Add(new Exception("E5064-30: minter COIN signature was missing."));
 						}
-						isvalid = isnonminter && isminter;
+						isvalid = hasvalidatorsignatures && isminter;
 					}
 				} else if (Block.Records
 						.OfType<MIBEVIA.Data.ReceiveRecord>()

@@ -24,7 +24,7 @@ namespace MIBEVIA.Security
 		public byte[] ProtectCoin(byte[] plaintext)
 		{
 			var (key, iv) = DeriveKeyMaterial();
-			using var aesAlg = CreateAesKey();
+			using var aesAlg = CreateAes();
 			using var encryptedStream = new MemoryStream();
 			using var encryptor = aesAlg.CreateEncryptor(key, iv);
 			using var cryptoStream = new CryptoStream(encryptedStream, encryptor, CryptoStreamMode.Write);
@@ -38,7 +38,7 @@ namespace MIBEVIA.Security
 		public byte[] UnProtectCoin(byte[] ciphertext)
 		{
 			var (key, iv) = DeriveKeyMaterial();
-			using var aesAlg = CreateAesKey();
+			using var aesAlg = CreateAes();
 			using var destinationStream = new MemoryStream();
 			using var decryptor = aesAlg.CreateDecryptor(key, iv);
 			using var cryptoStream = new CryptoStream(destinationStream, decryptor, CryptoStreamMode.Write);
@@ -48,7 +48,7 @@ namespace MIBEVIA.Security
 			return destinationStream.ToArray();
 		}
 
-		private Aes CreateAesKey()
+		private Aes CreateAes()
 		{
 			var aesAlg = Aes.Create();
 			aesAlg.Mode = CipherMode.CBC;
@@ -66,17 +66,17 @@ namespace MIBEVIA.Security
 			// Key and IV come from one PBKDF2-SHA256 stream: the first 32 bytes are the key, the
 			// next 16 the IV. Reordering the calls breaks decryption of existing payloads. The
 			// same inputs always give the same IV.
-			using var saltGenerator = new Rfc2898DeriveBytes(_secret, _senderblockkey, 10000, HashAlgorithmName.SHA256);
-			var key = saltGenerator.GetBytes(32);
-			var iv = saltGenerator.GetBytes(16);
+			using var keyDerivation = new Rfc2898DeriveBytes(_secret, _senderblockkey, 10000, HashAlgorithmName.SHA256);
+			var key = keyDerivation.GetBytes(32);
+			var iv = keyDerivation.GetBytes(16);
 			return (key, iv);
 		}
 
 		private static byte[] GenerateRandom(int length)
 		{
 			var random = new byte[length];
-			using (var random_number_generator = RandomNumberGenerator.Create())
-				random_number_generator.GetBytes(random);
+			using (var generator = RandomNumberGenerator.Create())
+				generator.GetBytes(random);
 			return random;
 		}
 	}
