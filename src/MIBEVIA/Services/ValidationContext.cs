@@ -163,15 +163,15 @@ namespace MIBEVIA.Services
 
     private long ValidateMaximumDenominator()
     {
-      var properties = this.Manifest;
-      var maximum_denominator = properties.ReadProperty("MaximumDenominator");
-      if(maximum_denominator == null) {
+      var manifest = this.Manifest;
+      var maximumdenominator = manifest.ReadProperty("MaximumDenominator");
+      if(maximumdenominator == null) {
         // If the manifest does not set MaximumDenominator, the default is 10000.
         return 10000;
       }
       // A value that does not parse as a long is a manifest error rather than a fallback to the
       // default.
-      if(!long.TryParse(maximum_denominator, out long value)) {
+      if(!long.TryParse(maximumdenominator, out long value)) {
         throw new Exceptions.SchemeManifestException(
           "E5091-04: scheme manifest contains malformed [MaximumDenominator] value.");
       }
@@ -216,10 +216,10 @@ namespace MIBEVIA.Services
       byte[] digest = null;
       for(index = 0; index < blocks.Length; index++) {
         block = blocks[index];
-        var is_last_block = blocks.Length == (index + 1);
+        var islast = blocks.Length == (index + 1);
         digest = this.ValidateBlock(block);
         try {
-          this.AcceptBlock(block, digest, is_last_block);
+          this.AcceptBlock(block, digest, islast);
         }
         catch(Exception e) {
           // Wraps failures from AcceptBlock with a short form of the block digest. Sequence and
@@ -277,9 +277,7 @@ namespace MIBEVIA.Services
       /*
        * Compute the digest of the submitted block.
        */
-      var digest = SecurityConverter.GetBlockTBSHash(block);
-
-      return digest;
+      return SecurityConverter.GetBlockTBSHash(block);
     }
 
     private byte[] ComputeBlockDigest(Block block)
@@ -416,8 +414,8 @@ namespace MIBEVIA.Services
       foreach(Record record in records) {
         // Each record gets its own procedure bound to this context, and it updates the balance
         // through IAccountValidationContext.Add.
-        var sub = new ValidationProcedure(this);
-        sub.Submit(record);
+        var procedure = new ValidationProcedure(this);
+        procedure.Submit(record);
       }
     }
 
@@ -458,7 +456,7 @@ namespace MIBEVIA.Services
       {
         // Compares references, not contents, so only the exact Block object placed in the ready
         // state by ValidateBlock can be accepted. An equal copy is refused.
-        return ((object)this._block == (object)block);
+        return this._block == block;
       }
     }
 

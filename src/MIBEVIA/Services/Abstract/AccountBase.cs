@@ -477,8 +477,8 @@ public abstract class AccountBase
 
             // Failed and Final complete every pending waiter with an error, so no Open or manifest
             // caller stays blocked.
-            case Failed b: // don't strand any waiters...
-                CompleteWaiters (b.Error);
+            case Failed failed: // don't strand any waiters...
+                CompleteWaiters (failed.Error);
                 break;
 
             case Final _:
@@ -833,7 +833,7 @@ public abstract class AccountBase
 
     private void ProcessError (ErrorEvent e)
     {
-        // Failed is terminal: no shown handler leaves it, and later errors are reported only as
+        // Failed is terminal: no handler leaves it, and later errors are reported only as
         // unhandled.
         if(State is Failed || State is Final) // already failed or shutting down...
         {
@@ -1208,13 +1208,13 @@ public abstract class AccountBase
 
     private void TransferComplete (Task<TransferMessage> task, TransferEvent e)
     {
-        Exception complete = null;
+        Exception error = null;
 
         // task.Exception is the task's AggregateException and is passed as the transaction error
         // unchanged.
         if (task.Exception is Exception x)
         {
-            complete = x;
+            error = x;
         }
         else e.Result = task.Result;
 
@@ -1222,7 +1222,7 @@ public abstract class AccountBase
         // only after all internal work is done and account state is again ready...
         // waiters may take action immediately upon completion...
 
-        QueueEvent (new TransactionCompleteEvent (e, complete));
+        QueueEvent (new TransactionCompleteEvent (e, error));
     }
     
     // NOTE: account receive logic;
@@ -1301,17 +1301,17 @@ public abstract class AccountBase
 
     private void ReceiveComplete (Task<TransferMessage> task, ReceiveEvent e)
     {
-        Exception complete = null;
+        Exception error = null;
 
         if (task.Exception is Exception x)
         {
-            complete = x;
+            error = x;
         }
         else e.Result = task.Result;
 
         // Completion waits for the state machine, so a successful receive is reported only after
         // the account is Ready again.
-        QueueEvent (new TransactionCompleteEvent (e, complete));
+        QueueEvent (new TransactionCompleteEvent (e, error));
     }
 
     // NOTE: work method for inquiry API;
@@ -1376,7 +1376,7 @@ public abstract class AccountBase
             Signatures = block.Signatures.Where (s => s.Kind == SignatureKind.Account).ToList (),
         };
 
-        // The minter is selected for each request; the shown code does not keep one across calls.
+        // The minter is selected for each request; none is kept across calls.
         var response = await (await SchemeService.SelectMinter ()).Join (request);
 
         block = block.WithSignatures (response.Signatures);
@@ -1392,7 +1392,7 @@ public abstract class AccountBase
         // DigestOfBalance is computed over the balance after this block's records are applied, so
         // the minter sees the post-transfer state. Last links to the previous block and Next is
         // this block's TBS hash.
-        var dof = AmountConverter.ComputeDigestOfAmounts (
+        var digestofbalance = AmountConverter.ComputeDigestOfAmounts (
             new BalanceAccumulator (Balance)
                 .WithRecords (block.Records)
                 .Amounts);
@@ -1404,15 +1404,13 @@ public abstract class AccountBase
             Signatures = block.Signatures?.ToList (),
             Last = block.Previous,
             Next = next,
-            DigestOfBalance = dof,
+            DigestOfBalance = digestofbalance,
             DigestOfVouchers = digestofvouchers,
             Payload = payload,
             SenderToken = sendertoken,
         };
 
-        var response = await minter.Mint (request);
-
-        return response;
+        return await minter.Mint (request);
     }
 
     // NOTE: send/MELT message to minter;
@@ -1429,9 +1427,7 @@ public abstract class AccountBase
         };
 
         var minter = await SchemeService.SelectMinter ();
-        var response = await minter.Melt (request);
-
-        return response;
+        return await minter.Melt (request);
     }
 
     // NOTE: set internal member value;
@@ -1499,10 +1495,10 @@ public abstract class AccountBase
 
     private byte[] GetRandomNonce (int length)
     {
-        var crypt = new byte[length];
-        System.Security.Cryptography.RandomNumberGenerator.Create ().GetBytes (crypt);
+        var nonce = new byte[length];
+        System.Security.Cryptography.RandomNumberGenerator.Create ().GetBytes (nonce);
 
-        return crypt;
+        return nonce;
     }
     #endregion // class
 }
