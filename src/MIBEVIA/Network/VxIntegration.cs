@@ -98,7 +98,7 @@ namespace MIBEVIA.Network
 
         private ClientBindingStatus _status;
         private readonly WaitableEventQueue<WaitableEvent> _readywaiters;
-        public Exception Error => (State as Failed)?.Error ?? null;
+        public Exception Error => (State as Failed)?.Error;
         public bool IsReady => State is Ready;
         private TimerScheduler Scheduler => TimerScheduler.Instance;
         public ISchemeManager Scheme { get; }
@@ -193,7 +193,7 @@ namespace MIBEVIA.Network
         /// </summary>
         protected override void OnEnterState(StateBase snew)
         {
-            bool flag = false;
+            bool settled = false;
 
             base.OnEnterState(snew);
             if (snew is Lookup)
@@ -208,17 +208,17 @@ namespace MIBEVIA.Network
             else if (snew is Polling) { }
             else if (snew is Failed failed)
             {
-                flag = true;
+                settled = true;
                 _readywaiters.Complete(failed.Error);
                 ScheduleRefresh();
             }
             else if (snew is Ready)
             {
-                flag = true;
+                settled = true;
                 _readywaiters.Complete(null);
                 ScheduleRefresh();
             }
-            if (flag) TriggerStateChanged();
+            if (settled) TriggerStateChanged();
         }
 
         protected override void OnExitState(StateBase sold)
@@ -245,7 +245,7 @@ namespace MIBEVIA.Network
         {
             // A queued inquiry stays pending in _readywaiters until the next Ready or Failed state
             // completes it. It must not be completed here too, or it would complete twice.
-            bool false_added = false;
+            bool pending = false;
             Exception ex = null;
             try
             {
@@ -256,11 +256,11 @@ namespace MIBEVIA.Network
                 }
                 if (State is Lookup)
                 {
-                    false_added = _readywaiters.Enqueue(e);
+                    pending = _readywaiters.Enqueue(e);
                 }
                 else if (State is Connecting)
                 {
-                    false_added = _readywaiters.Enqueue(e);
+                    pending = _readywaiters.Enqueue(e);
                 }
                 else if (State is Ready)
                 {
@@ -278,7 +278,7 @@ namespace MIBEVIA.Network
             {
                 ex = x;
             }
-            if (!false_added) e.Complete(ex);
+            if (!pending) e.Complete(ex);
         }
         private void ProcessLookupComplete(LookupCompleteEvent e)
         {

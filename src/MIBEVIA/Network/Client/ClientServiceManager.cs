@@ -192,7 +192,7 @@ namespace MIBEVIA.Network.Client
 
             var random = R.Next(0, validators.Length);
             var p = validators[random];
-            var result = (IValidatorService)new ValidatorProxy(this, p.ServiceAddress);
+            var result = new ValidatorProxy(this, p.ServiceAddress);
             // Only one validator is returned, wrapped in an array.
             return Task.FromResult(new IValidatorService[] { result });
         }

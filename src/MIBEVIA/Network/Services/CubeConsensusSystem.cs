@@ -225,7 +225,7 @@ namespace MIBEVIA.Network.Services
             // for all future conversations with the consensus.
             //
             if (this.IsMembershipRequired)
-            { var _membership = await this.Membership; }
+            { await this.Membership; }
         }
 
         private async Task<AttachResult> Attach(byte[] consensuskey, byte[] content, string contenttype, DateTime timestamp, string reader = null)

@@ -27,7 +27,7 @@ namespace MIBEVIA.Network.Services
         }
         #endregion
 
-        #region Abstract Implmenetation
+        #region Abstract Implementation
         protected override String ValidateLabel()
         {
             // The label uses a short form of the service key identifier so separate minters can be
