@@ -135,10 +135,10 @@ namespace Security.Tests
             }
             Amount ten = AmountConverter.ParseWithUnit("CHF", "10");
             Assert.Equal((10L, 1L), (ten.Numerator, ten.Denominator));
-            Assert.Equal((5L, 2L), AmountConverter.DoubleToRational(2.5m));
-            Assert.Equal((0L, 1L), AmountConverter.DoubleToRational(0m));
-            Assert.Equal((1L, 10000L), AmountConverter.DoubleToRational(0.0001m));
-            Assert.Throws<ArgumentException>(() => AmountConverter.DoubleToRational(2.00005m));
+            Assert.Equal((5L, 2L), AmountConverter.DecimalToRational(2.5m));
+            Assert.Equal((0L, 1L), AmountConverter.DecimalToRational(0m));
+            Assert.Equal((1L, 10000L), AmountConverter.DecimalToRational(0.0001m));
+            Assert.Throws<ArgumentException>(() => AmountConverter.DecimalToRational(2.00005m));
             Assert.Throws<ArgumentException>(() => AmountConverter.Parse("CHF"));
             Assert.Throws<ArgumentException>(() => AmountConverter.Parse("CHF -5"));
             Assert.Equal(6L, AmountConverter.GCD(-18, 24));

@@ -88,7 +88,7 @@ namespace MIBEVIA.Converters
                 throw new ArgumentException("E5065-41: amount argument " + argument.Quote() + " was not accepted.");
             var value = decimal.Parse(match.Groups["value"].Value, System.Globalization.CultureInfo.InvariantCulture);
             var amount = new Amount { Unit = match.Groups["unit"].Value, };
-            (amount.Numerator, amount.Denominator) = DoubleToRational(value);
+            (amount.Numerator, amount.Denominator) = DecimalToRational(value);
             return amount;
         }
         #endregion
@@ -114,7 +114,7 @@ namespace MIBEVIA.Converters
         }
 
         // 小数を分数に変換する関数
-        public static (long num, long den) DoubleToRational(decimal argument, int maxd = 10000)
+        public static (long num, long den) DecimalToRational(decimal argument, int maxd = 10000)
         {
             // Only up to four decimal places are accepted with the default maxd of 10000. For
             // example, 2.53 becomes 25300/10000, and 2.00005 throws.

@@ -28,7 +28,7 @@ namespace MIBEVIA.Converters
             {
                 if (fnrecord.References != null)
                     refText = fnrecord.References
-                        .Where(r => r.TypeID == "urn:mibevia.net:reftext").Select(r => r.TextContent)
+                        .Where(r => r.TypeID == ReferenceElement.RefText).Select(r => r.TextContent)
                         .ToSeparatorList();
                 // This throws if any financial record has a null Vouchers list.
                 vouchers = block.Records.OfType<FinancialRecord>().SelectMany(r => r.Vouchers)

@@ -100,9 +100,9 @@ namespace MIBEVIA.Converters
 			// at index 0.
 			var cert = BERNode.Parse(certificate.GetRawCertData());
 			// nodes of certificate --
-			var tbsrace = cert.Nodes[tbscertificate];
+			var tbsnode = cert.Nodes[tbscertificate];
 			// subject public key info --
-			var keyInfoNode = tbsrace.Nodes[subjectPublicKeyInfo];
+			var keyInfoNode = tbsnode.Nodes[subjectPublicKeyInfo];
 			// The outer bytes include tag and length, so the hash covers the whole encoded
 			// SubjectPublicKeyInfo, giving 20 bytes.
 			return keyInfoNode.GetOuterBytes().ToSHA1();
