@@ -8,17 +8,17 @@ namespace DORLERIA.FileSystems
     /// </summary>
     public class DORLERIA4260Content : IStreamContent
     {
-        private readonly object _ns;
+        private readonly DORLERIA4260Namespace _ns;
 
         private readonly object _locator;
 
-        public DORLERIA4260Content(object ns, object locator)
+        public DORLERIA4260Content(DORLERIA4260Namespace ns, object locator)
         {
             _ns = ns;
             _locator = locator;
         }
 
-        private string FullPath => Path.Combine(((DORLERIA4260Namespace)_ns).ContainerFile, (string)_locator);
+        private string FullPath => Path.Combine(_ns.ContainerFile, (string)_locator);
 
         public long? FileSize => _locator is byte[] bytes ? bytes.Length : new FileInfo(FullPath).Length;
 
