@@ -410,16 +410,16 @@ internal class FspFileSystem : FileSystemBase
     {
         Exception error = null;
         FspDescriptor fd = null;
-        FspDescriptor winnerFd = null;
+        FspDescriptor targetFd = null;
         var status = 0;
 
         try
         {
             // These descriptors should be cached as Win FS would use the file node to associate these calls with regard to the current change.
             fd = ValidateFD(FileDesc);
-            winnerFd = OpenFileDescriptor(NewFileName);
+            targetFd = OpenFileDescriptor(NewFileName);
 
-            if (winnerFd.IsExisting)
+            if (targetFd.IsExisting)
             {
                 if (!ReplaceIfExists)
                 {
@@ -427,7 +427,7 @@ internal class FspFileSystem : FileSystemBase
                     return status;
                 }
 
-                if (winnerFd.IsContainer)
+                if (targetFd.IsContainer)
                 {
                     status = STATUS_ACCESS_DENIED;
                     return status;
@@ -441,7 +441,7 @@ internal class FspFileSystem : FileSystemBase
                 return status;
             }
 
-            if (fd.Node.Entry != winnerFd.Node.Entry)
+            if (fd.Node.Entry != targetFd.Node.Entry)
             {
                 Warning("R4647-15: TODO: move between collections.");
                 status = STATUS_NOT_SUPPORTED;
@@ -453,15 +453,15 @@ internal class FspFileSystem : FileSystemBase
             var time = UniqueTimeSource.GetUniqueTime();
 
             // Get source and target path only in virtual path space (after the target filesystem uri).
-            var lowerpath = fd.Segments.Skip(entry.PresentationPath.Length).ToArray();
-            var upperpath = winnerFd.Segments.Skip(entry.PresentationPath.Length).ToArray();
+            var sourcepath = fd.Segments.Skip(entry.PresentationPath.Length).ToArray();
+            var targetpath = targetFd.Segments.Skip(entry.PresentationPath.Length).ToArray();
 
             // We need the whole changeset so we make this call (could be MaximumDepth=0 as well since we only need the root element).
             var options = new ReadOptions
             {
                 IncludeSelf = true,
                 MaximumDepth = int.MaxValue,
-                Path = lowerpath
+                Path = sourcepath
             };
 
             var collection = entry.FS.IO;
@@ -477,10 +477,10 @@ internal class FspFileSystem : FileSystemBase
 
             Change rename = null;
 
-            // The nested change is built from the innermost name out. For upperpath [x, y, z], the
+            // The nested change is built from the innermost name out. For targetpath [x, y, z], the
             // source is renamed to z, then wrapped in y and then in x, with the ancestors as
             // Template.invalid elements.
-            foreach (var name in upperpath.Reverse())
+            foreach (var name in targetpath.Reverse())
             {
                 if (rename is null)
                     rename = source.WithName(name).WithIncarnation(time).WithChangeTime(time);
@@ -497,14 +497,14 @@ internal class FspFileSystem : FileSystemBase
             smallset = smallset.WithElement(rename);
             smallset = smallset.WithElement(delete);
 
-            Trace(true, LogSeverity.pimp, "M4647-19: FSP method RENAME " + entry.CollectionURI + " (" + lowerpath.ToRootedPath() + " -> " + upperpath.ToRootedPath() + ")");
+            Trace(true, LogSeverity.pimp, "M4647-19: FSP method RENAME " + entry.CollectionURI + " (" + sourcepath.ToRootedPath() + " -> " + targetpath.ToRootedPath() + ")");
 
             smallset = collection.Write(smallset);
 
             // Invalidate changes.
             fd.Node.InvalidateChange();
             // Both nodes are invalidated so that the old and new paths are re-read on next access.
-            winnerFd.Node.InvalidateChange();
+            targetFd.Node.InvalidateChange();
 
             return status;
         }
@@ -517,8 +517,8 @@ internal class FspFileSystem : FileSystemBase
         finally
         {
             TraceAPI(nameof(Rename), fd, null, error, 0, NewFileName);
-            if (winnerFd is not null)
-                CloseFileDescriptor(winnerFd);
+            if (targetFd is not null)
+                CloseFileDescriptor(targetFd);
         }
     }
 
