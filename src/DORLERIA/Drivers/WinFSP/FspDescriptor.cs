@@ -296,8 +296,7 @@ internal sealed class FspDescriptor : IDisposable
             MaximumDepth = 0
         };
 
-        var any = (INamespaceIO)Parent.Collections;
-        return any.Read(options).Elements.ToArray();
+        return Parent.Collections.Read(options).Elements.ToArray();
     }
 
     /// <summary>

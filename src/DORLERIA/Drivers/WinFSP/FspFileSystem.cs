@@ -140,9 +140,7 @@ internal class FspFileSystem : FileSystemBase
 
     private long ConvertOffset(ulong argument)
     {
-        {
-            return (long)argument;
-        }
+        return (long)argument;
     }
 
     private int ConvertLength(uint argument)
