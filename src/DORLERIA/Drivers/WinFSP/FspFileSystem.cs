@@ -132,7 +132,7 @@ internal class FspFileSystem : FileSystemBase
     {
         return status switch
         {
-            -1073741772 or -1073741771 => LogSeverity.warning, // name not found and name collision!
+            STATUS_OBJECT_NAME_NOT_FOUND or STATUS_OBJECT_NAME_COLLISION => LogSeverity.warning, // name not found and name collision!
             0 => LogSeverity.debug,
             _ => LogSeverity.error,
         };
