@@ -49,7 +49,7 @@ namespace Common.Logging
 		{
 			if (condition)
 			{
-				Log.CreateDebug().WithHeader("[{0,-30}] {1}", new object[] { this, message }).WithData(data)
+				Log.CreateDebug().WithHeader("[{0,-30}] {1}", this, message).WithData(data)
 					.Submit();
 			}
 		}
@@ -58,7 +58,7 @@ namespace Common.Logging
 		{
 			if (condition)
 			{
-				Log.CreateWarning().WithHeader("[{0,-30}] {1}", new object[] { this, message }).WithData(data)
+				Log.CreateWarning().WithHeader("[{0,-30}] {1}", this, message).WithData(data)
 					.Submit();
 			}
 		}
@@ -150,18 +150,18 @@ namespace Common.Logging
 		private void SerializeToWriter(BinaryWriter writer, ILogMessageContent content)
 		{
 			WriteString(writer, LogElementTag.ContentType, content.ContentType, optional: true);
-			object obj = content.Content;
-			if (obj != null)
+			object value = content.Content;
+			if (value != null)
 			{
-				if (obj is string)
+				if (value is string)
 				{
-					string text = obj as string;
+					string text = value as string;
 					WriteString(writer, LogElementTag.ContentText, text, optional: true);
 				}
-				else if (obj is byte[])
+				else if (value is byte[])
 				{
-					byte[] value2 = obj as byte[];
-					WriteBinary(writer, LogElementTag.ContentBinary, value2, optional: true);
+					byte[] data = value as byte[];
+					WriteBinary(writer, LogElementTag.ContentBinary, data, optional: true);
 				}
 				else
 				{
@@ -202,7 +202,7 @@ namespace Common.Logging
 					archivedLogMessage.EventTime = ReadDateTime(reader);
 					break;
 				case LogElementTag.Severity:
-					archivedLogMessage.Severity = (LogSeverity)(int)ReadVarInteger(reader);
+					archivedLogMessage.Severity = (LogSeverity)ReadVarInteger(reader);
 					break;
 				case LogElementTag.Application:
 					archivedLogMessage.Application = reader.ReadString();
@@ -229,9 +229,7 @@ namespace Common.Logging
 					throw new ArgumentException("E4284-10: log message element " + tag.ToString() + " was not accepted.");
 				}
 			}
-			ArchivedLogMessage obj = archivedLogMessage;
-			ILogMessageContent[] body = list?.ToArray();
-			obj.Body = body;
+			archivedLogMessage.Body = list?.ToArray();
 			return archivedLogMessage;
 		}
 
@@ -280,7 +278,7 @@ namespace Common.Logging
 			}
 			catch (EndOfStreamException inner) when (!expecteof)
 			{
-				throw ExceptionExtensions.PreserveStackTrace(inner);
+				throw inner.PreserveStackTrace();
 			}
 		}
 
@@ -328,11 +326,11 @@ namespace Common.Logging
 			}
 			if (stream.CanSeek)
 			{
-				byte[] array = new byte[length];
+				byte[] data = new byte[length];
 				// A single Read may return fewer bytes than asked; the bounds check above only
 				// guarantees that that many bytes remain in the stream.
-				reader.Read(array, 0, array.Length);
-				return array;
+				reader.Read(data, 0, data.Length);
+				return data;
 			}
 			using (MemoryStream buffer = new MemoryStream())
 			{
@@ -358,9 +356,9 @@ namespace Common.Logging
 		private void WriteVarInteger(BinaryWriter writer, long value)
 		{
 			// Twelve bytes is the buffer handed to IntegerEncoding for any long value.
-			byte[] array = new byte[12];
-			int count = IntegerEncoding.Encode(value, array);
-			writer.Write(array, 0, count);
+			byte[] buffer = new byte[12];
+			int count = IntegerEncoding.Encode(value, buffer);
+			writer.Write(buffer, 0, count);
 		}
 
 		private void WriteInt64(BinaryWriter writer, LogElementTag tag, long value, bool optional = false)
