@@ -594,7 +594,7 @@ namespace Common.Logging
 		{
 			// A chunk wraps many trace-message elements, and Deserialize accepts either a chunk or
 			// a single message as the root.
-			writer.WriteStartElement("trace-chunk", "cfs:schema:log:Common.LogMessage:1610");
+			writer.WriteStartElement("trace-chunk", SchemaNamespaceURI);
 			foreach (ILogMessage log in logs)
 			{
 				Serialize(writer, log);
@@ -605,13 +605,12 @@ namespace Common.Logging
 		public static string SerializeToString(ILogMessage log)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			StringBuilder output = stringBuilder;
 			XmlWriterSettings settings = new XmlWriterSettings
 			{
 				Indent = false,
 				OmitXmlDeclaration = true
 			};
-			using (XmlWriter writer = XmlWriter.Create(output, settings))
+			using (XmlWriter writer = XmlWriter.Create(stringBuilder, settings))
 			{
 				Serialize(writer, log);
 			}
@@ -620,7 +619,7 @@ namespace Common.Logging
 
 		private static void Serialize(XmlWriter writer, ILogMessage log)
 		{
-			writer.WriteStartElement("trace-message", "cfs:schema:log:Common.LogMessage:1610");
+			writer.WriteStartElement("trace-message", SchemaNamespaceURI);
 			SerializeAttribute(writer, "id", log.Key);
 			SerializeAttribute(writer, "event-code", log.EventCode);
 			SerializeAttribute(writer, "event-time", log.EventTime);
@@ -677,15 +676,15 @@ namespace Common.Logging
 			// closed and the XML stays well formed.
 			try
 			{
-				object content2 = content.Content;
-				if (content2 is string)
+				object value = content.Content;
+				if (value is string)
 				{
-					string text = content2 as string;
+					string text = value as string;
 					SerializeTextContent(writer, text);
 				}
-				else if (content2 is byte[])
+				else if (value is byte[])
 				{
-					byte[] data = content2 as byte[];
+					byte[] data = value as byte[];
 					SerializeTextContent(writer, Convert.ToBase64String(data));
 				}
 				else
@@ -715,7 +714,7 @@ namespace Common.Logging
 		public static IEnumerable<ILogMessage> Deserialize(XmlReader reader)
 		{
 			reader.MoveToContent();
-			if (reader.NamespaceURI != "cfs:schema:log:Common.LogMessage:1610")
+			if (reader.NamespaceURI != SchemaNamespaceURI)
 			{
 				throw new ArgumentException("specified schema " + reader.NamespaceURI.Quote(QuoteFormat.SingleQuoteEscapeDuplicate) + " does not match the log schema.");
 			}
@@ -755,19 +754,19 @@ namespace Common.Logging
 			}
 			if (reader.LocalName == "trace-message")
 			{
-				DeserializedLogMessage message2 = new DeserializedLogMessage();
-				message2.Key = DeserializeAttributeString(reader, "id");
-				message2.EventCode = DeserializeAttributeString(reader, "event-code");
+				DeserializedLogMessage message = new DeserializedLogMessage();
+				message.Key = DeserializeAttributeString(reader, "id");
+				message.EventCode = DeserializeAttributeString(reader, "event-code");
 				// The writer puts source in a child element, so this attribute is only a fallback
 				// that a source element read later will override.
-				message2.Source = DeserializeAttributeString(reader, "source");
-				message2.EventTime = DeserializeAttributeDateTime(reader, "event-time");
-				message2.Severity = DeserializeSeverity(reader.GetAttribute("severity"));
-				message2.Application = DeserializeAttributeString(reader, "application");
-				message2.MachineName = DeserializeAttributeString(reader, "machine-name");
-				message2.ProcessIdentifier = DeserializeAttributeString(reader, "process-identifier");
+				message.Source = DeserializeAttributeString(reader, "source");
+				message.EventTime = DeserializeAttributeDateTime(reader, "event-time");
+				message.Severity = DeserializeSeverity(reader.GetAttribute("severity"));
+				message.Application = DeserializeAttributeString(reader, "application");
+				message.MachineName = DeserializeAttributeString(reader, "machine-name");
+				message.ProcessIdentifier = DeserializeAttributeString(reader, "process-identifier");
 				// A sequence attribute that is present but not an integer makes long.Parse throw.
-				message2.Sequence = DeserializeAttributeInt64(reader, "sequence");
+				message.Sequence = DeserializeAttributeInt64(reader, "sequence");
 				List<LogMessageContent> content = new List<LogMessageContent>();
 				List<string> context = new List<string>();
 				if (reader.IsStartElement() && !reader.IsEmptyElement)
@@ -788,13 +787,13 @@ namespace Common.Logging
 						switch (reader.LocalName)
 						{
 						case "header":
-							message2.Header = DeserializeElementString(reader);
+							message.Header = DeserializeElementString(reader);
 							break;
 						case "origin":
-							message2.Origin = DeserializeElementString(reader);
+							message.Origin = DeserializeElementString(reader);
 							break;
 						case "source":
-							message2.Source = DeserializeElementString(reader);
+							message.Source = DeserializeElementString(reader);
 							break;
 						case "content":
 							content.Add(DeserializeContent(reader));
@@ -815,9 +814,9 @@ namespace Common.Logging
 					// past it.
 					reader.Skip();
 				}
-				message2.Body = content.ToArray();
-				message2.Context = context.ToArray();
-				yield return message2;
+				message.Body = content.ToArray();
+				message.Context = context.ToArray();
+				yield return message;
 			}
 			else
 			{
@@ -825,11 +824,11 @@ namespace Common.Logging
 			}
 		}
 
-		private static LogSeverity DeserializeSeverity(string p)
+		private static LogSeverity DeserializeSeverity(string name)
 		{
 			// An unknown or missing severity name becomes unspecified instead of failing the whole
 			// message.
-			if (!Enum.TryParse<LogSeverity>(p, out var result))
+			if (!Enum.TryParse<LogSeverity>(name, out var result))
 			{
 				result = LogSeverity.unspecified;
 			}
@@ -950,17 +949,17 @@ namespace Common.Logging
 			StringBuilder stringBuilder = new StringBuilder();
 			foreach (char c in value)
 			{
-				int num = c;
+				int code = c;
 				// Control characters other than tab, line feed and carriage return are not allowed
 				// in XML 1.0, so each becomes '?'.
 				if (c < ' '
-				    && num != 9
-				    && num != 10
-				    && num != 13)
+				    && code != 9
+				    && code != 10
+				    && code != 13)
 				{
-					num = '?';
+					code = '?';
 				}
-				stringBuilder.Append((char)num);
+				stringBuilder.Append((char)code);
 			}
 			return stringBuilder.ToString();
 		}
