@@ -459,9 +459,9 @@ namespace Common.Logging
 		{
 			// The start argument is not used; the first (newest) items are returned, at most
 			// maximum of them.
-			int val = _messages.Count;
-			val = Math.Min(maximum, val);
-			return _messages.Take(val);
+			int count = _messages.Count;
+			count = Math.Min(maximum, count);
+			return _messages.Take(count);
 		}
 	}
 
@@ -1140,11 +1140,11 @@ namespace Common.Logging
 			{
 				throw new InvalidOperationException();
 			}
-			int num = S.Read(buffer, offset, count);
+			int read = S.Read(buffer, offset, count);
 			// Only the bytes actually read are captured; a return of 0 at end of stream adds
 			// nothing.
-			Capture(buffer, offset, num);
-			return num;
+			Capture(buffer, offset, read);
+			return read;
 		}
 
 		public override long Seek(long offset, SeekOrigin origin)
