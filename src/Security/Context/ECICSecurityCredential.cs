@@ -12,8 +12,8 @@ namespace Security.Context
     /// </summary>
     public class ECICSecurityCredential : X509SecurityContext, ISecurityPrincipal, ISecurityProtocolServerFactory, IKeyStoreLoad
     {
-        public ECICSecurityCredential(X509Certificate2Collection certificates, CredentialParameters p = null)
-            : base(certificates, p)
+        public ECICSecurityCredential(X509Certificate2Collection certificates, CredentialParameters parameters = null)
+            : base(certificates, parameters)
         {
         }
 

@@ -12,7 +12,7 @@ namespace Security.Context
     {
         private readonly X509Certificate2[] _chain;
 
-        public X509SecurityContext(X509Certificate2Collection certificates, CredentialParameters p = null)
+        public X509SecurityContext(X509Certificate2Collection certificates, CredentialParameters parameters = null)
         {
             List<X509Certificate2> members = certificates.Cast<X509Certificate2>().ToList();
             Func<X509Certificate2, bool> issuedNone = c => !members.Any(o => o != c && o.Issuer == c.Subject);
@@ -30,16 +30,16 @@ namespace Security.Context
             }
             chain.AddRange(members);
             _chain = chain.ToArray();
-            if (p != null)
+            if (parameters != null)
             {
                 Parameters = new CredentialParameters
                 {
-                    Name = p.Name,
-                    Password = p.Password,
-                    CertHash = p.CertHash,
-                    UseStore = p.UseStore,
-                    UseMachineStore = p.UseMachineStore,
-                    Pkcs12Content = p.Pkcs12Content,
+                    Name = parameters.Name,
+                    Password = parameters.Password,
+                    CertHash = parameters.CertHash,
+                    UseStore = parameters.UseStore,
+                    UseMachineStore = parameters.UseMachineStore,
+                    Pkcs12Content = parameters.Pkcs12Content,
                 };
             }
         }
