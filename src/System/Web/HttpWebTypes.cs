@@ -56,9 +56,9 @@ namespace System.Web {
     /// <summary>
     /// Returns null for a missing name instead of throwing.
     /// </summary>
-    public HttpCookie? this[string index] {
+    public HttpCookie? this[string name] {
       get {
-        _content.TryGetValue(index, out HttpCookie? cookie);
+        _content.TryGetValue(name, out HttpCookie? cookie);
         return cookie;
       }
     }
