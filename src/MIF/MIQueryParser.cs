@@ -13,9 +13,9 @@ namespace MIF
             Path = ParsePath(text).ToList()
         };
 
-        public static MIQuery FromSegments(IEnumerable<MISegment> enumerable) => new MIQuery()
+        public static MIQuery FromSegments(IEnumerable<MISegment> segments) => new MIQuery()
         {
-            Path = enumerable.ToList()
+            Path = segments.ToList()
         };
 
         public static MIQuery FromSegments(IEnumerable<string> names) => new MIQuery()

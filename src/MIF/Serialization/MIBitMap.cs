@@ -18,9 +18,9 @@ namespace MIF.Serialization
             _bytes = new List<byte>();
         }
 
-        public MIBitmap(List<byte> list)
+        public MIBitmap(List<byte> bytes)
         {
-            this._bytes = list;
+            this._bytes = bytes;
         }
 
         public bool this[int index]
@@ -61,18 +61,18 @@ namespace MIF.Serialization
 
         bool GetBit(int index)
         {
-            bool flag;
+            bool isSet;
             int qindex = index / 7;
             int rindex = index % 7;
 
             if (qindex < _bytes.Count)
             {
                 int mask = 0x1 << rindex;
-                flag = (_bytes[qindex] & mask) != 0;
+                isSet = (_bytes[qindex] & mask) != 0;
             }
-            else flag = false;
+            else isSet = false;
 
-            return flag;
+            return isSet;
         }
     }
 }
