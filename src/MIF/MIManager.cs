@@ -224,10 +224,10 @@ namespace MIF
 			Task.WhenAll(GetEntries().Select(s => QuerySource(s, query)).ToArray())
 				.ContinueWith(t =>
 				{
-					var x = CreateResult();
+					var result = CreateResult();
 					if (t.Exception == null)
-						x = x.WithNestedResults(t.Result);
-					return x;
+						result = result.WithNestedResults(t.Result);
+					return result;
 				});
         }
 
@@ -319,14 +319,14 @@ namespace MIF
 
 			public bool ApplyParameters(MISourceParameters parameters = null)
 			{
-				bool	flag = false;
+				bool	changed = false;
 
 				if (parameters != null)
 				{
 					if (_givenkey != parameters?.Key)
 					{
 						_givenkey = parameters.Key;
-						flag = true;
+						changed = true;
 					}
 
 					HashSet<string> tags = parameters?.Tags;
@@ -337,15 +337,15 @@ namespace MIF
 						Tags = Tags ?? new HashSet<string>();
 						foreach (string tag in tags)
 							Tags.Add(tag);
-						flag = true;
+						changed = true;
 					}
 					else
 					{
-						flag |= Tags != null;
+						changed |= Tags != null;
 						Tags = null;
 					}
 				}
-				return flag;
+				return changed;
 			}
 		}
 		#endregion
