@@ -83,10 +83,10 @@ namespace MIF.Monitor
             Exception error = null;
             try
             {
-                var key = NormalizeDestinationKey(e.Destination);
+                var uri = NormalizeDestinationUri(e.Destination);
                 // Creating the destination queues DestinationCreatedEvent, which starts
                 // population.
-                GetDestination(key, true);
+                GetDestination(uri, true);
             }
             catch (Exception exn)
             {
@@ -453,7 +453,7 @@ namespace MIF.Monitor
             };
         }
 
-        private Uri NormalizeDestinationKey(string argument)
+        private Uri NormalizeDestinationUri(string argument)
         {
             if (argument == "." || argument == null)
                 argument = "pipe://" + Environment.MachineName;
