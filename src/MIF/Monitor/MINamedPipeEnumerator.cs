@@ -298,18 +298,18 @@ namespace MIF.Monitor
     private async void QueryDispatch(QueryEvent e)
       {
       bool deferred=false;
-      MIQueryAnalyzer parameters = new MIQueryAnalyzer(e.Parameters);
+      MIQueryAnalyzer analyzer = new MIQueryAnalyzer(e.Parameters);
       Exception? error=null;
 
       //  trace.
-      Trace(ShowIO, "M4108-05: MI <==== query "+parameters.Path.Quote());
+      Trace(ShowIO, "M4108-05: MI <==== query "+analyzer.Path.Quote());
 
       //  evaluate the query path.
       try
         {
 
         //  case: self.
-        if(parameters.NumberOfSegments==0)
+        if(analyzer.NumberOfSegments==0)
           {
           e.Result=QuerySelf();
           }
@@ -321,28 +321,28 @@ namespace MIF.Monitor
           MINamedPipeProxy? proxy;
           // The first path segment chooses the route: Connectors, Processes, a numeric PID, or a
           // readied program name.
-          string name=parameters.Names.First();
+          string name=analyzer.Names.First();
           switch(name)
             {
             case nameof(Connectors):
-              if(parameters.NumberOfSegments==1)
+              if(analyzer.NumberOfSegments==1)
                 {
                 e.Result=CreateResult().WithRecordSet(GetConnectorsRS());
                 break;
                 }
 
               //  connector by name, or identifier.
-              string child=parameters.Names.Skip(1).First();
+              string child=analyzer.Names.Skip(1).First();
               proxy=LookupProxy(child);
-              query=parameters.CreateNestedQuery(2);
+              query=analyzer.CreateNestedQuery(2);
               if(proxy==null) throw new ApplicationException("E5268-06: MI proxy unavailable.");
               e.Result=await proxy.Query(query);
               break;
 
             case "Processes":
-              if(parameters.NumberOfSegments==1)
+              if(analyzer.NumberOfSegments==1)
                 {
-                query=parameters.CreateNestedQuery(1);
+                query=analyzer.CreateNestedQuery(1);
                 // "Processes" fans the remaining query out to every connected proxy and merges the
                 // answers.
                 e.Result=await QueryProcesses(e, query);
@@ -363,7 +363,7 @@ namespace MIF.Monitor
               //  identifier like.
               else if(!_namedproxies.TryGetValue(name, out proxy))
                 throw new ArgumentException($"E4108-08: MI enumerator expected process identifier or program-name, got {name.Quote()}.");
-              query=parameters.CreateNestedQuery(1);
+              query=analyzer.CreateNestedQuery(1);
               if(proxy==null) throw new ApplicationException("E5268-06: MI proxy unavailable.");
               e.Result=await proxy.Query(query);
               break;
@@ -399,7 +399,7 @@ namespace MIF.Monitor
         }
 
       //  Name.
-      if(_namedproxies.TryGetValue(nameorpid, out MINamedPipeProxy childproxy2)) return childproxy2;
+      if(_namedproxies.TryGetValue(nameorpid, out MINamedPipeProxy namedproxy)) return namedproxy;
 
       //  other.
       throw new ArgumentException($"E4108-08: MI enumerator expected process identifier or program-name, got {nameorpid.Quote()}.");
@@ -480,7 +480,7 @@ namespace MIF.Monitor
           };
       }
 
-    /// <summary>asynchronous enumeratpr.</summary>
+    /// <summary>asynchronous enumerator.</summary>
     public Task Populate()
       {
       return QueueEvent(new PopulateEvent()).Task;
