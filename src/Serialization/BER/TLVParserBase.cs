@@ -56,7 +56,7 @@ namespace Serialization.BER
 			{
 				Bucket b = _stack.Peek();
 
-				if (true == b.Tag.IsConstructed)
+				if (b.Tag.IsConstructed)
 				{
 					if (b.Limit > _p1)
 						break;
@@ -79,7 +79,7 @@ namespace Serialization.BER
 				{
 				case State.Initial:
 					_p0 = _p1;
-					if ((0x1F & 0x1F) == (0x1F & b))
+					if (0x1F == (0x1F & b))
 						_state = State.AdditionalTagBytes;
 					else
 					{
