@@ -9,10 +9,10 @@ namespace Serialization.BER
 		public static (Tag tag, int length) DecodeTagAndLength(Func<byte> input)
 		{
 			int		state	= 1;
-			byte[]	v		= new byte[16];
-			int		t		= 0;
-			int		m		= 0;
-			int		n		= 0;
+			byte[]	tagBytes	= new byte[16];
+			int		tagLength	= 0;
+			int		length	= 0;
+			int		lengthBytes	= 0;
 
 			while (0 < state)
 			{
@@ -20,70 +20,70 @@ namespace Serialization.BER
 				switch (state)
 				{
 				case 1:
-					v[t++] = x;
+					tagBytes[tagLength++] = x;
 					if(0x1F == (0x1F & x))
 						state = 2;
 					else
 						state = 3;
 					break;
 				case 2:
-					v[t++] = x;
+					tagBytes[tagLength++] = x;
 					if(0x80 != (0x80 & x))
 						state = 3;
 					break;
 				case 3:
 					if ((0x80 & x) == 0)
 					{
-						m = x;
+						length = x;
 						state = 0;
 					}
 					else
 					{
-						n = x & 0x7F;
-						if(0 < n)
+						lengthBytes = x & 0x7F;
+						if(0 < lengthBytes)
 							state = 4;
 						else
 							throw new NotSupportedException(); // indefinite length form is not supported.
 					}
 					break;
 				case 4:
-					m = (m << 8) + x;
-					if (0 >= --n)
+					length = (length << 8) + x;
+					if (0 >= --lengthBytes)
 						state = 0;
 					break;
 				}
 			}
 
-			v = ByteArrayExtensions.Extract(v, 0, t);
-			return (new X690Tag(v), m);
+			tagBytes = ByteArrayExtensions.Extract(tagBytes, 0, tagLength);
+			return (new X690Tag(tagBytes), length);
 		}
 		#endregion
 
 		public static void EncodeTagAndLength(Tag tag, int length, Action<byte[]> output)
 		{
-			int		t = 0;
-			byte[]	v = new byte[16];
+			int		count = 0;
+			byte[]	octets = new byte[16];
 
 			output(tag.GetBytes());
 
 			if (length < 128)
-				v[t++] = (byte)length;
+				octets[count++] = (byte)length;
 			else
 			{
-				int r = length;
-				while (0 < r)
+				int rest = length;
+				while (0 < rest)
 				{
-					byte c = (byte)r;
-					r >>= 8;
-					v[t++] = c;
+					byte octet = (byte)rest;
+					rest >>= 8;
+					octets[count++] = octet;
 				}
-				v[t] = (byte)(128 + t);
-				++t;
+				octets[count] = (byte)(128 + count);
+				++count;
 
-				Array.Reverse(v, 0, t);
+				Array.Reverse(octets, 0, count);
 			}
-			v = ByteArrayExtensions.Extract(v, 0, t);
-			output(v);
+			octets = ByteArrayExtensions.Extract(octets, 0, count);
+			output(octets);
 		}
 	}
 }
