@@ -16,18 +16,18 @@ namespace Serialization.BER
 		/// <returns>String of hexadecimal values.</returns>
 		public static string BinaryToHex(byte[] bytes, int maxwidth = int.MaxValue, int indent = 0)
 		{
-			StringBuilder	ebuild = new();
+			StringBuilder	sb = new();
 			if (bytes != null)
 				for (int i = 0; i < bytes.Length; i++)
 				{
 					if (0 < i && 0 == i % (2L * maxwidth))
 					{
-						ebuild.AppendLine();
-						ebuild.Append(new string(' ', indent));
+						sb.AppendLine();
+						sb.Append(new string(' ', indent));
 					}
-					ebuild.AppendFormat("{0:X2}", bytes[i]);
+					sb.AppendFormat("{0:X2}", bytes[i]);
 				};
-			return ebuild.ToString();
+			return sb.ToString();
 		}
 
 		//----------------------------------------------------------------------
@@ -40,8 +40,8 @@ namespace Serialization.BER
 			if (node.Tag.IsConstructed)
 			{
 				sb.Append(n + " {\n");
-				foreach (BERNode node1 in node.Nodes)
-					BerPrint(depth + 1, sb, node1);
+				foreach (BERNode child in node.Nodes)
+					BerPrint(depth + 1, sb, child);
 				sb.Append(s + "}\n");
 			}
 			else
