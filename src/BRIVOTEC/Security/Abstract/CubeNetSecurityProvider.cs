@@ -300,7 +300,6 @@ public abstract class CubeNetSecurityProvider
 
 	public virtual CUBEPublicKeyInfo LoadPublicKey(Object? argument)
 		{
-		Object? ak = argument;
 		CUBEPublicKeyInfo? rs = null;
 
 		do {
@@ -596,7 +595,6 @@ public abstract class CubeNetSecurityProvider
 		{
 		DateTime utcnow;
 		RSA? privatekey = null;
-		CngKey? cng = null;
 	
 		try {
 			utcnow = DateTime.UtcNow;
@@ -612,7 +610,6 @@ public abstract class CubeNetSecurityProvider
 			}
 		finally {
 			privatekey?.Dispose();
-			cng?.Dispose();
 			}
 		}
 
@@ -818,8 +815,7 @@ public abstract class CubeNetSecurityProvider
 			throw new ArgumentException("E5121-18: container contains multiple certificates.");
 			}
 
-		var certificate = collection[0];
-		return certificate;
+		return collection[0];
 		}
 
 	/// <summary>
