@@ -92,7 +92,7 @@ public abstract class CubeNetSecurityProvider
 		GC.SuppressFinalize(this);
 		}
 
-	protected virtual void Dispose(Boolean disposed)
+	protected virtual void Dispose(Boolean disposing)
 		{
 		}
 	#endregion
@@ -117,12 +117,12 @@ public abstract class CubeNetSecurityProvider
 
 	protected virtual String ValidateSecurityDirectory()
 		{
-		String filename = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-		filename = Path.Combine(filename, "CFS", "Security", "PFX");
-		if (!Directory.Exists(filename)) {
-			Directory.CreateDirectory(filename);
+		String directory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+		directory = Path.Combine(directory, "CFS", "Security", "PFX");
+		if (!Directory.Exists(directory)) {
+			Directory.CreateDirectory(directory);
 			}
-		return filename;
+		return directory;
 		}
 
 	/// <summary>
@@ -361,7 +361,7 @@ public abstract class CubeNetSecurityProvider
 		{
 		Byte[] binary;
 		using DisposalContext rollback = new(true);
-		Object? ak = argument;
+		Object? original = argument;
 
 		while (true) {
 			if (argument is Byte[] bytes) {
@@ -377,11 +377,11 @@ public abstract class CubeNetSecurityProvider
 			else if (argument is RawPublicKeyInfo pki) {
 				argument = pki.Encoded;
 				}
-			else if (argument is X509CertificateCollection cert) {
-				if (1 != cert.Count) {
+			else if (argument is X509CertificateCollection collection) {
+				if (1 != collection.Count) {
 					throw new ArgumentException("E4048-05: certificate collection must contain a single certificate.");
 					}
-				argument = cert[0];
+				argument = collection[0];
 				}
 			else if (argument is X509Certificate2 certificate) {
 				if (format == SecurityFormat.OpaqueCertificate) {
@@ -406,7 +406,7 @@ public abstract class CubeNetSecurityProvider
 					throw new NotSupportedException("E4048-02: argument [" + argument + "] cannot be encoded.");
 					}
 				else {
-					throw new ArgumentException("E4049-06: argument required [" + ak?.GetType()?.Name + "].");
+					throw new ArgumentException("E4049-06: argument required [" + original?.GetType()?.Name + "].");
 					}
 				}
 			}
