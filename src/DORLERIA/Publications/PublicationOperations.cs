@@ -66,7 +66,7 @@ namespace DORLERIA.Publications
         /// <summary>
         /// The earlier publications the new one replaces: the same identifier with other content.
         /// </summary>
-        public static IEnumerable<PublicationResult> GetSuperseeded(IEnumerable<PublicationResult> publications, PublicationResult pr)
+        public static IEnumerable<PublicationResult> GetSuperseded(IEnumerable<PublicationResult> publications, PublicationResult pr)
         {
             return publications.Where(p => p.PublicationIdentifier == pr.PublicationIdentifier && ByteArrayComparer.CompareS(p.ContentKey, pr.ContentKey) != 0);
         }

@@ -470,7 +470,7 @@ internal class ChatManifestOperation : Applications.Chat.Operations.Abstract.Ope
     var publications = manifest?.Publications?.ToList() ??
       new List<PublicationResult>();
     // remove matches
-    var detach = PublicationOperations.GetSuperseeded(publications, pr).ToList();
+    var detach = PublicationOperations.GetSuperseded(publications, pr).ToList();
     // time to assert in-account
     return await new DetachTask(this.Security)
       .WithPublications(detach).Start();
